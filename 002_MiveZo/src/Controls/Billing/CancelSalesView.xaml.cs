@@ -1,0 +1,42 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Maui.Controls;
+using MiveZo.Controllers;
+
+namespace MiveZo.Controls.Billing
+{
+    public partial class CancelSalesView : ContentView
+    {
+        private readonly CancelSalesState cancelSalesState;
+        private CancellationTokenSource? loadDebounceCts;
+
+        public CancelSalesView(CancelSalesState cancelSalesState)
+        {
+            this.cancelSalesState = cancelSalesState;
+            this.InitializeComponent();
+            this.BindingContext = cancelSalesState;
+        }
+
+        private void EntInvoiceNo_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            var text = e.NewTextValue ?? "";
+            // Blank or whitespace-only text returns before any cancel, starting no lookup.
+            if (string.IsNullOrWhiteSpace(text))
+                return;
+
+            // cancel previous debounce
+            loadDebounceCts?.Cancel();
+            // The old source is disposed only after Cancel, so a waiting lookup still gets its
+            // cancellation.
+            loadDebounceCts?.Dispose();
+            loadDebounceCts = new CancellationTokenSource();
+            // The local copy keeps this keystroke's own source, so replacing the field on a later
+            // keystroke cannot affect the token this lookup checks.
+            var cts = loadDebounceCts;
+
+            _ = Task.Run(async () =>
+            {
+            });
+        }
+    }
+}

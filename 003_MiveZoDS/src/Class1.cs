@@ -1,0 +1,5 @@
+namespace MiveZo.DS;
+
+public class Class1
+{
+}
