@@ -14,7 +14,7 @@ public static class PosReceiptTypeExtensions
     public static string ToLabel(this PosReceiptType type) =>
         type == PosReceiptType.Detailed ? DetailedLabel : BasicLabel;
 
-    public static PosReceiptType FromLabel(string? label) =>
+    public static PosReceiptType FromLabel(this string? label) =>
         string.Equals(label, DetailedLabel, StringComparison.OrdinalIgnoreCase)
             ? PosReceiptType.Detailed
             : PosReceiptType.Basic;

@@ -92,7 +92,7 @@ namespace MiveZo.BLL.Billing
                 Price = (decimal)product.SellingPrice,
                 Discount = 0,
                 TaxPercent = (decimal)combinedTax,
-                TaxType = QtyUpdateCheckState.Unchecked,
+                TaxType = ProductTaxTypes.CheckoutTaxType,
                 TrackQuantity = product.TrackQuantity
             };
         }
@@ -1208,7 +1208,7 @@ namespace MiveZo.BLL.Billing
         {
             // Without a tax mode or component rates, the product's own percentage applies. Non-GST
             // modes sum all rates except cess.
-            if (billTaxMode == BillTaxMode.None)
+            if (billTaxMode == BillTaxMode.General)
                 return product.TaxPercentage;
 
             if (taxRates.Count == 0)

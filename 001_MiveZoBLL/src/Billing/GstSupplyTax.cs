@@ -223,4 +223,23 @@ namespace MiveZo.BLL.Billing
             return name.Contains("IGST");
         }
     }
+
+    public static partial class GstSupplyTax
+    {
+        /// <summary>
+        /// Trims, collapses inner spaces and drops a leading "32-" style state code, so "32-Kerala"
+        /// and " Kerala " compare equal. Null gives "".
+        /// </summary>
+        public static string NormalizeStateName(string? stateName)
+        {
+            string name = string.Join(" ", (stateName ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+            int dash = name.IndexOf('-');
+            if (dash > 0 && name.Substring(0, dash).Trim().All(char.IsDigit))
+            {
+                name = name.Substring(dash + 1).Trim();
+            }
+
+            return name;
+        }
+    }
 }

@@ -52,7 +52,7 @@ namespace MiveZo.BLL.Billing
             return new BillReceiptDraft
             {
                 ReceiptType = receiptType,
-                ShowDetailedTaxInfo = isGstMode && receiptType == PosReceiptType.TaxInvoice,
+                ShowDetailedTaxInfo = isGstMode && receiptType == PosReceiptType.Detailed,
                 IsGstMode = isGstMode,
                 TaxMode = taxMode,
                 IsInsideStateSupply = isInside,
@@ -79,7 +79,7 @@ namespace MiveZo.BLL.Billing
                 Sgst = ToDecimal(sgst),
                 Igst = ToDecimal(igst),
                 VatTotal = taxMode == BillTaxMode.Vat ? ToDecimal(tax) : 0m,
-                TaxTotal = taxMode == BillTaxMode.None ? ToDecimal(tax) : 0m,
+                TaxTotal = taxMode == BillTaxMode.General ? ToDecimal(tax) : 0m,
                 GrandTotal = ToDecimal(draft.GrandTotal),
                 AmountPayable = ToDecimal(draft.Balance),
                 FooterText = footer,

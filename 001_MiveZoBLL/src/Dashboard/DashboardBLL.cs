@@ -82,7 +82,7 @@ namespace MiveZo.BLL.Dashboard
                 // null even when an error is reported.
                 var stockValuation = stockBll.GetStockValuation(out string valuationError);
                 double totalStockValue = stockValuation.TotalValue;
-                int trackedStockCount = stockValuation.ItemCount;
+                int trackedStockCount = stockValuation.TrackedCount;
                 if (!string.IsNullOrWhiteSpace(valuationError))
                 {
                     errorMessage = valuationError;
@@ -93,7 +93,7 @@ namespace MiveZo.BLL.Dashboard
                 int customerCount = customersBll.GetCustomerCount(out string customersError);
                 var purchaseSummary = purchaseBll.GetTodayPurchaseSummary(today, out string purchaseSummaryError);
                 double todayPurchaseTotal = purchaseSummary.TotalAmount;
-                int todayPurchaseCount = purchaseSummary.BillCount;
+                int todayPurchaseCount = purchaseSummary.Count;
 
                 var windowsDailySummary = reportsBll.GetWindowsDailySummary(today, true, out string windowsDailyError);
                 if (windowsDailySummary == null)

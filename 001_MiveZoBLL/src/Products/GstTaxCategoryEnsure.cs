@@ -5,7 +5,7 @@ using System.Data.Common;
 using System.Data.Odbc;
 using System.Linq;
 using Microsoft.Data.Sqlite;
-using DatabaseUtils;
+using MiveZo.BLL.Utils;
 using MiveZo.DS.Entities;
 
 namespace MiveZo.BLL.Products;

@@ -23,7 +23,7 @@ namespace MiveZo.BLL.Products
             errorMessage = null;
             try
             {
-                string filter = mode == BillTaxMode.GST
+                string filter = mode == BillTaxMode.Gst
                     ? "UPPER(TRIM(COALESCE(Reserved1, ''))) = 'GST'"
                     : "(Reserved1 IS NULL OR UPPER(TRIM(Reserved1)) <> 'GST')";
 
@@ -56,14 +56,14 @@ WHERE {filter}");
                 list = GstTaxCategoryHelper.OrderGstCategories(list).ToList();
                 // When fewer than three categories are tagged GST, all stored categories are
                 // merged in, so untagged SGST, CGST or IGST rows can still fill the slots.
-                if (list.Count < 3 && mode == BillTaxMode.GST)
+                if (list.Count < 3 && mode == BillTaxMode.Gst)
                 {
-                    list = GstTaxCategoryHelper.ResolveGstSlots(MergeTaxCategories(list, LoadAllTaxCategories())).ToList();
+                    list = GstTaxCategoryHelper.OrderGstCategories(MergeTaxCategories(list, LoadAllTaxCategories())).ToList();
                 }
 
                 // If there are still none, the fallback resolves slots over every category. If
                 // that also finds nothing, it returns all categories.
-                if (list.Count == 0 && mode == BillTaxMode.GST)
+                if (list.Count == 0 && mode == BillTaxMode.Gst)
                 {
                     return LoadGstCategoriesFallback(out errorMessage);
                 }
@@ -129,7 +129,7 @@ FROM SM_POS_TAX_CATEGORY_TB");
         {
             errorMessage = null;
             IReadOnlyList<TaxCategoryInfo> all = LoadAllTaxCategories();
-            var ordered = GstTaxCategoryHelper.ResolveGstSlots(all).ToList();
+            var ordered = GstTaxCategoryHelper.OrderGstCategories(all).ToList();
             if (ordered.Count > 0)
             {
                 return ordered;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using MiveZo.DS;
 
 namespace MiveZo.BLL.Reports
 {
@@ -49,5 +50,11 @@ namespace MiveZo.BLL.Reports
         {
             return c >= ' ' && c <= '~';
         }
+
+        /// <summary>
+        /// The POS currency symbol when every character of it is PDF-safe, else "Rs.".
+        /// </summary>
+        public static string PdfSafeCurrencySymbol =>
+            CurrencyFormatter.Symbol.All(IsPdfSafeChar) ? CurrencyFormatter.Symbol : CurrencyFormatter.DefaultSymbol;
     }
 }

@@ -445,7 +445,7 @@ namespace MiveZo.BLL.Reports
 
             // Any non-VAT layout uses the NonGST header lines.
             var header = ShopHeaderLines.ForMode(
-                layout.IsVat ? BillTaxMode.Vat : BillTaxMode.NonGST, settings);
+                layout.IsVat ? BillTaxMode.Vat : BillTaxMode.General, settings);
 
             return new ReportDocument
             {

@@ -270,7 +270,7 @@ public static class ReportPdfGenerator
         if (table.Rows.Count > 0 && table.Columns.Count > 0)
         {
             // Draws thin grey borders around every cell, including merged detail rows.
-            table.SetEdge(0, 0, table.Columns.Count, table.Rows.Count, Edge.All, BorderStyle.Single, Unit.FromPoint(0.25), Colors.Gray);
+            table.SetEdge(0, 0, table.Columns.Count, table.Rows.Count, Edge.Box | Edge.Interior, BorderStyle.Single, Unit.FromPoint(0.25), Colors.Gray);
         }
     }
 

@@ -44,7 +44,7 @@ public sealed class ReportsBLL : BLLBase
         string salesDate,
         bool includeCurrentShopBalance,
         out string? errorMessage,
-        MiveZo.DS.BillTaxMode billTaxMode = MiveZo.DS.BillTaxMode.IncludedGst)
+        MiveZo.DS.BillTaxMode billTaxMode = MiveZo.DS.BillTaxMode.Gst)
     {
         errorMessage = null;
         salesDate = salesDate.Trim();
@@ -72,11 +72,11 @@ WHERE RollBackDate = {quoted}"),
 WHERE TransactionDate = {quoted}"),
                 CancelledServiceTransactionsCount = TryReadCount($@"SELECT COUNT(*) FROM SM_TRANSACTION_TB
 WHERE TransactionDate = {quoted}
-  AND Status = {(int)MiveZo.DS.TransactionStatus.Cancelled}"),
+  AND Status = {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}"),
                 ServiceTransactionsGrandTotal = TryReadDouble($@"SELECT COALESCE(SUM(GrandTotal), 0)
 FROM SM_TRANSACTION_TB
 WHERE TransactionDate = {quoted}
-  AND COALESCE(Status, 0) <> {(int)MiveZo.DS.TransactionStatus.Cancelled}"),
+  AND COALESCE(Status, 0) <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}"),
                 MiscTransactionsCount = TryReadCount($@"SELECT COUNT(*) FROM SM_MISC_TRANSACTION_TB
 WHERE TransactionDate = {quoted}"),
                 MiscIncomeTotal = TryReadMiscAmountTotal(salesDate, "Income"),
@@ -188,7 +188,7 @@ WHERE SalesDate = {quoted}");
   COALESCE(SUM(GrandTotal), 0) AS GrandTotal
 FROM SM_TRANSACTION_TB
 WHERE TransactionDate = {quoted}
-  AND COALESCE(Status, 0) <> {(int)MiveZo.DS.TransactionStatus.Cancelled}";
+  AND COALESCE(Status, 0) <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}";
             DataSet ds = m_objDatabaseUtils.GetRecords("Result", sql);
             if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
             {
@@ -239,8 +239,8 @@ WHERE TransactionDate = {SqlQuote(transactionDate)}");
         try
         {
             string statusWhere = cancelledOnly
-                ? $"t.Status = {(int)MiveZo.DS.TransactionStatus.Cancelled}"
-                : $"t.Status <> {(int)MiveZo.DS.TransactionStatus.Cancelled}";
+                ? $"t.Status = {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}"
+                : $"t.Status <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}";
             // The query cannot filter by date because dates are stored as text, so it fetches a
             // wider window of recent rows and filters by parsed date in C#. The window is four
             // times the wanted count, kept between 100 and 2000. Example: maxResults 50 reads 200
@@ -302,7 +302,7 @@ FROM SM_TRANSACTION_SERVICE_TB l
 INNER JOIN SM_TRANSACTION_TB t ON t.TransactionId = l.TransactionId
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = t.CustomerID
 LEFT JOIN SM_SERVICES_TB sv ON sv.ServiceTypeId = l.ServiceTypeID
-WHERE t.Status <> {(int)MiveZo.DS.TransactionStatus.Cancelled}
+WHERE t.Status <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}
 ORDER BY t.TransactionDate ASC, l.TransactionId ASC
 LIMIT {scanLimit}");
 
@@ -403,7 +403,7 @@ FROM SM_TRANSACTION_SERVICE_TB l
 INNER JOIN SM_TRANSACTION_TB t ON t.TransactionId = l.TransactionId
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = t.CustomerID
 LEFT JOIN SM_SERVICES_TB sv ON sv.ServiceTypeId = l.ServiceTypeID
-WHERE t.Status <> {(int)MiveZo.DS.TransactionStatus.Cancelled}
+WHERE t.Status <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}
   AND l.DateDelivery IS NOT NULL
   AND TRIM(l.DateDelivery) <> ''
 ORDER BY l.DateDelivery ASC, l.TransactionId ASC
@@ -1551,7 +1551,7 @@ LIMIT 5000");
             {
                 // Only the cancelled status is excluded. A null status reads as 0 and counts as
                 // active.
-                if (ReadInt(row, "Status") == (int)MiveZo.DS.TransactionStatus.Cancelled)
+                if (ReadInt(row, "Status") == (int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled)
                 {
                     continue;
                 }
@@ -1760,7 +1760,7 @@ LIMIT 5000");
                         continue;
                     }
 
-                    if (ReadInt(row, "Status") == (int)MiveZo.DS.TransactionStatus.Cancelled)
+                    if (ReadInt(row, "Status") == (int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled)
                     {
                         cancelledServiceCount++;
                     }
@@ -2269,7 +2269,7 @@ WHERE SalesDate = {quoted}");
             // Cost of goods comes from the stock details table in included-GST mode and from the
             // stock table otherwise. Each item's quantity sold is multiplied by every purchase
             // price it has in that table.
-            string purchaseQuery = billTaxMode == MiveZo.DS.BillTaxMode.IncludedGst
+            string purchaseQuery = billTaxMode == MiveZo.DS.BillTaxMode.Gst
                 ? $@"SELECT SUM(t.Quantity) AS Quantity, d.PurchasePrice AS PurchasePrice
 FROM SM_SALES_TRANSACTION_TB t
 INNER JOIN SM_SALES_TB s ON s.SalesId = t.SalesId

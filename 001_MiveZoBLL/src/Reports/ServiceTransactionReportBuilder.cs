@@ -25,11 +25,11 @@ public static class ServiceTransactionReportBuilder
 
         var receiptState = settings.State?.Trim() ?? "";
         var custState = FirstNonEmpty(customerState, customerInfo?.CustomerState);
-        var isGstMode = taxMode == BillTaxMode.GST;
+        var isGstMode = taxMode == BillTaxMode.Gst;
         // Outside GST mode the bill is treated as inside-state, which keeps IGST at zero.
         var isInsideState = !isGstMode
             || GstSupplyTax.IsInsideState(receiptState, custState);
-        var isCounterInvoice = PosReceiptTypeExtensions.FromLabel(draft.ReceiptType) == PosReceiptType.CounterSales;
+        var isCounterInvoice = PosReceiptTypeExtensions.FromLabel(draft.ReceiptType) == PosReceiptType.Basic;
 
         var totalTax = draft.TaxAmount;
         // This split puts any odd cent in the second half. For example, 10.05 becomes 5.03
@@ -111,7 +111,7 @@ public static class ServiceTransactionReportBuilder
                 }
                 else if (igst > 0) totalsRows.Add(["IGST", Money(igst)]);
             }
-            else if (taxMode == BillTaxMode.VAT)
+            else if (taxMode == BillTaxMode.Vat)
             {
                 totalsRows.Add(["VAT", Money(totalTax)]);
             }
@@ -233,8 +233,8 @@ public static class ServiceTransactionReportBuilder
     private static string DocumentTitle(BillTaxMode taxMode) =>
         taxMode switch
         {
-            BillTaxMode.VAT => "VAT Invoice (Services)",
-            BillTaxMode.GST => "Tax Invoice (Services)",
+            BillTaxMode.Vat => "VAT Invoice (Services)",
+            BillTaxMode.Gst => "Tax Invoice (Services)",
             _ => "Service Transaction",
         };
 
@@ -244,8 +244,8 @@ public static class ServiceTransactionReportBuilder
     private static string TaxIdCaption(BillTaxMode taxMode) =>
         taxMode switch
         {
-            BillTaxMode.VAT => "TIN",
-            BillTaxMode.GST => "GSTIN",
+            BillTaxMode.Vat => "TIN",
+            BillTaxMode.Gst => "GSTIN",
             _ => "Tax ID",
         };
 
@@ -259,8 +259,8 @@ public static class ServiceTransactionReportBuilder
 
         return taxMode switch
         {
-            BillTaxMode.VAT => info.TinNo?.Trim() ?? "",
-            BillTaxMode.GST => info.Gstin?.Trim() ?? "",
+            BillTaxMode.Vat => info.TinNo?.Trim() ?? "",
+            BillTaxMode.Gst => info.Gstin?.Trim() ?? "",
             _ => "",
         };
     }

@@ -10,13 +10,13 @@ public static class ShopHeaderLines
     public static string FormatTaxIdLine(BillTaxMode taxMode, AppSettings settings)
     {
         // GST mode shows only the GSTIN; a blank GSTIN gives an empty line.
-        if (taxMode == BillTaxMode.GST)
+        if (taxMode == BillTaxMode.Gst)
         {
             var gstin = settings.Gstin?.Trim() ?? "";
             return string.IsNullOrWhiteSpace(gstin) ? "" : "GSTIN: " + gstin;
         }
 
-        if (taxMode == BillTaxMode.VAT)
+        if (taxMode == BillTaxMode.Vat)
         {
             // In VAT mode the TIN takes precedence, and the CST number is used only when the TIN
             // is blank.

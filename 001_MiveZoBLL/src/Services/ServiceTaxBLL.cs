@@ -80,10 +80,10 @@ namespace MiveZo.BLL.Services
                 foreach (DataRow row in record.Tables[0].Rows)
                 {
                     result.Add(new ItemTaxRate(
-                        taxCategoryId: System.Convert.ToString(row["TaxCategoryId"])?.Trim() ?? "",
-                        taxCategoryName: System.Convert.ToString(row["TaxCategoryName"])?.Trim() ?? "",
-                        taxRate: ReadDouble(row, "TaxRate"),
-                        taxAmount: ReadDouble(row, "TaxAmount")));
+                        TaxCategoryId: System.Convert.ToString(row["TaxCategoryId"])?.Trim() ?? "",
+                        TaxCategoryName: System.Convert.ToString(row["TaxCategoryName"])?.Trim() ?? "",
+                        TaxRate: ReadDouble(row, "TaxRate"),
+                        TaxAmount: ReadDouble(row, "TaxAmount")));
                 }
 
                 return result;

@@ -70,9 +70,9 @@ public sealed class SettingsBLL : BLLBase
         // Print settings are applied before the purchase tax default is chosen, so the bill tax
         // mode they may set decides that default.
         result = ApplyPosPrintSettingsFromDatabase(result);
-        // Purchase tax defaults to on for every mode except PrintReport, and only when SMPOSSCREEN
+        // Purchase tax defaults to on for every mode except General, and only when SMPOSSCREEN
         // has no usable value.
-        bool defaultPurchaseTax = result.BillTaxMode != BillTaxMode.PrintReport;
+        bool defaultPurchaseTax = result.BillTaxMode != BillTaxMode.General;
         result = result with
         {
             EnablePurchaseTax = ReadIniBool(maintenanceIni, "EnablePurchaseTax", defaultPurchaseTax)
@@ -361,7 +361,7 @@ public sealed class SettingsBLL : BLLBase
                 return filtered;
 
             // GST bills with no states of their own fall back to the VAT state list.
-            if (billTaxMode == BillTaxMode.GstBill)
+            if (billTaxMode == BillTaxMode.Gst)
             {
                 sql =
                     "SELECT DISTINCT StateName\r\n" +

@@ -41,7 +41,7 @@ public sealed class AppState : NotifyBase
     /// Starts with the Tax label to match the default BillTaxMode. The setter returns early when
     /// the value is unchanged, so it would never fill in the label for the default mode.
     /// </summary>
-    private string billTaxModeLabel = BillTaxMode.Tax.ToDisplayLabel();
+    private string billTaxModeLabel = BillTaxMode.General.ToDisplayLabel();
 
     public string BillTaxModeLabel
     {
@@ -73,11 +73,11 @@ public sealed class AppState : NotifyBase
         }
     }
 
-    public bool IsGstMode => BillTaxMode == BillTaxMode.GST;
+    public bool IsGstMode => BillTaxMode == BillTaxMode.Gst;
 
-    public bool IsVatMode => BillTaxMode == BillTaxMode.VAT;
+    public bool IsVatMode => BillTaxMode == BillTaxMode.Vat;
 
-    public bool IsGeneralTaxMode => BillTaxMode == BillTaxMode.Tax;
+    public bool IsGeneralTaxMode => BillTaxMode == BillTaxMode.General;
 
     private int listDisplayLimit = 15;
 

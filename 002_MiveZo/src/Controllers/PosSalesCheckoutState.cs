@@ -257,7 +257,7 @@ public sealed class PosSalesCheckoutState : BillingCheckoutStateBase
             IgstAmount = (double)draft.Igst,
             VatAmount = (double)draft.VatTotal,
             SalesCategoryId = BillPrintLayout.ResolveSalesCategoryId(
-                draft.TaxMode == BillTaxMode.None && draft.IsGstMode ? BillTaxMode.Gst : draft.TaxMode,
+                draft.TaxMode == BillTaxMode.General && draft.IsGstMode ? BillTaxMode.Gst : draft.TaxMode,
                 draft.GeneralBillFormat,
                 draft.VatBillFormat,
                 draft.ReceiptType),

@@ -664,7 +664,7 @@ public sealed class ProductsState : NotifyBase
             ReloadGstRateOptions();
             // The GST and VAT categories are cached here. Save and edit reload them again before
             // use.
-            _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.India, out _);
+            _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.Gst, out _);
             _vatCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.Vat, out _);
             NotifyTaxModeProperties();
             ReloadProducts();
@@ -911,7 +911,7 @@ public sealed class ProductsState : NotifyBase
         SelectedTaxType = ResolveTaxTypeLabelForEdit(item, taxRates);
         TaxPercentText = FormatNumber(item.TaxPercentage);
         HsnCode = posDetails?.HsnCode ?? string.Empty;
-        _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.India, out _);
+        _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.Gst, out _);
 
         if (IsTaxExcluded)
         {
@@ -1246,7 +1246,7 @@ public sealed class ProductsState : NotifyBase
 
             if (_appState.IsGstMode)
             {
-                _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.India, out _);
+                _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.Gst, out _);
                 // Tax-included products are saved with zero cess.
                 var cessOptions = taxTypeCode == 0
                     ? new GstCessSaveOptions(0d, 0d, 0d)
@@ -1815,7 +1815,7 @@ public sealed class ProductsState : NotifyBase
         double sgstRate,
         double cgstRate)
     {
-        _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.India, out _);
+        _gstCategories = _posTaxBll.LoadTaxCategories(BillTaxMode.Gst, out _);
         GstTaxCategoryHelper.ResolveGstSlots(_gstCategories, taxRates);
 
         _includeCess = false;

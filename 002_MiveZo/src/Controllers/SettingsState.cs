@@ -145,7 +145,7 @@ public sealed class SettingsState : NotifyBase
         {
             BillTaxMode.Gst.ToDisplayLabel(),
             BillTaxMode.Vat.ToDisplayLabel(),
-            BillTaxMode.Retail.ToDisplayLabel()
+            BillTaxMode.General.ToDisplayLabel()
         };
 
         GeneralBillFormats = new ObservableCollection<string>(GeneralBillFormatOptions.DisplayLabels);
@@ -227,7 +227,7 @@ public sealed class SettingsState : NotifyBase
     public bool ShowGstOrVatBillFormat =>
         CurrentBillTaxMode is BillTaxMode.Vat or BillTaxMode.Gst;
 
-    public bool ShowGeneralBillFormat => CurrentBillTaxMode == BillTaxMode.Retail;
+    public bool ShowGeneralBillFormat => CurrentBillTaxMode == BillTaxMode.General;
 
     public string BillSubFormatLabel =>
         CurrentBillTaxMode == BillTaxMode.Gst ? "GST format" : "VAT format";
@@ -1405,7 +1405,7 @@ public sealed class SettingsState : NotifyBase
         {
             "GST" => BillTaxMode.Gst,
             "VAT" => BillTaxMode.Vat,
-            _ => BillTaxMode.Retail
+            _ => BillTaxMode.General
         };
 
     /// <summary>

@@ -222,7 +222,7 @@ public sealed class TransactionMasterState : NotifyBase
 
 	public string TaxSummaryLabel => appState.BillTaxMode switch
 	{
-		BillTaxMode.VatOnly => "VAT",
+		BillTaxMode.Vat => "VAT",
 		BillTaxMode.Gst => "GST",
 		_ => "Tax",
 	};
@@ -261,7 +261,7 @@ public sealed class TransactionMasterState : NotifyBase
 
 	public string ReceiptDocumentTitle => appState.BillTaxMode switch
 	{
-		BillTaxMode.VatOnly => "VAT Invoice (Services)",
+		BillTaxMode.Vat => "VAT Invoice (Services)",
 		BillTaxMode.Gst => "Tax Invoice (Services)",
 		_ => "Service Transaction",
 	};

@@ -29,7 +29,7 @@ public sealed class LorveRelSellevexClient : ILorveRelSellevexClient
 
     private string BaseUrl => "http://www.cloud.example";
 
-    private string ServiceUrl => "https://cloud.example".TrimEnd('/') + "/LorveRelWebService.asmx";
+    private string ServiceUrl => (Environment.GetEnvironmentVariable("MIVEZO_CLOUD_URL") is { Length: > 0 } url ? url : "https://cloud.example").TrimEnd('/') + "/LorveRelWebService.asmx";
 
     public async Task<SellevexWebResponse> ValidateUserAsync(string userId, string authToken, CancellationToken ct = default)
     {
