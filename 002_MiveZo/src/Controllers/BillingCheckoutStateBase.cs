@@ -196,7 +196,7 @@ public abstract class BillingCheckoutStateBase : NotifyBase
 
     public event Action? RequestBarcodeFocus;
 
-    protected (string, string, PosReceiptType) LoadBillPrintOptions()
+    protected (string GeneralBillFormat, string VatBillFormat, PosReceiptType ReceiptType) LoadBillPrintOptions()
     {
         var settings = database.IsReady ? settingsBll.Load(database.PosIniPath) : new AppSettings();
         return (settings.GeneralBillFormat, settings.VatBillFormat, SelectedReceiptType);

@@ -353,14 +353,15 @@ public sealed class HoldBillCheckoutState : BillingCheckoutStateBase
         IsBusy = true;
         try
         {
-            (string counter, string handledBy, PosReceiptType receiptType) = LoadBillPrintOptions();
+            (string generalBillFormat, string vatBillFormat, PosReceiptType receiptType) = LoadBillPrintOptions();
             SaveBillResult saveResult = billingBll.SaveBill(
                 header,
                 lines,
                 appState.BillTaxMode,
-                defaultCounter: counter,
-                defaultHandledBy: handledBy,
-                defaultReceiptType: receiptType);
+                defaultCounter,
+                generalBillFormat,
+                vatBillFormat,
+                receiptType);
 
             if (!saveResult.Success)
             {

@@ -159,9 +159,9 @@ public sealed class IssueQuotationState : BillingCheckoutStateBase
                 lines,
                 appState.BillTaxMode,
                 defaultCounter,
-                documentIdKey: "QUOTATION_TYPE",
-                printMachineName: printSnap.MachineName,
-                printerName: printSnap.PrinterName,
+                documentType: "QUOTATION_TYPE",
+                generalBillFormat: printSnap.GeneralBillFormat,
+                vatBillFormat: printSnap.VatBillFormat,
                 receiptType: printSnap.ReceiptType);
 
             if (!result.Success)

@@ -187,7 +187,7 @@ public sealed class PosSalesCheckoutState : BillingCheckoutStateBase
             : "0";
 
         IncludeCess = hdr.CessAmount > 0d;
-        ShowDetailedTaxInfo = hdr.ReceiptType.FromLabel() == PosReceiptType.TaxInvoice;
+        ShowDetailedTaxInfo = hdr.ReceiptType.FromLabel() == PosReceiptType.Detailed;
         IsSalesEditMode = true;
         ClearLastSavedReceipt();
         // Cleared after the customer is selected so the default amount paid follows the loaded
@@ -223,9 +223,9 @@ public sealed class PosSalesCheckoutState : BillingCheckoutStateBase
             settings,
             appState.BillTaxMode,
             customer,
-            documentTitle: "Bill No",
-            receiptTypeOverride: receiptType,
-            resolvedSalesCategoryId: snapshot.SalesCategoryId,
+            billNoLabel: "Bill No",
+            receiptType: receiptType,
+            salesCategoryId: snapshot.SalesCategoryId,
             generalBillFormat: settings.GeneralBillFormat,
             vatBillFormat: settings.VatBillFormat);
 

@@ -154,7 +154,7 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
          return;
       }
 
-      var summaries = quotationBll.ListQuotationsForBrowse(findQuotationFilter, maxRows: 50, out var error);
+      var summaries = quotationBll.ListQuotationsForBrowse(findQuotationFilter, maxResults: 50, out var error);
       if (!string.IsNullOrWhiteSpace(error))
       {
          SetStatus(error, true);
@@ -338,9 +338,9 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
             lines,
             appState.BillTaxMode,
             defaultCounter,
-            billOptions.POSPrinterName,
-            billOptions.A4PrinterName,
-            billOptions.PrintReceiptType);
+            billOptions.GeneralBillFormat,
+            billOptions.VatBillFormat,
+            billOptions.ReceiptType);
 
          if (!result.Success)
          {

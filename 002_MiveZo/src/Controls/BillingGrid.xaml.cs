@@ -1,11 +1,10 @@
+using System.Collections;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Windows.Input;
 using Microsoft.Maui.Controls.Internals;
-using MiveZo.BLL.BillEntry.Repository;
 using MiveZo.Controls.StateTriggers;
-using MiveZo.deviceResolution;
-using MiveZo.DL.Model;
 
 namespace MiveZo.Controls;
 public partial class BillingGrid : ContentView
@@ -19,9 +18,36 @@ public partial class BillingGrid : ContentView
     private CollectionView TableList;
     private CollectionView CardList;
 
+    public static readonly BindableProperty ItemsSourceProperty =
+        BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(BillingGrid));
+
+    public static readonly BindableProperty AllowDiscountProperty =
+        BindableProperty.Create(nameof(AllowDiscount), typeof(bool), typeof(BillingGrid), true);
+
+    public static readonly BindableProperty RemoveCommandProperty =
+        BindableProperty.Create(nameof(RemoveCommand), typeof(ICommand), typeof(BillingGrid));
+
     public BillingGrid()
     {
         this.InitializeComponent(); 
+    }
+
+    public IEnumerable? ItemsSource
+    {
+        get => (IEnumerable?)GetValue(ItemsSourceProperty);
+        set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public bool AllowDiscount
+    {
+        get => (bool)GetValue(AllowDiscountProperty);
+        set => SetValue(AllowDiscountProperty, value);
+    }
+
+    public ICommand? RemoveCommand
+    {
+        get => (ICommand?)GetValue(RemoveCommandProperty);
+        set => SetValue(RemoveCommandProperty, value);
     }
 
     /// <summary>
@@ -184,4 +210,80 @@ public partial class BillingGrid : ContentView
         label.SetDynamicResource(Label.TextColorProperty, key);
     }
 
+    /// <summary>
+    /// One table row per line, in the header's columns: quantity and discount are edited in place,
+    /// and the last column removes the line through the control's RemoveCommand.
+    /// </summary>
+    private sealed class TableRowTemplateLoader
+    {
+        internal BillingGrid root = null!;
+
+        internal object LoadDataTemplate()
+        {
+            var row = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(new GridLength(3, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(0.8, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                    new ColumnDefinition(GridLength.Auto)
+                },
+                ColumnSpacing = 8,
+                Padding = new Thickness(10, 4)
+            };
+
+            row.Children.Add(CreateCell("ItemName", 0, TextAlignment.Start));
+            row.Children.Add(CreateCell("HsnOrSac", 1, TextAlignment.Start));
+
+            var qtyEntry = new Entry { Keyboard = Keyboard.Numeric, HorizontalTextAlignment = TextAlignment.Center };
+            qtyEntry.SetBinding(Entry.TextProperty, new Binding("Qty", BindingMode.TwoWay));
+            Grid.SetColumn(qtyEntry, 2);
+            row.Children.Add(qtyEntry);
+
+            row.Children.Add(CreateCell("Unit", 3, TextAlignment.Center));
+            row.Children.Add(CreateCell("Price", 4, TextAlignment.End, root.FindResource("Money") as IValueConverter));
+
+            var discountEntry = new Entry { Keyboard = Keyboard.Numeric, HorizontalTextAlignment = TextAlignment.End };
+            discountEntry.SetBinding(Entry.TextProperty, new Binding("Discount", BindingMode.TwoWay));
+            discountEntry.SetBinding(VisualElement.IsVisibleProperty, new Binding("AllowDiscount", source: root));
+            Grid.SetColumn(discountEntry, 5);
+            row.Children.Add(discountEntry);
+
+            row.Children.Add(CreateCell("TaxPercent", 6, TextAlignment.Center));
+            row.Children.Add(CreateCell("Amount", 7, TextAlignment.End, root.FindResource("Money") as IValueConverter));
+
+            var removeButton = new Button { Text = "✕", WidthRequest = 40, BackgroundColor = Colors.Transparent };
+            removeButton.SetDynamicResource(Button.TextColorProperty, "Primary");
+            removeButton.SetBinding(Button.CommandProperty, new Binding("RemoveCommand", source: root));
+            removeButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+            Grid.SetColumn(removeButton, 8);
+            row.Children.Add(removeButton);
+
+            return row;
+        }
+
+        private static Label CreateCell(string path, int column, TextAlignment alignment, IValueConverter? converter = null)
+        {
+            var label = new Label { HorizontalTextAlignment = alignment, VerticalOptions = LayoutOptions.Center };
+            label.SetBinding(Label.TextProperty, new Binding(path, converter: converter));
+            Grid.SetColumn(label, column);
+            return label;
+        }
+    }
+
+    /// <summary>
+    /// The narrow layout's card per line is the one CreateItemTemplate builds.
+    /// </summary>
+    private sealed class CardTemplateLoader
+    {
+        internal BillingGrid root = null!;
+
+        internal object LoadDataTemplate() => root.CreateItemTemplate().CreateContent();
+    }
 }

@@ -99,7 +99,7 @@ namespace MiveZo.Services
 
         public async Task ShareDataFilesAsync(
             string title,
-            IReadOnlyList<(string FileName, byte[] FileBytes)> files,
+            IReadOnlyList<(string FileName, byte[] Content)> files,
             CancellationToken cancellationToken = default)
         {
             // An empty list returns without creating a directory or opening the share sheet.
@@ -126,7 +126,7 @@ namespace MiveZo.Services
                 }
 
                 var path = Path.Combine(shareDirectory, safeName);
-                await File.WriteAllBytesAsync(path, file.FileBytes, cancellationToken).ConfigureAwait(false);
+                await File.WriteAllBytesAsync(path, file.Content, cancellationToken).ConfigureAwait(false);
                 shareFiles.Add(new ShareFile(path));
             }
 

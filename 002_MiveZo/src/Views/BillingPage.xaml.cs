@@ -219,6 +219,10 @@ public partial class BillingPage : ContentView
     {
         if (ModeHost.Content is PurchaseCheckoutView purchaseCheckoutView)
             purchaseCheckoutView.OnPageShown();
+
+        // Loaded may not come again (or at all) for this cached page, so showing it also starts the
+        // first initialization; the flag in OnLoaded keeps it to once.
+        OnLoaded(this, EventArgs.Empty);
     }
 
     /// <summary>

@@ -10,6 +10,9 @@ namespace MiveZo.Controls.Billing;
 
 public partial class CancelSalesView : Microsoft.Maui.Controls.ContentView
 {
+    private CancelSalesView Root;
+    private Entry EntInvoiceNo;
+
     [MemberNotNull("Root")]
     [MemberNotNull("EntInvoiceNo")]
     private void InitializeComponent()
@@ -538,5 +541,92 @@ public partial class CancelSalesView : Microsoft.Maui.Controls.ContentView
         // Throws rather than returning null, so a missing style or converter key fails the view's
         // construction.
         throw new KeyNotFoundException($"StaticResource not found for key {key}");
+    }
+
+    /// <summary>
+    /// Search result row: the bill's list line; a tap loads it through the state's command.
+    /// </summary>
+    private sealed class SearchResultTemplate
+    {
+        internal CancelSalesView root = null!;
+
+        internal object LoadDataTemplate()
+        {
+            var label = new Label { FontSize = 13, Padding = new Thickness(0, 6) };
+            label.SetBinding(Label.TextProperty, new Binding("ListLine"));
+            AddTap(label, root, "SelectSearchResultCommand");
+            return label;
+        }
+    }
+
+    /// <summary>
+    /// Sale line row: its display line, highlighted while it is the selected line.
+    /// </summary>
+    private sealed class BillLineTemplate
+    {
+        internal CancelSalesView root = null!;
+
+        internal object LoadDataTemplate()
+        {
+            var label = new Label { FontSize = 13 };
+            label.SetBinding(Label.TextProperty, new Binding("DisplayLine"));
+
+            var frame = new Frame { Padding = new Thickness(10, 8), Margin = new Thickness(0, 3), HasShadow = false, Content = label };
+            var selectedTrigger = new DataTrigger(typeof(Frame)) { Binding = new Binding("IsSelected"), Value = true };
+            selectedTrigger.Setters.Add(new Setter { Property = Frame.BorderColorProperty, Value = FindStaticResource("Primary") });
+            frame.Triggers.Add(selectedTrigger);
+            AddTap(frame, root, "SelectBillLineCommand");
+            return frame;
+        }
+    }
+
+    /// <summary>
+    /// Queued rollback row: its display line only.
+    /// </summary>
+    private sealed class PendingRollbackTemplate
+    {
+        internal CancelSalesView root = null!;
+
+        internal object LoadDataTemplate()
+        {
+            var label = new Label { FontSize = 12, Margin = new Thickness(0, 3) };
+            label.SetBinding(Label.TextProperty, new Binding("DisplayLine"));
+            return label;
+        }
+    }
+
+    /// <summary>
+    /// Find Invoice row: the bill's find line and detail line; a tap selects it.
+    /// </summary>
+    private sealed class FindInvoiceTemplate
+    {
+        internal CancelSalesView root = null!;
+
+        internal object LoadDataTemplate()
+        {
+            var title = new Label { FontSize = 13, FontAttributes = FontAttributes.Bold };
+            title.SetBinding(Label.TextProperty, new Binding("FindDisplayLine"));
+            var detail = new Label { FontSize = 11 };
+            detail.SetBinding(Label.TextProperty, new Binding("FindDetailLine"));
+            SetSecondaryTextColor(detail);
+
+            var stack = new VerticalStackLayout { Spacing = 2, Padding = new Thickness(0, 6) };
+            stack.Children.Add(title);
+            stack.Children.Add(detail);
+            AddTap(stack, root, "SelectFindInvoiceCommand");
+            return stack;
+        }
+    }
+
+    /// <summary>
+    /// The command lives on the view's state, so it is read through the view's BindingContext and
+    /// the tapped row's item is passed as the parameter.
+    /// </summary>
+    private static void AddTap(View view, CancelSalesView root, string commandName)
+    {
+        var tap = new TapGestureRecognizer();
+        tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext." + commandName, source: root));
+        tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+        view.GestureRecognizers.Add(tap);
     }
 }

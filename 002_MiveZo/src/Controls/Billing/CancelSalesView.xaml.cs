@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using MiveZo.Controllers;
 
@@ -32,10 +33,27 @@ namespace MiveZo.Controls.Billing
             loadDebounceCts = new CancellationTokenSource();
             // The local copy keeps this keystroke's own source, so replacing the field on a later
             // keystroke cannot affect the token this lookup checks.
-            var cts = loadDebounceCts;
+            var token = loadDebounceCts.Token;
 
             _ = Task.Run(async () =>
             {
+                try
+                {
+                    // Each keystroke restarts the 400 ms wait, so only the last text is searched.
+                    await Task.Delay(400, token).ConfigureAwait(false);
+                    await MainThread.InvokeOnMainThreadAsync(() =>
+                    {
+                        // A keystroke landing after the delay but before this runs drops the stale
+                        // search.
+                        if (token.IsCancellationRequested)
+                            return;
+
+                        cancelSalesState.LoadInvoiceFromSearch(text);
+                    });
+                }
+                catch (TaskCanceledException)
+                {
+                }
             });
         }
     }
