@@ -14,7 +14,6 @@ using MiveZo.BLL.Suppliers;
 using MiveZo.Constants;
 using MiveZo.DS.Entities;
 using MiveZo.Services;
-using MiveZo.Utils;
 
 namespace MiveZo.Controllers;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using MiveZo.BLL.Dashboard;
 using MiveZo.DS.Entities;
-using MiveZo.Helpers;
 using MiveZo.Services;
 
 namespace MiveZo.Controllers;

@@ -12,7 +12,6 @@ using MiveZo.BLL.Reports;
 using MiveZo.BLL.Settings;
 using MiveZo.Constants;
 using MiveZo.DS.Entities;
-using MiveZo.State;
 using MiveZo.Services;
 using System.Threading.Tasks;
 

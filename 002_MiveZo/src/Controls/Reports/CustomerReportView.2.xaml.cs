@@ -12,10 +12,9 @@ public partial class CustomerReportView : ContentView
     /// Builds the whole view in code, so the view has no markup file. Every binding path is
     /// resolved against the BindingContext it inherits.
     /// </summary>
-    public CustomerReportView()
-    {
-        InitializeComponent();
-    }
+    private CustomerReportView Root = null!;
+    private Grid DesktopFilters = null!;
+    private VerticalStackLayout MobileFilters = null!;
 
     /// <summary>
     /// Wide and narrow filter sets both bind to the same SubTypes, SelectedSubType, StartDate and
@@ -278,6 +277,70 @@ public partial class CustomerReportView : ContentView
         list.SetBinding(ItemsView.ItemsSourceProperty, itemsPath);
         list.SetBinding(VisualElement.IsVisibleProperty, visibilityPath);
         return list;
+    }
+
+    private static Frame CreateRowCard(string titlePath, string amountPath, string detailFormat, params string[] detailPaths)
+    {
+        var frame = new Frame
+        {
+            Margin = new Thickness(0, 0, 0, 8),
+            Padding = new Thickness(12),
+            HasShadow = false
+        };
+        SetThemeResource(frame, Microsoft.Maui.Controls.Frame.BorderColorProperty, "Gray200", "Gray600");
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
+            RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnSpacing = 12
+        };
+
+        var title = new Label { FontSize = 14, FontAttributes = FontAttributes.Bold };
+        title.SetBinding(Label.TextProperty, titlePath);
+        grid.Children.Add(title);
+
+        var amount = new Label { FontSize = 14, HorizontalTextAlignment = TextAlignment.End };
+        amount.SetBinding(Label.TextProperty, new Binding(amountPath, stringFormat: "{0:N2}"));
+        Grid.SetColumn(amount, 1);
+        grid.Children.Add(amount);
+
+        var detail = new Label { FontSize = 12 };
+        var detailBinding = new MultiBinding { StringFormat = detailFormat };
+        foreach (var path in detailPaths)
+            detailBinding.Bindings.Add(new Binding(path));
+        detail.SetBinding(Label.TextProperty, detailBinding);
+        SetThemeResource(detail, Label.TextColorProperty, "TextSecondaryLight", "TextSecondaryDark");
+        Grid.SetRow(detail, 1);
+        Grid.SetColumnSpan(detail, 2);
+        grid.Children.Add(detail);
+
+        frame.Content = grid;
+        return frame;
+    }
+
+    private sealed class CustomerRowTemplate
+    {
+        internal CustomerReportView root = null!;
+
+        public object LoadDataTemplate() =>
+            CreateRowCard("DisplayName", "Balance", "{0}  ·  {1}  ·  {2}", "CustomerId", "PhoneNo", "Email");
+    }
+
+    private sealed class SupplierRowTemplate
+    {
+        internal CustomerReportView root = null!;
+
+        public object LoadDataTemplate() =>
+            CreateRowCard("Name", "Balance", "{0}  ·  {1}  ·  {2}  ·  GSTIN {3}", "RegNo", "Phone", "Email", "Gstin");
+    }
+
+    private sealed class RefundRowTemplate
+    {
+        internal CustomerReportView root = null!;
+
+        public object LoadDataTemplate() =>
+            CreateRowCard("CustomerName", "AmountPaid", "{0}  ·  {1}  ·  {2}", "EventDate", "EventId", "Description");
     }
 
     /// <summary>

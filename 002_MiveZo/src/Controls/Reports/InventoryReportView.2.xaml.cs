@@ -1,8 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.ApplicationModel;
-using MiveZo.Utilities;
-using MiveZo.ViewModels.Reports.Base;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -10,6 +8,10 @@ using System.Runtime.CompilerServices;
 namespace MiveZo.Controls.Reports;
 public partial class InventoryReportView : ContentView
 {
+    private InventoryReportView Root = null!;
+    private Grid DesktopFilters = null!;
+    private VerticalStackLayout MobileFilters = null!;
+
     private void InitializeComponent()
     {
         Root = this;
@@ -145,7 +147,7 @@ public partial class InventoryReportView : ContentView
 
         var reorderList = new CollectionView
         {
-            ItemTemplate = new DataTemplate(new ReorderItemTemplate { root = this }.LoadDataTemplate)
+            ItemTemplate = CreateReorderItemTemplate()
         };
         reorderList.SetBinding(ItemsView.ItemsSourceProperty, "ReorderItems");
         reorderList.SetBinding(VisualElement.IsVisibleProperty, "HasReorderItems");
@@ -161,7 +163,7 @@ public partial class InventoryReportView : ContentView
 
         var stockList = new CollectionView
         {
-            ItemTemplate = new DataTemplate(new StockItemTemplate { root = this }.LoadDataTemplate)
+            ItemTemplate = CreateInventoryItemTemplate()
         };
         stockList.SetBinding(ItemsView.ItemsSourceProperty, "StockItems");
         stockList.SetBinding(VisualElement.IsVisibleProperty, "HasStockItems");

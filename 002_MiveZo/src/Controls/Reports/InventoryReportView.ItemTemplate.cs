@@ -27,7 +27,7 @@ namespace MiveZo.Controls.Reports
                 Padding = new Thickness(12),
                 HasShadow = false
             };
-            SetThemeResource(frame, Frame.BorderColorProperty, "Gray200", "Gray600");
+            SetThemeResource(frame, Microsoft.Maui.Controls.Frame.BorderColorProperty, "Gray200", "Gray600");
             SetThemeResource(frame, VisualElement.BackgroundColorProperty, "Gray50", "Gray900");
 
             var grid = new Grid
@@ -111,34 +111,6 @@ namespace MiveZo.Controls.Reports
                 return appValue;
 
             return null;
-        }
-
-        private static void SetThemeResource(BindableObject target, BindableProperty property, string lightKey, string darkKey)
-        {
-            var app = Application.Current;
-            // The key is picked once from the current theme. Without an application, the light key
-            // is used and no theme change is tracked.
-            target.SetDynamicResource(property, app != null && app.RequestedTheme == AppTheme.Dark ? darkKey : lightKey);
-
-            if (app == null)
-                return;
-
-            // Only a weak reference is captured, so this app-wide subscription does not keep a
-            // discarded card alive. Once the card is collected, the next theme change removes the
-            // handler.
-            var weakTarget = new WeakReference<BindableObject>(target);
-            // Declared before it is assigned so the lambda can refer to itself when it
-            // unsubscribes.
-            EventHandler<AppThemeChangedEventArgs> handler = null;
-            handler = (sender, e) =>
-            {
-                // Re-points the dynamic resource to the key for the new theme.
-                if (weakTarget.TryGetTarget(out var current))
-                    current.SetDynamicResource(property, e.RequestedTheme == AppTheme.Dark ? darkKey : lightKey);
-                else
-                    app.RequestedThemeChanged -= handler;
-            };
-            app.RequestedThemeChanged += handler;
         }
     }
 }

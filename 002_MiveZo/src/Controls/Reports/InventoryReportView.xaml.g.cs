@@ -8,7 +8,7 @@ using Microsoft.Maui.Graphics;
 
 namespace MiveZo.Controls.Reports {
     public partial class InventoryReportView : global::Microsoft.Maui.Controls.ContentView {
-        private DataTemplate CreateInventoryItemTemplate()
+        private DataTemplate CreateReorderItemTemplate()
         {
             return new DataTemplate(() =>
             {
@@ -18,7 +18,7 @@ namespace MiveZo.Controls.Reports {
                     Padding = new Thickness(12),
                     HasShadow = false
                 };
-                frame.SetAppThemeColor(Frame.BorderColorProperty, ThemeColor("Gray200"), ThemeColor("Gray600"));
+                frame.SetAppThemeColor(Microsoft.Maui.Controls.Frame.BorderColorProperty, ThemeColor("Gray200"), ThemeColor("Gray600"));
                 frame.SetAppThemeColor(VisualElement.BackgroundColorProperty, ThemeColor("Gray50"), ThemeColor("Gray900"));
 
                 var grid = new Grid
@@ -78,19 +78,6 @@ namespace MiveZo.Controls.Reports {
                 && value is Color color)
             {
                 return color;
-            }
-            return null;
-        }
-
-        private object FindResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-            {
-                return value;
-            }
-            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-            {
-                return value;
             }
             return null;
         }

@@ -26,5 +26,32 @@ namespace MiveZo.Controls.Reports {
             this.InitializeComponent();
             global::MiveZo.Controls.Reports.ReportFilterLayout.Attach(this, this.DesktopFilters, this.MobileFilters);
         }
+
+        private sealed partial class ReportState
+        {
+            /// <summary>
+            /// Constructor sets nothing, so any fields start at their default values.
+            /// </summary>
+            public ReportState()
+            {
+            }
+        }
+
+        private sealed partial class ReportContext
+        {
+            /// <summary>
+            /// Empty parameterless constructor, so every field starts at its default value.
+            /// </summary>
+            public ReportContext()
+            {
+            }
+        }
+
+        private sealed partial class ReportData
+        {
+            public ReportData()
+            {
+            }
+        }
     }
 }
