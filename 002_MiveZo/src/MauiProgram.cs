@@ -17,7 +17,9 @@ using MiveZo.BLL.Misc;
 using MiveZo.BLL.Users;
 using MiveZo.Controllers;
 using MiveZo.Services;
+#if WINDOWS
 using MiveZo.Platforms.Windows;
+#endif
 using System.Net.Http;
 
 namespace MiveZo;
@@ -40,9 +42,11 @@ public static class MauiProgram
 
         // The theme mappers change handler mappings that every Switch, Picker and CheckBox uses,
         // so they run before Build and before any page is created.
+#if WINDOWS
         SwitchThemeMapper.Configure();
         PickerThemeMapper.Configure();
         CheckBoxThemeMapper.Configure();
+#endif
 
         // All services and business-logic classes are singletons, so any class they depend on that
         // is not registered here or is registered as transient will be held for the app lifetime
