@@ -10,9 +10,9 @@ public interface IWebCloudLicenseClient
     Task<string> GetProductIdBySubscriptionAsync(string subscriptionId, CancellationToken ct = default);
 
     /// <summary>
-    /// Returns success, remaining days and a message together as one tuple.
+    /// Returns success, remaining days and the registered email together as one tuple.
     /// </summary>
-    Task<(bool Success, int DaysLeft, string Message)> GetCurrentLicenseAsync(
+    Task<(bool Success, int DaysRemaining, string? RegisteredEmail)> GetCurrentLicenseAsync(
         string productId,
         string registrationName,
         CancellationToken ct = default);

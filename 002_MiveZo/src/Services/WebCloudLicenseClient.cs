@@ -48,7 +48,7 @@ public sealed class WebCloudLicenseClient : IWebCloudLicenseClient
         return result?.Value ?? doc.Descendants().FirstOrDefault(e => e.Name.LocalName == "GetLicenseInfoBySubscriptionIdResult")?.Value;
     }
 
-    public async Task<(bool Registered, int DaysRemaining, string? Email)> GetCurrentLicenseAsync(
+    public async Task<(bool Success, int DaysRemaining, string? RegisteredEmail)> GetCurrentLicenseAsync(
         string productId,
         string registrationName,
         CancellationToken ct = default)
@@ -124,7 +124,7 @@ public sealed class WebCloudLicenseClient : IWebCloudLicenseClient
         {
             var info = await GetCurrentLicenseAsync(productId, registrationName, ct).ConfigureAwait(false);
             days = info.DaysRemaining;
-            registeredEmail ??= info.Email;
+            registeredEmail ??= info.RegisteredEmail;
         }
 
         return new LicenseOperationResult
