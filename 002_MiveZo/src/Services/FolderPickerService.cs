@@ -1,4 +1,6 @@
+#if WINDOWS
 using Microsoft.UI.Xaml;
+#endif
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -8,14 +10,20 @@ public sealed partial class FolderPickerService : IFolderPickerService
 {
     public Task<string?> PickFolderAsync(string? initialPath = null)
     {
+#if WINDOWS
         var window = Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault()?.Handler?.PlatformView as Microsoft.Maui.MauiWinUIWindow;
         if (window is null)
             return Task.FromResult<string?>(null);
 
         var folder = WindowsFolderDialog.Pick(WinRT.Interop.WindowNative.GetWindowHandle(window), initialPath);
         return Task.FromResult(folder);
+#else
+        // Only Windows has a folder dialog here; elsewhere no folder is picked.
+        return Task.FromResult<string?>(null);
+#endif
     }
 
+#if WINDOWS
     private static partial class WindowsFolderDialog
     {
         private const uint FosPickFolders = 0x00000020;
@@ -129,4 +137,5 @@ public sealed partial class FolderPickerService : IFolderPickerService
             void Compare(IShellItem other, uint hint, out int order);
         }
     }
+#endif
 }

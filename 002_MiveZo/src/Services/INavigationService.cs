@@ -7,7 +7,7 @@ public interface INavigationService
 
     event EventHandler<string>? RouteChanged;
 
-    void NavigateTo(string route, bool refresh = false);
+    void NavigateTo(string route, bool refresh = false, bool clearHistory = false);
 
     /// <summary>
     /// Follows the Try pattern: the bool reports whether a back step happened.

@@ -9,13 +9,14 @@ public sealed class NavigationService : INavigationService
     public bool CanGoBack => _history.Count > 0;
     public event EventHandler<string>? RouteChanged;
 
-    public void NavigateTo(string route, bool refresh = false)
+    public void NavigateTo(string route, bool refresh = false, bool clearHistory = false)
     {
         if (string.IsNullOrWhiteSpace(route)) return;
         var routeChanged = !string.Equals(_currentRoute, route, StringComparison.OrdinalIgnoreCase);
         if (!routeChanged && !refresh) return;
 
-        if (routeChanged) PushHistory(_currentRoute);
+        if (clearHistory) _history.Clear();
+        else if (routeChanged) PushHistory(_currentRoute);
 
         _currentRoute = route;
         RouteChanged?.Invoke(this, _currentRoute);

@@ -1,6 +1,8 @@
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
+#endif
 using System.Reflection;
 
 namespace MiveZo.Services;
@@ -17,10 +19,12 @@ public static class PointerCursorHelper
 
     private static void ApplyHandCursor(View view)
     {
+#if WINDOWS
         if (view.Handler?.PlatformView is not UIElement platformView)
             return;
 
         var property = typeof(UIElement).GetProperty("ProtectedCursor", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         property?.SetValue(platformView, InputSystemCursor.Create(InputSystemCursorShape.Hand));
+#endif
     }
 }

@@ -1,7 +1,9 @@
 using MiveZo.Controllers;
 using MiveZo.Services;
 using System.Runtime.CompilerServices;
+#if WINDOWS
 using ComboBoxNative = Microsoft.UI.Xaml.Controls.ComboBox;
+#endif
 
 namespace MiveZo.Views;
 
@@ -109,6 +111,7 @@ public partial class BuyRenewPage : ContentView
         HelpButton.WidthRequest = ControlHeight;
         HelpButton.MinimumHeightRequest = ControlHeight;
 
+#if WINDOWS
         // Before the handler is created, or on a platform whose view is not a WinUI ComboBox, only
         // the MAUI requests take effect.
         if (LicenseTypePicker.Handler?.PlatformView
@@ -144,5 +147,6 @@ public partial class BuyRenewPage : ContentView
             if (Math.Abs(combo.ActualHeight - ControlHeight) > 0.5)
                 Apply();
         };
+#endif
     }
 }

@@ -49,7 +49,7 @@ public partial class MainPage : ContentPage
         {
             // Below 600 wide the sidebar lives in the overlay drawer, so the column width is left
             // alone there.
-            if (e.PropertyName != nameof(MainPageState.IsSidebarExpanded) || Width < 600)
+            if (e.PropertyName != nameof(MainState.IsSidebarExpanded) || Width < 600)
                 return;
             var target = state.Main.IsSidebarExpanded ? SidebarExpanded : SidebarCollapsed;
             await AnimateSidebarWidthAsync(target);
@@ -57,7 +57,7 @@ public partial class MainPage : ContentPage
 
         state.Main.PropertyChanged += async (_, e) =>
         {
-            if (e.PropertyName != nameof(MainPageState.IsSidebarOverlayOpen))
+            if (e.PropertyName != nameof(MainState.IsSidebarOverlayOpen))
                 return;
             // Before the first layout (Width 0) or on wide screens the drawer is never animated;
             // it is reset to closed straight away so it cannot stay half open after a resize.

@@ -1,0 +1,9 @@
+namespace MiveZo.Views;
+
+public partial class PluginsPage : ContentView
+{
+    public PluginsPage()
+    {
+        InitializeComponent();
+    }
+}
