@@ -110,7 +110,7 @@ public sealed class CustomersState : NotifyBase
             // the main thread because it changes the bound Customers collection.
             searchDebouncer.RunAsync(
                 () => MainThread.InvokeOnMainThreadAsync(ReloadCustomers),
-                delayMs: 350);
+                delayMilliseconds: 350);
         }
     }
 
@@ -433,9 +433,13 @@ public sealed class CustomersState : NotifyBase
 
     private void ReloadStates()
     {
+        // Clearing the list makes the bound Picker push null into SelectedState, so the chosen
+        // state is put back once the list is filled again.
+        var keepState = SelectedState;
         StateOptions.Clear();
         foreach (var state in settingsBll.LoadStates(appState.BillTaxMode, out _))
             StateOptions.Add(state);
+        SelectedState = keepState;
     }
 
     private string ResolveDefaultState()
@@ -674,7 +678,7 @@ public sealed class CustomersState : NotifyBase
                     CustomerState = SelectedState.Trim()
                 };
 
-                if (!customersBll.SaveCustomerPosInfo(posInfo, ref saveError))
+                if (!customersBll.SaveCustomerPosInfo(posInfo, out saveError))
                 {
                     SetStatus(saveError ?? "Customer saved, but tax details failed.", isError: true);
                     return Task.CompletedTask;
@@ -726,7 +730,7 @@ public sealed class CustomersState : NotifyBase
         try
         {
             string? deleteError = null;
-            if (!customersBll.DeleteCustomer(SelectedCustomer.CustomerId, ref deleteError))
+            if (!customersBll.DeleteCustomer(SelectedCustomer.CustomerId, out deleteError))
             {
                 SetStatus(deleteError ?? "Failed to delete customer.", isError: true);
                 return;

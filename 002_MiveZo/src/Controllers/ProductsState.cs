@@ -1075,7 +1075,7 @@ public sealed class ProductsState : NotifyBase
     private void OpenStockTypeMaster()
     {
         _appState.SetPendingInventoryType("Stock Type Master");
-        _navigation.NavigateTo("Inventory");
+        _navigation.NavigateTo("Inventory", true);
     }
 
     private void ReturnToPurchaseCheckoutIfNeeded(bool saved, string? productId = null)

@@ -181,7 +181,8 @@ public sealed class StockState : NotifyBase
             // pointed at.
             var previousId = SelectedItem?.ItemId;
             Items.Clear();
-            foreach (var item in stockBll.GetLowStockItems(out var loadError))
+            var items = stockBll.GetLowStockItems(out var loadError);
+            foreach (var item in items)
                 Items.Add(item);
 
             // Rows that did load are kept, but the error status replaces the count message and the

@@ -134,7 +134,8 @@ public sealed class StockTypeState : NotifyBase
     {
         var previous = selectName ?? SelectedStockType?.Name;
         StockTypes.Clear();
-        foreach (var type in settingsBll.LoadStockTypeDetails(out var loadError))
+        var types = settingsBll.LoadStockTypeDetails(out var loadError);
+        foreach (var type in types)
             StockTypes.Add(type);
 
         if (!string.IsNullOrWhiteSpace(loadError))
@@ -207,7 +208,7 @@ public sealed class StockTypeState : NotifyBase
         try
         {
             string? error = null;
-            if (!settingsBll.DeleteStockType(type.Id, itemCount > 0, ref error))
+            if (!settingsBll.DeleteStockType(type.Id, itemCount > 0, out error))
             {
                 SetStatus(error ?? "Failed to delete stock type.", true);
                 return;

@@ -238,9 +238,13 @@ public sealed class SuppliersState : NotifyBase
 
     private void ReloadStates()
     {
+        // Clearing the list makes the bound Picker push null into SelectedState, so the chosen
+        // state is put back once the list is filled again.
+        var keepState = SelectedState;
         StateOptions.Clear();
         foreach (var state in settingsBll.LoadStates(appState.BillTaxMode, out _))
             StateOptions.Add(state);
+        SelectedState = keepState;
     }
 
     private string ResolveDefaultState()
@@ -270,7 +274,8 @@ public sealed class SuppliersState : NotifyBase
         // produce new item instances.
         var previousId = SelectedSupplier?.RegNo;
         Suppliers.Clear();
-        foreach (var supplier in suppliersBll.SearchSuppliers(SearchText, appState.ListDisplayLimit, out var message))
+        var suppliers = suppliersBll.SearchSuppliers(SearchText, appState.ListDisplayLimit, out var message);
+        foreach (var supplier in suppliers)
             Suppliers.Add(supplier);
 
         // Restores the selection only if the same RegNo is still in the results; a supplier

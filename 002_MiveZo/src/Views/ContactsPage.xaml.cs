@@ -2,6 +2,7 @@ using Microsoft.Maui.Controls.Xaml;
 using MiveZo.Controllers;
 using MiveZo.Controls;
 using MiveZo.Controls.Contacts;
+using MiveZo.Services;
 
 namespace MiveZo.Views;
 
@@ -19,6 +20,7 @@ public partial class ContactsPage : ContentView
 
     public ContactsPage(
         AppState appState,
+        INavigationService navigation,
         ContactsPageState pageState,
         CustomersState customersState,
         SuppliersState suppliersState,
@@ -44,6 +46,16 @@ public partial class ContactsPage : ContentView
         };
 
         Loaded += OnLoaded;
+        // Showing Contacts again (a global search hit while it is showing) sets the same cached
+        // page, so Loaded does not run; the pending type and search are taken here.
+        navigation.RouteChanged += (_, route) =>
+        {
+            if (initialized && string.Equals(route, "Contacts", StringComparison.OrdinalIgnoreCase))
+            {
+                ApplyPendingContactType();
+                ShowSelectedType();
+            }
+        };
         // Leaving the page drops a pending customer return the same way that switching away from
         // Customers does.
         Unloaded += (_, _) => customersState.AbandonCustomerReturnIfNeeded();

@@ -1,5 +1,6 @@
 using MiveZo.Controllers;
 using MiveZo.Controls.Inventory;
+using MiveZo.Services;
 
 namespace MiveZo.Views;
 
@@ -22,6 +23,7 @@ public partial class InventoryPage : ContentView
 
 	public InventoryPage(
 		AppState appState,
+		INavigationService navigation,
 		InventoryPageState pageState,
 		ProductsState productsState,
 		StockState stockState,
@@ -75,6 +77,16 @@ public partial class InventoryPage : ContentView
 		};
 
 		Loaded += OnLoaded;
+		// Showing Inventory again (a global search hit, Open Stock Type Master) sets the same
+		// cached page, so Loaded does not run; the pending type and search are taken here.
+		navigation.RouteChanged += (_, route) =>
+		{
+			if (initialized && string.Equals(route, "Inventory", StringComparison.OrdinalIgnoreCase))
+			{
+				ApplyPendingInventoryType();
+				ShowSelectedType();
+			}
+		};
 		Unloaded += (_, _) => productsState.AbandonProductReturnIfNeeded();
 		// Attaches a view before the first Loaded; no data loads yet because initialized is still
 		// false.
