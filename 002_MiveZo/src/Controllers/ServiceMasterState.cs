@@ -492,7 +492,8 @@ public sealed class ServiceMasterState : NotifyBase
         string? previous = selectId ?? SelectedService?.ServiceTypeId;
         Services.Clear();
 
-        foreach (ServiceItem item in servicesBll.ListServices(out string? error))
+        string? error;
+        foreach (ServiceItem item in servicesBll.ListServices(out error))
         {
             Services.Add(item);
         }

@@ -1,8 +1,4 @@
 using MiveZo.DS.Entities;
-using MiveZo.BLL.Approvals;
-using MiveZo.BLL.Data;
-using MiveZo.BLL.Data.Repositories;
-using MiveZo.Messaging;
 using MiveZo.Views;
 using MiveZo.Services;
 

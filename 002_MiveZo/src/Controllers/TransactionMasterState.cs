@@ -774,7 +774,7 @@ public sealed class TransactionMasterState : NotifyBase
 		SetMode(TransactionMasterMode.Edit);
 		SetStatus("Loading transaction...", false);
 
-		var results = transactionsBll.SearchTransactions(trimmed, limit: 10, out var error);
+		var results = transactionsBll.SearchTransactions(trimmed, maxResults: 10, out var error);
 		if (!string.IsNullOrWhiteSpace(error))
 		{
 			SetStatus(error, true);
@@ -807,7 +807,7 @@ public sealed class TransactionMasterState : NotifyBase
 		if (string.IsNullOrWhiteSpace(term))
 			return;
 
-		var items = customersBll.SearchCustomers(term, limit: 20, out var error);
+		var items = customersBll.SearchCustomers(term, maxResults: 20, out var error);
 		if (!string.IsNullOrWhiteSpace(error))
 		{
 			SetStatus(error, true);
@@ -1017,7 +1017,7 @@ public sealed class TransactionMasterState : NotifyBase
 		IReadOnlyList<ServiceTransactionSummary> results = Array.Empty<ServiceTransactionSummary>();
 		await Task.Run(() =>
 		{
-			results = transactionsBll.SearchTransactions(term, limit: 30, out error);
+			results = transactionsBll.SearchTransactions(term, maxResults: 30, out error);
 		}).ConfigureAwait(false);
 
 		await MainThread.InvokeOnMainThreadAsync(() =>
@@ -1376,7 +1376,7 @@ public sealed class TransactionMasterState : NotifyBase
 		var draft = BuildDraft(status);
 		string error = null;
 		bool ok = false;
-		await Task.Run(() => ok = transactionsBll.SaveTransaction(draft, ref error)).ConfigureAwait(false);
+		await Task.Run(() => ok = transactionsBll.SaveTransaction(draft, out error)).ConfigureAwait(false);
 		await MainThread.InvokeOnMainThreadAsync(() =>
 		{
 			if (!ok)
@@ -1401,7 +1401,7 @@ public sealed class TransactionMasterState : NotifyBase
 		var updatedId = draft.TransactionId;
 		string error = null;
 		bool ok = false;
-		await Task.Run(() => ok = transactionsBll.UpdateTransaction(draft, ref error)).ConfigureAwait(false);
+		await Task.Run(() => ok = transactionsBll.UpdateTransaction(draft, out error)).ConfigureAwait(false);
 		await MainThread.InvokeOnMainThreadAsync(() =>
 		{
 			if (!ok)
@@ -1430,7 +1430,7 @@ public sealed class TransactionMasterState : NotifyBase
 			return;
 
 		string error = null;
-		if (!transactionsBll.DeleteTransaction(TransactionId, ref error))
+		if (!transactionsBll.DeleteTransaction(TransactionId, out error))
 		{
 			SetStatus(error ?? "Failed to delete transaction.", true);
 			return;

@@ -42,6 +42,36 @@ public partial class ServiceTransactionGrid : ContentView
         typeof(ServiceTransactionGrid),
         "Tax %");
 
+    public IEnumerable ItemsSource
+    {
+        get => (IEnumerable)GetValue(ItemsSourceProperty);
+        set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public ICommand RemoveCommand
+    {
+        get => (ICommand)GetValue(RemoveCommandProperty);
+        set => SetValue(RemoveCommandProperty, value);
+    }
+
+    public ICommand SelectLineCommand
+    {
+        get => (ICommand)GetValue(SelectLineCommandProperty);
+        set => SetValue(SelectLineCommandProperty, value);
+    }
+
+    public ServiceTransactionLine SelectedLine
+    {
+        get => (ServiceTransactionLine)GetValue(SelectedLineProperty);
+        set => SetValue(SelectedLineProperty, value);
+    }
+
+    public string LineTaxColumnLabel
+    {
+        get => (string)GetValue(LineTaxColumnLabelProperty);
+        set => SetValue(LineTaxColumnLabelProperty, value);
+    }
+
     // Row layout for a single service line.
     private DataTemplate CreateLineTemplate() => new DataTemplate(() =>
     {

@@ -6,4 +6,9 @@ namespace MiveZo.Controls;
 
 public partial class ServiceTransactionGrid : ContentView
 {
+    public ServiceTransactionGrid()
+    {
+        InitializeComponent();
+        TableList.ItemTemplate = CreateLineTemplate();
+    }
 }

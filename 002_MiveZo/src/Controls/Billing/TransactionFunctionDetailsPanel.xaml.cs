@@ -3,8 +3,7 @@ namespace MiveZo.Controls.Billing;
 public partial class TransactionFunctionDetailsPanel : ContentView
 {
 	/// <summary>
-	/// Builds the panel from its XAML; the markup declares no child views, so the panel starts
-	/// empty.
+	/// Builds the panel from its XAML; its fields bind to the inherited BindingContext.
 	/// </summary>
 	public TransactionFunctionDetailsPanel()
 	{
