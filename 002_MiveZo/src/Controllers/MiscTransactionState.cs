@@ -292,7 +292,8 @@ namespace MiveZo.Controllers
             // 02..05.
             var from = FromDate <= ToDate ? FromDate : ToDate;
             var to = FromDate <= ToDate ? ToDate : FromDate;
-            foreach (var tx in miscTransactionBll.SearchTransactions(type, from, to, appState.ListDisplayLimit, dateFormat, out var error))
+            var results = miscTransactionBll.SearchTransactions(type, from, to, appState.ListDisplayLimit, dateFormat, out var error);
+            foreach (var tx in results)
                 Transactions.Add(tx);
 
             // The earlier selection is restored by id, because Clear replaced every list item. If

@@ -1133,7 +1133,7 @@ public sealed class PurchaseCheckoutState : NotifyBase
 
         return new BillReceiptDraft
         {
-            ReceiptType = PosReceiptType.Bill,
+            ReceiptType = PosReceiptType.Basic,
             ShowDetailedTaxInfo = false,
             IsGstMode = ShowGstBreakdown,
             IsInsideStateSupply = IsInsideStateSupply,
@@ -1260,7 +1260,8 @@ public sealed class PurchaseCheckoutState : NotifyBase
             settings,
             appState.BillTaxMode,
             null,
-            "Purchase No");
+            "Purchase No",
+            draft.ReceiptType);
         return ReportPdfGenerator.Generate(report);
     }
 

@@ -279,6 +279,7 @@ public partial class BillingPage : ContentView
         {
             case "POS Purchase Checkout":
                 purchaseCheckoutState.RefreshInventoryCatalog();
+                purchaseCheckoutState.ApplyPendingProductSelection();
                 break;
             case "Misc Income / Expense":
                 miscTransactionState.RefreshInventoryCatalog();

@@ -11,6 +11,10 @@ namespace MiveZo.Controls.Billing;
 
 public partial class MiscTransactionView : ContentView
 {
+	private ContentView Root;
+	private Grid DesktopToolbar;
+	private VerticalStackLayout MobileToolbar;
+
 	/// <summary>
 	/// Builds the whole tree in code. Root, DesktopToolbar and MobileToolbar are registered in the
 	/// name scope because the Breakpoints setters find their targets by name.
@@ -112,7 +116,7 @@ public partial class MiscTransactionView : ContentView
 			VerticalOptions = LayoutOptions.Center,
 		};
 		Grid.SetColumn(desktopIncome, 0);
-		desktopIncome.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsIncome", BindingMode.OneWay));
+		desktopIncome.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsIncome", BindingMode.TwoWay));
 		desktopToolbar.Children.Add(desktopIncome);
 
 		var desktopExpense = new RadioButton
@@ -122,7 +126,7 @@ public partial class MiscTransactionView : ContentView
 			VerticalOptions = LayoutOptions.Center,
 		};
 		Grid.SetColumn(desktopExpense, 1);
-		desktopExpense.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsExpense", BindingMode.OneWay));
+		desktopExpense.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsExpense", BindingMode.TwoWay));
 		desktopToolbar.Children.Add(desktopExpense);
 
 		var desktopFrom = new Grid
@@ -194,7 +198,7 @@ public partial class MiscTransactionView : ContentView
 			GroupName = "MiscTypeMobile",
 			VerticalOptions = LayoutOptions.Center,
 		};
-		mobileIncome.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsIncome", BindingMode.OneWay));
+		mobileIncome.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsIncome", BindingMode.TwoWay));
 		mobileType.Children.Add(mobileIncome);
 		var mobileExpense = new RadioButton
 		{
@@ -203,7 +207,7 @@ public partial class MiscTransactionView : ContentView
 			VerticalOptions = LayoutOptions.Center,
 		};
 		Grid.SetColumn(mobileExpense, 1);
-		mobileExpense.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsExpense", BindingMode.OneWay));
+		mobileExpense.SetBinding(RadioButton.IsCheckedProperty, new Binding("IsExpense", BindingMode.TwoWay));
 		mobileType.Children.Add(mobileExpense);
 		mobileToolbar.Children.Add(mobileType);
 
@@ -362,6 +366,49 @@ public partial class MiscTransactionView : ContentView
 		content.Children.Add(card);
 		scrollView.Content = content;
 		Content = scrollView;
+	}
+
+	/// <summary>
+	/// One row of the transaction list (MiscTransactionListItem); the selected row is highlighted.
+	/// </summary>
+	private static object LoadDataTemplate()
+	{
+		var row = new Frame { Margin = new Thickness(0d, 4d), Padding = new Thickness(12d) };
+		var highlight = new DataTrigger(typeof(Frame)) { Binding = new Binding("IsSelected"), Value = true };
+		highlight.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#DBEAFE") });
+		highlight.Setters.Add(new Setter { Property = Frame.BorderColorProperty, Value = Color.FromArgb("#2563EB") });
+		row.Triggers.Add(highlight);
+
+		var grid = new Grid
+		{
+			ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto)),
+			RowDefinitions = new RowDefinitionCollection(new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto)),
+			ColumnSpacing = 8d,
+		};
+		var name = new Label { FontAttributes = FontAttributes.Bold };
+		name.SetBinding(Label.TextProperty, new Binding("MiscItemName"));
+		grid.Children.Add(name);
+		var amount = new Label { FontAttributes = FontAttributes.Bold };
+		Grid.SetColumn(amount, 1);
+		amount.SetBinding(Label.TextProperty, new Binding("Amount", stringFormat: "{0:0.00}"));
+		grid.Children.Add(amount);
+		var details = new HorizontalStackLayout { Spacing = 12d };
+		Grid.SetRow(details, 1);
+		Grid.SetColumnSpan(details, 2);
+		var id = new Label { FontSize = 12d };
+		id.SetBinding(Label.TextProperty, new Binding("TransactionId"));
+		details.Children.Add(id);
+		var date = new Label { FontSize = 12d };
+		date.SetBinding(Label.TextProperty, new Binding("TransactionDate"));
+		details.Children.Add(date);
+		var description = new Label { FontSize = 12d };
+		SetSecondaryTextColor(description);
+		description.SetBinding(Label.TextProperty, new Binding("Description"));
+		details.Children.Add(description);
+		grid.Children.Add(details);
+
+		row.Content = grid;
+		return row;
 	}
 
 	/// <summary>

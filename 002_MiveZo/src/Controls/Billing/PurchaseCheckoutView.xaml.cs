@@ -4,6 +4,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using MiveZo.Controllers;
+using MiveZo.DS.Entities;
 using MiveZo.Services;
 
 namespace MiveZo.Controls.Billing;
@@ -14,8 +15,17 @@ public partial class PurchaseCheckoutView : ContentView
     private PurchaseCheckoutState? boundState;
     private Window? _window;
 
+    public DataTemplate LineItemTemplate { get; }
+
+    public DataTemplate SupplierItemTemplate { get; }
+
     public PurchaseCheckoutView()
     {
+        // The templates must exist before InitializeComponent, because the XAML binds to
+        // LineItemTemplate and SupplierItemTemplate and these properties have no setter or change
+        // notification to pick up a later value.
+        LineItemTemplate = CreateLineItemTemplate();
+        SupplierItemTemplate = CreateSupplierItemTemplate();
         InitializeComponent();
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
@@ -24,6 +34,99 @@ public partial class PurchaseCheckoutView : ContentView
         BindingContextChanged += OnBindingContextChanged;
     }
     public Entry ProductSearchEntryControl => ProductSearchEntry;
+
+    /// <summary>
+    /// Builds the row template for one purchase line. The factory runs once per realized row, so
+    /// each row gets its own Grid and controls; sharing instances across rows would not work.
+    /// </summary>
+    private DataTemplate CreateLineItemTemplate()
+    {
+        return new DataTemplate(() =>
+        {
+            // Equal star columns keep name, quantity, unit price, total and tax aligned across
+            // rows, since every row gets the same definitions; the last column holds Remove.
+            var grid = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Auto }
+                }
+            };
+
+            var itemNameEntry = new Entry();
+            // Bindings use no Source, so they resolve against the row's BindingContext, the
+            // PurchaseLineItem.
+            itemNameEntry.SetBinding(Entry.TextProperty, new Binding(nameof(PurchaseLineItem.ItemName), BindingMode.TwoWay));
+            Grid.SetColumn(itemNameEntry, 0);
+            grid.Children.Add(itemNameEntry);
+
+            var qtyEntry = new Entry { Keyboard = Keyboard.Numeric };
+            // TwoWay writes edited text back to the item; text that cannot convert to the property
+            // type is not written back.
+            qtyEntry.SetBinding(Entry.TextProperty, new Binding(nameof(PurchaseLineItem.Qty), BindingMode.TwoWay));
+            Grid.SetColumn(qtyEntry, 1);
+            grid.Children.Add(qtyEntry);
+
+            var unitPriceEntry = new Entry { Keyboard = Keyboard.Numeric };
+            unitPriceEntry.SetBinding(Entry.TextProperty, new Binding(nameof(PurchaseLineItem.UnitPrice), BindingMode.TwoWay));
+            Grid.SetColumn(unitPriceEntry, 2);
+            grid.Children.Add(unitPriceEntry);
+
+            var totalPriceLabel = new Label();
+            // Default mode for Label.Text is OneWay, so these columns display only and refresh
+            // when the item raises change notification.
+            totalPriceLabel.SetBinding(Label.TextProperty, new Binding(nameof(PurchaseLineItem.TotalPrice)));
+            Grid.SetColumn(totalPriceLabel, 3);
+            grid.Children.Add(totalPriceLabel);
+
+            var taxAmountLabel = new Label();
+            taxAmountLabel.SetBinding(Label.TextProperty, new Binding(nameof(PurchaseLineItem.TaxAmount)));
+            Grid.SetColumn(taxAmountLabel, 4);
+            grid.Children.Add(taxAmountLabel);
+
+            var removeButton = new Button { Text = "Remove" };
+            // Binding "." puts the row's own PurchaseLineItem into CommandParameter, which is
+            // how the state's remove command knows which line to remove.
+            removeButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.RemoveItemCommand", source: this));
+            removeButton.SetBinding(Button.CommandParameterProperty, ".");
+            Grid.SetColumn(removeButton, 5);
+            grid.Children.Add(removeButton);
+
+            return grid;
+        });
+    }
+
+    private DataTemplate CreateSupplierItemTemplate()
+    {
+        // The factory runs once per displayed row, so each supplier gets its own labels and tap
+        // recognizer.
+        return new DataTemplate(() =>
+        {
+            var nameLabel = new Label();
+            nameLabel.SetBinding(Label.TextProperty, nameof(SupplierListItem.Name));
+
+            var balanceLabel = new Label();
+            balanceLabel.SetBinding(Label.TextProperty, nameof(SupplierListItem.Balance));
+
+            var tap = new TapGestureRecognizer();
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.SelectFindSupplierCommand", source: this));
+            // Binding the parameter to "." passes the whole bound supplier item to the tap
+            // command, not just a property of it.
+            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+
+            var layout = new HorizontalStackLayout
+            {
+                Children = { nameLabel, balanceLabel }
+            };
+            layout.GestureRecognizers.Add(tap);
+            return layout;
+        });
+    }
 
     private void OnBindingContextChanged(object? sender, EventArgs e)
     {
