@@ -376,7 +376,7 @@ public partial class MiscTransactionView : ContentView
 		var row = new Frame { Margin = new Thickness(0d, 4d), Padding = new Thickness(12d) };
 		var highlight = new DataTrigger(typeof(Frame)) { Binding = new Binding("IsSelected"), Value = true };
 		highlight.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#DBEAFE") });
-		highlight.Setters.Add(new Setter { Property = Frame.BorderColorProperty, Value = Color.FromArgb("#2563EB") });
+		highlight.Setters.Add(new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty, Value = Color.FromArgb("#2563EB") });
 		row.Triggers.Add(highlight);
 
 		var grid = new Grid
