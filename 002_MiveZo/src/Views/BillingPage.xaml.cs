@@ -283,6 +283,7 @@ public partial class BillingPage : ContentView
         {
             case "POS Purchase Checkout":
                 purchaseCheckoutState.RefreshInventoryCatalog();
+                purchaseCheckoutState.ApplyPendingProductSelection();
                 break;
             case "Misc Income / Expense":
                 miscTransactionState.RefreshInventoryCatalog();
