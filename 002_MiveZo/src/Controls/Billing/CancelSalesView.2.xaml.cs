@@ -573,7 +573,7 @@ public partial class CancelSalesView : Microsoft.Maui.Controls.ContentView
 
             var frame = new Frame { Padding = new Thickness(10, 8), Margin = new Thickness(0, 3), HasShadow = false, Content = label };
             var selectedTrigger = new DataTrigger(typeof(Frame)) { Binding = new Binding("IsSelected"), Value = true };
-            selectedTrigger.Setters.Add(new Setter { Property = Frame.BorderColorProperty, Value = FindStaticResource("Primary") });
+            selectedTrigger.Setters.Add(new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty, Value = FindStaticResource("Primary") });
             frame.Triggers.Add(selectedTrigger);
             AddTap(frame, root, "SelectBillLineCommand");
             return frame;
