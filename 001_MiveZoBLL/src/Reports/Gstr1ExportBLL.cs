@@ -1,5 +1,6 @@
 using MiveZo.BLL;
 using MiveZo.BLL.Billing;
+using MiveZo.BLL.Services;
 using MiveZo.DS.Entities;
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,13 @@ namespace MiveZo.BLL.Reports
         /// pass their own value to ListGstr1LinesByDateRange.
         /// </summary>
         public const double DefaultB2ClThreshold = 250000d;
+
+        private readonly ServiceTaxBLL serviceTaxBll;
+
+        public Gstr1ExportBLL(ServiceTaxBLL serviceTaxBll)
+        {
+            this.serviceTaxBll = serviceTaxBll;
+        }
 
         /// <summary>
         /// Returns an empty list with errorMessage set when the range is reversed, no section is
@@ -298,7 +306,7 @@ namespace MiveZo.BLL.Reports
                         InvoiceValue = invoiceValue,
                         PlaceOfSupply = FormatPlaceOfSupply(string.IsNullOrWhiteSpace(buyerState) ? shopState : buyerState),
                         ShopGstin = shopGstin,
-                        HsnOrSac = serviceId,
+                        HsnOrSac = serviceTaxBll.GetServiceHsnCode(serviceId),
                         TaxRate = taxRate,
                         TaxableValue = taxable,
                         CgstAmount = isInterState ? 0d : taxAmount / 2d,

@@ -1213,7 +1213,8 @@ public sealed class SettingsState : NotifyBase
         // When the selection is not kept, the default state below is chosen.
         var selected = preserveSelection ? SelectedState : "";
         StateOptions.Clear();
-        foreach (var state in settingsBll.LoadStates(CurrentBillTaxMode, out var error))
+        var states = settingsBll.LoadStates(CurrentBillTaxMode, out var error);
+        foreach (var state in states)
         {
             StateOptions.Add(state);
         }

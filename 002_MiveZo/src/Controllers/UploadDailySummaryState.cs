@@ -36,6 +36,7 @@ public sealed class UploadDailySummaryState : NotifyBase
     private bool uploadPeriodically;
     private bool isBusy;
     private bool isLoading;
+    private bool reloadingLocations;
     private bool statusIsError;
     private string userId = "";
     private string authToken = "";
@@ -99,6 +100,10 @@ public sealed class UploadDailySummaryState : NotifyBase
         get => selectedLocation;
         set
         {
+            // While the list is rebuilt the bound Picker writes back its cleared selection; that is
+            // not a user's choice and must not be saved.
+            if (reloadingLocations)
+                return;
             // Null or blank selections collapse to the placeholder so SelectedLocation is never
             // empty.
             var next = string.IsNullOrWhiteSpace(value) ? SelectLocationPlaceholder : value;
@@ -258,12 +263,20 @@ public sealed class UploadDailySummaryState : NotifyBase
     /// </summary>
     private void ReloadLocations(string locationList, string preferredLocation)
     {
-        Locations.Clear();
-        Locations.Add(SelectLocationPlaceholder);
-        foreach (var part in (locationList ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        reloadingLocations = true;
+        try
         {
-            if (!string.IsNullOrWhiteSpace(part))
-                Locations.Add(part);
+            Locations.Clear();
+            Locations.Add(SelectLocationPlaceholder);
+            foreach (var part in (locationList ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                if (!string.IsNullOrWhiteSpace(part))
+                    Locations.Add(part);
+            }
+        }
+        finally
+        {
+            reloadingLocations = false;
         }
 
         // Keeps the previous choice only if it still exists in the new list, otherwise resets to
@@ -365,9 +378,8 @@ public sealed class UploadDailySummaryState : NotifyBase
             await MainThread.InvokeOnMainThreadAsync(() =>
                 SetStatus($"Uploading summary for {localSalesDate}...", false));
 
-            string? buildError = null;
             // A null payload means failure, with the reason passed back through buildError.
-            var payload = reportsBll.BuildDailySummaryUploadPayload(localSalesDate, appState.BillTaxMode, ref buildError);
+            var payload = reportsBll.BuildDailySummaryUploadPayload(localSalesDate, appState.BillTaxMode, out var buildError);
             if (payload == null)
             {
                 await MainThread.InvokeOnMainThreadAsync(() =>

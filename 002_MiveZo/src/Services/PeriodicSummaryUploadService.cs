@@ -1,7 +1,6 @@
 using MiveZo.BLL.Reports;
 using MiveZo.BLL.Settings;
 using MiveZo.Controllers;
-using MiveZo.DS.Db;
 using MiveZo.DS.Entities;
 
 namespace MiveZo.Services;

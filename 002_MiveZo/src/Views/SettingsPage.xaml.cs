@@ -12,6 +12,7 @@ namespace MiveZo.Views
         public SettingsPage(SettingsState state)
         {
             InitializeComponent();
+            AdvancedInvoiceListView.ItemTemplate = CreateAdvancedInvoiceItemTemplate();
             this.state = state;
             BindingContext = state;
 
