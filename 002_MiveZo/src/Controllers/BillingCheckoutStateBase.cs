@@ -1622,8 +1622,10 @@ public abstract class BillingCheckoutStateBase : NotifyBase
         {
             var upiVpa = database.IsReady ? settingsBll.Load(database.PosIniPath).ShopUpiVpa : "";
             // PaymentAmount is the amount entered as paid when that field is shown, and otherwise
-            // the rounded payable amount.
-            var opened = await billActions.TryOpenUpiPaymentAsync(PaymentAmount, draft.DocumentNo, upiVpa, default);
+            // the rounded payable amount; once the bill is saved and cleared, the saved bill's
+            // payable amount is used.
+            var amount = InvoiceItems.Count > 0 ? PaymentAmount : draft.AmountPayable;
+            var opened = await billActions.TryOpenUpiPaymentAsync(amount, draft.DocumentNo, upiVpa, default);
             SetStatus(opened ? "UPI app opened with payable amount." : "No UPI app found on this device.", !opened);
         }
         catch (Exception ex)
