@@ -18,8 +18,9 @@ public sealed partial class FolderPickerService : IFolderPickerService
         var folder = WindowsFolderDialog.Pick(WinRT.Interop.WindowNative.GetWindowHandle(window), initialPath);
         return Task.FromResult(folder);
 #else
-        // Only Windows has a folder dialog here; elsewhere no folder is picked.
-        return Task.FromResult<string?>(null);
+        // Only Windows has a folder dialog here; elsewhere the folder passed in (the typed or saved
+        // one the dialog would open at) is taken as picked.
+        return Task.FromResult(initialPath);
 #endif
     }
 

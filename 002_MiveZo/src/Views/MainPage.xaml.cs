@@ -260,6 +260,7 @@ public partial class MainPage : ContentPage
             // After ConfigureAwait(false) this method may continue off the UI thread, which is why
             // the UI update below is marshalled back to the main thread.
             await bootstrap.InitializeAsync().ConfigureAwait(false);
+            (services.GetService(typeof(IPeriodicSummaryUploadService)) as IPeriodicSummaryUploadService)?.Start();
         }
         catch
         {
