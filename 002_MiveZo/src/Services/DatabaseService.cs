@@ -40,7 +40,7 @@ namespace MiveZo.Services
                 var connectionString = $"Data Source={DatabasePath};Default Timeout=30;Mode=ReadWriteCreate";
                 // The global connection string is set only after the file is confirmed, and
                 // IsReady is set true last.
-                DatabaseUtils.SetConnectionString(connectionString, DatabaseType.SQLITE);
+                DatabaseUtils.SetConnectionString(connectionString, DatabaseType.SQLite);
                 IsReady = true;
                 LastError = null;
             }
