@@ -1,0 +1,433 @@
+using System.Data;
+using System.Text;
+using System.Windows.Input;
+using MiveZo.BLL.Customers;
+using MiveZo.BLL.Products;
+using MiveZo.BLL.Settings;
+using MiveZo.Controllers;
+using MiveZo.DS;
+using MiveZo.DS.Entities;
+using MiveZo.Host;
+using MiveZo.Services;
+using MiveZo.Views;
+using Xunit;
+
+namespace MiveZo.Tests;
+
+/// <summary>
+/// The Billing page's sales modes, driven as a user would: the page is shown, a mode picked, fields
+/// typed and commands run on the app's UI thread; results are read from the database or the
+/// written PDF.
+/// </summary>
+public class SalesTests
+{
+    [Fact]
+    public async Task SalesBill_SavesSaleTaxRowsStockAndBalances_CustomerStateDecidesGstSplit()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s, "Kerala");
+        AddProduct(s, "G1", "Table Fan", 118, 10);
+        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("G1", "Table Fan", 118, "8414", 9, 9, 18, 0, 0,
+            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out var taxError), taxError);
+        await AddCustomerAsync(s, "C1", "Meera", "Kerala");
+        await AddCustomerAsync(s, "C2", "Ravi", "Tamil Nadu");
+        double shopBefore = ShopBalance(s);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+
+        // Same state, partly paid: CGST + SGST, the unpaid part goes on the customer.
+        await SelectCustomerAsync(s, pos, "Meera", "C1");
+        string first = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "G1";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Qty = 2;
+            pos.AmountPaidText = "200";
+            var id = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return id;
+        });
+        Assert.Equal(236d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", first));
+        Assert.Equal(2d, Number(s, "SELECT Quantity FROM SM_SALES_TRANSACTION_TB WHERE SalesId = $id", first));
+        Assert.Equal(new[] { "1", "2" }, TaxCategories(s, first));
+        Assert.Equal(36d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+        Assert.Equal(8d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "G1"));
+        Assert.Equal(shopBefore + 200, ShopBalance(s));
+
+        // Other state, found by name: IGST only; the next bill number was taken.
+        await SelectCustomerAsync(s, pos, "Ravi", "C2");
+        string second = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "Table Fan";
+            Run(pos.AddItemCommand);
+            var id = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return id;
+        });
+        Assert.NotEqual(first, second);
+        Assert.Equal(new[] { "3" }, TaxCategories(s, second));
+        Assert.Equal(18d, Number(s, "SELECT TotalTaxAmount FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id", second));
+        Assert.Equal(7d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "G1"));
+    }
+
+    [Fact]
+    public async Task Receipt_PrintPdfWhatsAppAndUpiOfTheSavedBill()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await SaveBillAsync(s, pos, "P1", 1);
+
+        foreach (var command in new[] { pos.PrintCommand, pos.PdfCommand, pos.WhatsAppCommand })
+        {
+            int before = HeadlessHost.SharedItems.Count;
+            await Ui(s, () => Run(command));
+            Assert.True(HeadlessHost.WaitUntil(() => HeadlessHost.SharedItems.Count == before + 1 && !pos.IsBusy));
+        }
+
+        await Ui(s, () => Run(pos.UpiPayCommand));
+        Assert.True(HeadlessHost.WaitUntil(() => HeadlessHost.LaunchedUris.Count == 1 && !pos.IsBusy));
+
+        foreach (var shared in HeadlessHost.SharedItems)
+        {
+            Assert.Contains("Receipt_" + id + "_", Path.GetFileName(shared.SharedPath));
+            byte[] pdf = File.ReadAllBytes(shared.SharedPath!);
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+        }
+
+        string upi = HeadlessHost.LaunchedUris[0];
+        Assert.StartsWith("upi://pay?", upi);
+        Assert.Contains("am=100.00", upi);
+        Assert.Contains("tn=" + id, upi);
+    }
+
+    [Fact]
+    public async Task EditSavedBill_UpdatesItsLinesTotalAndStock()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await SaveBillAsync(s, pos, "P1", 1);
+
+        string status = await Ui(s, () =>
+        {
+            pos.InvoiceNo = id;
+            Run(pos.EditInvoiceCommand);
+            pos.InvoiceItems[0].Qty = 3;
+            Run(pos.SaveCommand);
+            return pos.StatusMessage;
+        });
+
+        Assert.Contains("updated", status);
+        Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", id));
+        Assert.Equal(300d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", id));
+        Assert.Equal(3d, Number(s, "SELECT Quantity FROM SM_SALES_TRANSACTION_TB WHERE SalesId = $id", id));
+        Assert.Equal(7d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
+    }
+
+    [Fact]
+    public async Task HoldBill_RetrievedAndSavedAsSale_UnderTheShopCounter()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Qty = 2;
+            Run(pos.HoldBillCommand);
+        });
+        Assert.Equal("HOLD_BILL", s.Scalar("SELECT Reserved3 FROM SM_POS_QUOTATION_TB"));
+        Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB"));
+
+        var hold = await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        string id = await Ui(s, () =>
+        {
+            Run(hold.OpenFindHoldBillCommand);
+            Run(hold.SelectFindHoldBillCommand, hold.FindHoldBillResults.Single());
+            var salesId = hold.InvoiceNo;
+            Run(hold.SaveCommand);
+            return salesId;
+        });
+
+        Assert.Equal(200d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", id));
+        Assert.Equal(8d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
+        Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TB"));
+        Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TRANSACTION_TB"));
+        var settings = s.Get<SettingsBLL>().Load(s.Get<IDatabaseService>().PosIniPath);
+        Assert.Equal(settings.DefaultCounter, s.Scalar("SELECT CounterName FROM SM_POS_SALES_TYPE_TB WHERE SalesId = $id", ("$id", id)));
+    }
+
+    [Fact]
+    public async Task Quotation_IssuedThenTurnedIntoASale()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        await AddCustomerAsync(s, "C1", "Meera", null);
+        var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
+        await SelectCustomerAsync(s, issue, "Meera", "C1");
+        string quotationId = await Ui(s, () =>
+        {
+            issue.BarcodeOrSearchText = "P1";
+            Run(issue.AddItemCommand);
+            var id = issue.InvoiceNo;
+            Run(issue.SaveCommand);
+            Run(issue.PdfCommand);
+            return id;
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => HeadlessHost.SharedItems.Count == 1 && !issue.IsBusy));
+        Assert.Equal("QUOTATION_TYPE", s.Scalar("SELECT Reserved3 FROM SM_POS_QUOTATION_TB WHERE QuotatioId = $id", ("$id", quotationId)));
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(HeadlessHost.SharedItems[0].SharedPath!), 0, 4));
+
+        var checkout = await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        string salesId = await Ui(s, () =>
+        {
+            checkout.QuotationSearchText = quotationId;
+            Run(checkout.LoadQuotationCommand);
+            var id = checkout.InvoiceNo;
+            Run(checkout.SaveCommand);
+            return id;
+        });
+
+        Assert.Equal("C1", s.Scalar("SELECT CustomerId FROM SM_SALES_TB WHERE SalesId = $id", ("$id", salesId)));
+        Assert.Equal(100d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", salesId));
+        Assert.Equal(9d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
+        Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TB WHERE QuotatioId = $id", quotationId));
+    }
+
+    [Fact]
+    public async Task CancelSale_RollsBackLineReturnsStockAndMarksTheBill()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await SaveBillAsync(s, pos, "P1", 2);
+        double shopBefore = ShopBalance(s);
+
+        var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+        string status = await Ui(s, () =>
+        {
+            Run(cancel.OpenFindInvoiceCommand);
+            Run(cancel.SelectFindInvoiceCommand, cancel.FindInvoiceResults.Single(r => r.SalesId == id));
+            cancel.QtyReturnedText = "2";
+            cancel.QtyUpdatedText = "2";
+            cancel.CancelReason = "Damaged";
+            Run(cancel.RollBackCommand);
+            Run(cancel.SaveCancelCommand);
+            return cancel.StatusMessage;
+        });
+
+        Assert.Contains("cancellation saved", status);
+        Assert.Equal(10d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
+        Assert.Equal(0d, Number(s, "SELECT Status FROM SM_SALES_TB WHERE SalesId = $id", id));
+        Assert.Equal(2d, Number(s, "SELECT QtyReturned FROM SM_ROLLBACK_TB WHERE BillNo = $id", id));
+        Assert.Equal(shopBefore - 200, ShopBalance(s));
+    }
+
+    [Fact]
+    public async Task Checkout_RefusesEmptyBillsMissingCustomerOverpaymentAndShortStock()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 1);
+        await AddCustomerAsync(s, "C1", "Meera", null);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+
+        var (canSave, emptyStatus) = await Ui(s, () =>
+        {
+            var can = pos.SaveCommand.CanExecute(null);
+            pos.SaveCommand.Execute(null);
+            return (can, pos.StatusMessage);
+        });
+        Assert.False(canSave);
+        Assert.Equal("Add at least one item.", emptyStatus);
+
+        await SelectCustomerAsync(s, pos, "Meera", "C1");
+        string overpaid = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            pos.AmountPaidText = "150";
+            Run(pos.SaveCommand);
+            return pos.StatusMessage;
+        });
+        Assert.Equal("Amount paid cannot exceed grand total.", overpaid);
+
+        string shortStock = await Ui(s, () =>
+        {
+            pos.InvoiceItems[0].Qty = 2;
+            pos.AmountPaidText = "200";
+            Run(pos.SaveCommand);
+            return pos.StatusMessage;
+        });
+        Assert.StartsWith("Insufficient stock for item P1", shortStock);
+        Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB"));
+
+        var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
+        string noCustomer = await Ui(s, () =>
+        {
+            issue.BarcodeOrSearchText = "P1";
+            Run(issue.AddItemCommand);
+            Run(issue.SaveCommand);
+            return issue.StatusMessage;
+        });
+        Assert.Equal("Select a customer before saving the quotation.", noCustomer);
+        Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TB"));
+    }
+
+    [Fact]
+    public async Task EditBill_SameCustomer_BalanceBuildsOnTheCreditOfTheOldTotal()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 50, 10);
+        AddProduct(s, "P2", "Comb", 10, 10);
+        await AddCustomerAsync(s, "C1", "Meera", null, openingBalance: 60);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await SelectCustomerAsync(s, pos, "Meera", "C1");
+        string id = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            pos.AmountPaidText = "10";
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return salesId;
+        });
+        Assert.Equal(100d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+
+        // Balance 100, old total 50, new total 60 paid in full: the old total is credited first.
+        await Ui(s, () =>
+        {
+            pos.InvoiceNo = id;
+            Run(pos.EditInvoiceCommand);
+            pos.BarcodeOrSearchText = "P2";
+            Run(pos.AddItemCommand);
+            pos.AmountPaidText = "60";
+            Run(pos.SaveCommand);
+        });
+
+        Assert.Equal(60d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", id));
+        Assert.Equal(50d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+    }
+
+    [Fact]
+    public async Task Cancel_RefusesReturningMoreThanRemains_AndACancelledBillCannotBeEdited()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await SaveBillAsync(s, pos, "P1", 2);
+        var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+
+        string tooMany = await Ui(s, () =>
+        {
+            cancel.LoadInvoiceFromSearch(id);
+            cancel.QtyReturnedText = "3";
+            Run(cancel.RollBackCommand);
+            return cancel.StatusMessage;
+        });
+        Assert.Equal("Quantity returned cannot exceed remaining 2.", tooMany);
+
+        // One returned, saved; the line keeps one remaining and the bill counts as cancelled.
+        await Ui(s, () =>
+        {
+            cancel.QtyReturnedText = "1";
+            Run(cancel.RollBackCommand);
+            Run(cancel.SaveCancelCommand);
+        });
+        Assert.Equal(1d, await Ui(s, () => cancel.BillLines.Single().RemainingQuantity));
+        Assert.Equal(8d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
+
+        var again = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string editStatus = await Ui(s, () =>
+        {
+            again.InvoiceNo = id;
+            Run(again.EditInvoiceCommand);
+            return again.StatusMessage;
+        });
+        Assert.Equal("This invoice is cancelled and cannot be edited.", editStatus);
+    }
+
+    // ----- helpers -----
+
+    private static void Run(ICommand command, object? parameter = null)
+    {
+        Assert.True(command.CanExecute(parameter), "command can not run");
+        command.Execute(parameter);
+    }
+
+    private static Task Ui(AppSession s, Action action) =>
+        s.RunOnUiAsync(() =>
+        {
+            action();
+            return Task.CompletedTask;
+        });
+
+    private static Task<T> Ui<T>(AppSession s, Func<T> func) => s.RunOnUiAsync(() => Task.FromResult(func()));
+
+    /// <summary>Shows the Billing page (as MainPage does for the route) and picks the mode in its picker.</summary>
+    private static async Task<T> OpenModeAsync<T>(AppSession s, string mode) where T : notnull
+    {
+        await Ui(s, () =>
+        {
+            s.Get<BillingPage>().OnPageShown();
+            s.Get<BillingPageState>().SelectedMode = mode;
+        });
+        Assert.True(HeadlessHost.WaitForIdle());
+        return s.Get<T>();
+    }
+
+    private static async Task<string> SaveBillAsync(AppSession s, PosSalesCheckoutState pos, string itemId, decimal qty)
+    {
+        string id = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = itemId;
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Qty = qty;
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return salesId;
+        });
+        Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", id));
+        return id;
+    }
+
+    private static async Task SelectCustomerAsync(AppSession s, BillingCheckoutStateBase state, string name, string customerId)
+    {
+        await Ui(s, () => state.CustomerSearchText = name);
+        Assert.True(HeadlessHost.WaitUntil(() => state.ShowCustomerMatches && state.Customers.Any(c => c.Id == customerId)));
+        await Ui(s, () => Run(state.SelectCustomerCommand, state.Customers.First(c => c.Id == customerId)));
+    }
+
+    private static void AddProduct(AppSession s, string id, string name, double price, double quantity)
+    {
+        var item = new StockItem { ItemId = id, ItemName = name, StockTypeId = "2", SellingPrice = price, TrackQuantity = true, Quantity = quantity };
+        Assert.True(s.Get<ProductsBLL>().SaveProduct(item, true, out var error), error);
+    }
+
+    private static async Task AddCustomerAsync(AppSession s, string id, string firstName, string? state, double openingBalance = 0)
+    {
+        var customers = s.Get<CustomersBLL>();
+        Assert.True(customers.SaveCustomer(new CustomerRecord { CustomerId = id, FirstName = firstName, Balance = openingBalance }, true, out var error), error);
+        if (state != null)
+            Assert.True(customers.SaveCustomerPosInfo(new CustomerPosInfo { CustomerId = id, CustomerState = state }, out error), error);
+        await Ui(s, () => s.Get<AppState>().NotifyCustomersChanged());
+    }
+
+    private static async Task UseGstShopAsync(AppSession s, string shopState)
+    {
+        var settingsBll = s.Get<SettingsBLL>();
+        string ini = s.Get<IDatabaseService>().PosIniPath;
+        var settings = settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = BillTaxMode.Gst, State = shopState };
+        Assert.True(settingsBll.Save(settings, ini, out var error), error);
+        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
+    }
+
+    private static double ShopBalance(AppSession s) => Convert.ToDouble(s.Scalar("SELECT COALESCE(CurrentBalance, 0) FROM SM_SETTINGS_TB"));
+
+    private static double Number(AppSession s, string sql, string? id = null) =>
+        Convert.ToDouble(id == null ? s.Scalar(sql) : s.Scalar(sql, ("$id", id)));
+
+    private static string[] TaxCategories(AppSession s, string salesId) =>
+        s.Query("SELECT TaxCategoryId FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id ORDER BY TaxCategoryId", ("$id", salesId))
+            .Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0])!).ToArray();
+}
