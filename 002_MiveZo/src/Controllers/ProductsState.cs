@@ -688,10 +688,14 @@ public sealed class ProductsState : NotifyBase
 
     private void ReloadStockTypes()
     {
+        // Clearing the list makes the bound Picker push null into SelectedStockType, so the chosen
+        // type is put back once the list is filled again.
+        var keepStockType = SelectedStockType;
         StockTypeOptions.Clear();
 
         foreach (var item in _settingsBll.LoadStockTypeDetails(out _))
             StockTypeOptions.Add(item.Name);
+        SelectedStockType = keepStockType;
     }
 
     /// <summary>Refreshes item type dropdown from the database (e.g. after Settings → Stock Type Master).</summary>
