@@ -806,10 +806,9 @@ public sealed class AppState : NotifyBase
     /// <summary>Returns a pending Billing mode once, then clears it.</summary>
     public bool TryTakePendingBillingMode(out string mode)
     {
-        // Taking the mode alone clears it, after which TryTakePendingBillingSearch returns false
-        // even if a search id is still pending.
+        // A mode that comes with a pending search id is left for TryTakePendingBillingSearch.
         mode = pendingBillingMode ?? "";
-        if (string.IsNullOrWhiteSpace(mode))
+        if (string.IsNullOrWhiteSpace(mode) || !string.IsNullOrWhiteSpace(pendingBillingSearchId))
             return false;
 
         pendingBillingMode = null;
