@@ -46,11 +46,15 @@ public partial class ContactsPage : ContentView
         };
 
         Loaded += OnLoaded;
-        // Showing Contacts again (a global search hit while it is showing) sets the same cached
-        // page, so Loaded does not run; the pending type and search are taken here.
+        // Coming from another route, Loaded takes the pending type and search. Showing Contacts
+        // again (a global search hit while it is showing) sets the same cached page, so Loaded
+        // does not run; they are taken here.
+        var shownRoute = navigation.CurrentRoute;
         navigation.RouteChanged += (_, route) =>
         {
-            if (initialized && string.Equals(route, "Contacts", StringComparison.OrdinalIgnoreCase))
+            var shownAgain = string.Equals(shownRoute, route, StringComparison.OrdinalIgnoreCase);
+            shownRoute = route;
+            if (shownAgain && initialized && string.Equals(route, "Contacts", StringComparison.OrdinalIgnoreCase))
             {
                 ApplyPendingContactType();
                 ShowSelectedType();

@@ -77,11 +77,15 @@ public partial class InventoryPage : ContentView
 		};
 
 		Loaded += OnLoaded;
-		// Showing Inventory again (a global search hit, Open Stock Type Master) sets the same
-		// cached page, so Loaded does not run; the pending type and search are taken here.
+		// Coming from another route, Loaded takes the pending type and search. Showing Inventory
+		// again (a global search hit, Open Stock Type Master) sets the same cached page, so Loaded
+		// does not run; they are taken here.
+		var shownRoute = navigation.CurrentRoute;
 		navigation.RouteChanged += (_, route) =>
 		{
-			if (initialized && string.Equals(route, "Inventory", StringComparison.OrdinalIgnoreCase))
+			var shownAgain = string.Equals(shownRoute, route, StringComparison.OrdinalIgnoreCase);
+			shownRoute = route;
+			if (shownAgain && initialized && string.Equals(route, "Inventory", StringComparison.OrdinalIgnoreCase))
 			{
 				ApplyPendingInventoryType();
 				ShowSelectedType();
