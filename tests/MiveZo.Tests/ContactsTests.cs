@@ -126,15 +126,22 @@ public sealed class ContactsTests
             "SELECT TaxRate FROM SM_POS_TAX_TB WHERE ItemId = $id AND TaxCategoryId = 'Cess' || (SELECT TaxCategoryId FROM SM_POS_TAX_CATEGORY_TB WHERE UPPER(TaxCategoryName) LIKE '%IGST%')",
             ("$id", id))));
 
+        byte[] image = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+        string imageFile = Path.Combine(app.DataDirectory, "rice.png");
+        File.WriteAllBytes(imageFile, image);
+        HeadlessHost.PickFile(imageFile);
         HeadlessHost.RunOnUi(() =>
         {
             products.SelectProductCommand.Execute(products.Products.Single());
             products.EditCommand.Execute(null);
             products.SellingPriceText = "130";
-            products.SaveCommand.Execute(null);
+            products.SelectImageCommand.Execute(null);
         });
+        Assert.True(HeadlessHost.WaitUntil(() => products.HasProductImage), products.StatusMessage);
+        HeadlessHost.RunOnUi(() => products.SaveCommand.Execute(null));
         Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
-        Assert.Equal(130d, Convert.ToDouble(app.Scalar("SELECT SellingPrice FROM SM_STOCK_TB WHERE ItemId = $id", ("$id", id))));
+        var edited = app.Query("SELECT SellingPrice, ImagePath FROM SM_STOCK_TB WHERE ItemId = $id", ("$id", id)).Rows[0];
+        Assert.Equal((130d, Convert.ToBase64String(image)), (Convert.ToDouble(edited[0]), (string)edited[1]));
 
         HeadlessHost.AnswerAlert(true);
         HeadlessHost.RunOnUi(() => products.DeleteCommand.Execute(null));

@@ -11,12 +11,21 @@ public static class ImageStorageHelper
         var file = await FilePicker.Default.PickAsync(new PickOptions
         {
             PickerTitle = title,
+#if ANDROID || IOS || MACCATALYST || WINDOWS
+            // The image file type is the platform's own; the plain net10.0 build has none (it throws).
             FileTypes = FilePickerFileType.Images,
+#endif
         });
         if (file is null)
             return null;
 
+#if ANDROID || IOS || MACCATALYST || WINDOWS
         await using var input = await file.OpenReadAsync();
+#else
+        // With no platform (the plain net10.0 build) a FileResult cannot open its own stream, so
+        // the picked file is read from its path.
+        await using var input = File.OpenRead(file.FullPath);
+#endif
         using var output = new MemoryStream();
         var buffer = new byte[81920];
         int read;
