@@ -11,12 +11,18 @@ public static class ImageStorageHelper
         var file = await FilePicker.Default.PickAsync(new PickOptions
         {
             PickerTitle = title,
+#if WINDOWS || ANDROID || IOS || MACCATALYST
+            // The predefined image types exist only on the platforms MAUI implements; elsewhere
+            // their type initializer throws, so any file is offered.
             FileTypes = FilePickerFileType.Images,
+#endif
         });
         if (file is null)
             return null;
 
-        await using var input = await file.OpenReadAsync();
+        // A picked file with a readable path is read from it, as the restore does; only the
+        // platform builds have a stream behind OpenReadAsync.
+        await using var input = File.Exists(file.FullPath) ? File.OpenRead(file.FullPath) : await file.OpenReadAsync();
         using var output = new MemoryStream();
         var buffer = new byte[81920];
         int read;
