@@ -11,21 +11,18 @@ public static class ImageStorageHelper
         var file = await FilePicker.Default.PickAsync(new PickOptions
         {
             PickerTitle = title,
-#if ANDROID || IOS || MACCATALYST || WINDOWS
-            // The image file type is the platform's own; the plain net10.0 build has none (it throws).
+#if WINDOWS || ANDROID || IOS || MACCATALYST
+            // The predefined image types exist only on the platforms MAUI implements; elsewhere
+            // their type initializer throws, so any file is offered.
             FileTypes = FilePickerFileType.Images,
 #endif
         });
         if (file is null)
             return null;
 
-#if ANDROID || IOS || MACCATALYST || WINDOWS
-        await using var input = await file.OpenReadAsync();
-#else
-        // With no platform (the plain net10.0 build) a FileResult cannot open its own stream, so
-        // the picked file is read from its path.
-        await using var input = File.OpenRead(file.FullPath);
-#endif
+        // A picked file with a readable path is read from it, as the restore does; only the
+        // platform builds have a stream behind OpenReadAsync.
+        await using var input = File.Exists(file.FullPath) ? File.OpenRead(file.FullPath) : await file.OpenReadAsync();
         using var output = new MemoryStream();
         var buffer = new byte[81920];
         int read;
