@@ -62,7 +62,12 @@ public class ReportsTests
         var chart = await Ui(s, () => Find<SalesTrendChart>(page));
         Assert.Same(dashboard.SevenDaySales, chart.ItemsSource);
 
-        // A shortcut stores the report and sub-type, then goes to Reports, which shows it.
+        // A page shortcut opens Billing in its mode.
+        await Ui(s, () => Run(dashboard.OpenPurchaseCheckoutCommand));
+        Assert.Equal("Billing", s.Get<INavigationService>().CurrentRoute);
+        Assert.True(HeadlessHost.WaitUntil(() => s.Get<BillingPageState>().SelectedMode == "POS Purchase Checkout"));
+
+        // A report shortcut stores the report and sub-type, then goes to Reports, which shows it.
         await Ui(s, () => Run(dashboard.OpenCustomerReceivablesReportCommand));
         Assert.Equal("Reports", s.Get<INavigationService>().CurrentRoute);
         var state = await ShowPendingReportAsync<CustomerReportState>(s);
@@ -391,6 +396,120 @@ public class ReportsTests
         {
             HeadlessHost.CanOpenUri = null;
         }
+    }
+
+    [Fact]
+    public async Task CancelledServiceTransaction_IsCountedAsCancelled_AndLeftOutOfTotalsTaxAndLists()
+    {
+        using var s = await AppSession.StartAsync();
+        var shop = await SeedShopAsync(s);
+        Assert.True(s.Get<TransactionsBLL>().CancelTransaction(shop.ServiceId, 0, Today, out var error), error);
+
+        var daily = await ShowReportAsync<DailySummaryReportState>(s, "Daily Summary");
+        Assert.Equal("1", daily.ServiceTransactionsCount);
+        Assert.Equal("1", daily.CancelledServiceTransactionsCount);
+        Assert.Equal(Money(0), daily.ServiceTransactionsGrandTotal);
+
+        var accounts = await ShowReportAsync<AccountsSummaryReportState>(s, "Accounts Summary");
+        Assert.Equal("0", accounts.ServiceTransactionCount);
+        Assert.Equal(Money(0), accounts.ServiceGrandTotal);
+
+        var stats = await ShowReportAsync<StatisticsReportState>(s, "Statistics");
+        Assert.Equal("1", stats.CancelledServiceTransactionCount);
+
+        var tax = await ShowReportAsync<TaxReportState>(s, "Tax");
+        Assert.Empty(tax.ServiceLines);
+        Assert.Equal(Money(36), tax.TotalTaxText);
+
+        var report = await ShowReportAsync<TransactionReportState>(s, "Transaction");
+        foreach (var (subType, count) in new[] { ("Service Transaction List", 0), ("Cancelled Service Transactions", 1), ("Service Tax Report", 0), ("Services to be Delivered", 0) })
+        {
+            await Ui(s, () => report.SelectedSubType = subType);
+            Assert.True(HeadlessHost.WaitUntil(() => !report.IsBusy));
+            int listed = subType switch
+            {
+                "Service Transaction List" => report.ServiceTransactionItems.Count,
+                "Cancelled Service Transactions" => report.CancelledServiceItems.Count,
+                "Service Tax Report" => report.ServiceTaxItems.Count,
+                _ => report.ServiceDeliveryItems.Count
+            };
+            Assert.True(count == listed, subType);
+        }
+        Assert.Equal(shop.ServiceId, Assert.Single(report.CancelledServiceItems).TransactionId);
+    }
+
+    [Fact]
+    public async Task EmptyAndRefusedReports_SaySo_AndOfferNoExport()
+    {
+        using var s = await AppSession.StartAsync();
+
+        // A shop with nothing entered.
+        var customers = await ShowReportAsync<CustomerReportState>(s, "Customer | Supplier");
+        Assert.True(customers.ShowEmptyState);
+        Assert.Equal("No customers found.", customers.StatusMessage);
+        Assert.False(customers.PrintCommand.CanExecute(null));
+
+        var receipts = await ShowReportAsync<PrintPosReceiptsReportState>(s, "Print POS Receipts");
+        Assert.True(receipts.ShowEmptyState);
+        Assert.False(receipts.PdfCommand.CanExecute(null));
+
+        var inventory = await ShowReportAsync<InventoryReportState>(s, "Inventory");
+        await Ui(s, () => inventory.SelectedSubType = "Reorder List");
+        Assert.True(HeadlessHost.WaitUntil(() => !inventory.IsBusy && inventory.ShowReorderEmptyState));
+        Assert.False(inventory.WhatsAppCommand.CanExecute(null));
+
+        // A range that ends before it starts is refused.
+        await Ui(s, () =>
+        {
+            customers.SelectedSubType = "Refund Details";
+            customers.EndDate = customers.StartDate.AddDays(-1);
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => !customers.IsBusy && customers.StatusIsError));
+        Assert.Equal("End date must be on or after start date.", customers.StatusMessage);
+
+        // E-filing needs GST mode: a shop billing without tax gets no e-filing report.
+        var settingsBll = s.Get<SettingsBLL>();
+        string ini = s.Get<IDatabaseService>().PosIniPath;
+        Assert.True(settingsBll.Save(settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = BillTaxMode.General }, ini, out var error), error);
+        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
+        Assert.False(s.Get<AppState>().IsGstMode);
+        var tax = await ShowReportAsync<TaxReportState>(s, "Tax");
+        await Ui(s, () => tax.SelectedSubType = "E-filing Sales");
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy));
+        Assert.True(tax.ShowNonGstMessage);
+        Assert.Equal("E-filing reports require GST tax mode.", tax.StatusMessage);
+        Assert.False(tax.TelegramCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task OptionalRows_ReceivablesOnlyCustomersWhoOwe_ShopBalanceOnlyWhenAskedForToday()
+    {
+        using var s = await AppSession.StartAsync();
+        await SeedShopAsync(s);
+        var customersBll = s.Get<CustomersBLL>();
+        Assert.True(customersBll.SaveCustomer(new CustomerRecord { CustomerId = "C2", FirstName = "Ravi" }, true, out var error), error);
+        Assert.True(customersBll.SaveCustomer(new CustomerRecord { CustomerId = "C3", FirstName = "Anu", Balance = -40 }, true, out error), error);
+
+        var report = await ShowReportAsync<CustomerReportState>(s, "Customer | Supplier");
+        Assert.Equal(new[] { "C1", "C2", "C3" }, report.Customers.Select(c => c.CustomerId).OrderBy(id => id).ToArray());
+        Assert.Equal(Money(496), report.TotalBalanceText);
+        await Ui(s, () => report.SelectedSubType = "Customer Receivables");
+        Assert.True(HeadlessHost.WaitUntil(() => !report.IsBusy && report.ShowCustomerRows));
+        Assert.Equal("C1", Assert.Single(report.Customers).CustomerId);
+        Assert.Equal(Money(536), report.TotalBalanceText);
+
+        // The shop balance row: shown for today while its box is ticked, and exported with it.
+        var daily = await ShowReportAsync<DailySummaryReportState>(s, "Daily Summary");
+        Assert.True(daily.ShowCurrentShopBalanceOption && daily.ShowCurrentShopBalanceValue);
+        await Ui(s, () => daily.ShowCurrentShopBalance = false);
+        Assert.True(HeadlessHost.WaitUntil(() => !daily.IsBusy));
+        Assert.False(daily.ShowCurrentShopBalanceValue);
+        int shared = HeadlessHost.SharedItems.Count;
+        await Ui(s, () => Run(daily.PrintCommand));
+        Assert.True(HeadlessHost.WaitUntil(() => HeadlessHost.SharedItems.Count == shared + 1));
+        string text = File.ReadAllText(HeadlessHost.SharedItems[^1].SharedPath!);
+        Assert.Contains("Total Sales profit", text);
+        Assert.DoesNotContain("Current Shop Balance", text);
     }
 
     // ----- the shop -----
