@@ -1,9 +1,12 @@
 using System.Windows.Input;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using MiveZo.BLL.Customers;
 using MiveZo.BLL.Products;
+using MiveZo.BLL.Services;
 using MiveZo.BLL.Suppliers;
 using MiveZo.Controllers;
+using MiveZo.DS;
 using MiveZo.DS.Entities;
 using MiveZo.Host;
 using MiveZo.Services;
@@ -270,6 +273,105 @@ public class SettingsTests
         Assert.Equal(new[] { first }, settings.AdvancedInvoiceList.Select(i => i.InvoiceNo));
     }
 
+    [Fact]
+    public async Task Restore_CancelledOrOfAFileThatIsNoShopDatabase_LeavesTheDatabaseAsItWas()
+    {
+        using var s = await AppSession.StartAsync();
+        var settings = await OpenSettingsAsync(s);
+        await Ui(s, () => settings.ShopName = "Kept");
+        await SaveAsync(s, settings);
+        string backup = await BackupAsync(s, settings);
+
+        // The user answers Cancel: no safety backup, nothing replaced.
+        HeadlessHost.PickFile(backup);
+        HeadlessHost.AnswerAlert(false);
+        await Ui(s, () => Run(settings.RestoreCommand));
+        Assert.True(HeadlessHost.WaitForIdle());
+        Assert.Single(Directory.GetFiles(settings.BackupLocation, "MiveZo_*.db"));
+
+        // A SQLite file without the shop's tables is refused after the safety backup.
+        string other = Path.Combine(s.DataDirectory, "other.db");
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + other + ";Pooling=False"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE NOTES (Text TEXT)";
+            command.ExecuteNonQuery();
+        }
+
+        HeadlessHost.PickFile(other);
+        HeadlessHost.AnswerAlert(true);
+        await Ui(s, () => Run(settings.RestoreCommand));
+        WaitFor(() => !settings.IsBusy && settings.StatusIsError);
+        Assert.Equal("Kept", s.Scalar("SELECT StudioName FROM SM_SETTINGS_TB"));
+        Assert.Equal(2, Directory.GetFiles(settings.BackupLocation, "MiveZo_*.db").Length);
+    }
+
+    [Fact]
+    public async Task DeleteOldData_NothingTickedOrCancelledDeletesNothing_NoDeletesWithoutABackup()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100);
+        await SaveSaleAsync(s, "P1");
+        var settings = await OpenSettingsAsync(s);
+        await Ui(s, () =>
+        {
+            settings.DeleteOldDataExpanded = true;
+            settings.DeleteOldDataCutoffDate = DateTime.Today;
+            Run(settings.ExecuteDeleteOldDataCommand);
+        });
+        WaitFor(() => !settings.IsBusy && settings.StatusMessage == "Select at least one Old Data option to delete.");
+
+        HeadlessHost.AnswerActionSheet("Cancel");
+        await Ui(s, () =>
+        {
+            settings.OldDataSelectAll = true;
+            Run(settings.ExecuteDeleteOldDataCommand);
+        });
+        Assert.True(HeadlessHost.WaitForIdle());
+        WaitFor(() => !settings.IsBusy);
+        Assert.Equal(1L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TB"));
+
+        HeadlessHost.AnswerActionSheet("No");
+        await Ui(s, () => Run(settings.ExecuteDeleteOldDataCommand));
+        WaitFor(() => !settings.IsBusy && settings.StatusMessage == "Old data deleted successfully. Database compacted.");
+        Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TB"));
+        Assert.False(Directory.Exists(settings.BackupLocation) && Directory.GetFiles(settings.BackupLocation).Length > 0);
+    }
+
+    [Fact]
+    public async Task TaxMode_EachModeKeepsItsOwnTaxId_AndABadListingNumberIsNotSaved()
+    {
+        using var s = await AppSession.StartAsync();
+        var settings = await OpenSettingsAsync(s);
+        await Ui(s, () =>
+        {
+            settings.SelectedBillTaxMode = "GST";
+            settings.ShopTaxId = "32AAAAA0000A1Z5";
+            settings.SelectedBillTaxMode = "VAT";
+        });
+        Assert.Equal(("TIN", ""), (settings.ShopTaxIdLabel, settings.ShopTaxId));
+        await Ui(s, () =>
+        {
+            settings.ShopTaxId = "TIN-1";
+            settings.SelectedBillTaxMode = "GST";
+        });
+        Assert.Equal(("GSTIN", "32AAAAA0000A1Z5"), (settings.ShopTaxIdLabel, settings.ShopTaxId));
+        await SaveAsync(s, settings);
+        Assert.Equal("TIN-1", s.Scalar("SELECT TinNo FROM SM_POS_GENERAL_SETTINGS_TB"));
+        Assert.Contains("32AAAAA0000A1Z5", Convert.ToString(s.Scalar("SELECT Reserved1 FROM SM_POS_GENERAL_SETTINGS_TB")));
+
+        await Ui(s, () =>
+        {
+            settings.ShopName = "Not saved";
+            settings.TopListingNumberText = "many";
+            Run(settings.SaveCommand);
+        });
+        WaitFor(() => !settings.IsBusy && settings.StatusIsError);
+        Assert.Equal("Enter a valid number of records (1–500).", settings.StatusMessage);
+        Assert.NotEqual("Not saved", s.Scalar("SELECT StudioName FROM SM_SETTINGS_TB"));
+    }
+
     // ----- helpers -----
 
     /// <summary>Creates the Settings page as MainPage does for the route, and loads it as its Loaded does.</summary>
@@ -392,4 +494,317 @@ public class SettingsTests
 
     internal static void WaitFor(Func<bool> condition) =>
         Assert.True(HeadlessHost.WaitUntil(condition), "timed out waiting");
+}
+
+/// <summary>
+/// The Billing page's GSTR | E-Filing Wizard and Upload Summary Reports to Server modes and the
+/// periodic upload, against the local replacement of the cloud service (stubs/CloudService) started
+/// here; results read from the CSV files, the shared files or what the server kept.
+/// </summary>
+public class GstrAndUploadTests
+{
+    private const string ShopGstin = "32AAAAA0000A1Z5";
+    private const string BuyerGstin = "32BBBBB1111B1Z6";
+
+    [Fact]
+    public async Task Gstr1_ShowsTheMonthsLines_ExportsB2bAndB2csCsv_AndSharesThem()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s);
+        AddGstProduct(s, "G1", "Table Fan", 118);
+        await AddCustomerAsync(s, "B1", "Biz Traders", BuyerGstin);
+        var pos = await SettingsTests.OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await Ui(s, () => pos.CustomerSearchText = "Biz");
+        SettingsTests.WaitFor(() => pos.Customers.Any(c => c.Id == "B1"));
+        await Ui(s, () => Run(pos.SelectCustomerCommand, pos.Customers.First(c => c.Id == "B1")));
+        string b2b = await SaveSaleAsync(s, pos);
+        await Ui(s, () => Run(pos.ClearCustomerCommand));
+        await SaveSaleAsync(s, pos);
+
+        var wizard = await SettingsTests.OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
+        string output = Path.Combine(s.DataDirectory, "gstr-out");
+        await Ui(s, () =>
+        {
+            wizard.SelectedPeriod = "E-Filing month";
+            wizard.OutputPath = output;
+            Run(wizard.ShowCommand);
+        });
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.HasLines);
+        Assert.Equal(("1", "0", "1"), (wizard.B2BCount, wizard.B2CLCount, wizard.B2CSCount));
+        Assert.Equal("2 GSTR-1 line(s) ready for export.", wizard.StatusMessage);
+
+        await Ui(s, () => Run(wizard.ExportCommand));
+        string folder = Path.Combine(output, "GSTR1_CSV_Files_" + DateTime.Today.ToString("yyyy-MM"));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.StatusMessage == $"3 CSV file(s) exported to {folder}.");
+        string[] b2bRows = File.ReadAllLines(Path.Combine(folder, "b2b.csv"));
+        Assert.Equal(2, b2bRows.Length);
+        string[] row = b2bRows[1].Split(',');
+        Assert.Equal((BuyerGstin, b2b, "32-Kerala", ShopGstin, "18.00"), (row[0], row[1], row[4], row[7], row[8]));
+        Assert.Single(File.ReadAllLines(Path.Combine(folder, "b2cl.csv")));
+        string[] b2csRows = File.ReadAllLines(Path.Combine(folder, "b2cs.csv"));
+        Assert.Equal(2, b2csRows.Length);
+        Assert.StartsWith("E,32-Kerala,18.00,", b2csRows[1]);
+
+        await Ui(s, () => Run(wizard.ShareWhatsAppCommand));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && HeadlessHost.SharedItems.Count == 4);
+        Assert.Equal(new[] { "GSTR1_Summary.txt", "b2b.csv", "b2cl.csv", "b2cs.csv" },
+            HeadlessHost.SharedItems.Select(i => Path.GetFileName(i.SharedPath)));
+        Assert.Equal(File.ReadAllLines(Path.Combine(folder, "b2b.csv")),
+            File.ReadAllLines(HeadlessHost.SharedItems[1].SharedPath!));
+    }
+
+    [Fact]
+    public async Task UploadSummary_VerifiedUserPicksALocation_AndTheDaysSummaryReachesTheService()
+    {
+        using var server = StartServer();
+        using var s = await AppSession.StartAsync();
+        SettingsTests.AddProduct(s, "P1", "Soap", 100);
+        await SettingsTests.SaveSaleAsync(s, "P1");
+        var upload = await SettingsTests.OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
+
+        await VerifyAsync(s, upload, "shop1", "secret1");
+        Assert.Equal(new[] { UploadDailySummaryState.SelectLocationPlaceholder, "Main Shop", "Branch" }, upload.Locations);
+        await Ui(s, () => LocationPicker(s).SelectedItem = "Branch");
+        await Ui(s, () => Run(upload.UploadCommand));
+        SettingsTests.WaitFor(() => !upload.IsBusy && upload.StatusMessage == "Successfully uploaded.");
+
+        var kept = Assert.Single(server.Uploads);
+        Assert.Equal(("shop1", "Branch"), (kept.UserId, kept.Location));
+        Assert.Equal(DateTime.Today.ToString("MM/ dd/ yyyy", System.Globalization.CultureInfo.InvariantCulture), kept.Date);
+        Assert.Equal("1", kept.Field("NoOfSales"));
+    }
+
+    [Fact]
+    public async Task UploadSummary_WrongTokenIsRefusedWithTheServicesMessage_AndNothingIsKept()
+    {
+        using var server = StartServer();
+        using var s = await AppSession.StartAsync();
+        var upload = await SettingsTests.OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
+
+        await Ui(s, () =>
+        {
+            upload.UserId = "shop1";
+            upload.AuthToken = "wrong";
+            Run(upload.VerifyCommand);
+        });
+        SettingsTests.WaitFor(() => !upload.IsBusy && upload.StatusIsError);
+
+        Assert.Equal(MiveZo.CloudService.CloudServiceServer.InvalidCredentialsMessage, upload.StatusMessage);
+        Assert.Equal(new[] { UploadDailySummaryState.SelectLocationPlaceholder }, upload.Locations);
+        Assert.Equal("", s.Get<IUploadDailySummarySettingsStore>().Load().AuthToken);
+        Assert.Empty(server.Uploads);
+    }
+
+    [Fact]
+    public async Task PeriodicUpload_SavedWithALocation_GoesUpAfterARestart()
+    {
+        using var server = StartServer();
+        string root = Path.Combine(Path.GetTempPath(), "mivezo-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            // First start: the user verifies, picks a location and ticks "upload periodically"; the
+            // mode is opened again before the app is closed (the location list reloads).
+            using (var first = await StartHostAsync(root))
+            {
+                var page = first.GetRequiredService<BillingPage>();
+                var upload = first.GetRequiredService<UploadDailySummaryState>();
+                await ShowModeAsync(first, "Upload Summary Reports to Server");
+                await VerifyAsync(upload, "shop1", "secret1");
+                await HeadlessHost.RunOnUiAsync(() =>
+                {
+                    LocationPicker(page).SelectedItem = "Main Shop";
+                    upload.UploadPeriodically = true;
+                    upload.IntervalHoursText = "1";
+                    return Task.CompletedTask;
+                });
+                await ShowModeAsync(first, "POS Sales Checkout");
+                await ShowModeAsync(first, "Upload Summary Reports to Server");
+                Assert.Equal("Main Shop", upload.SelectedLocation);
+            }
+
+            Assert.Empty(server.Uploads);
+
+            // Second start: nothing is clicked; the saved periodic upload runs on its own.
+            using var second = await StartHostAsync(root);
+            Assert.True(HeadlessHost.WaitUntil(() => server.Uploads.Count == 1, TimeSpan.FromSeconds(45)), "no periodic upload");
+            var kept = server.Uploads[0];
+            Assert.Equal(("shop1", "Main Shop"), (kept.UserId, kept.Location));
+            Assert.True(HeadlessHost.WaitUntil(() =>
+                second.GetRequiredService<IUploadDailySummarySettingsStore>().Load().LastPeriodicUploadUtc != null));
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+    }
+
+    [Fact]
+    public async Task Gstr1_AServiceLineCarriesItsSacCode_AnEmptyPeriodSaysSo_OtherTaxModesAreRefused()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s);
+        Assert.True(s.Get<ServicesBLL>().SaveService(new ServiceItem { ServiceTypeId = "S1", ServiceType = "Catering", Rate = 1000, TaxPercentage = 18 }, true, out var error), error);
+        var serviceTax = s.Get<ServiceTaxBLL>();
+        Assert.True(serviceTax.SaveGstTaxSettings("S1", 1000, "996334", 9, 9, 18, serviceTax.LoadTaxCategories(BillTaxMode.Gst, out _), out error), error);
+        await AddCustomerAsync(s, "C1", "Meera", "");
+        await Ui(s, () => s.Get<AppState>().NotifyInventoryChanged());
+        var transaction = await SettingsTests.OpenModeAsync<TransactionMasterState>(s, "POS Service Transaction | Checkout");
+        var view = HeadlessHost.RunOnUi(() => (View)s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content);
+        await Ui(s, () => view.FindByName<Entry>("EntCustomerSearch").Text = "Meera");
+        SettingsTests.WaitFor(() => transaction.CustomerResults.Any(c => c.CustomerId == "C1"));
+        await Ui(s, () => view.FindByName<CollectionView>("LstCustomers").SelectedItem = transaction.CustomerResults.Single(c => c.CustomerId == "C1"));
+        await Ui(s, () =>
+        {
+            transaction.ServiceSearchText = "S1";
+            Run(transaction.AddLineCommand);
+            Run(transaction.SaveCommand);
+        });
+        SettingsTests.WaitFor(() => !transaction.IsBusy && transaction.StatusMessage.EndsWith("saved."));
+
+        var wizard = await SettingsTests.OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
+        await Ui(s, () =>
+        {
+            wizard.SelectedPeriod = "E-Filing month";
+            Run(wizard.ShowCommand);
+        });
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.HasLines);
+        Assert.Equal("996334", Assert.Single(wizard.Lines).HsnOrSac);
+
+        await Ui(s, () =>
+        {
+            wizard.SelectedPeriod = "Custom";
+            wizard.StartDate = new DateTime(2001, 1, 1);
+            wizard.EndDate = new DateTime(2001, 1, 31);
+            Run(wizard.ShowCommand);
+        });
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.ShowEmptyState);
+        Assert.Equal("No GSTR-1 lines found between 01/01/2001 and 31/01/2001.", wizard.StatusMessage);
+        Assert.False(wizard.ExportCommand.CanExecute(null));
+
+        var settings = await SettingsTests.OpenSettingsAsync(s);
+        await Ui(s, () => settings.SelectedBillTaxMode = "VAT");
+        await SettingsTests.SaveAsync(s, settings);
+        await Ui(s, () => Run(wizard.ShowCommand));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.StatusIsError);
+        Assert.Equal("GSTR-1 export requires GST tax mode.", wizard.StatusMessage);
+        Assert.True(wizard.ShowNonGstMessage);
+        Assert.Empty(wizard.Lines);
+    }
+
+    [Fact]
+    public async Task UploadSummary_WithoutAChosenLocationIsNotSent()
+    {
+        using var server = StartServer();
+        using var s = await AppSession.StartAsync();
+        var upload = await SettingsTests.OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
+        await VerifyAsync(s, upload, "shop1", "secret1");
+
+        await Ui(s, () => Run(upload.UploadCommand));
+        SettingsTests.WaitFor(() => !upload.IsBusy && upload.StatusIsError);
+
+        Assert.Equal("Please Select Your Shop Location.", upload.StatusMessage);
+        Assert.Empty(server.Uploads);
+    }
+
+    // ----- helpers -----
+
+    /// <summary>The replacement cloud service with one user and two locations; the client is pointed at it.</summary>
+    private static MiveZo.CloudService.CloudServiceServer StartServer()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "mivezo-cloud-" + Guid.NewGuid().ToString("N"));
+        var server = MiveZo.CloudService.CloudServiceServer.Start(0,
+            new[] { new MiveZo.CloudService.CloudAccount("shop1", "secret1", "Main Shop", "Branch") }, dir);
+        Environment.SetEnvironmentVariable("MIVEZO_CLOUD_URL", server.BaseUrl);
+        return server;
+    }
+
+    /// <summary>Starts the app as the host does in the given data folder (kept across starts).</summary>
+    private static async Task<HostSession> StartHostAsync(string root)
+    {
+        var host = HeadlessHost.Start(new HostOptions { DataDirectory = root, Output = TextWriter.Null });
+        await HeadlessHost.RunOnUiAsync(() => host.GetRequiredService<IAppBootstrapService>().InitializeAsync());
+        Assert.True(HeadlessHost.WaitForIdle());
+        return host;
+    }
+
+    private static async Task ShowModeAsync(HostSession host, string mode)
+    {
+        await HeadlessHost.RunOnUiAsync(() =>
+        {
+            host.GetRequiredService<BillingPage>().OnPageShown();
+            host.GetRequiredService<BillingPageState>().SelectedMode = mode;
+            return Task.CompletedTask;
+        });
+        Assert.True(HeadlessHost.WaitForIdle());
+    }
+
+    private static Task VerifyAsync(AppSession s, UploadDailySummaryState upload, string user, string token) =>
+        VerifyAsync(upload, user, token);
+
+    private static async Task VerifyAsync(UploadDailySummaryState upload, string user, string token)
+    {
+        await HeadlessHost.RunOnUiAsync(() =>
+        {
+            upload.UserId = user;
+            upload.AuthToken = token;
+            Run(upload.VerifyCommand);
+            return Task.CompletedTask;
+        });
+        SettingsTests.WaitFor(() => !upload.IsBusy && upload.StatusMessage == "Successfully validated.");
+    }
+
+    /// <summary>The location picker of the upload view the Billing page shows.</summary>
+    private static Picker LocationPicker(AppSession s) => LocationPicker(s.Get<BillingPage>());
+
+    private static Picker LocationPicker(BillingPage page) =>
+        page.FindByName<ContentView>("ModeHost").Content.GetVisualTreeDescendants().OfType<Picker>()
+            .Single(p => p.ItemsSource is IEnumerable<string> items && items.Contains(UploadDailySummaryState.SelectLocationPlaceholder));
+
+    private static async Task<string> SaveSaleAsync(AppSession s, PosSalesCheckoutState pos)
+    {
+        string id = await s.RunOnUiAsync(() =>
+        {
+            pos.BarcodeOrSearchText = "G1";
+            Run(pos.AddItemCommand);
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return Task.FromResult(salesId);
+        });
+        Assert.Equal(1L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", ("$id", id)));
+        return id;
+    }
+
+    private static async Task UseGstShopAsync(AppSession s)
+    {
+        var settings = await SettingsTests.OpenSettingsAsync(s);
+        await Ui(s, () =>
+        {
+            settings.ShopName = "Corner Store";
+            settings.SelectedBillTaxMode = "GST";
+            settings.SelectedState = "Kerala";
+            settings.ShopTaxId = ShopGstin;
+        });
+        await SettingsTests.SaveAsync(s, settings);
+    }
+
+    private static void AddGstProduct(AppSession s, string id, string name, double price)
+    {
+        SettingsTests.AddProduct(s, id, name, price);
+        var tax = s.Get<PosTaxBLL>();
+        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", 9, 9, 18, 0, 0,
+            tax.LoadTaxCategories(BillTaxMode.Gst, out _), false, out var error), error);
+    }
+
+    private static async Task AddCustomerAsync(AppSession s, string id, string firstName, string gstin)
+    {
+        var customers = s.Get<CustomersBLL>();
+        Assert.True(customers.SaveCustomer(new CustomerRecord { CustomerId = id, FirstName = firstName }, true, out var error), error);
+        Assert.True(customers.SaveCustomerPosInfo(new CustomerPosInfo { CustomerId = id, CustomerState = "Kerala", Gstin = gstin }, out error), error);
+        await Ui(s, () => s.Get<AppState>().NotifyCustomersChanged());
+    }
+
+    private static void Run(ICommand command, object? parameter = null) => SettingsTests.Run(command, parameter);
+
+    private static Task Ui(AppSession s, Action action) => SettingsTests.Ui(s, action);
 }
