@@ -163,7 +163,7 @@ public class SalesTests
     {
         using var s = await AppSession.StartAsync();
         AddProduct(s, "P1", "Soap", 100, 10);
-        await AddCustomerAsync(s, "C1", "Meera", null);
+        await AddCustomerAsync(s, "C1", "Meera", null, openingBalance: 50);
         var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
         await SelectCustomerAsync(s, issue, "Meera", "C1");
         string quotationId = await Ui(s, () =>
@@ -193,6 +193,7 @@ public class SalesTests
         Assert.Equal(100d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", salesId));
         Assert.Equal(9d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
         Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TB WHERE QuotatioId = $id", quotationId));
+        Assert.Equal(50d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
     }
 
     [Fact]

@@ -322,6 +322,7 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
          CustomerState = customerPos?.CustomerState ?? string.Empty,
          CessAmount = (double)CessTotal,
          HandlingCharges = (double)HandlingChargesTotal,
+         CustomerCurrentBalance = string.IsNullOrWhiteSpace(customerId) ? 0 : customersBll.GetCustomerBalance(customerId, out _),
          ReceiptType = SelectedReceiptType.ToLabel()
       };
 
