@@ -1,17 +1,14 @@
 using System.Data;
 using System.Text;
-using System.Windows.Input;
-using MiveZo.BLL.Customers;
 using MiveZo.BLL.Services;
-using MiveZo.BLL.Settings;
 using MiveZo.Controllers;
 using MiveZo.Controls.Billing;
 using MiveZo.DS;
 using MiveZo.DS.Entities;
 using MiveZo.Host;
-using MiveZo.Services;
 using MiveZo.Views;
 using Xunit;
+using static MiveZo.Tests.TestSteps;
 
 namespace MiveZo.Tests;
 
@@ -289,33 +286,13 @@ public class AccountsTests
 
     // ----- helpers -----
 
-    private static void Run(ICommand command, object? parameter = null)
-    {
-        Assert.True(command.CanExecute(parameter), "command can not run");
-        command.Execute(parameter);
-    }
-
-    private static Task Ui(AppSession s, Action action) =>
-        s.RunOnUiAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        });
-
-    private static Task<T> Ui<T>(AppSession s, Func<T> func) => s.RunOnUiAsync(() => Task.FromResult(func()));
-
     /// <summary>Shows the Billing page, picks the mode in its picker and returns the mode's state and shown view.</summary>
     private static async Task<(TState, TView)> OpenModeAsync<TState, TView>(AppSession s, string mode)
         where TState : notnull where TView : View
     {
-        await Ui(s, () =>
-        {
-            s.Get<BillingPage>().OnPageShown();
-            s.Get<BillingPageState>().SelectedMode = mode;
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
+        var state = await OpenModeAsync<TState>(s, mode);
         var view = await Ui(s, () => (TView)s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content);
-        return (s.Get<TState>(), view);
+        return (state, view);
     }
 
     /// <summary>Shows the Service Master on the Inventory page and loads it as the page does.</summary>
@@ -391,38 +368,6 @@ public class AccountsTests
             taxBll.LoadTaxCategories(BillTaxMode.Gst, out _), out var taxError), taxError);
         HeadlessHost.RunOnUi(() => s.Get<AppState>().NotifyInventoryChanged());
     }
-
-    private static async Task AddCustomerAsync(AppSession s, string id, string firstName, string? state, double openingBalance = 0)
-    {
-        var customers = s.Get<CustomersBLL>();
-        Assert.True(customers.SaveCustomer(new CustomerRecord { CustomerId = id, FirstName = firstName, Balance = openingBalance }, true, out var error), error);
-        if (state != null)
-            Assert.True(customers.SaveCustomerPosInfo(new CustomerPosInfo { CustomerId = id, CustomerState = state }, out error), error);
-        await Ui(s, () => s.Get<AppState>().NotifyCustomersChanged());
-    }
-
-    private static async Task UseGstShopAsync(AppSession s, string shopState)
-    {
-        var settingsBll = s.Get<SettingsBLL>();
-        string ini = s.Get<IDatabaseService>().PosIniPath;
-        var settings = settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = BillTaxMode.Gst, State = shopState };
-        Assert.True(settingsBll.Save(settings, ini, out var error), error);
-        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
-    }
-
-    private static async Task UseTaxModeAsync(AppSession s, BillTaxMode mode)
-    {
-        var settingsBll = s.Get<SettingsBLL>();
-        string ini = s.Get<IDatabaseService>().PosIniPath;
-        var settings = settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = mode };
-        Assert.True(settingsBll.Save(settings, ini, out var error), error);
-        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
-    }
-
-    private static double ShopBalance(AppSession s) => Convert.ToDouble(s.Scalar("SELECT COALESCE(CurrentBalance, 0) FROM SM_SETTINGS_TB"));
-
-    private static double Number(AppSession s, string sql, string? id = null) =>
-        Convert.ToDouble(id == null ? s.Scalar(sql) : s.Scalar(sql, ("$id", id)));
 
     private static string[] TaxRows(AppSession s, string transactionId) =>
         s.Query("SELECT TaxCategoryId, TotalTaxAmount FROM SM_POS_SERVICE_TAX_DESCRIPTION_TB WHERE TransactionId = $id ORDER BY TaxCategoryId", ("$id", transactionId))

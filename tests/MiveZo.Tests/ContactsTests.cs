@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Maui.Controls;
 using MiveZo.BLL.Billing;
 using MiveZo.BLL.Products;
@@ -11,6 +10,7 @@ using MiveZo.Host;
 using MiveZo.Services;
 using MiveZo.Views;
 using Xunit;
+using static MiveZo.Tests.TestSteps;
 
 namespace MiveZo.Tests;
 
@@ -400,21 +400,6 @@ public sealed class ContactsTests
         HeadlessHost.RunOnUi(() => app.Get<INavigationService>().NavigateTo(route));
         return ShowLoaded<T>(app);
     }
-
-    private static T ShowLoaded<T>(AppSession app) where T : VisualElement
-    {
-        var page = HeadlessHost.RunOnUi(() =>
-        {
-            var view = app.Get<T>();
-            SendLoaded.Invoke(view, null);
-            return view;
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
-        return page;
-    }
-
-    private static readonly MethodInfo SendLoaded =
-        typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null)!;
 
     private static string AddCustomer(CustomersState customers, string firstName, string balance = "") =>
         HeadlessHost.RunOnUi(() =>

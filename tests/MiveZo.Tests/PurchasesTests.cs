@@ -1,12 +1,7 @@
-using System.Reflection;
 using System.Text;
-using System.Windows.Input;
-using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using MiveZo.BLL.Misc;
-using MiveZo.BLL.Products;
 using MiveZo.BLL.Settings;
-using MiveZo.BLL.Suppliers;
 using MiveZo.Controllers;
 using MiveZo.Controls.Billing;
 using MiveZo.DS.Entities;
@@ -14,6 +9,7 @@ using MiveZo.Host;
 using MiveZo.Services;
 using MiveZo.Views;
 using Xunit;
+using static MiveZo.Tests.TestSteps;
 
 namespace MiveZo.Tests;
 
@@ -28,7 +24,7 @@ public class PurchasesTests
     public async Task PurchaseBill_SavesLinesStockAndBalances_ThenPrintAndPdf()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Rice Bag", 10);
+        AddProduct(s, "P1", "Rice Bag", 120, 10, purchasePrice: 80);
         AddSupplier(s, "S1", "Agro Traders", 500);
         double shopBefore = ShopBalance(s);
         var purchase = await OpenModeAsync<PurchaseCheckoutState>(s, "POS Purchase Checkout");
@@ -109,8 +105,8 @@ public class PurchasesTests
     public async Task CancelPurchase_FoundAndTappedLineThenRemaining_RollsStockAndBalancesBack()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Rice Bag", 10);
-        AddProduct(s, "P2", "Oil Tin", 10);
+        AddProduct(s, "P1", "Rice Bag", 120, 10, purchasePrice: 80);
+        AddProduct(s, "P2", "Oil Tin", 120, 10, purchasePrice: 80);
         AddSupplier(s, "S1", "Agro Traders", 0);
         string id = await SavePurchaseAsync(s, "S1", ("P1", 2, 100), ("P2", 4, 50));
         double shopAfterPurchase = ShopBalance(s);
@@ -277,7 +273,7 @@ public class PurchasesTests
     public async Task PurchaseSave_RefusedWithoutSupplierOrItemsOrWhenPaidExceedsTotal()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Rice Bag", 10);
+        AddProduct(s, "P1", "Rice Bag", 120, 10, purchasePrice: 80);
         AddSupplier(s, "S1", "Agro Traders", 0);
         var purchase = await OpenModeAsync<PurchaseCheckoutState>(s, "POS Purchase Checkout");
 
@@ -308,7 +304,7 @@ public class PurchasesTests
     public async Task CancelPurchase_ACancelledLineIsNotReversedTwice()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Rice Bag", 10);
+        AddProduct(s, "P1", "Rice Bag", 120, 10, purchasePrice: 80);
         AddSupplier(s, "S1", "Agro Traders", 0);
         string id = await SavePurchaseAsync(s, "S1", ("P1", 2, 100));
         var cancel = await OpenModeAsync<CancelPurchaseState>(s, "Cancel Purchase");
@@ -375,94 +371,12 @@ public class PurchasesTests
 
     // ----- helpers -----
 
-    private static void Run(ICommand command, object? parameter = null)
-    {
-        Assert.True(command.CanExecute(parameter), "command can not run");
-        command.Execute(parameter);
-    }
-
-    private static Task Ui(AppSession s, Action action) =>
-        s.RunOnUiAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        });
-
-    private static Task<T> Ui<T>(AppSession s, Func<T> func) => s.RunOnUiAsync(() => Task.FromResult(func()));
-
-    /// <summary>Shows the Billing page (as MainPage does for the route) and picks the mode in its picker.</summary>
-    private static async Task<T> OpenModeAsync<T>(AppSession s, string mode) where T : notnull
-    {
-        await Ui(s, () =>
-        {
-            s.Get<BillingPage>().OnPageShown();
-            s.Get<BillingPageState>().SelectedMode = mode;
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
-        return s.Get<T>();
-    }
-
     /// <summary>The view the Billing page shows for the selected mode.</summary>
     private static T ModeView<T>(AppSession s) where T : View =>
         HeadlessHost.RunOnUi(() => Assert.IsType<T>(s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content));
 
-    /// <summary>The page shown at a route gets Loaded as the platform raises it.</summary>
-    private static T ShowLoaded<T>(AppSession s) where T : VisualElement
-    {
-        var page = HeadlessHost.RunOnUi(() =>
-        {
-            var view = s.Get<T>();
-            SendLoaded.Invoke(view, null);
-            return view;
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
-        return page;
-    }
-
-    private static readonly MethodInfo SendLoaded =
-        typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null)!;
-
-    /// <summary>
-    /// A tap on the row of <paramref name="item"/> in the view's list bound to <paramref name="items"/>:
-    /// the row is built from the list's own template and its tap recognizer fires.
-    /// </summary>
-    private static void Tap(View view, object items, object item)
-    {
-        var list = view.GetVisualTreeDescendants().OfType<CollectionView>().Single(c => ReferenceEquals(c.ItemsSource, items));
-        var row = (View)list.ItemTemplate.CreateContent();
-        row.BindingContext = item;
-        var tap = ((IVisualTreeElement)row).GetVisualTreeDescendants().OfType<View>()
-            .SelectMany(v => v.GestureRecognizers).OfType<TapGestureRecognizer>().Single();
-        Run(tap.Command!, tap.CommandParameter);
-    }
-
     private static RadioButton Radio(View view, string content) =>
         view.GetVisualTreeDescendants().OfType<RadioButton>().First(r => Equals(r.Content, content));
-
-    private static async Task<string> SavePurchaseAsync(AppSession s, string supplier, params (string ItemId, decimal Qty, decimal Price)[] lines)
-    {
-        var purchase = await OpenModeAsync<PurchaseCheckoutState>(s, "POS Purchase Checkout");
-        string id = await Ui(s, () =>
-        {
-            purchase.SupplierRegNo = supplier;
-            Run(purchase.LookupSupplierCommand);
-            foreach (var (itemId, qty, price) in lines)
-            {
-                purchase.ProductSearchText = itemId;
-                Run(purchase.AddItemCommand);
-                var line = purchase.LineItems.Single(l => l.ItemId == itemId);
-                line.Qty = qty;
-                line.UnitPrice = price;
-            }
-
-            purchase.AmountPaidText = "0";
-            var purchaseId = purchase.PurchaseId;
-            Run(purchase.SaveCommand);
-            return purchaseId;
-        });
-        Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_POS_PURCHASE_TB WHERE PurchaseId = $id", id));
-        return id;
-    }
 
     /// <summary>Adds a misc transaction type through the Inventory page's Misc Transaction Type section.</summary>
     private static async Task<string> AddMiscTypeAsync(AppSession s, string type, string name)
@@ -480,27 +394,10 @@ public class PurchasesTests
         return types.SelectedItem!.MiscItemId;
     }
 
-    private static void AddProduct(AppSession s, string id, string name, double quantity)
-    {
-        var item = new StockItem { ItemId = id, ItemName = name, StockTypeId = "2", PurchasePrice = 80, SellingPrice = 120, TrackQuantity = true, Quantity = quantity };
-        Assert.True(s.Get<ProductsBLL>().SaveProduct(item, true, out var error), error);
-    }
-
-    private static void AddSupplier(AppSession s, string regNo, string name, double balance)
-    {
-        var supplier = new SupplierRecord(regNo, name, "Market Road", "0484222333", "", balance, "", "Kerala");
-        Assert.True(s.Get<SuppliersBLL>().SaveSupplier(supplier, true, out var error), error);
-    }
-
     /// <summary>Today in the shop's date format, as the app writes dates.</summary>
     private static string Today(AppSession s) =>
         DateTime.Today.ToString(s.Get<SettingsBLL>().Load(s.Get<IDatabaseService>().PosIniPath).DateFormat, System.Globalization.CultureInfo.InvariantCulture);
 
-    private static double ShopBalance(AppSession s) => Convert.ToDouble(s.Scalar("SELECT COALESCE(CurrentBalance, 0) FROM SM_SETTINGS_TB"));
-
     private static double SupplierBalance(AppSession s, string regNo) =>
         Convert.ToDouble(s.Scalar("SELECT Reserved1 FROM SM_POS_SUPPLIER_INFO_TB WHERE RegNo = $id", ("$id", regNo)), System.Globalization.CultureInfo.InvariantCulture);
-
-    private static double Number(AppSession s, string sql, string? id = null) =>
-        Convert.ToDouble(id == null ? s.Scalar(sql) : s.Scalar(sql, ("$id", id)));
 }

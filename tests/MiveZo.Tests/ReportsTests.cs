@@ -1,12 +1,10 @@
 using System.Globalization;
 using System.Text;
-using System.Windows.Input;
 using MiveZo.BLL.Customers;
 using MiveZo.BLL.Misc;
 using MiveZo.BLL.Products;
 using MiveZo.BLL.Purchases;
 using MiveZo.BLL.Services;
-using MiveZo.BLL.Settings;
 using MiveZo.BLL.Suppliers;
 using MiveZo.BLL.Transactions;
 using MiveZo.Controllers;
@@ -18,6 +16,7 @@ using MiveZo.Host;
 using MiveZo.Services;
 using MiveZo.Views;
 using Xunit;
+using static MiveZo.Tests.TestSteps;
 
 namespace MiveZo.Tests;
 
@@ -468,10 +467,7 @@ public class ReportsTests
         Assert.Equal("End date must be on or after start date.", customers.StatusMessage);
 
         // E-filing needs GST mode: a shop billing without tax gets no e-filing report.
-        var settingsBll = s.Get<SettingsBLL>();
-        string ini = s.Get<IDatabaseService>().PosIniPath;
-        Assert.True(settingsBll.Save(settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = BillTaxMode.General }, ini, out var error), error);
-        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
+        await UseTaxModeAsync(s, BillTaxMode.General);
         Assert.False(s.Get<AppState>().IsGstMode);
         var tax = await ShowReportAsync<TaxReportState>(s, "Tax");
         await Ui(s, () => tax.SelectedSubType = "E-filing Sales");
@@ -524,18 +520,14 @@ public class ReportsTests
     /// </summary>
     private static async Task<Shop> SeedShopAsync(AppSession s)
     {
-        var settingsBll = s.Get<SettingsBLL>();
-        string ini = s.Get<IDatabaseService>().PosIniPath;
-        var settings = settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = BillTaxMode.Gst, State = "Kerala" };
-        Assert.True(settingsBll.Save(settings, ini, out var error), error);
-        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
+        await UseGstShopAsync(s, "Kerala");
 
         var products = s.Get<ProductsBLL>();
         Assert.True(products.SaveProduct(new StockItem
         {
             ItemId = "P1", ItemName = "Tea Pack", StockTypeId = "2", PurchasePrice = 80, SellingPrice = 118,
             TrackQuantity = true, Quantity = 10, ReorderLevel = 2
-        }, true, out error), error);
+        }, true, out var error), error);
         Assert.True(products.SaveProduct(new StockItem
         {
             ItemId = "P2", ItemName = "Sugar", StockTypeId = "2", PurchasePrice = 40, SellingPrice = 50,
@@ -552,18 +544,10 @@ public class ReportsTests
         await Ui(s, () => s.Get<AppState>().NotifyCustomersChanged());
 
         // The sale, as the POS checkout saves it.
-        await Ui(s, () =>
-        {
-            s.Get<BillingPage>().OnPageShown();
-            s.Get<BillingPageState>().SelectedMode = "POS Sales Checkout";
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
-        var pos = s.Get<PosSalesCheckoutState>();
-        await Ui(s, () => pos.CustomerSearchText = "Meera");
-        Assert.True(HeadlessHost.WaitUntil(() => pos.ShowCustomerMatches && pos.Customers.Any(c => c.Id == "C1")));
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await SelectCustomerAsync(s, pos, "Meera", "C1");
         string salesId = await Ui(s, () =>
         {
-            Run(pos.SelectCustomerCommand, pos.Customers.First(c => c.Id == "C1"));
             pos.BarcodeOrSearchText = "P1";
             Run(pos.AddItemCommand);
             pos.InvoiceItems[0].Qty = 2;
@@ -579,11 +563,9 @@ public class ReportsTests
         await Ui(s, () => s.Get<BillingPageState>().SelectedMode = "Issue Quotation");
         Assert.True(HeadlessHost.WaitForIdle());
         var issue = s.Get<IssueQuotationState>();
-        await Ui(s, () => issue.CustomerSearchText = "Meera");
-        Assert.True(HeadlessHost.WaitUntil(() => issue.ShowCustomerMatches && issue.Customers.Any(c => c.Id == "C1")));
+        await SelectCustomerAsync(s, issue, "Meera", "C1");
         string quotationId = await Ui(s, () =>
         {
-            Run(issue.SelectCustomerCommand, issue.Customers.First(c => c.Id == "C1"));
             issue.BarcodeOrSearchText = "P1";
             Run(issue.AddItemCommand);
             var id = issue.InvoiceNo;
@@ -680,22 +662,4 @@ public class ReportsTests
             .Prepend(document.ReportTitle + " " + document.Subtitle));
 
     private static string Money(double amount) => "Rs. " + amount.ToString("N2", CultureInfo.InvariantCulture);
-
-    private static void Run(ICommand command, object? parameter = null)
-    {
-        Assert.True(command.CanExecute(parameter), "command can not run");
-        command.Execute(parameter);
-    }
-
-    private static Task Ui(AppSession s, Action action) =>
-        s.RunOnUiAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        });
-
-    private static Task<T> Ui<T>(AppSession s, Func<T> func) => s.RunOnUiAsync(() => Task.FromResult(func()));
-
-    private static double Number(AppSession s, string sql, string? id = null) =>
-        Convert.ToDouble(id == null ? s.Scalar(sql) : s.Scalar(sql, ("$id", id)));
 }

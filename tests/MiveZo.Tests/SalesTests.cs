@@ -1,16 +1,13 @@
 using System.Data;
 using System.Text;
-using System.Windows.Input;
-using MiveZo.BLL.Customers;
 using MiveZo.BLL.Products;
 using MiveZo.BLL.Settings;
 using MiveZo.Controllers;
 using MiveZo.DS;
-using MiveZo.DS.Entities;
 using MiveZo.Host;
 using MiveZo.Services;
-using MiveZo.Views;
 using Xunit;
+using static MiveZo.Tests.TestSteps;
 
 namespace MiveZo.Tests;
 
@@ -350,33 +347,6 @@ public class SalesTests
 
     // ----- helpers -----
 
-    private static void Run(ICommand command, object? parameter = null)
-    {
-        Assert.True(command.CanExecute(parameter), "command can not run");
-        command.Execute(parameter);
-    }
-
-    private static Task Ui(AppSession s, Action action) =>
-        s.RunOnUiAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        });
-
-    private static Task<T> Ui<T>(AppSession s, Func<T> func) => s.RunOnUiAsync(() => Task.FromResult(func()));
-
-    /// <summary>Shows the Billing page (as MainPage does for the route) and picks the mode in its picker.</summary>
-    private static async Task<T> OpenModeAsync<T>(AppSession s, string mode) where T : notnull
-    {
-        await Ui(s, () =>
-        {
-            s.Get<BillingPage>().OnPageShown();
-            s.Get<BillingPageState>().SelectedMode = mode;
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
-        return s.Get<T>();
-    }
-
     private static async Task<string> SaveBillAsync(AppSession s, PosSalesCheckoutState pos, string itemId, decimal qty)
     {
         string id = await Ui(s, () =>
@@ -391,42 +361,6 @@ public class SalesTests
         Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", id));
         return id;
     }
-
-    private static async Task SelectCustomerAsync(AppSession s, BillingCheckoutStateBase state, string name, string customerId)
-    {
-        await Ui(s, () => state.CustomerSearchText = name);
-        Assert.True(HeadlessHost.WaitUntil(() => state.ShowCustomerMatches && state.Customers.Any(c => c.Id == customerId)));
-        await Ui(s, () => Run(state.SelectCustomerCommand, state.Customers.First(c => c.Id == customerId)));
-    }
-
-    private static void AddProduct(AppSession s, string id, string name, double price, double quantity)
-    {
-        var item = new StockItem { ItemId = id, ItemName = name, StockTypeId = "2", SellingPrice = price, TrackQuantity = true, Quantity = quantity };
-        Assert.True(s.Get<ProductsBLL>().SaveProduct(item, true, out var error), error);
-    }
-
-    private static async Task AddCustomerAsync(AppSession s, string id, string firstName, string? state, double openingBalance = 0)
-    {
-        var customers = s.Get<CustomersBLL>();
-        Assert.True(customers.SaveCustomer(new CustomerRecord { CustomerId = id, FirstName = firstName, Balance = openingBalance }, true, out var error), error);
-        if (state != null)
-            Assert.True(customers.SaveCustomerPosInfo(new CustomerPosInfo { CustomerId = id, CustomerState = state }, out error), error);
-        await Ui(s, () => s.Get<AppState>().NotifyCustomersChanged());
-    }
-
-    private static async Task UseGstShopAsync(AppSession s, string shopState)
-    {
-        var settingsBll = s.Get<SettingsBLL>();
-        string ini = s.Get<IDatabaseService>().PosIniPath;
-        var settings = settingsBll.Load(ini) with { ShopName = "Corner Store", BillTaxMode = BillTaxMode.Gst, State = shopState };
-        Assert.True(settingsBll.Save(settings, ini, out var error), error);
-        await Ui(s, () => s.Get<AppState>().ApplyAppSettings(settingsBll.Load(ini)));
-    }
-
-    private static double ShopBalance(AppSession s) => Convert.ToDouble(s.Scalar("SELECT COALESCE(CurrentBalance, 0) FROM SM_SETTINGS_TB"));
-
-    private static double Number(AppSession s, string sql, string? id = null) =>
-        Convert.ToDouble(id == null ? s.Scalar(sql) : s.Scalar(sql, ("$id", id)));
 
     private static string[] TaxCategories(AppSession s, string salesId) =>
         s.Query("SELECT TaxCategoryId FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id ORDER BY TaxCategoryId", ("$id", salesId))

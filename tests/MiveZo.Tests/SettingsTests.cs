@@ -1,10 +1,7 @@
-using System.Windows.Input;
-using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using MiveZo.BLL.Customers;
 using MiveZo.BLL.Products;
 using MiveZo.BLL.Services;
-using MiveZo.BLL.Suppliers;
 using MiveZo.Controllers;
 using MiveZo.DS;
 using MiveZo.DS.Entities;
@@ -12,6 +9,7 @@ using MiveZo.Host;
 using MiveZo.Services;
 using MiveZo.Views;
 using Xunit;
+using static MiveZo.Tests.TestSteps;
 
 namespace MiveZo.Tests;
 
@@ -196,7 +194,7 @@ public class SettingsTests
     public async Task DeleteOldData_AfterASafetyBackup_RemovesSalesUpToTheDate()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Soap", 100);
+        AddProduct(s, "P1", "Soap", 100, 50);
         string sale = await SaveSaleAsync(s, "P1");
         var settings = await OpenSettingsAsync(s);
 
@@ -221,8 +219,9 @@ public class SettingsTests
     public async Task DeletePurchaseData_RemovesPurchasesUpToTheDate()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Rice Bag", 100);
-        await SavePurchaseAsync(s, "P1");
+        AddProduct(s, "P1", "Rice Bag", 100, 50);
+        AddSupplier(s, "S1", "Agro Traders", 0);
+        await SavePurchaseAsync(s, "S1", ("P1", 2, 60));
         var settings = await OpenSettingsAsync(s);
 
         await Ui(s, () =>
@@ -243,7 +242,7 @@ public class SettingsTests
     public async Task AdvancedDelete_InvoicePickedFromTheListIsDeletedAndLogged()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Soap", 100);
+        AddProduct(s, "P1", "Soap", 100, 50);
         string first = await SaveSaleAsync(s, "P1");
         string second = await SaveSaleAsync(s, "P1");
         var page = await s.RunOnUiAsync(() => Task.FromResult(s.Get<SettingsPage>()));
@@ -311,7 +310,7 @@ public class SettingsTests
     public async Task DeleteOldData_NothingTickedOrCancelledDeletesNothing_NoDeletesWithoutABackup()
     {
         using var s = await AppSession.StartAsync();
-        AddProduct(s, "P1", "Soap", 100);
+        AddProduct(s, "P1", "Soap", 100, 50);
         await SaveSaleAsync(s, "P1");
         var settings = await OpenSettingsAsync(s);
         await Ui(s, () =>
@@ -401,9 +400,12 @@ public class SettingsTests
     }
 
     /// <summary>A sale of one unit of the product, made at the Billing page's POS checkout.</summary>
-    internal static async Task<string> SaveSaleAsync(AppSession s, string itemId)
+    internal static async Task<string> SaveSaleAsync(AppSession s, string itemId) =>
+        await SaveSaleAsync(s, await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout"), itemId);
+
+    /// <summary>A sale of one unit of the product at the POS checkout already shown.</summary>
+    internal static async Task<string> SaveSaleAsync(AppSession s, PosSalesCheckoutState pos, string itemId)
     {
-        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
         string id = await s.RunOnUiAsync(() =>
         {
             pos.BarcodeOrSearchText = itemId;
@@ -416,60 +418,6 @@ public class SettingsTests
         return id;
     }
 
-    /// <summary>A purchase of two units of the product, made at the Billing page's purchase checkout.</summary>
-    private static async Task SavePurchaseAsync(AppSession s, string itemId)
-    {
-        var supplier = new SupplierRecord("S1", "Agro Traders", "Market Road", "0484222333", "", 0, "", "Kerala");
-        Assert.True(s.Get<SuppliersBLL>().SaveSupplier(supplier, true, out var error), error);
-        var purchase = await OpenModeAsync<PurchaseCheckoutState>(s, "POS Purchase Checkout");
-        string id = await s.RunOnUiAsync(() =>
-        {
-            purchase.SupplierRegNo = "S1";
-            Run(purchase.LookupSupplierCommand);
-            purchase.ProductSearchText = itemId;
-            Run(purchase.AddItemCommand);
-            purchase.LineItems[0].Qty = 2;
-            purchase.LineItems[0].UnitPrice = 60;
-            purchase.AmountPaidText = "0";
-            var purchaseId = purchase.PurchaseId;
-            Run(purchase.SaveCommand);
-            return Task.FromResult(purchaseId);
-        });
-        Assert.Equal(1L, s.Scalar("SELECT COUNT(*) FROM SM_POS_PURCHASE_TB WHERE PurchaseId = $id", ("$id", id)));
-    }
-
-    internal static void AddProduct(AppSession s, string id, string name, double price)
-    {
-        var item = new StockItem { ItemId = id, ItemName = name, StockTypeId = "2", SellingPrice = price, TrackQuantity = true, Quantity = 50 };
-        Assert.True(s.Get<ProductsBLL>().SaveProduct(item, true, out var error), error);
-    }
-
-    /// <summary>Shows the Billing page (as MainPage does for the route) and picks the mode in its picker.</summary>
-    internal static async Task<T> OpenModeAsync<T>(AppSession s, string mode) where T : notnull
-    {
-        await Ui(s, () =>
-        {
-            s.Get<BillingPage>().OnPageShown();
-            s.Get<BillingPageState>().SelectedMode = mode;
-        });
-        Assert.True(HeadlessHost.WaitForIdle());
-        return s.Get<T>();
-    }
-
-    /// <summary>
-    /// A tap on the row of <paramref name="item"/> in the view's list bound to <paramref name="items"/>:
-    /// the row is built from the list's own template and its tap recognizer fires.
-    /// </summary>
-    private static void Tap(View view, object items, object item)
-    {
-        var list = view.GetVisualTreeDescendants().OfType<CollectionView>().Single(c => ReferenceEquals(c.ItemsSource, items));
-        var row = (View)list.ItemTemplate.CreateContent();
-        row.BindingContext = item;
-        var tap = ((IVisualTreeElement)row).GetVisualTreeDescendants().OfType<View>()
-            .SelectMany(v => v.GestureRecognizers).OfType<TapGestureRecognizer>().Single();
-        Run(tap.Command, tap.CommandParameter);
-    }
-
     internal static object? ScalarIn(string databaseFile, string sql)
     {
         using var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + databaseFile + ";Pooling=False;Mode=ReadOnly");
@@ -478,19 +426,6 @@ public class SettingsTests
         command.CommandText = sql;
         return command.ExecuteScalar();
     }
-
-    internal static void Run(ICommand command, object? parameter = null)
-    {
-        Assert.True(command.CanExecute(parameter), "command can not run");
-        command.Execute(parameter);
-    }
-
-    internal static Task Ui(AppSession s, Action action) =>
-        s.RunOnUiAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        });
 
     internal static void WaitFor(Func<bool> condition) =>
         Assert.True(HeadlessHost.WaitUntil(condition), "timed out waiting");
@@ -512,16 +447,16 @@ public class GstrAndUploadTests
         using var s = await AppSession.StartAsync();
         await UseGstShopAsync(s);
         AddGstProduct(s, "G1", "Table Fan", 118);
-        await AddCustomerAsync(s, "B1", "Biz Traders", BuyerGstin);
-        var pos = await SettingsTests.OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await AddCustomerAsync(s, "B1", "Biz Traders", "Kerala", gstin: BuyerGstin);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
         await Ui(s, () => pos.CustomerSearchText = "Biz");
         SettingsTests.WaitFor(() => pos.Customers.Any(c => c.Id == "B1"));
         await Ui(s, () => Run(pos.SelectCustomerCommand, pos.Customers.First(c => c.Id == "B1")));
-        string b2b = await SaveSaleAsync(s, pos);
+        string b2b = await SettingsTests.SaveSaleAsync(s, pos, "G1");
         await Ui(s, () => Run(pos.ClearCustomerCommand));
-        await SaveSaleAsync(s, pos);
+        await SettingsTests.SaveSaleAsync(s, pos, "G1");
 
-        var wizard = await SettingsTests.OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
+        var wizard = await OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
         string output = Path.Combine(s.DataDirectory, "gstr-out");
         await Ui(s, () =>
         {
@@ -558,9 +493,9 @@ public class GstrAndUploadTests
     {
         using var server = StartServer();
         using var s = await AppSession.StartAsync();
-        SettingsTests.AddProduct(s, "P1", "Soap", 100);
+        AddProduct(s, "P1", "Soap", 100, 50);
         await SettingsTests.SaveSaleAsync(s, "P1");
-        var upload = await SettingsTests.OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
+        var upload = await OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
 
         await VerifyAsync(s, upload, "shop1", "secret1");
         Assert.Equal(new[] { UploadDailySummaryState.SelectLocationPlaceholder, "Main Shop", "Branch" }, upload.Locations);
@@ -579,7 +514,7 @@ public class GstrAndUploadTests
     {
         using var server = StartServer();
         using var s = await AppSession.StartAsync();
-        var upload = await SettingsTests.OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
+        var upload = await OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
 
         await Ui(s, () =>
         {
@@ -647,9 +582,9 @@ public class GstrAndUploadTests
         Assert.True(s.Get<ServicesBLL>().SaveService(new ServiceItem { ServiceTypeId = "S1", ServiceType = "Catering", Rate = 1000, TaxPercentage = 18 }, true, out var error), error);
         var serviceTax = s.Get<ServiceTaxBLL>();
         Assert.True(serviceTax.SaveGstTaxSettings("S1", 1000, "996334", 9, 9, 18, serviceTax.LoadTaxCategories(BillTaxMode.Gst, out _), out error), error);
-        await AddCustomerAsync(s, "C1", "Meera", "");
+        await AddCustomerAsync(s, "C1", "Meera", "Kerala");
         await Ui(s, () => s.Get<AppState>().NotifyInventoryChanged());
-        var transaction = await SettingsTests.OpenModeAsync<TransactionMasterState>(s, "POS Service Transaction | Checkout");
+        var transaction = await OpenModeAsync<TransactionMasterState>(s, "POS Service Transaction | Checkout");
         var view = HeadlessHost.RunOnUi(() => (View)s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content);
         await Ui(s, () => view.FindByName<Entry>("EntCustomerSearch").Text = "Meera");
         SettingsTests.WaitFor(() => transaction.CustomerResults.Any(c => c.CustomerId == "C1"));
@@ -662,7 +597,7 @@ public class GstrAndUploadTests
         });
         SettingsTests.WaitFor(() => !transaction.IsBusy && transaction.StatusMessage.EndsWith("saved."));
 
-        var wizard = await SettingsTests.OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
+        var wizard = await OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
         await Ui(s, () =>
         {
             wizard.SelectedPeriod = "E-Filing month";
@@ -697,7 +632,7 @@ public class GstrAndUploadTests
     {
         using var server = StartServer();
         using var s = await AppSession.StartAsync();
-        var upload = await SettingsTests.OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
+        var upload = await OpenModeAsync<UploadDailySummaryState>(s, "Upload Summary Reports to Server");
         await VerifyAsync(s, upload, "shop1", "secret1");
 
         await Ui(s, () => Run(upload.UploadCommand));
@@ -761,20 +696,6 @@ public class GstrAndUploadTests
         page.FindByName<ContentView>("ModeHost").Content.GetVisualTreeDescendants().OfType<Picker>()
             .Single(p => p.ItemsSource is IEnumerable<string> items && items.Contains(UploadDailySummaryState.SelectLocationPlaceholder));
 
-    private static async Task<string> SaveSaleAsync(AppSession s, PosSalesCheckoutState pos)
-    {
-        string id = await s.RunOnUiAsync(() =>
-        {
-            pos.BarcodeOrSearchText = "G1";
-            Run(pos.AddItemCommand);
-            var salesId = pos.InvoiceNo;
-            Run(pos.SaveCommand);
-            return Task.FromResult(salesId);
-        });
-        Assert.Equal(1L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", ("$id", id)));
-        return id;
-    }
-
     private static async Task UseGstShopAsync(AppSession s)
     {
         var settings = await SettingsTests.OpenSettingsAsync(s);
@@ -790,21 +711,9 @@ public class GstrAndUploadTests
 
     private static void AddGstProduct(AppSession s, string id, string name, double price)
     {
-        SettingsTests.AddProduct(s, id, name, price);
+        AddProduct(s, id, name, price, 50);
         var tax = s.Get<PosTaxBLL>();
         Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", 9, 9, 18, 0, 0,
             tax.LoadTaxCategories(BillTaxMode.Gst, out _), false, out var error), error);
     }
-
-    private static async Task AddCustomerAsync(AppSession s, string id, string firstName, string gstin)
-    {
-        var customers = s.Get<CustomersBLL>();
-        Assert.True(customers.SaveCustomer(new CustomerRecord { CustomerId = id, FirstName = firstName }, true, out var error), error);
-        Assert.True(customers.SaveCustomerPosInfo(new CustomerPosInfo { CustomerId = id, CustomerState = "Kerala", Gstin = gstin }, out error), error);
-        await Ui(s, () => s.Get<AppState>().NotifyCustomersChanged());
-    }
-
-    private static void Run(ICommand command, object? parameter = null) => SettingsTests.Run(command, parameter);
-
-    private static Task Ui(AppSession s, Action action) => SettingsTests.Ui(s, action);
 }
