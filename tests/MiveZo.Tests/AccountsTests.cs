@@ -3,6 +3,7 @@ using System.Text;
 using MiveZo.BLL.Services;
 using MiveZo.Controllers;
 using MiveZo.Controls.Billing;
+using MiveZo.Controls.Inventory;
 using MiveZo.DS;
 using MiveZo.DS.Entities;
 using MiveZo.Host;
@@ -206,7 +207,7 @@ public class AccountsTests
     {
         using var s = await AppSession.StartAsync();
         await UseGstShopAsync(s, "Kerala");
-        var state = await OpenServiceMasterAsync(s);
+        var (state, view) = await OpenServiceMasterAsync(s);
 
         string id = await Ui(s, () =>
         {
@@ -228,7 +229,7 @@ public class AccountsTests
 
         await Ui(s, () =>
         {
-            Run(state.SelectServiceCommand, state.FilteredServices.Single());
+            Tap(view, state.FilteredServices, state.FilteredServices.Single());
             Assert.Equal(18d, double.Parse(state.GstRateText, System.Globalization.CultureInfo.InvariantCulture));
             state.RateText = "1200";
             state.GstRateText = "5";
@@ -254,7 +255,7 @@ public class AccountsTests
     {
         using var s = await AppSession.StartAsync();
         await UseTaxModeAsync(s, BillTaxMode.Vat);
-        var state = await OpenServiceMasterAsync(s);
+        var (state, _) = await OpenServiceMasterAsync(s);
         string vatId = await AddServiceAsync(s, state, "Cleaning", "200", st => st.VatRateText = "5");
         Assert.Equal(new[] { "1 5 " }, ServiceTaxRows(s, vatId));
 
@@ -291,21 +292,19 @@ public class AccountsTests
         where TState : notnull where TView : View
     {
         var state = await OpenModeAsync<TState>(s, mode);
-        var view = await Ui(s, () => (TView)s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content);
-        return (state, view);
+        return (state, ModeView<TView>(s));
     }
 
-    /// <summary>Shows the Service Master on the Inventory page and loads it as the page does.</summary>
-    private static async Task<ServiceMasterState> OpenServiceMasterAsync(AppSession s)
+    /// <summary>Shows the Inventory page (Loaded as the platform raises it) and picks its Service Master section.</summary>
+    private static async Task<(ServiceMasterState, ServiceMasterView)> OpenServiceMasterAsync(AppSession s)
     {
         var state = s.Get<ServiceMasterState>();
-        await s.RunOnUiAsync(() =>
-        {
-            s.Get<InventoryPageState>().SelectedType = "Service Master";
-            return state.LoadFromDatabaseAsync();
-        });
+        var page = ShowLoaded<InventoryPage>(s);
+        await Ui(s, () => s.Get<InventoryPageState>().SelectedType = "Service Master");
         Assert.True(HeadlessHost.WaitForIdle());
-        return state;
+        Assert.True(HeadlessHost.WaitUntil(() => !state.IsBusy));
+        var view = await Ui(s, () => Assert.IsType<ServiceMasterView>(page.FindByName<ContentView>("TypeHost").Content));
+        return (state, view);
     }
 
     private static async Task<string> AddServiceAsync(AppSession s, ServiceMasterState state, string name, string rate, Action<ServiceMasterState> tax)

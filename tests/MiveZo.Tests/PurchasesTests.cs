@@ -4,6 +4,7 @@ using MiveZo.BLL.Misc;
 using MiveZo.BLL.Settings;
 using MiveZo.Controllers;
 using MiveZo.Controls.Billing;
+using MiveZo.Controls.Inventory;
 using MiveZo.DS.Entities;
 using MiveZo.Host;
 using MiveZo.Services;
@@ -208,10 +209,11 @@ public class PurchasesTests
         var types = s.Get<MiscTransactionTypeState>();
         string rent = await AddMiscTypeAsync(s, "Expense", "Rent");
         string tea = await AddMiscTypeAsync(s, "Expense", "Tea");
+        var view = await OpenMiscTypesAsync(s);
 
         await Ui(s, () =>
         {
-            types.SelectedItem = types.Items.Single(i => i.MiscItemId == rent);
+            Tap(view, types.Items, types.Items.Single(i => i.MiscItemId == rent));
             Run(types.EditCommand);
             types.Name = "Shop Rent";
             Run(types.SaveCommand);
@@ -371,21 +373,27 @@ public class PurchasesTests
 
     // ----- helpers -----
 
-    /// <summary>The view the Billing page shows for the selected mode.</summary>
-    private static T ModeView<T>(AppSession s) where T : View =>
-        HeadlessHost.RunOnUi(() => Assert.IsType<T>(s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content));
-
     private static RadioButton Radio(View view, string content) =>
         view.GetVisualTreeDescendants().OfType<RadioButton>().First(r => Equals(r.Content, content));
+
+    /// <summary>Shows the Inventory page (Loaded as the platform raises it) and picks its Misc Transaction Type section.</summary>
+    private static async Task<MiscTransactionTypeView> OpenMiscTypesAsync(AppSession s)
+    {
+        var page = ShowLoaded<InventoryPage>(s);
+        await Ui(s, () => s.Get<InventoryPageState>().SelectedType = "Misc Transaction Type");
+        Assert.True(HeadlessHost.WaitForIdle());
+        Assert.True(HeadlessHost.WaitUntil(() => !s.Get<MiscTransactionTypeState>().IsBusy));
+        return await Ui(s, () => Assert.IsType<MiscTransactionTypeView>(page.FindByName<ContentView>("TypeHost").Content));
+    }
 
     /// <summary>Adds a misc transaction type through the Inventory page's Misc Transaction Type section.</summary>
     private static async Task<string> AddMiscTypeAsync(AppSession s, string type, string name)
     {
         var types = s.Get<MiscTransactionTypeState>();
-        await s.RunOnUiAsync(() => types.LoadFromDatabaseAsync());
+        var view = await OpenMiscTypesAsync(s);
         await Ui(s, () =>
         {
-            if (type == "Income") types.IsIncomeType = true; else types.IsExpenseType = true;
+            Radio(view, type).IsChecked = true;
             Run(types.NewCommand);
             types.Name = name;
             Run(types.SaveCommand);

@@ -3,6 +3,7 @@ using System.Text;
 using MiveZo.BLL.Products;
 using MiveZo.BLL.Settings;
 using MiveZo.Controllers;
+using MiveZo.Controls.Billing;
 using MiveZo.DS;
 using MiveZo.Host;
 using MiveZo.Services;
@@ -203,10 +204,11 @@ public class SalesTests
         double shopBefore = ShopBalance(s);
 
         var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+        var view = ModeView<CancelSalesView>(s);
         string status = await Ui(s, () =>
         {
             Run(cancel.OpenFindInvoiceCommand);
-            Run(cancel.SelectFindInvoiceCommand, cancel.FindInvoiceResults.Single(r => r.SalesId == id));
+            Tap(view, cancel.FindInvoiceResults, cancel.FindInvoiceResults.Single(r => r.SalesId == id));
             cancel.QtyReturnedText = "2";
             cancel.QtyUpdatedText = "2";
             cancel.CancelReason = "Damaged";
@@ -316,9 +318,11 @@ public class SalesTests
         string id = await SaveBillAsync(s, pos, "P1", 2);
         var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
 
+        // The bill number typed in the view's box is looked up once typing pauses.
+        await Ui(s, () => ModeView<CancelSalesView>(s).FindByName<Entry>("EntInvoiceNo").Text = id);
+        Assert.True(HeadlessHost.WaitUntil(() => cancel.BillLines.Count == 1), cancel.StatusMessage);
         string tooMany = await Ui(s, () =>
         {
-            cancel.LoadInvoiceFromSearch(id);
             cancel.QtyReturnedText = "3";
             Run(cancel.RollBackCommand);
             return cancel.StatusMessage;

@@ -48,6 +48,10 @@ internal static class TestSteps
         return s.Get<T>();
     }
 
+    /// <summary>The view the Billing page shows for the selected mode.</summary>
+    internal static T ModeView<T>(AppSession s) where T : View =>
+        HeadlessHost.RunOnUi(() => Assert.IsType<T>(s.Get<BillingPage>().FindByName<ContentView>("ModeHost").Content));
+
     /// <summary>Types in the checkout's customer search and picks the customer among the matches.</summary>
     internal static async Task SelectCustomerAsync(AppSession s, BillingCheckoutStateBase state, string name, string customerId)
     {
