@@ -13,6 +13,8 @@
 --    SM_CUSTOMER_ACCOUNT_TB, SM_POS_SUPPLIER_ACCOUNT_TB), with the same column definitions as
 --    the code, because reports query them before the creating code has run;
 --  * only the seed rows the code reads and has no way (or no timely way) to insert.
+--    States, stock types and GST tax categories are seeded by the start's reference pass
+--    (DatabaseSchemaEnsure), the default GST slabs by PosTaxBLL on first read.
 --
 -- Types: money, quantities and rates are REAL (aggregates such as SUM/COALESCE take the type of
 -- the first row when read into a DataTable, so an INTEGER column would truncate later
@@ -65,8 +67,9 @@ CREATE TABLE SM_POS_GENERAL_SETTINGS_TB (
   Reserved1 TEXT
 );
 
--- One row. Reserved2 = <CPOSPrintSettings> XML (written by SettingsBLL.Save),
--- Reserved3 = <GstRateSlab> XML (GST slab master, PosTaxBLL).
+-- One row, inserted by SettingsBLL.Save or PosTaxBLL when missing. Reserved2 = <CPOSPrintSettings>
+-- XML (written by SettingsBLL.Save), Reserved3 = <GstRateSlab> XML (GST slab master, PosTaxBLL
+-- writes the default slabs on first read).
 CREATE TABLE SM_POS_DEFAULT_SETTINGS_TB (
   Reserved2 TEXT,
   Reserved3 TEXT
@@ -554,15 +557,6 @@ VALUES ('', '', '', '', '', '', 0.0, 'Rs.', 'dd/MM/yyyy', 'Cash');
 INSERT INTO SM_DEFAULT_SETTINGS_TB (ByPassLogin, ReceiptFooterText, TopListingNumber)
 VALUES (1, 'Have a nice day', 15);
 
--- The default GST slab master, exactly as GstRateSlabXml.GenerateDefaultXml() writes it
--- (lines end in CR LF); no print settings yet (Reserved2 NULL).
-INSERT INTO SM_POS_DEFAULT_SETTINGS_TB (Reserved2, Reserved3)
-VALUES (NULL,
-  '<GstRateSlab>' || char(13, 10) ||
-  '<GstSlabName>Slab1,Slab2,Slab3,Slab4,Slab5,Slab6,Slab7,</GstSlabName>' || char(13, 10) ||
-  '<GstSlabRate>0.00,0.25,3.00,5.00,12.00,18.00,28.00,</GstSlabRate>' || char(13, 10) ||
-  '</GstRateSlab>');
-
 -- The row DatabaseSchemaEnsure updates; no schema version recorded yet.
 INSERT INTO SM_POS_VERSION_INFO_TB (Reserved1) VALUES ('');
 
@@ -573,39 +567,3 @@ VALUES ('Admin', 'Admin', 'admin', NULL);
 
 -- Default customer category (every customer save assigns it).
 INSERT INTO SM_CATEGORY_TB (CategoryId, CategoryName, IsDefault) VALUES ('1', 'General', 1);
-
--- The GST categories GstTaxCategoryEnsure would add (same ids, names, descriptions, tag).
-INSERT INTO SM_POS_TAX_CATEGORY_TB (TaxCategoryId, TaxCategoryName, Description, Reserved1)
-VALUES ('1', 'SGST', 'State GST', 'GST');
-INSERT INTO SM_POS_TAX_CATEGORY_TB (TaxCategoryId, TaxCategoryName, Description, Reserved1)
-VALUES ('2', 'CGST', 'Central GST', 'GST');
-INSERT INTO SM_POS_TAX_CATEGORY_TB (TaxCategoryId, TaxCategoryName, Description, Reserved1)
-VALUES ('3', 'IGST', 'Integrated GST', 'GST');
-
--- The stock types DatabaseSchemaEnsure seeds into an empty table.
-INSERT INTO SM_STOCK_TYPE_TB (StockTypeId, StockType, Description) VALUES ('1', 'Rice', 'Rice');
-INSERT INTO SM_STOCK_TYPE_TB (StockTypeId, StockType, Description) VALUES ('2', 'Grocery', 'General grocery');
-INSERT INTO SM_STOCK_TYPE_TB (StockTypeId, StockType, Description) VALUES ('3', 'Electronics', 'Electronics');
-
--- The states DatabaseSchemaEnsure seeds into an empty table: GST rows (letter ids, state code in
--- Reserved2), then the legacy VAT rows (numeric ids, no code).
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('KL', 'Kerala', 'GST', '32');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('MH', 'Maharashtra', 'GST', '27');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('KA', 'Karnataka', 'GST', '29');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('TN', 'Tamil Nadu', 'GST', '33');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('DL', 'Delhi', 'GST', '07');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('GJ', 'Gujarat', 'GST', '24');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('AP', 'Andhra Pradesh', 'GST', '28');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('TG', 'Telangana', 'GST', '36');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('UP', 'Uttar Pradesh', 'GST', '09');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1, Reserved2) VALUES ('WB', 'West Bengal', 'GST', '19');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('19', 'Kerala', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('22', 'Maharashtra', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('18', 'Karnataka', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('32', 'Tamil Nadu', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('11', 'Delhi', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('13', 'Gujarat', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('2', 'Andhra Pradesh', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('33', 'Telangana', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('35', 'Uttar Pradesh', 'VAT');
-INSERT INTO SM_POS_STATE_INFO_TB (StateId, StateName, Reserved1) VALUES ('37', 'West Bengal', 'VAT');
