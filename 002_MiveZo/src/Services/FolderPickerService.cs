@@ -95,6 +95,12 @@ public sealed partial class FolderPickerService : IFolderPickerService
         }
 
         [ComImport]
+        [Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        private class FileOpenDialog
+        {
+        }
+
+        [ComImport]
         [Guid("42F85136-DB7E-439C-85F1-E4075D135FC8")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IFileDialog
