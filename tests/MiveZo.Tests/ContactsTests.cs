@@ -320,7 +320,7 @@ public sealed class ContactsTests
     }
 
     [Fact]
-    public async Task StatePicker_ReloadWhileEditingACustomer_KeepsItsStateAndSaves()
+    public async Task StatePicker_ReloadWhileEditingACustomerOrSupplier_KeepsItsStateAndSaves()
     {
         using var app = await AppSession.StartAsync();
         var page = ShowLoaded<ContactsPage>(app);
@@ -342,6 +342,23 @@ public sealed class ContactsTests
 
         Assert.False(customers.IsEditing, customers.StatusMessage);
         Assert.Contains(chosen, (string)app.Scalar("SELECT Reserved2 FROM SM_POS_CUSTOMER_TB WHERE CustomerId = $id", ("$id", id))!);
+
+        // The same for a supplier, with the suppliers view shown.
+        var suppliers = app.Get<SuppliersState>();
+        HeadlessHost.RunOnUi(() => app.Get<ContactsPageState>().SelectedType = "Suppliers");
+        Assert.True(HeadlessHost.WaitUntil(() => suppliers.StateOptions.Count > 1));
+        string regNo = AddSupplier(suppliers, "Hill Traders");
+        HeadlessHost.RunOnUi(() =>
+        {
+            suppliers.SelectSupplierCommand.Execute(suppliers.Suppliers.Single());
+            suppliers.EditCommand.Execute(null);
+            suppliers.SelectedState = chosen;
+        });
+        await app.RunOnUiAsync(() => suppliers.LoadFromDatabaseAsync());
+        HeadlessHost.RunOnUi(() => suppliers.SaveCommand.Execute(null));
+
+        Assert.True(HeadlessHost.WaitUntil(() => !suppliers.IsEditing), suppliers.StatusMessage);
+        Assert.Equal(chosen, app.Scalar("SELECT State FROM SM_POS_SUPPLIER_ADDITIONAL_INFO_TB WHERE SupplierId = $r", ("$r", regNo)));
         GC.KeepAlive(page);
     }
 
