@@ -16,7 +16,7 @@ namespace MiveZo.CloudService;
 /// <summary>
 /// The replacement server. Start it with <see cref="Start"/>, point the client at
 /// <see cref="BaseUrl"/> (environment variable MIVEZO_CLOUD_URL) and read what it kept from
-/// <see cref="Uploads"/> or, from another process, with <see cref="ReadUploads"/>.
+/// <see cref="Uploads"/> or from uploads.jsonl.
 /// </summary>
 public sealed class CloudServiceServer : IDisposable
 {
@@ -41,14 +41,10 @@ public sealed class CloudServiceServer : IDisposable
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
-    private const int MaxLineBytes = 16 * 1024;
-    private const int MaxBodyBytes = 8 * 1024 * 1024;
-
-    private readonly TcpListener listener;
+    private readonly HttpListener listener = new();
     private readonly IReadOnlyList<CloudAccount> accounts;
     private readonly List<CloudUpload> uploads = new();
     private readonly object gate = new();
-    private readonly CancellationTokenSource stopping = new();
     private Task acceptLoop = Task.CompletedTask;
     private int stopped;
 
@@ -57,11 +53,11 @@ public sealed class CloudServiceServer : IDisposable
         this.accounts = accounts.ToArray();
         DataDir = Path.GetFullPath(dataDir);
         Log = log;
-        listener = new TcpListener(IPAddress.Loopback, port);
+        Port = port;
     }
 
     /// <summary>The port listened on (the one chosen by the system when started with port 0).</summary>
-    public int Port { get; private set; }
+    public int Port { get; }
 
     /// <summary>The value for MIVEZO_CLOUD_URL, e.g. http://127.0.0.1:5079.</summary>
     public string BaseUrl => $"http://127.0.0.1:{Port}";
@@ -104,27 +100,21 @@ public sealed class CloudServiceServer : IDisposable
         ArgumentNullException.ThrowIfNull(accounts);
         ArgumentException.ThrowIfNullOrWhiteSpace(dataDir);
 
-        var server = new CloudServiceServer(port, accounts, dataDir, log);
-        Directory.CreateDirectory(server.DataDir);
-        server.listener.Start();
-        server.Port = ((IPEndPoint)server.listener.LocalEndpoint).Port;
-        server.acceptLoop = Task.Run(server.AcceptLoopAsync);
-        return server;
-    }
-
-    /// <summary>Reads every upload kept in uploads.jsonl of <paramref name="dataDir"/>, oldest first.</summary>
-    public static IReadOnlyList<CloudUpload> ReadUploads(string dataDir)
-    {
-        var file = Path.Combine(dataDir, UploadsFileName);
-        if (!File.Exists(file))
+        if (port == 0)
         {
-            return Array.Empty<CloudUpload>();
+            // HttpListener takes no port 0: a free one is asked of the system first.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
         }
 
-        return File.ReadAllLines(file)
-            .Where(line => !string.IsNullOrWhiteSpace(line))
-            .Select(line => JsonSerializer.Deserialize<CloudUpload>(line, JsonOptions)!)
-            .ToArray();
+        var server = new CloudServiceServer(port, accounts, dataDir, log);
+        Directory.CreateDirectory(server.DataDir);
+        server.listener.Prefixes.Add(server.BaseUrl + "/");
+        server.listener.Start();
+        server.acceptLoop = Task.Run(server.AcceptLoopAsync);
+        return server;
     }
 
     public void Stop()
@@ -134,8 +124,7 @@ public sealed class CloudServiceServer : IDisposable
             return;
         }
 
-        stopping.Cancel();
-        listener.Stop();
+        listener.Close();
         try
         {
             acceptLoop.Wait(TimeSpan.FromSeconds(5));
@@ -347,271 +336,52 @@ public sealed class CloudServiceServer : IDisposable
         return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + envelope.ToString(SaveOptions.DisableFormatting);
     }
 
-    // ---- HTTP (one request per connection, answered with Connection: close) ---------------------
+    // ---- HTTP ----------------------------------------------------------------------------------
 
     private async Task AcceptLoopAsync()
     {
-        while (!stopping.IsCancellationRequested)
+        while (listener.IsListening)
         {
-            TcpClient client;
+            HttpListenerContext context;
             try
             {
-                client = await listener.AcceptTcpClientAsync(stopping.Token).ConfigureAwait(false);
+                context = await listener.GetContextAsync().ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException)
             {
                 break;
             }
-            catch (ObjectDisposedException)
-            {
-                break;
-            }
-            catch (SocketException)
-            {
-                if (stopping.IsCancellationRequested)
-                {
-                    break;
-                }
 
-                continue;
-            }
-
-            _ = Task.Run(() => ServeAsync(client));
+            _ = Task.Run(() => Serve(context));
         }
     }
 
-    private async Task ServeAsync(TcpClient client)
+    /// <summary>Answers one POST to the service path with the SOAP result; anything else with 404.</summary>
+    private void Serve(HttpListenerContext context)
     {
-        using var _ = client;
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);
-        timeout.CancelAfter(TimeSpan.FromSeconds(30));
-        var ct = timeout.Token;
+        var response = context.Response;
         try
         {
-            var stream = client.GetStream();
-            var reader = new RequestReader(stream);
-
-            var requestLine = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-            if (string.IsNullOrEmpty(requestLine))
+            var request = context.Request;
+            var status = 404;
+            var xml = "";
+            if (request.HttpMethod == "POST"
+                && request.Url?.AbsolutePath.EndsWith(ServicePath, StringComparison.OrdinalIgnoreCase) == true)
             {
-                return;
+                using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+                (status, xml) = HandleSoap(reader.ReadToEnd(), request.Headers["SOAPAction"]);
             }
 
-            var parts = requestLine.Split(' ');
-            if (parts.Length != 3)
-            {
-                await WriteAsync(stream, 400, "text/plain", "Bad request line.", ct).ConfigureAwait(false);
-                return;
-            }
-
-            var method = parts[0];
-            var path = parts[1].Split('?')[0];
-            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            while (true)
-            {
-                var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-                if (line is null)
-                {
-                    return;
-                }
-
-                if (line.Length == 0)
-                {
-                    break;
-                }
-
-                var colon = line.IndexOf(':');
-                if (colon > 0)
-                {
-                    headers[line[..colon].Trim()] = line[(colon + 1)..].Trim();
-                }
-            }
-
-            var isService = path.EndsWith(ServicePath, StringComparison.OrdinalIgnoreCase);
-            if (method == "GET")
-            {
-                await WriteAsync(
-                        stream,
-                        isService ? 200 : 404,
-                        "text/plain",
-                        isService
-                            ? "MiveZo cloud service stand-in (daily summary upload). POST SOAP 1.1 GetWSTData / GetWSTDataEx here.\n"
-                            : "Not found. The service is at " + ServicePath + "\n",
-                        ct)
-                    .ConfigureAwait(false);
-                return;
-            }
-
-            if (method != "POST")
-            {
-                await WriteAsync(stream, 405, "text/plain", "Only GET and POST are answered.\n", ct).ConfigureAwait(false);
-                return;
-            }
-
-            if (!isService)
-            {
-                await WriteAsync(stream, 404, "text/plain", "Not found. The service is at " + ServicePath + "\n", ct).ConfigureAwait(false);
-                return;
-            }
-
-            if (headers.TryGetValue("Expect", out var expect)
-                && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
-            {
-                var cont = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
-                await stream.WriteAsync(cont, ct).ConfigureAwait(false);
-            }
-
-            byte[] body;
-            if (headers.TryGetValue("Transfer-Encoding", out var te)
-                && te.Contains("chunked", StringComparison.OrdinalIgnoreCase))
-            {
-                body = await reader.ReadChunkedAsync(MaxBodyBytes, ct).ConfigureAwait(false);
-            }
-            else
-            {
-                var length = headers.TryGetValue("Content-Length", out var cl) && int.TryParse(cl, out var n) ? n : 0;
-                if (length < 0 || length > MaxBodyBytes)
-                {
-                    await WriteAsync(stream, 413, "text/plain", "Request too large.\n", ct).ConfigureAwait(false);
-                    return;
-                }
-
-                body = await reader.ReadExactAsync(length, ct).ConfigureAwait(false);
-            }
-
-            headers.TryGetValue("SOAPAction", out var soapAction);
-            var (status, xml) = HandleSoap(Encoding.UTF8.GetString(body), soapAction);
-            await WriteAsync(stream, status, "text/xml; charset=utf-8", xml, ct).ConfigureAwait(false);
+            var bytes = Encoding.UTF8.GetBytes(xml);
+            response.StatusCode = status;
+            response.ContentType = "text/xml; charset=utf-8";
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes);
+            response.Close();
         }
-        catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or InvalidDataException or FormatException)
+        catch (Exception ex) when (ex is IOException or HttpListenerException or ObjectDisposedException)
         {
             Log?.Invoke("connection dropped: " + ex.Message);
-        }
-    }
-
-    private static async Task WriteAsync(Stream stream, int status, string contentType, string body, CancellationToken ct)
-    {
-        var reason = status switch
-        {
-            200 => "OK",
-            400 => "Bad Request",
-            404 => "Not Found",
-            405 => "Method Not Allowed",
-            413 => "Payload Too Large",
-            _ => "Internal Server Error",
-        };
-        var bytes = Encoding.UTF8.GetBytes(body);
-        var head = $"HTTP/1.1 {status} {reason}\r\n"
-            + $"Content-Type: {contentType}\r\n"
-            + $"Content-Length: {bytes.Length}\r\n"
-            + "Connection: close\r\n"
-            + "\r\n";
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(head), ct).ConfigureAwait(false);
-        await stream.WriteAsync(bytes, ct).ConfigureAwait(false);
-        await stream.FlushAsync(ct).ConfigureAwait(false);
-    }
-
-    /// <summary>Reads CRLF lines and body bytes from the connection through one buffer.</summary>
-    private sealed class RequestReader
-    {
-        private readonly Stream stream;
-        private byte[] buffer = new byte[8192];
-        private int start;
-        private int end;
-
-        public RequestReader(Stream stream)
-        {
-            this.stream = stream;
-        }
-
-        /// <summary>One line without its CRLF; null when the connection ends first.</summary>
-        public async Task<string?> ReadLineAsync(CancellationToken ct)
-        {
-            var scanned = 0;
-            while (true)
-            {
-                var newline = Array.IndexOf(buffer, (byte)'\n', start + scanned, end - start - scanned);
-                if (newline >= 0)
-                {
-                    var lineEnd = newline > start && buffer[newline - 1] == '\r' ? newline - 1 : newline;
-                    var line = Encoding.Latin1.GetString(buffer, start, lineEnd - start);
-                    start = newline + 1;
-                    return line;
-                }
-
-                scanned = end - start;
-                if (scanned > MaxLineBytes)
-                {
-                    throw new InvalidDataException("Header line too long.");
-                }
-
-                if (!await FillAsync(ct).ConfigureAwait(false))
-                {
-                    return null;
-                }
-            }
-        }
-
-        public async Task<byte[]> ReadExactAsync(int count, CancellationToken ct)
-        {
-            while (end - start < count)
-            {
-                if (!await FillAsync(ct).ConfigureAwait(false))
-                {
-                    throw new IOException("The connection closed before the whole body arrived.");
-                }
-            }
-
-            var result = buffer.AsSpan(start, count).ToArray();
-            start += count;
-            return result;
-        }
-
-        public async Task<byte[]> ReadChunkedAsync(int max, CancellationToken ct)
-        {
-            using var body = new MemoryStream();
-            while (true)
-            {
-                var sizeLine = await ReadLineAsync(ct).ConfigureAwait(false)
-                    ?? throw new IOException("The connection closed inside a chunked body.");
-                var size = Convert.ToInt32(sizeLine.Split(';')[0].Trim(), 16);
-                if (size == 0)
-                {
-                    // Trailers, up to the empty line.
-                    while (!string.IsNullOrEmpty(await ReadLineAsync(ct).ConfigureAwait(false)))
-                    {
-                    }
-
-                    return body.ToArray();
-                }
-
-                if (body.Length + size > max)
-                {
-                    throw new InvalidDataException("Request too large.");
-                }
-
-                body.Write(await ReadExactAsync(size, ct).ConfigureAwait(false));
-                await ReadLineAsync(ct).ConfigureAwait(false);
-            }
-        }
-
-        private async Task<bool> FillAsync(CancellationToken ct)
-        {
-            if (start > 0)
-            {
-                Buffer.BlockCopy(buffer, start, buffer, 0, end - start);
-                end -= start;
-                start = 0;
-            }
-
-            if (end == buffer.Length)
-            {
-                Array.Resize(ref buffer, buffer.Length * 2);
-            }
-
-            var read = await stream.ReadAsync(buffer.AsMemory(end), ct).ConfigureAwait(false);
-            end += read;
-            return read > 0;
         }
     }
 }

@@ -86,7 +86,7 @@ internal static class Program
                 dataDir,
                 line => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {line}"));
         }
-        catch (System.Net.Sockets.SocketException ex)
+        catch (Exception ex) when (ex is System.Net.Sockets.SocketException or System.Net.HttpListenerException)
         {
             return Fail($"Cannot listen on 127.0.0.1:{port}: {ex.Message}");
         }
