@@ -2266,7 +2266,7 @@ WHERE SetQuantity = 1
 FROM SM_SALES_TB
 WHERE SalesDate = {quoted}");
 
-            // Cost of goods comes from the stock details table in included-GST mode and from the
+            // Cost of goods comes from the stock details table in GST mode and from the
             // stock table otherwise. Each item's quantity sold is multiplied by every purchase
             // price it has in that table.
             string purchaseQuery = billTaxMode == MiveZo.DS.BillTaxMode.Gst

@@ -38,7 +38,7 @@ public sealed class AppState : NotifyBase
     }
 
     /// <summary>
-    /// Starts with the Tax label to match the default BillTaxMode. The setter returns early when
+    /// Starts with the General label to match the default BillTaxMode. The setter returns early when
     /// the value is unchanged, so it would never fill in the label for the default mode.
     /// </summary>
     private string billTaxModeLabel = BillTaxMode.General.ToDisplayLabel();

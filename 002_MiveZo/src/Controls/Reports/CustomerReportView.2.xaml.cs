@@ -6,12 +6,12 @@ using Microsoft.Maui.Graphics;
 
 namespace MiveZo.Controls.Reports;
 
+/// <summary>
+/// Builds the whole view in code, so the view has no markup file. Every binding path is
+/// resolved against the BindingContext it inherits.
+/// </summary>
 public partial class CustomerReportView : ContentView
 {
-    /// <summary>
-    /// Builds the whole view in code, so the view has no markup file. Every binding path is
-    /// resolved against the BindingContext it inherits.
-    /// </summary>
     private CustomerReportView Root = null!;
     private Grid DesktopFilters = null!;
     private VerticalStackLayout MobileFilters = null!;
