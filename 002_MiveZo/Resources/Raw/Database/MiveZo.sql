@@ -7,11 +7,10 @@
 -- database is there yet). The script holds:
 --  * every table and column that the SQL in 001_MiveZoBLL/src and 002_MiveZo/src reads or
 --    writes and that no code creates at run time;
---  * the tables the code creates at run time when missing (SM_STOCK_TYPE_TB,
---    SM_POS_STATE_INFO_TB, SM_POS_LOG_TB, SM_SERVICES_TB, SM_POS_SERVICE_TAX_TB,
---    SM_TRANSACTION_TB, SM_TRANSACTION_SERVICE_TB, SM_POS_SERVICE_TAX_DESCRIPTION_TB,
---    SM_CUSTOMER_ACCOUNT_TB, SM_POS_SUPPLIER_ACCOUNT_TB), with the same column definitions as
---    the code, because reports query them before the creating code has run;
+--  * the tables the code creates at run time when missing but reports query before the
+--    creating code has run (SM_SERVICES_TB, SM_POS_SERVICE_TAX_TB, SM_TRANSACTION_TB,
+--    SM_TRANSACTION_SERVICE_TB, SM_POS_SERVICE_TAX_DESCRIPTION_TB, SM_CUSTOMER_ACCOUNT_TB), with
+--    the same column definitions as the code;
 --  * only the seed rows the code reads and has no way (or no timely way) to insert.
 --    States, stock types and GST tax categories are seeded by the start's reference pass
 --    (DatabaseSchemaEnsure), the default GST slabs by PosTaxBLL on first read.
@@ -24,7 +23,10 @@
 -- it is TEXT. The "Reserved" columns are TEXT as the code writes them.
 -- The code never runs ALTER TABLE, so a column missing here is never added later.
 -- Not included on purpose: SM_CANCELED_TRANSACTION_TB and SM_POS_PURCHASE_DETAILS_TB, which the
--- code only deletes from, and only after checking that they exist (OldDataMaintenanceBLL).
+-- code only deletes from, and only after checking that they exist (OldDataMaintenanceBLL); and
+-- the tables the code creates before any use: SM_STOCK_TYPE_TB and SM_POS_STATE_INFO_TB (the
+-- start's reference pass), SM_POS_LOG_TB (OldDataMaintenanceBLL), SM_POS_SUPPLIER_ACCOUNT_TB
+-- (AccountsBLL).
 
 ------------------------------------------------------------------------------------------------
 -- Settings and system
@@ -96,40 +98,9 @@ CREATE TABLE SM_MANAGE_USERS_TB (
   Reserved1 TEXT
 );
 
--- Created at run time by OldDataMaintenanceBLL (CREATE TABLE IF NOT EXISTS); same columns.
-CREATE TABLE SM_POS_LOG_TB (
-  LogId TEXT PRIMARY KEY,
-  LogDate TEXT,
-  UserName TEXT,
-  LogType TEXT,
-  Message TEXT,
-  Reserved1 TEXT,
-  Reserved2 TEXT,
-  Reserved3 TEXT,
-  Reserved4 TEXT
-);
-
 ------------------------------------------------------------------------------------------------
 -- Reference data
 ------------------------------------------------------------------------------------------------
-
--- Created and seeded at run time by DatabaseSchemaEnsure when missing/empty; same columns.
-CREATE TABLE SM_STOCK_TYPE_TB (
-  StockTypeId TEXT,
-  StockType TEXT,
-  Description TEXT,
-  Reserved1 TEXT,
-  Reserved2 TEXT
-);
-
--- Created and seeded at run time by DatabaseSchemaEnsure when missing/empty; same columns.
--- Reserved1 = 'GST' or 'VAT'; Reserved2 = GST state code.
-CREATE TABLE SM_POS_STATE_INFO_TB (
-  StateId TEXT PRIMARY KEY,
-  StateName TEXT,
-  Reserved1 TEXT,
-  Reserved2 TEXT
-);
 
 -- Tax categories (Reserved1 = 'GST' tag). GstTaxCategoryEnsure adds missing SGST/CGST/IGST rows
 -- but does nothing when the table is missing.
@@ -208,21 +179,6 @@ CREATE TABLE SM_POS_SUPPLIER_INFO_TB (
 CREATE TABLE SM_POS_SUPPLIER_ADDITIONAL_INFO_TB (
   SupplierId TEXT,
   State TEXT
-);
-
--- Created at run time by AccountsBLL when missing; same columns.
-CREATE TABLE SM_POS_SUPPLIER_ACCOUNT_TB (
-  AccountID TEXT,
-  SupplierRegNo TEXT,
-  EventDate TEXT,
-  EventID TEXT,
-  AmountPaid REAL,
-  EventType INTEGER,
-  UserName TEXT,
-  Description TEXT,
-  Reserved1 TEXT,
-  Reserved2 TEXT,
-  Reserved3 TEXT
 );
 
 ------------------------------------------------------------------------------------------------
