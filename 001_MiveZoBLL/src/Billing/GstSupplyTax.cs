@@ -230,7 +230,7 @@ namespace MiveZo.BLL.Billing
         /// Trims, collapses inner spaces and drops a leading "32-" style state code, so "32-Kerala"
         /// and " Kerala " compare equal. Null gives "".
         /// </summary>
-        public static string NormalizeStateName(string? stateName)
+        private static string NormalizeStateName(string? stateName)
         {
             string name = string.Join(" ", (stateName ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
             int dash = name.IndexOf('-');

@@ -5,7 +5,7 @@ namespace MiveZo.DS.Entities
 {
     /// <summary>
     /// A quotation (or hold bill) header; the same fields as SalesHeaderDraft keyed by
-    /// QuotationId, with a title and without payment or balance.
+    /// QuotationId, with a title and without the amount paid or the customer balance.
     /// </summary>
     public sealed class QuotationHeaderDraft
     {
