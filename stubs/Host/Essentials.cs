@@ -39,20 +39,21 @@ namespace MiveZo.Host
         }
     }
 
-    /// <summary>Preferences kept in a JSON file under the app-data folder (preferences.json).</summary>
+    /// <summary>
+    /// Preferences kept in a JSON file under the app-data folder (preferences.json), one store (the app
+    /// names no shared store) of the string, bool and int values the app keeps.
+    /// </summary>
     internal sealed class FilePreferences : IPreferences
     {
         private readonly object _gate = new();
         private string? _loadedPath;
-        private Dictionary<string, Dictionary<string, string>> _stores = new();
-
-        private static string StoreName(string? sharedName) => string.IsNullOrEmpty(sharedName) ? "" : sharedName;
+        private Dictionary<string, string> _values = new();
 
         public bool ContainsKey(string key, string? sharedName = null)
         {
             lock (_gate)
             {
-                return Load().TryGetValue(StoreName(sharedName), out var store) && store.ContainsKey(key);
+                return Load().ContainsKey(key);
             }
         }
 
@@ -60,7 +61,7 @@ namespace MiveZo.Host
         {
             lock (_gate)
             {
-                if (Load().TryGetValue(StoreName(sharedName), out var store) && store.Remove(key))
+                if (Load().Remove(key))
                 {
                     Save();
                 }
@@ -71,35 +72,22 @@ namespace MiveZo.Host
         {
             lock (_gate)
             {
-                if (Load().Remove(StoreName(sharedName)))
-                {
-                    Save();
-                }
+                Load().Clear();
+                Save();
             }
         }
 
         public void Set<T>(string key, T value, string? sharedName = null)
         {
-            CheckSupported<T>();
             lock (_gate)
             {
-                var stores = Load();
-                var name = StoreName(sharedName);
                 if (value is null)
                 {
-                    if (stores.TryGetValue(name, out var existing))
-                    {
-                        existing.Remove(key);
-                    }
+                    Load().Remove(key);
                 }
                 else
                 {
-                    if (!stores.TryGetValue(name, out var store))
-                    {
-                        stores[name] = store = new Dictionary<string, string>();
-                    }
-
-                    store[key] = Format(value);
+                    Load()[key] = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
                 }
 
                 Save();
@@ -108,17 +96,16 @@ namespace MiveZo.Host
 
         public T Get<T>(string key, T defaultValue, string? sharedName = null)
         {
-            CheckSupported<T>();
             lock (_gate)
             {
-                if (!Load().TryGetValue(StoreName(sharedName), out var store) || !store.TryGetValue(key, out var text))
+                if (!Load().TryGetValue(key, out var text))
                 {
                     return defaultValue;
                 }
 
                 try
                 {
-                    return (T)Parse(text, typeof(T));
+                    return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
                 {
@@ -127,50 +114,22 @@ namespace MiveZo.Host
             }
         }
 
-        private static void CheckSupported<T>()
+        private Dictionary<string, string> Load()
         {
-            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            if (type != typeof(string) && type != typeof(bool) && type != typeof(int) && type != typeof(long)
-                && type != typeof(double) && type != typeof(float) && type != typeof(DateTime) && type != typeof(DateTimeOffset))
-            {
-                throw new NotSupportedException($"Preferences using '{typeof(T)}' type is not supported");
-            }
-        }
-
-        private static string Format(object value) => value switch
-        {
-            DateTime dt => dt.ToBinary().ToString(CultureInfo.InvariantCulture),
-            DateTimeOffset dto => dto.ToString("O", CultureInfo.InvariantCulture),
-            double d => d.ToString("R", CultureInfo.InvariantCulture),
-            float f => f.ToString("R", CultureInfo.InvariantCulture),
-            IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
-            _ => value.ToString() ?? "",
-        };
-
-        private static object Parse(string text, Type type)
-        {
-            type = Nullable.GetUnderlyingType(type) ?? type;
-            if (type == typeof(string)) return text;
-            if (type == typeof(DateTime)) return DateTime.FromBinary(long.Parse(text, CultureInfo.InvariantCulture));
-            if (type == typeof(DateTimeOffset)) return DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
-
-        private Dictionary<string, Dictionary<string, string>> Load()
-        {
+            // Each start may use another data folder: the file is read again when its path changes.
             var path = HeadlessHost.PreferencesFile;
             if (_loadedPath == path)
             {
-                return _stores;
+                return _values;
             }
 
             _loadedPath = path;
-            _stores = new Dictionary<string, Dictionary<string, string>>();
+            _values = new Dictionary<string, string>();
             if (File.Exists(path))
             {
                 try
                 {
-                    _stores = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(path)) ?? _stores;
+                    _values = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? _values;
                 }
                 catch (JsonException)
                 {
@@ -178,16 +137,13 @@ namespace MiveZo.Host
                 }
             }
 
-            return _stores;
+            return _values;
         }
 
         private void Save()
         {
-            var path = _loadedPath ?? HeadlessHost.PreferencesFile;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            var temp = path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(_stores, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temp, path, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(_loadedPath)!);
+            File.WriteAllText(_loadedPath!, JsonSerializer.Serialize(_values, new JsonSerializerOptions { WriteIndented = true }));
         }
     }
 
@@ -228,7 +184,7 @@ namespace MiveZo.Host
         }
     }
 
-    /// <summary>Opening a URI or file: printed and recorded (HeadlessHost.LaunchedUris); nothing is opened.</summary>
+    /// <summary>Opening a URI: printed and recorded (HeadlessHost.LaunchedUris); nothing is opened.</summary>
     internal sealed class HostLauncher : ILauncher
     {
         public Task<bool> CanOpenAsync(Uri uri)
@@ -246,24 +202,10 @@ namespace MiveZo.Host
             return Task.FromResult(true);
         }
 
-        public Task<bool> OpenAsync(OpenFileRequest request)
-        {
-            ArgumentNullException.ThrowIfNull(request?.File);
-            HeadlessHost.RecordLaunch(new Uri(Path.GetFullPath(request.File.FullPath)).AbsoluteUri);
-            return Task.FromResult(true);
-        }
+        // The app opens no file and never tries an address without asking CanOpenAsync.
+        public Task<bool> OpenAsync(OpenFileRequest request) => throw new NotSupportedException();
 
-        public Task<bool> TryOpenAsync(Uri uri)
-        {
-            ArgumentNullException.ThrowIfNull(uri);
-            if (!(HeadlessHost.CanOpenUri?.Invoke(uri) ?? true))
-            {
-                return Task.FromResult(false);
-            }
-
-            HeadlessHost.RecordLaunch(uri.OriginalString);
-            return Task.FromResult(true);
-        }
+        public Task<bool> TryOpenAsync(Uri uri) => throw new NotSupportedException();
     }
 
     /// <summary>
@@ -275,7 +217,7 @@ namespace MiveZo.Host
         public Task RequestAsync(ShareTextRequest request)
         {
             ArgumentNullException.ThrowIfNull(request);
-            HeadlessHost.RecordShare(new SharedItem(request.Title, request.Text ?? request.Uri, request.Uri, null, null));
+            HeadlessHost.RecordShare(new SharedItem(request.Title, request.Text ?? request.Uri, null, null));
             return Task.CompletedTask;
         }
 
@@ -304,7 +246,7 @@ namespace MiveZo.Host
             var shared = Path.Combine(HeadlessHost.SharedDirectory, Path.GetFileName(source));
             Directory.CreateDirectory(HeadlessHost.SharedDirectory);
             File.Copy(source, shared, true);
-            HeadlessHost.RecordShare(new SharedItem(title, null, null, source, shared));
+            HeadlessHost.RecordShare(new SharedItem(title, null, source, shared));
         }
     }
 
@@ -347,11 +289,8 @@ namespace MiveZo.Host
             return new FileResult(full);
         }
 
-        public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null)
-        {
-            var one = await PickAsync(options).ConfigureAwait(false);
-            return one is null ? Array.Empty<FileResult>() : new[] { one };
-        }
+        // The app picks one file at a time.
+        public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) => throw new NotSupportedException();
     }
 
     /// <summary>The device as the WinUI host reports it: a Windows desktop.</summary>

@@ -33,9 +33,6 @@ namespace MiveZo.Host
         /// </summary>
         public string? DataDirectory { get; set; }
 
-        /// <summary>The app package (where its bundled raw assets are). Default: the app's output folder.</summary>
-        public string? PackageDirectory { get; set; }
-
         /// <summary>
         /// Let dialogs (when standard input is a terminal) and the file picker (a line, terminal or piped)
         /// read standard input. The console start sets it; tests leave it off.
@@ -47,54 +44,41 @@ namespace MiveZo.Host
     }
 
     /// <summary>A file or text the app shared (the share sheet).</summary>
-    public sealed record SharedItem(string? Title, string? Text, string? Uri, string? SourcePath, string? SharedPath)
-    {
-        public bool IsFile => SharedPath is not null;
-    }
+    public sealed record SharedItem(string? Title, string? Text, string? SourcePath, string? SharedPath);
 
     /// <summary>A started app: what the WinUI host holds after start.</summary>
     public sealed class HostSession : IDisposable
     {
+        private readonly MauiApp _app;
+        private readonly Window _window;
         private readonly PageAttacher _pages;
-        private readonly IServiceScope _windowScope;
+        private readonly AsyncServiceScope _windowScope;
         private int _disposed;
 
-        internal HostSession(MauiApp app, IApplication application, Window window, PageAttacher pages, IServiceScope windowScope)
+        internal HostSession(MauiApp app, Window window, PageAttacher pages, AsyncServiceScope windowScope)
         {
-            App = app;
-            Application = application;
-            Window = window;
+            _app = app;
+            _window = window;
             _pages = pages;
             _windowScope = windowScope;
         }
 
-        /// <summary>What MauiProgram.CreateMauiApp() returned.</summary>
-        public MauiApp App { get; }
-
         /// <summary>The app's services (MauiApp.Services).</summary>
-        public IServiceProvider Services => App.Services;
-
-        /// <summary>The app's Application (its App class).</summary>
-        public IApplication Application { get; }
-
-        /// <summary>The window the app created.</summary>
-        public Window Window { get; }
+        public IServiceProvider Services => _app.Services;
 
         /// <summary>The page the window shows now.</summary>
-        public Page? Page => Window.Page;
+        public Page? Page => _window.Page;
 
         public T GetRequiredService<T>() where T : notnull => Services.GetRequiredService<T>();
 
         /// <summary>Text of what the window shows (read on the UI thread).</summary>
-        public string DescribeScreen() => HeadlessHost.RunOnUi(() => ScreenText.Describe(Window));
+        public string DescribeScreen() => HeadlessHost.RunOnUi(() => ScreenText.Describe(_window));
 
         /// <summary>
         /// Closes the window and disposes the app (as closing the app does). Answers and picked files
         /// still queued are dropped.
         /// </summary>
-        public void Dispose() => Stop(clearQueuedInput: true);
-
-        internal void Stop(bool clearQueuedInput)
+        public void Dispose()
         {
             if (Interlocked.Exchange(ref _disposed, 1) != 0)
             {
@@ -106,7 +90,7 @@ namespace MiveZo.Host
                 HeadlessHost.RunOnUi(() =>
                 {
                     _pages.Detach();
-                    (Window as IWindow).Destroying();
+                    (_window as IWindow).Destroying();
                 });
             }
             catch (Exception ex)
@@ -117,31 +101,23 @@ namespace MiveZo.Host
             try
             {
                 // Async disposal covers services that are only IAsyncDisposable.
-                if (_windowScope is IAsyncDisposable asyncScope)
-                {
-                    asyncScope.DisposeAsync().AsTask().GetAwaiter().GetResult();
-                }
-                else
-                {
-                    _windowScope.Dispose();
-                }
-
-                App.DisposeAsync().AsTask().GetAwaiter().GetResult();
+                _windowScope.DisposeAsync().AsTask().GetAwaiter().GetResult();
+                _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
                 HeadlessHost.ReportUnhandled(ex);
             }
 
-            HeadlessHost.SessionEnded(this, clearQueuedInput);
+            HeadlessHost.SessionEnded(this);
         }
     }
 
     /// <summary>The host stand-in: starts the app as the WinUI host does, and the hooks tests use.</summary>
     public static class HeadlessHost
     {
-        public const string DataDirectoryVariable = "MIVEZO_DATA_DIR";
-        public const string PickFileVariable = "MIVEZO_PICK_FILE";
+        private const string DataDirectoryVariable = "MIVEZO_DATA_DIR";
+        private const string PickFileVariable = "MIVEZO_PICK_FILE";
 
         private static readonly object Gate = new();
         private static readonly ConcurrentQueue<QueuedAnswer> Answers = new();
@@ -157,31 +133,27 @@ namespace MiveZo.Host
         private static TextWriter _output = Console.Out;
         private static bool _useStandardInput;
         private static string? _dataDirectory;
-        private static string? _packageDirectory;
-
-        /// <summary>The running app, if any.</summary>
-        public static HostSession? Current => _current;
 
         /// <summary>Root of the host's data (see <see cref="HostOptions.DataDirectory"/>).</summary>
-        public static string DataDirectory => _dataDirectory ??= DefaultDataDirectory();
+        internal static string DataDirectory => _dataDirectory ??= DefaultDataDirectory();
 
         /// <summary>FileSystem.AppDataDirectory: &lt;data&gt;/data.</summary>
-        public static string AppDataDirectory => Path.Combine(DataDirectory, "data");
+        internal static string AppDataDirectory => Path.Combine(DataDirectory, "data");
 
         /// <summary>FileSystem.CacheDirectory: &lt;data&gt;/cache.</summary>
-        public static string CacheDirectory => Path.Combine(DataDirectory, "cache");
+        internal static string CacheDirectory => Path.Combine(DataDirectory, "cache");
 
         /// <summary>Where shared files are copied: &lt;data&gt;/shared.</summary>
-        public static string SharedDirectory => Path.Combine(DataDirectory, "shared");
+        internal static string SharedDirectory => Path.Combine(DataDirectory, "shared");
 
         /// <summary>Preferences file: &lt;data&gt;/data/preferences.json.</summary>
-        public static string PreferencesFile => Path.Combine(AppDataDirectory, "preferences.json");
+        internal static string PreferencesFile => Path.Combine(AppDataDirectory, "preferences.json");
 
         /// <summary>Log of unhandled UI exceptions (as the WinUI host's startup-error.log): &lt;data&gt;/startup-error.log.</summary>
-        public static string ErrorLogFile => Path.Combine(DataDirectory, "startup-error.log");
+        private static string ErrorLogFile => Path.Combine(DataDirectory, "startup-error.log");
 
-        /// <summary>The app package: the folder its bundled raw assets are read from (FileSystem.OpenAppPackageFileAsync).</summary>
-        public static string PackageDirectory => _packageDirectory ??= DefaultPackageDirectory();
+        /// <summary>The app package: the app's output folder, where its bundled raw assets are (FileSystem.OpenAppPackageFileAsync).</summary>
+        internal static string PackageDirectory => Path.GetDirectoryName(typeof(MauiProgram).Assembly.Location)!;
 
         /// <summary>URIs (and file:// URIs of files) the app opened through Launcher, in order.</summary>
         public static IReadOnlyList<string> LaunchedUris
@@ -202,19 +174,13 @@ namespace MiveZo.Host
         }
 
         /// <summary>Unhandled UI exceptions (logged and marked handled, as the WinUI host does).</summary>
-        public static IReadOnlyList<Exception> UnhandledExceptions
+        internal static IReadOnlyList<Exception> UnhandledExceptions
         {
             get { lock (Gate) return Unhandled.ToList(); }
         }
 
-        /// <summary>Answers dialogs when no answer is queued (before standard input and the defaults). Return as for <see cref="Answer"/>.</summary>
-        public static Func<HostDialog, string?>? DialogResponder { get; set; }
-
-        /// <summary>Decides Launcher.CanOpenAsync / TryOpenAsync (default: every URI can be opened).</summary>
+        /// <summary>Decides Launcher.CanOpenAsync (default: every URI can be opened).</summary>
         public static Func<Uri, bool>? CanOpenUri { get; set; }
-
-        /// <summary>Raised (on the thread that showed it) after a dialog was answered.</summary>
-        public static event Action<HostDialog>? DialogShown;
 
         internal static bool CanAskStandardInput => _useStandardInput && !Console.IsInputRedirected;
 
@@ -224,35 +190,32 @@ namespace MiveZo.Host
         /// <summary>
         /// Starts the app as the WinUI host does and returns it once its window is attached and Loaded
         /// has been raised. Stops a previous session first (the app's statics, such as
-        /// Application.Current, are process-wide). Answers and picked files queued before the start
-        /// are kept (the app may ask while it starts); the records (launches, shares, dialogs,
-        /// unhandled exceptions) start empty. Call it from any thread but the UI thread.
+        /// Application.Current, are process-wide), which drops the answers and picked files queued for
+        /// it; the records (launches, shares, dialogs, unhandled exceptions) start empty. Call it from
+        /// any thread but the UI thread.
         /// </summary>
-        public static HostSession Start(HostOptions? options = null)
+        public static HostSession Start(HostOptions options)
         {
-            options ??= new HostOptions();
             var ui = UiThread.Instance;
             if (ui.IsCurrent)
             {
                 throw new InvalidOperationException("HeadlessHost.Start can not be called on the UI thread.");
             }
 
-            // A new start stops the previous app; what was queued for the new start stays.
-            _current?.Stop(clearQueuedInput: false);
+            // A new start stops the previous app.
+            _current?.Dispose();
 
             lock (Gate)
             {
                 _output = options.Output ?? Console.Out;
                 _useStandardInput = options.UseStandardInput;
                 _dataDirectory = Path.GetFullPath(options.DataDirectory ?? DefaultDataDirectory());
-                _packageDirectory = Path.GetFullPath(options.PackageDirectory ?? DefaultPackageDirectory());
                 Launched.Clear();
                 Shared.Clear();
                 DialogList.Clear();
                 Unhandled.Clear();
             }
 
-            // Answers and picked files queued before the start stay: the app may ask while it starts.
             Directory.CreateDirectory(AppDataDirectory);
             Directory.CreateDirectory(CacheDirectory);
 
@@ -314,7 +277,7 @@ namespace MiveZo.Host
             var window = application.CreateWindow(new ActivationState(applicationContext)) as Window
                 ?? throw new InvalidOperationException("The app's CreateWindow did not return a Microsoft.Maui.Controls.Window.");
             var pages = new PageAttacher(window);
-            var windowScope = app.Services.CreateScope();
+            var windowScope = app.Services.CreateAsyncScope();
             var windowContext = new MauiContext(new PlatformServiceProvider(windowScope.ServiceProvider, ui.Dispatcher));
             foreach (var service in windowScope.ServiceProvider.GetServices<IMauiInitializeScopedService>())
             {
@@ -350,7 +313,7 @@ namespace MiveZo.Host
             pages.LoadAll();
 
             Print($"[host] window '{window.Title}' shows {window.Page?.GetType().FullName ?? "(no page)"}");
-            return new HostSession(app, application, window, pages, windowScope);
+            return new HostSession(app, window, pages, windowScope);
         }
 
         // ----- hooks for tests -----
@@ -360,25 +323,6 @@ namespace MiveZo.Host
 
         /// <summary>Queues the button to click in the next action sheet (null dismisses it).</summary>
         public static void AnswerActionSheet(string? button) => Answers.Enqueue(new QueuedAnswer(DialogKind.ActionSheet, button));
-
-        /// <summary>Queues the text to type in the next prompt and accept (null clicks cancel).</summary>
-        public static void AnswerPrompt(string? text) => Answers.Enqueue(new QueuedAnswer(DialogKind.Prompt, text));
-
-        /// <summary>
-        /// Queues an answer to the next dialog of any kind: the text of the button to click (an alert's
-        /// accept or cancel, an action sheet's option) or the text to type in a prompt.
-        /// </summary>
-        public static void Answer(string? buttonOrText) => Answers.Enqueue(new QueuedAnswer(null, buttonOrText));
-
-        /// <summary>Queued answers not used yet.</summary>
-        public static int PendingAnswers => Answers.Count;
-
-        /// <summary>Drops queued answers and picked files (also done when a session ends).</summary>
-        public static void ClearQueuedInput()
-        {
-            Answers.Clear();
-            PickedFiles.Clear();
-        }
 
         /// <summary>Sets the file the next file picker returns (null: the user cancels). Queue several for several picks.</summary>
         public static void PickFile(string? path) => PickedFiles.Enqueue(path);
@@ -394,37 +338,7 @@ namespace MiveZo.Host
             return result;
         }
 
-        /// <summary>Runs async test code on the UI thread (its awaits come back to it) and waits for it to finish (60 s at most).</summary>
-        public static void RunOnUi(Func<Task> work) => RunOnUi(work, TimeSpan.FromSeconds(60));
-
-        /// <summary>Runs async test code on the UI thread and waits for it to finish.</summary>
-        public static void RunOnUi(Func<Task> work, TimeSpan timeout)
-        {
-            if (UiThread.Instance.IsCurrent)
-            {
-                throw new InvalidOperationException("Waiting on the UI thread for UI work would deadlock; await RunOnUiAsync instead.");
-            }
-
-            Wait(RunOnUiAsync(work), timeout);
-        }
-
-        /// <summary>Runs async test code on the UI thread and waits for its result (60 s at most).</summary>
-        public static T RunOnUi<T>(Func<Task<T>> work) => RunOnUi(work, TimeSpan.FromSeconds(60));
-
-        /// <summary>Runs async test code on the UI thread and waits for its result.</summary>
-        public static T RunOnUi<T>(Func<Task<T>> work, TimeSpan timeout)
-        {
-            if (UiThread.Instance.IsCurrent)
-            {
-                throw new InvalidOperationException("Waiting on the UI thread for UI work would deadlock; await RunOnUiAsync instead.");
-            }
-
-            var task = RunOnUiAsync(work);
-            Wait(task, timeout);
-            return task.Result;
-        }
-
-        /// <summary>Runs async code on the UI thread; the returned task completes when it has finished.</summary>
+        /// <summary>Runs async code on the UI thread (its awaits come back to it); the returned task completes when it has finished.</summary>
         public static Task RunOnUiAsync(Func<Task> work)
         {
             var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -563,7 +477,7 @@ namespace MiveZo.Host
                 Shared.Add(item);
             }
 
-            if (item.IsFile)
+            if (item.SharedPath is not null)
             {
                 Print($"[share] file '{item.Title}': {item.SourcePath} (copied to {item.SharedPath})");
             }
@@ -579,17 +493,15 @@ namespace MiveZo.Host
             {
                 DialogList.Add(dialog);
             }
-
-            DialogShown?.Invoke(dialog);
         }
 
         internal static bool TryDequeueAnswer(DialogKind kind, out string? value)
         {
             if (Answers.TryDequeue(out var answer))
             {
-                if (answer.Kind is { } expected && expected != kind)
+                if (answer.Kind != kind)
                 {
-                    ReportUnhandled(new InvalidOperationException($"The queued answer was for a {expected} dialog, but the app showed a {kind} dialog; the answer '{answer.Value}' is used as typed."));
+                    ReportUnhandled(new InvalidOperationException($"The queued answer was for a {answer.Kind} dialog, but the app showed a {kind} dialog; the answer '{answer.Value}' is used as typed."));
                 }
 
                 value = answer.Value;
@@ -643,7 +555,7 @@ namespace MiveZo.Host
             }
         }
 
-        internal static void SessionEnded(HostSession session, bool clearQueuedInput)
+        internal static void SessionEnded(HostSession session)
         {
             lock (Gate)
             {
@@ -654,18 +566,8 @@ namespace MiveZo.Host
             }
 
             // Unused answers and picked files do not carry over to the next start.
-            if (clearQueuedInput)
-            {
-                ClearQueuedInput();
-            }
-        }
-
-        private static void Wait(Task task, TimeSpan timeout)
-        {
-            if (!task.Wait(timeout))
-            {
-                throw new TimeoutException("The UI work did not finish in time.");
-            }
+            Answers.Clear();
+            PickedFiles.Clear();
         }
 
         private static string DefaultDataDirectory()
@@ -683,12 +585,6 @@ namespace MiveZo.Host
             }
 
             return Path.Combine(local, "MiveZo");
-        }
-
-        private static string DefaultPackageDirectory()
-        {
-            var appAssembly = typeof(MauiProgram).Assembly.Location;
-            return string.IsNullOrEmpty(appAssembly) ? AppContext.BaseDirectory : Path.GetDirectoryName(appAssembly)!;
         }
     }
 }

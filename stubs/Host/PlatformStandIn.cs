@@ -18,7 +18,7 @@ namespace MiveZo.Host
 
     /// <summary>
     /// The services a platform MauiContext serves: the app's own, plus the UI dispatcher and the keyed
-    /// dialog functions ("Microsoft.Maui.Controls.DisplayAlert" etc.).
+    /// dialog functions ("Microsoft.Maui.Controls.DisplayAlert", "...DisplayActionSheet").
     /// </summary>
     internal sealed class PlatformServiceProvider : IServiceProvider, IKeyedServiceProvider
     {
@@ -90,11 +90,6 @@ namespace MiveZo.Host
                 return DialogStandIn.DisplayActionSheet;
             }
 
-            if (key == DialogStandIn.DisplayPromptKey && serviceType == typeof(Func<Page, PromptArguments, Task<string>>))
-            {
-                return DialogStandIn.DisplayPrompt;
-            }
-
             return null;
         }
     }
@@ -104,6 +99,7 @@ namespace MiveZo.Host
     {
         private readonly Action<IElement>? _connected;
 
+        /// <param name="platformViewName">Stands as the platform object (a WinUI window / application), of which headless there is none.</param>
         /// <param name="connected">
         /// Runs when MAUI connects the handler to its element (SetVirtualView, once the element's Handler
         /// is set and before its HandlerChanged event), as a platform handler connects there.
@@ -111,7 +107,7 @@ namespace MiveZo.Host
         public StandInHandler(IMauiContext context, string platformViewName, Action<IElement>? connected = null)
         {
             MauiContext = context;
-            PlatformView = new StandInPlatformView(platformViewName);
+            PlatformView = platformViewName;
             _connected = connected;
         }
 
@@ -142,16 +138,6 @@ namespace MiveZo.Host
             VirtualView = null;
             PlatformView = null;
         }
-    }
-
-    /// <summary>Placeholder for the platform object (a WinUI window / application) that headless there is none of.</summary>
-    internal sealed class StandInPlatformView
-    {
-        public StandInPlatformView(string name) => Name = name;
-
-        public string Name { get; }
-
-        public override string ToString() => Name;
     }
 
     /// <summary>The internal MAUI members the platform uses, reached by reflection (checked on Microsoft.Maui.Controls 10.0.100).</summary>

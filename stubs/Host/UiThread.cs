@@ -129,88 +129,52 @@ namespace MiveZo.Host
         public IDispatcherTimer CreateTimer() => new UiDispatcherTimer(_ui);
     }
 
-    /// <summary>A dispatcher timer whose Tick runs on the UI thread.</summary>
+    /// <summary>A dispatcher timer whose Tick runs on the UI thread (started and stopped there, as the app does).</summary>
     internal sealed class UiDispatcherTimer : IDispatcherTimer
     {
         private readonly UiThread _ui;
-        private readonly object _gate = new();
         private Timer? _timer;
-        private int _generation;
-        private TimeSpan _interval;
 
         public UiDispatcherTimer(UiThread ui) => _ui = ui;
 
         public event EventHandler? Tick;
 
-        public TimeSpan Interval
-        {
-            get => _interval;
-            set
-            {
-                _interval = value;
-                lock (_gate)
-                {
-                    if (IsRunning)
-                    {
-                        Arm();
-                    }
-                }
-            }
-        }
+        public TimeSpan Interval { get; set; }
 
         public bool IsRepeating { get; set; } = true;
 
-        public bool IsRunning { get; private set; }
+        public bool IsRunning => _timer is not null;
 
         public void Start()
         {
-            lock (_gate)
+            if (_timer is not null)
             {
-                if (IsRunning)
-                {
-                    return;
-                }
-
-                IsRunning = true;
-                Arm();
+                return;
             }
+
+            Timer? timer = null;
+            var interval = Interval < TimeSpan.FromMilliseconds(1) ? TimeSpan.FromMilliseconds(1) : Interval;
+            timer = new Timer(_ => _ui.Post(() => OnTick(timer!)), null, interval, IsRepeating ? interval : Timeout.InfiniteTimeSpan);
+            _timer = timer;
         }
 
         public void Stop()
         {
-            lock (_gate)
-            {
-                IsRunning = false;
-                _generation++;
-                _timer?.Dispose();
-                _timer = null;
-            }
-        }
-
-        private void Arm()
-        {
-            _generation++;
             _timer?.Dispose();
-            var generation = _generation;
-            var interval = _interval < TimeSpan.FromMilliseconds(1) ? TimeSpan.FromMilliseconds(1) : _interval;
-            _timer = new Timer(_ => _ui.Post(() => OnTick(generation)), null, interval, IsRepeating ? interval : Timeout.InfiniteTimeSpan);
+            _timer = null;
         }
 
-        private void OnTick(int generation)
+        private void OnTick(Timer timer)
         {
-            lock (_gate)
+            // A tick queued before Stop (or before a new Start) is dropped.
+            if (!ReferenceEquals(timer, _timer))
             {
-                if (!IsRunning || generation != _generation)
-                {
-                    return;
-                }
+                return;
+            }
 
-                if (!IsRepeating)
-                {
-                    IsRunning = false;
-                    _timer?.Dispose();
-                    _timer = null;
-                }
+            if (!IsRepeating)
+            {
+                Stop();
             }
 
             Tick?.Invoke(this, EventArgs.Empty);
