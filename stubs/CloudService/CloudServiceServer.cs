@@ -20,18 +20,18 @@ namespace MiveZo.CloudService;
 /// </summary>
 public sealed class CloudServiceServer : IDisposable
 {
-    public const string ServicePath = "/LorveRelWebService.asmx";
-    public const string UploadsFileName = "uploads.jsonl";
-
-    public const string ValidateRequestType = "ValidateSellevexUser";
-    public const string UploadRequestType = "UploadSellevexDailySummary";
-
-    public const string StatusSuccess = "Success";
-    public const string StatusFailed = "Failed";
-
-    public const string MissingCredentialsMessage = "User name and authentication token are required.";
     public const string InvalidCredentialsMessage = "Invalid user name or authentication token.";
-    public const string ValidatedMessage = "User validated.";
+
+    private const string ServicePath = "/LorveRelWebService.asmx";
+
+    private const string ValidateRequestType = "ValidateSellevexUser";
+    private const string UploadRequestType = "UploadSellevexDailySummary";
+
+    private const string StatusSuccess = "Success";
+    private const string StatusFailed = "Failed";
+
+    private const string MissingCredentialsMessage = "User name and authentication token are required.";
+    private const string ValidatedMessage = "User validated.";
 
     private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
     private static readonly XNamespace TempUri = "http://tempuri.org/";
@@ -43,6 +43,8 @@ public sealed class CloudServiceServer : IDisposable
 
     private readonly HttpListener listener = new();
     private readonly IReadOnlyList<CloudAccount> accounts;
+    private readonly string dataDir;
+    private readonly Action<string>? log;
     private readonly List<CloudUpload> uploads = new();
     private readonly object gate = new();
     private Task acceptLoop = Task.CompletedTask;
@@ -51,8 +53,8 @@ public sealed class CloudServiceServer : IDisposable
     private CloudServiceServer(int port, IEnumerable<CloudAccount> accounts, string dataDir, Action<string>? log)
     {
         this.accounts = accounts.ToArray();
-        DataDir = Path.GetFullPath(dataDir);
-        Log = log;
+        this.dataDir = Path.GetFullPath(dataDir);
+        this.log = log;
         Port = port;
     }
 
@@ -64,15 +66,8 @@ public sealed class CloudServiceServer : IDisposable
 
     public string ServiceUrl => BaseUrl + ServicePath;
 
-    public string DataDir { get; }
-
     /// <summary>The file each accepted upload is appended to, one JSON object per line.</summary>
-    public string UploadsFile => Path.Combine(DataDir, UploadsFileName);
-
-    public IReadOnlyList<CloudAccount> Accounts => accounts;
-
-    /// <summary>Receives one line per request handled; null to stay quiet.</summary>
-    public Action<string>? Log { get; set; }
+    public string UploadsFile => Path.Combine(dataDir, "uploads.jsonl");
 
     /// <summary>The uploads accepted since this server was started, oldest first.</summary>
     public IReadOnlyList<CloudUpload> Uploads
@@ -89,7 +84,8 @@ public sealed class CloudServiceServer : IDisposable
     /// <summary>
     /// Starts listening on 127.0.0.1:<paramref name="port"/> (0 picks a free port; see
     /// <see cref="Port"/>). Accepted uploads are appended to uploads.jsonl in
-    /// <paramref name="dataDir"/>, which is created if needed.
+    /// <paramref name="dataDir"/>, which is created if needed; <paramref name="log"/> receives one
+    /// line per request handled.
     /// </summary>
     public static CloudServiceServer Start(
         int port,
@@ -110,7 +106,7 @@ public sealed class CloudServiceServer : IDisposable
         }
 
         var server = new CloudServiceServer(port, accounts, dataDir, log);
-        Directory.CreateDirectory(server.DataDir);
+        Directory.CreateDirectory(server.dataDir);
         server.listener.Prefixes.Add(server.BaseUrl + "/");
         server.listener.Start();
         server.acceptLoop = Task.Run(server.AcceptLoopAsync);
@@ -169,19 +165,19 @@ public sealed class CloudServiceServer : IDisposable
             case "GetWSTData":
             {
                 var inner = Validate(user, token, requestType);
-                Log?.Invoke($"GetWSTData {requestType} user '{user}': {Describe(inner)}");
+                log?.Invoke($"GetWSTData {requestType} user '{user}': {Describe(inner)}");
                 return (200, Envelope("GetWSTData", inner));
             }
 
             case "GetWSTDataEx":
             {
                 var inner = Upload(user, token, requestType, Parameter("strXMLParameters"));
-                Log?.Invoke($"GetWSTDataEx {requestType} user '{user}': {Describe(inner)}");
+                log?.Invoke($"GetWSTDataEx {requestType} user '{user}': {Describe(inner)}");
                 return (200, Envelope("GetWSTDataEx", inner));
             }
 
             default:
-                Log?.Invoke($"unknown operation '{operation.Name.LocalName}' (SOAPAction {soapAction})");
+                log?.Invoke($"unknown operation '{operation.Name.LocalName}' (SOAPAction {soapAction})");
                 return (500, Fault(
                     "soap:Client",
                     $"Server did not recognize the value of HTTP Header SOAPAction: {soapAction}."));
@@ -381,7 +377,7 @@ public sealed class CloudServiceServer : IDisposable
         }
         catch (Exception ex) when (ex is IOException or HttpListenerException or ObjectDisposedException)
         {
-            Log?.Invoke("connection dropped: " + ex.Message);
+            log?.Invoke("connection dropped: " + ex.Message);
         }
     }
 }

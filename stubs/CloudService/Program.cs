@@ -1,8 +1,7 @@
 // Stands in for the cloud service that the daily summary is uploaded to (SOAP over HTTP,
 // LorveRelWebService.asmx), which cannot be had here: the command line around CloudServiceServer.
 //
-//   dotnet run --project stubs/CloudService -- --port 5079 --data ./cloud-uploads \
-//       --user shop1 --token secret1 --locations "Main Shop,Branch" [--user ... --token ... --locations ...]
+//   dotnet run --project stubs/CloudService -- --port 5079 --user shop1 --token secret1 --locations "Main Shop,Branch"
 //
 // then start the app (or a test) with MIVEZO_CLOUD_URL=http://127.0.0.1:5079.
 
@@ -11,18 +10,17 @@ namespace MiveZo.CloudService;
 internal static class Program
 {
     private const string Usage =
-        "Usage: MiveZo.CloudService [--port N] [--data DIR] (--user ID --token TOKEN [--locations \"A,B\"])...\n" +
+        "Usage: MiveZo.CloudService [--port N] --user ID --token TOKEN [--locations \"A,B\"]\n" +
         "  --port N        port on 127.0.0.1 (default 5079; 0 picks a free one)\n" +
-        "  --data DIR      folder whose uploads.jsonl keeps each accepted upload (default ./cloud-uploads)\n" +
-        "  --user ID       starts an account; --token and --locations that follow belong to it\n" +
+        "  --user ID       the account's user id\n" +
         "  --token TOKEN   the account's authentication token\n" +
-        "  --locations L   the account's locations, comma separated";
+        "  --locations L   the account's locations, comma separated\n" +
+        "Each accepted upload is kept in ./cloud-uploads/uploads.jsonl.";
 
     private static int Main(string[] args)
     {
         var port = 5079;
-        var dataDir = "cloud-uploads";
-        var accounts = new List<(string User, string Token, string Locations)>();
+        string user = "", token = "", locations = "";
 
         for (var i = 0; i < args.Length; i++)
         {
@@ -48,43 +46,30 @@ internal static class Program
                     }
 
                     break;
-                case "--data":
-                    dataDir = value;
-                    break;
                 case "--user":
-                    accounts.Add((value.Trim(), "", ""));
+                    user = value.Trim();
                     break;
-                case "--token" when accounts.Count > 0:
-                    accounts[^1] = accounts[^1] with { Token = value.Trim() };
+                case "--token":
+                    token = value.Trim();
                     break;
-                case "--locations" when accounts.Count > 0:
-                    accounts[^1] = accounts[^1] with { Locations = value };
+                case "--locations":
+                    locations = value;
                     break;
-                case "--token" or "--locations":
-                    return Fail($"{arg} must follow --user.");
                 default:
                     return Fail($"Unknown option '{arg}'.");
             }
         }
 
-        if (accounts.Any(a => a.User.Length == 0 || a.Token.Length == 0))
+        if (user.Length == 0 || token.Length == 0)
         {
-            return Fail("Each --user needs a non-empty id and a --token.");
+            return Fail("--user and --token are required.");
         }
 
-        if (accounts.Count == 0)
-        {
-            Console.WriteLine("warning: no accounts given (--user/--token); every user will be refused.");
-        }
-
+        var account = new CloudAccount(user, token, locations.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
         CloudServiceServer server;
         try
         {
-            server = CloudServiceServer.Start(
-                port,
-                accounts.Select(a => new CloudAccount(a.User, a.Token, CloudAccount.ParseLocations(a.Locations))),
-                dataDir,
-                line => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {line}"));
+            server = CloudServiceServer.Start(port, new[] { account }, "cloud-uploads", line => Console.WriteLine($"{DateTime.Now:HH:mm:ss} {line}"));
         }
         catch (Exception ex) when (ex is System.Net.Sockets.SocketException or System.Net.HttpListenerException)
         {
@@ -109,7 +94,7 @@ internal static class Program
             };
 
             Console.WriteLine($"MiveZo cloud service stand-in listening on {server.ServiceUrl}");
-            Console.WriteLine($"Accounts: {string.Join("; ", server.Accounts.Select(a => $"{a.UserId} [{string.Join(", ", a.Locations)}]"))}");
+            Console.WriteLine($"Account: {account.UserId} [{string.Join(", ", account.Locations)}]");
             Console.WriteLine($"Uploads kept in {server.UploadsFile}");
             Console.WriteLine($"Point the client at it: MIVEZO_CLOUD_URL={server.BaseUrl}");
             stop.Wait();
