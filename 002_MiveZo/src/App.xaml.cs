@@ -1,3 +1,4 @@
+using MiveZo.Constants;
 using MiveZo.Services;
 using MiveZo.Views;
 
@@ -18,6 +19,6 @@ public partial class App : Application
     protected override Window CreateWindow(IActivationState? activationState)
     {
         // MainPage is a singleton: it hosts the gates and every route's page.
-        return new Window(services.GetRequiredService<MainPage>()) { Title = "SelleVex + Lite" };
+        return new Window(services.GetRequiredService<MainPage>()) { Title = AppConstants.AppName };
     }
 }

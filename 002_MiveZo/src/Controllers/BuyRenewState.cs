@@ -452,13 +452,9 @@ public sealed class BuyRenewState : NotifyBase
             // commands disabled.
             IsBusy = true;
             string contents;
-#if ANDROID || IOS || MACCATALYST || WINDOWS
-            await using (var stream = await file.OpenReadAsync().ConfigureAwait(true))
-#else
-            // With no platform (the plain net10.0 build) a FileResult cannot open its own stream, so
-            // the picked file is read from its path.
-            await using (var stream = File.OpenRead(file.FullPath))
-#endif
+            // A picked file with a readable path is read from it, as the restore does; only the
+            // platform builds have a stream behind OpenReadAsync.
+            await using (var stream = File.Exists(file.FullPath) ? File.OpenRead(file.FullPath) : await file.OpenReadAsync().ConfigureAwait(true))
             using (var reader = new StreamReader(stream))
             {
                 contents = await reader.ReadToEndAsync().ConfigureAwait(true);

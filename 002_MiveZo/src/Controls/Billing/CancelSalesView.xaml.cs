@@ -31,7 +31,7 @@ namespace MiveZo.Controls.Billing
             // cancellation.
             loadDebounceCts?.Dispose();
             loadDebounceCts = new CancellationTokenSource();
-            // The local copy keeps this keystroke's own source, so replacing the field on a later
+            // The local copy keeps this keystroke's own token, so replacing the field on a later
             // keystroke cannot affect the token this lookup checks.
             var token = loadDebounceCts.Token;
 

@@ -13,8 +13,6 @@ public partial class SalesCheckoutQuotationView : ContentView
         BindingContextChanged += OnBindingContextChanged;
     }
 
-    public Entry BarcodeEntryControl => BarcodeEntry;
-
     private void OnBindingContextChanged(object? sender, EventArgs e)
     {
         // Unhook from the previous state first, so a replaced context cannot move focus here.
