@@ -24,6 +24,7 @@ public partial class CancelSalesView : Microsoft.Maui.Controls.ContentView
             StyleId = "Root";
 
         Root = this;
+        BackgroundColor = Colors.WhiteSmoke;
 
         var rootGrid = new Grid();
 
