@@ -134,11 +134,22 @@ public class AccountsTests
         string receipt = File.ReadAllText(HeadlessHost.SharedItems[1].SharedPath!);
         Assert.Contains(id, receipt);
         Assert.Contains("Catering", receipt);
+        Assert.Contains("Service  Qty  Rate  Amount", receipt);
+        Assert.DoesNotContain("HSN/SAC", receipt);
 
-        // Edit: found by its id in the find list, two of the service instead of one.
+        // Edit: found by its id in the find list, two of the service instead of one, saved as a
+        // Detailed Receipt, which prints the per-line table.
         await LoadTransactionAsync(s, state, view, "Edit", id);
-        await Ui(s, () => state.Lines.Single().QtyText = "2");
+        await Ui(s, () =>
+        {
+            state.Lines.Single().QtyText = "2";
+            state.ReceiptType = PosReceiptTypeExtensions.DetailedLabel;
+        });
         await SaveTransactionAsync(s, state, "updated");
+        await LoadTransactionAsync(s, state, view, "Edit", id);
+        await Ui(s, () => Run(state.PrintCommand));
+        Assert.True(HeadlessHost.WaitUntil(() => HeadlessHost.SharedItems.Count == 3 && !state.IsBusy));
+        Assert.Contains("Service  HSN/SAC  Qty  Rate  Amount", File.ReadAllText(HeadlessHost.SharedItems[2].SharedPath!));
 
         Assert.Equal(2360d, Number(s, "SELECT GrandTotal FROM SM_TRANSACTION_TB WHERE TransactionId = $id", id));
         Assert.Equal(2d, Number(s, "SELECT Quantity FROM SM_TRANSACTION_SERVICE_TB WHERE TransactionID = $id", id));

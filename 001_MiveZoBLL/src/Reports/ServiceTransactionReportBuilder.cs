@@ -29,7 +29,7 @@ public static class ServiceTransactionReportBuilder
         // Outside GST mode the bill is treated as inside-state, which keeps IGST at zero.
         var isInsideState = !isGstMode
             || GstSupplyTax.IsInsideState(receiptState, custState);
-        var isCounterInvoice = PosReceiptTypeExtensions.FromLabel(draft.ReceiptType) == PosReceiptType.Basic;
+        var isCounterInvoice = PosReceiptTypeExtensions.FromLabel(draft.ReceiptType) == PosReceiptType.Detailed;
 
         var totalTax = draft.TaxAmount;
         // This split puts any odd cent in the second half. For example, 10.05 becomes 5.03
