@@ -164,16 +164,34 @@ public class SettingsTests
         var settings = await OpenSettingsAsync(s);
         await Ui(s, () => settings.ShopName = "Copied Shop");
         await SaveAsync(s, settings);
-        await BackupAsync(s, settings);
-        var before = Directory.GetFiles(settings.BackupLocation, "MiveZo_*.db");
+        string? home = Environment.GetEnvironmentVariable("HOME");
+        string documents = Directory.CreateDirectory(Path.Combine(s.DataDirectory, "home", "Documents")).FullName;
+        Environment.SetEnvironmentVariable("HOME", Path.GetDirectoryName(documents));
+        try
+        {
+            // A fresh install has no backups folder yet: the dialog opens at My Documents.
+            Assert.False(Directory.Exists(settings.BackupLocation));
+            Assert.Equal("Copied Shop", ScalarIn(await CopyAsync(s, settings, documents), "SELECT StudioName FROM SM_SETTINGS_TB"));
 
+            // Once a backup has made the backups folder, the dialog opens there.
+            await BackupAsync(s, settings);
+            await CopyAsync(s, settings, settings.BackupLocation);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
+    private static async Task<string> CopyAsync(AppSession s, SettingsState settings, string folder)
+    {
+        var before = Directory.GetFiles(folder, "MiveZo_*.db");
         await Ui(s, () => Run(settings.CopyDatabaseCommand));
-        WaitFor(() => !settings.IsBusy && settings.StatusMessage.StartsWith("Database copied to:"));
-
-        string copy = Directory.GetFiles(settings.BackupLocation, "MiveZo_*.db").Except(before).Single();
+        WaitFor(() => !settings.IsBusy && settings.StatusMessage.StartsWith("Database copied to:" + "\n" + folder));
+        string copy = Directory.GetFiles(folder, "MiveZo_*.db").Except(before).Single();
         Assert.Equal("Database copied to:\n" + copy, settings.StatusMessage);
-        Assert.Equal("Copied Shop", ScalarIn(copy, "SELECT StudioName FROM SM_SETTINGS_TB"));
         Assert.Equal("Copy Complete", HeadlessHost.Dialogs.Last().Title);
+        return copy;
     }
 
     [Fact]

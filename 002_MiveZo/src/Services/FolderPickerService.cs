@@ -18,10 +18,18 @@ public sealed partial class FolderPickerService : IFolderPickerService
         var folder = WindowsFolderDialog.Pick(WinRT.Interop.WindowNative.GetWindowHandle(window), initialPath);
         return Task.FromResult(folder);
 #else
-        // Only Windows has a folder dialog here; elsewhere the folder passed in (the typed or saved
-        // one the dialog would open at) is taken as picked.
-        return Task.FromResult(initialPath);
+        // Only Windows has a folder dialog here; elsewhere the folder the dialog would open at is
+        // taken as picked.
+        return Task.FromResult<string?>(ResolveStartPath(initialPath));
 #endif
+    }
+
+    private static string ResolveStartPath(string? initialPath)
+    {
+        var trimmed = Environment.ExpandEnvironmentVariables(initialPath?.Trim() ?? "");
+        if (!Directory.Exists(trimmed))
+            return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        return Path.GetFullPath(trimmed);
     }
 
 #if WINDOWS
@@ -77,14 +85,6 @@ public sealed partial class FolderPickerService : IFolderPickerService
                 ReleaseComObject(startItem);
                 ReleaseComObject(dialog);
             }
-        }
-
-        private static string ResolveStartPath(string? initialPath)
-        {
-            var trimmed = Environment.ExpandEnvironmentVariables(initialPath?.Trim() ?? "");
-            if (!Directory.Exists(trimmed))
-                return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            return Path.GetFullPath(trimmed);
         }
 
         private static void ReleaseComObject(object? value)
