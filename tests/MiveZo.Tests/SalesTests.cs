@@ -275,14 +275,14 @@ public class SalesTests
     }
 
     [Fact]
-    public async Task EditBill_SameCustomer_BalanceBuildsOnTheCreditOfTheOldTotal()
+    public async Task EditBill_SameCustomer_PaidAsLoaded_CustomerBalanceKept_ShopMovesByTheChangeOfTheTotal()
     {
         using var s = await AppSession.StartAsync();
         AddProduct(s, "P1", "Soap", 50, 10);
-        AddProduct(s, "P2", "Comb", 10, 10);
         await AddCustomerAsync(s, "C1", "Meera", null, openingBalance: 60);
         var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
         await SelectCustomerAsync(s, pos, "Meera", "C1");
+        double shopBefore = ShopBalance(s);
         string id = await Ui(s, () =>
         {
             pos.BarcodeOrSearchText = "P1";
@@ -293,20 +293,29 @@ public class SalesTests
             return salesId;
         });
         Assert.Equal(100d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+        Assert.Equal(shopBefore + 10, ShopBalance(s));
 
-        // Balance 100, old total 50, new total 60 paid in full: the old total is credited first.
+        // Edited and saved with no change and the amount paid as the edit loads it.
         await Ui(s, () =>
         {
             pos.InvoiceNo = id;
             Run(pos.EditInvoiceCommand);
-            pos.BarcodeOrSearchText = "P2";
-            Run(pos.AddItemCommand);
-            pos.AmountPaidText = "60";
             Run(pos.SaveCommand);
         });
+        Assert.Equal(100d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+        Assert.Equal(shopBefore + 10, ShopBalance(s));
 
-        Assert.Equal(60d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", id));
-        Assert.Equal(50d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+        // Two instead of one: the grand total goes 50 -> 100, the amount paid as loaded follows it.
+        await Ui(s, () =>
+        {
+            pos.InvoiceNo = id;
+            Run(pos.EditInvoiceCommand);
+            pos.InvoiceItems[0].Qty = 2;
+            Run(pos.SaveCommand);
+        });
+        Assert.Equal(100d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", id));
+        Assert.Equal(100d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C1"));
+        Assert.Equal(shopBefore + 10 + 50, ShopBalance(s));
     }
 
     [Fact]

@@ -376,12 +376,12 @@ namespace MiveZo.BLL.Billing
             queries.Add("DELETE FROM SM_SALES_TB WHERE SalesId = " + SqlQuote(salesId));
 
             // The customer is credited with the old grand total first. The new total minus the
-            // amount paid is then added below, on top of this credit when the customer is the same.
-            double? creditedBalance = null;
+            // amount paid is then added to the balance read at build time below.
             if (!string.IsNullOrWhiteSpace(existing.CustomerId))
             {
+                // Both balance updates read the stored balance before either query runs. The
+                // second update therefore overwrites the first instead of building on it.
                 double customerBalance = ReadCustomerBalance(existing.CustomerId) - existing.GrandTotal;
-                creditedBalance = customerBalance;
                 queries.Add(
                     "UPDATE SM_CUSTOMER_TB\r\n" +
                     "SET Balance = " + customerBalance.ToString(CultureInfo.InvariantCulture) + "\r\n" +
@@ -435,13 +435,9 @@ namespace MiveZo.BLL.Billing
                     return SaveBillResult.Fail("Amount paid cannot exceed grand total.");
 
                 // When the customer is unchanged, the stored balance does not yet reflect the
-                // reversal queued above, so the credited balance is used. Example: balance 100,
-                // old total 50, new total 60, paid 60 writes 50.
-                double balanceBefore = creditedBalance.HasValue &&
-                    string.Equals(header.CustomerId.Trim(), existing.CustomerId.Trim(), StringComparison.Ordinal)
-                    ? creditedBalance.Value
-                    : ReadCustomerBalance(header.CustomerId);
-                double newBalance = balanceBefore + header.GrandTotal - paid;
+                // reversal queued above. Example: balance 100, old total 50, new total 60, paid 60
+                // writes 100, not 50.
+                double newBalance = ReadCustomerBalance(header.CustomerId) + header.GrandTotal - paid;
                 queries.Add(
                     "UPDATE SM_CUSTOMER_TB\r\n" +
                     "SET Balance = " + newBalance.ToString(CultureInfo.InvariantCulture) + "\r\n" +
