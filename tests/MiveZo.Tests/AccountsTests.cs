@@ -220,7 +220,7 @@ public class AccountsTests
         await UseGstShopAsync(s, "Kerala");
         var (state, view) = await OpenServiceMasterAsync(s);
 
-        string id = await Ui(s, () =>
+        await Ui(s, () =>
         {
             Run(state.NewCommand);
             state.ServiceName = "Catering";
@@ -228,6 +228,13 @@ public class AccountsTests
             state.RateText = "1000";
             state.HsnCode = "9963";
             state.GstRateText = "18";
+            // Away to Products and back: the section reloads under the open form.
+            s.Get<InventoryPageState>().SelectedType = "Products";
+            s.Get<InventoryPageState>().SelectedType = "Service Master";
+        });
+        Assert.True(HeadlessHost.WaitForIdle());
+        string id = await Ui(s, () =>
+        {
             var serviceId = state.ServiceId;
             Run(state.SaveCommand);
             return serviceId;

@@ -386,6 +386,62 @@ public sealed class ContactsTests
     }
 
     [Fact]
+    public async Task Products_OpenGstProductKeepsItsTaxFieldsWhenTheInventoryPageReloads_AndSavesThemUnchanged()
+    {
+        using var app = await AppSession.StartAsync();
+        await UseGstShopAsync(app, "Kerala");
+        var inventory = ShowRoute<InventoryPage>(app, "Inventory");
+        var products = app.Get<ProductsState>();
+        Assert.True(HeadlessHost.WaitUntil(() => products.GstRateOptions.Count > 0 && !products.IsBusy));
+        string id = HeadlessHost.RunOnUi(() =>
+        {
+            products.NewCommand.Execute(null);
+            products.ItemName = "Sona Rice";
+            products.PurchasePriceText = "525";
+            products.SellingPriceText = "590";
+            products.SelectedTaxType = "Tax Separate";
+            products.HsnCode = "1006";
+            products.GstRateText = "5";
+            products.IncludeCess = true;
+            products.IgstCessRateText = "1";
+            products.PurchaseTaxRateText = "5";
+            products.SaveCommand.Execute(null);
+            return products.ItemId;
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
+        string[] Saved() =>
+        [
+            .. app.Query("SELECT TaxCategoryId, TaxRate FROM SM_POS_TAX_TB WHERE ItemId = $id ORDER BY TaxCategoryId", ("$id", id))
+                .Rows.Cast<System.Data.DataRow>().Select(r => $"{r[0]} {Convert.ToDouble(r[1])}"),
+            $"{app.Scalar("SELECT TaxPercentage FROM SM_STOCK_TB WHERE ItemId = $id", ("$id", id))}",
+            $"{app.Scalar("SELECT PurchaseTaxRate || ' ' || PurchaseTaxAmount FROM SM_POS_STOCK_DETAILS_TB WHERE ItemId = $id", ("$id", id))}",
+        ];
+        string[] before = Saved();
+        Assert.Equal(["1 2.5", "2 2.5", "3 5", "Cess3 1", "5", "5.0 25.0"], before);
+
+        // Open for edit, leave for Billing and come back (Loaded again): the list and its GST rate
+        // options reload under the open form.
+        var form = HeadlessHost.RunOnUi(() =>
+        {
+            products.SelectProductCommand.Execute(products.Products.Single(p => p.ItemId == id));
+            products.EditCommand.Execute(null);
+            app.Get<INavigationService>().NavigateTo("Billing");
+            return (products.GstRateText, products.SgstRateText, products.CgstRateText, products.IgstCessRateText, products.PurchaseTaxRateText, products.PurchaseTaxAmountText);
+        });
+        Assert.True(HeadlessHost.WaitForIdle());
+        ShowRoute<InventoryPage>(app, "Inventory");
+        Assert.True(HeadlessHost.WaitForIdle() && !products.IsBusy);
+        Assert.True(products.IsEditing);
+        Assert.Equal(form, HeadlessHost.RunOnUi(() =>
+            (products.GstRateText, products.SgstRateText, products.CgstRateText, products.IgstCessRateText, products.PurchaseTaxRateText, products.PurchaseTaxAmountText)));
+
+        HeadlessHost.RunOnUi(() => products.SaveCommand.Execute(null));
+        Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
+        Assert.Equal(before, Saved());
+        GC.KeepAlive(inventory);
+    }
+
+    [Fact]
     public async Task Products_GstRateOutsideTheSlabListIsRefusedAndNothingIsSaved()
     {
         using var app = await AppSession.StartAsync();

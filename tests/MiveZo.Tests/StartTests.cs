@@ -294,13 +294,10 @@ public sealed class StartTests
         Until(() => !buyRenew.IsBusy);
         Assert.Equal("Invalid registration key for the given registration name.", buyRenew.StatusMessage);
 
-        // A refused check reloads the page from the store: the mode list is rebuilt and the picker
-        // falls back to its first entry, so the user picks One Time again.
-        OnUi(() =>
-        {
-            buyRenew.SelectedLicenseMode = "OneTime";
-            buyRenew.RegistrationKey = "";
-        });
+        // A refused check reloads the page from the store and rebuilds the mode list under the
+        // picker; the picked mode stays.
+        Assert.Equal("OneTime", buyRenew.SelectedLicenseMode);
+        OnUi(() => buyRenew.RegistrationKey = "");
         Click(buyRenew.ValidateCommand);
         Until(() => !buyRenew.IsBusy);
         Assert.Equal("Registration Name and Registration Key are required.", buyRenew.StatusMessage);

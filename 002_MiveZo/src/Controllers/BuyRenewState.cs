@@ -355,6 +355,9 @@ public sealed class BuyRenewState : NotifyBase
                        || string.Equals(storedMode, "OneTime", StringComparison.OrdinalIgnoreCase)
                        || string.Equals(storedMode, "Subscription", StringComparison.OrdinalIgnoreCase);
 
+        // Clearing the list makes the bound Picker push null into SelectedLicenseMode, so the
+        // picked mode is put back once the list is filled again.
+        var keepMode = SelectedLicenseMode;
         LicenseModes.Clear();
 
         if (!preserve)
@@ -364,6 +367,7 @@ public sealed class BuyRenewState : NotifyBase
 
         LicenseModes.Add("OneTime");
         LicenseModes.Add("Subscription");
+        SelectedLicenseMode = keepMode;
     }
 
     private async Task OpenBuyRenewAsync()

@@ -47,6 +47,11 @@ public sealed class ProductsState : NotifyBase
     /// so writing one field cannot set off the other and loop.
     /// </summary>
     private bool _updatingPurchaseTaxFields;
+    /// <summary>
+    /// Set while the GST rate list is cleared and filled again; the null the bound Pickers push
+    /// meanwhile is no choice of the user's and is ignored.
+    /// </summary>
+    private bool _reloadingGstRateOptions;
 
     public ProductsState(
         IDatabaseService database,
@@ -383,6 +388,8 @@ public sealed class ProductsState : NotifyBase
         get => _gstRateText;
         set
         {
+            if (_reloadingGstRateOptions)
+                return;
             var v = value ?? string.Empty;
             // The option is added before Set, so the picker already contains the value when the
             // property change is raised.
@@ -568,6 +575,8 @@ public sealed class ProductsState : NotifyBase
         get => _purchaseTaxRateText;
         set
         {
+            if (_reloadingGstRateOptions)
+                return;
             var v = value ?? string.Empty;
             EnsureOption(GstRateOptions, v);
             if (!Set(ref _purchaseTaxRateText, v))
@@ -716,6 +725,7 @@ public sealed class ProductsState : NotifyBase
     /// </summary>
     private void ReloadGstRateOptions()
     {
+        _reloadingGstRateOptions = true;
         GstRateOptions.Clear();
 
         foreach (var slab in _posTaxBll.LoadGstRateSlabs())
@@ -736,9 +746,12 @@ public sealed class ProductsState : NotifyBase
         }
 
         // The rates currently on the form are kept selectable even when they are not in the slab
-        // list.
+        // list, and the Pickers show them again.
         EnsureOption(GstRateOptions, _gstRateText);
         EnsureOption(GstRateOptions, _purchaseTaxRateText);
+        _reloadingGstRateOptions = false;
+        OnPropertyChanged(nameof(GstRateText));
+        OnPropertyChanged(nameof(PurchaseTaxRateText));
     }
 
     /// <summary>

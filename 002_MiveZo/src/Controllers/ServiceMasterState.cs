@@ -45,6 +45,9 @@ public sealed class ServiceMasterState : NotifyBase
     private ServiceItem? selectedService;
     private bool includeCess;
     private bool gstBreakdownExpanded;
+    // Set while the GST rate list is cleared and filled again; the null the bound Picker pushes
+    // meanwhile is no choice of the user's and is ignored.
+    private bool reloadingGstRateOptions;
 
     public ServiceMasterState(
         IDatabaseService database,
@@ -183,6 +186,11 @@ public sealed class ServiceMasterState : NotifyBase
         get => gstRateText;
         set
         {
+            if (reloadingGstRateOptions)
+            {
+                return;
+            }
+
             string text = value ?? "";
             EnsureGstRateOption(text);
             if (!Set(ref gstRateText, text))
@@ -877,6 +885,7 @@ public sealed class ServiceMasterState : NotifyBase
     /// </summary>
     private void ReloadGstRateOptions()
     {
+        reloadingGstRateOptions = true;
         GstRateOptions.Clear();
         foreach (CGstRateSlab slab in serviceTaxBll.LoadGstRateSlabs())
         {
@@ -896,6 +905,8 @@ public sealed class ServiceMasterState : NotifyBase
         }
 
         EnsureGstRateOption(gstRateText);
+        reloadingGstRateOptions = false;
+        OnPropertyChanged(nameof(GstRateText));
     }
 
     /// <summary>
