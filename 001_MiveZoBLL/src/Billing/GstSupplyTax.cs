@@ -48,9 +48,9 @@ namespace MiveZo.BLL.Billing
                 .Where(rate => AppliesToSupply(rate.TaxCategoryName, isInsideState))
                 .ToList();
 
-            // Synthesis happens only when no stored row fits the supply. Cess rows alone count as
-            // a fit, which then skips synthesis.
-            if (filtered.Count > 0)
+            // Synthesis happens only when no stored non-cess row fits the supply. Cess rows that
+            // fit are kept beside the synthesized rows.
+            if (filtered.Any(rate => !GstCessCalculator.IsCessRate(rate)))
             {
                 return filtered;
             }
@@ -58,11 +58,29 @@ namespace MiveZo.BLL.Billing
             if (!isInsideState)
             {
                 // Legacy same-state SGST+CGST rates synthesized as IGST.
-                return SynthesizeIgstRates(rates);
+                return WithCessRows(SynthesizeIgstRates(rates), rates, filtered);
             }
 
             // Outside state stored only as IGST — synthesize SGST + CGST split.
-            return SynthesizeInsideStateRates(rates);
+            return WithCessRows(SynthesizeInsideStateRates(rates), rates, filtered);
+        }
+
+        private static IReadOnlyList<ItemTaxRate> WithCessRows(
+            IReadOnlyList<ItemTaxRate> synthesized,
+            IReadOnlyList<ItemTaxRate> rates,
+            List<ItemTaxRate> cessRows)
+        {
+            if (cessRows.Count == 0)
+            {
+                return synthesized;
+            }
+
+            if (ReferenceEquals(synthesized, rates))
+            {
+                return cessRows;
+            }
+
+            return synthesized.Concat(cessRows).ToList();
         }
 
         /// <summary>Single combined GST % for MRP (inclusive) pricing on the sale line.</summary>
