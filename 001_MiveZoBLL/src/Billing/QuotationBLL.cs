@@ -102,8 +102,7 @@ namespace MiveZo.BLL.Billing
             }
 
             var sqlList = new List<string>();
-            // Numeric fields are interpolated with the current culture. Only the cess values are
-            // forced to InvariantCulture. Columns are reused: Description holds the receipt type,
+            // Numeric fields are formatted with InvariantCulture. Columns are reused: Description holds the receipt type,
             // Reserved1 holds the customer state, Reserved2 holds cess and Reserved3 holds the
             // document type.
             sqlList.Add($@"INSERT INTO SM_POS_QUOTATION_TB
@@ -112,9 +111,9 @@ namespace MiveZo.BLL.Billing
    QuotationTitle, Description, Reserved1, Reserved2, Reserved3)
 VALUES (
   {SqlQuote(header.QuotationId)}, {SqlQuote(header.SalesDate)}, {SqlQuote(header.CustomerId)},
-  {header.GrossAmount}, {header.DiscountAmount}, {header.DiscountPercent},
-  {header.NetAmount}, {header.TaxAmount}, {header.GrandTotal},
-  {SqlQuote(header.PayType)}, {SqlQuote(header.UserName)}, {header.HandlingCharges},
+  {header.GrossAmount.ToString(CultureInfo.InvariantCulture)}, {header.DiscountAmount.ToString(CultureInfo.InvariantCulture)}, {header.DiscountPercent.ToString(CultureInfo.InvariantCulture)},
+  {header.NetAmount.ToString(CultureInfo.InvariantCulture)}, {header.TaxAmount.ToString(CultureInfo.InvariantCulture)}, {header.GrandTotal.ToString(CultureInfo.InvariantCulture)},
+  {SqlQuote(header.PayType)}, {SqlQuote(header.UserName)}, {header.HandlingCharges.ToString(CultureInfo.InvariantCulture)},
   {SqlQuote(header.QuotationTitle)},
   {SqlQuote(string.IsNullOrWhiteSpace(header.ReceiptType) ? "Basic Receipt" : header.ReceiptType)},
   {SqlQuote(header.CustomerState)},
@@ -129,8 +128,8 @@ VALUES (
    CategoryName, Unit, Discount, Reserved1)
 VALUES (
   {SqlQuote(header.QuotationId)}, {SqlQuote(line.ItemId)}, {SqlQuote(line.ItemName)},
-  {line.Price}, {line.Quantity}, {line.TotalPrice}, {line.TaxRate}, {line.TotalTax},
-  {SqlQuote(line.CategoryName)}, {SqlQuote(line.Unit)}, {line.Discount},
+  {line.Price.ToString(CultureInfo.InvariantCulture)}, {line.Quantity.ToString(CultureInfo.InvariantCulture)}, {line.TotalPrice.ToString(CultureInfo.InvariantCulture)}, {line.TaxRate.ToString(CultureInfo.InvariantCulture)}, {line.TotalTax.ToString(CultureInfo.InvariantCulture)},
+  {SqlQuote(line.CategoryName)}, {SqlQuote(line.Unit)}, {line.Discount.ToString(CultureInfo.InvariantCulture)},
   {line.CessAmount.ToString(CultureInfo.InvariantCulture)}
 )");
             }
