@@ -340,7 +340,7 @@ LIMIT {Math.Max(1, maxResults)}";
                 double shopBalanceDelta = 0;
                 if (isNew)
                 {
-                    // Numeric fields are interpolated with the current culture's number format.
+                    // Numeric fields are interpolated with the invariant culture's number format.
                     sql = $@"INSERT INTO SM_CUSTOMER_TB
   (CustomerId, FirstName, LastName, Title, Address, PhoneNo, Email,
    CategoryId, MembershipDate, ExpairyDate, MembershipFee, Deposit, Balance, Picture, Comments)
@@ -348,8 +348,8 @@ VALUES (
   {SqlQuote(customer.CustomerId)}, {SqlQuote(firstName)}, {SqlQuote(customer.LastName)},
   {SqlQuote(customer.Title)}, {SqlQuote(customer.Address)}, {SqlQuote(customer.PhoneNo)},
   {SqlQuote(customer.Email)}, {SqlQuote(categoryId)}, {SqlQuote(customer.MembershipDate)},
-  {SqlQuote(customer.ExpiryDate)}, {customer.MembershipFee}, {customer.Deposit},
-  {customer.Balance}, {SqlQuote(customer.Picture)}, {SqlQuote(customer.Comments)}
+  {SqlQuote(customer.ExpiryDate)}, {customer.MembershipFee.ToString(CultureInfo.InvariantCulture)}, {customer.Deposit.ToString(CultureInfo.InvariantCulture)},
+  {customer.Balance.ToString(CultureInfo.InvariantCulture)}, {SqlQuote(customer.Picture)}, {SqlQuote(customer.Comments)}
 )";
                     // Membership fee and deposit collected from a new customer are added to the
                     // shop's cash balance.
@@ -373,9 +373,9 @@ VALUES (
   CategoryId = {SqlQuote(categoryId)},
   MembershipDate = {SqlQuote(customer.MembershipDate)},
   ExpairyDate = {SqlQuote(customer.ExpiryDate)},
-  MembershipFee = {customer.MembershipFee},
-  Deposit = {customer.Deposit},
-  Balance = {customer.Balance},
+  MembershipFee = {customer.MembershipFee.ToString(CultureInfo.InvariantCulture)},
+  Deposit = {customer.Deposit.ToString(CultureInfo.InvariantCulture)},
+  Balance = {customer.Balance.ToString(CultureInfo.InvariantCulture)},
   Picture = {SqlQuote(customer.Picture)},
   Comments = {SqlQuote(customer.Comments)}
 WHERE CustomerId = {SqlQuote(customer.CustomerId)}";
