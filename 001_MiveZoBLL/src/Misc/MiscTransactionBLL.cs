@@ -34,6 +34,8 @@ namespace MiveZo.BLL.Misc
                 }
 
                 string where = clauses.Count > 0 ? "WHERE " + string.Join(" AND ", clauses) : "";
+                bool hasDateBounds = fromDate.HasValue || toDate.HasValue;
+                string limit = hasDateBounds ? "" : "LIMIT " + Math.Max(1, maxResults);
                 // The LEFT JOIN keeps entries whose item has been deleted. Their name and type
                 // come back as empty strings.
                 string q = $@"SELECT t.MiscTransactionId, t.MiscItemId, t.Amount, t.TransactionDate, t.Description,
@@ -43,7 +45,7 @@ FROM SM_MISC_TRANSACTION_TB t
 LEFT JOIN SM_MISC_ITEM_TB m ON m.MiscItemId = t.MiscItemId
 {where}
 ORDER BY t.TransactionDate DESC, t.MiscTransactionId DESC
-LIMIT {Math.Max(1, maxResults)}";
+{limit}";
 
                 var ds = m_objDatabaseUtils.GetRecords("Result", q);
                 if (ds.Tables.Count == 0)
@@ -57,8 +59,8 @@ LIMIT {Math.Max(1, maxResults)}";
                     MiscTransactionListItem item = MapListItem(row);
 
                     // Dates are stored as text in the configured format, so they can't be compared
-                    // in SQL. The date range is applied here after LIMIT, so fewer than maxResults
-                    // rows can come back even when more rows exist in the range.
+                    // in SQL. The date range is applied here, and when a bound is given the
+                    // maxResults limit is applied in this loop instead of in SQL.
                     if (fromDate.HasValue || toDate.HasValue)
                     {
                         // Rows whose date text matches none of the formats are dropped only when a
@@ -81,6 +83,10 @@ LIMIT {Math.Max(1, maxResults)}";
                     }
 
                     list.Add(item);
+                    if (list.Count >= Math.Max(1, maxResults))
+                    {
+                        break;
+                    }
                 }
 
                 return list;
@@ -458,7 +464,7 @@ SET CurrentBalance = COALESCE(CurrentBalance, 0) + {deltaText}";
                 return 0;
             }
 
-            return double.TryParse(Convert.ToString(row[column]),
+            return double.TryParse(Convert.ToString(row[column], System.Globalization.CultureInfo.InvariantCulture),
                        System.Globalization.NumberStyles.Any,
                        System.Globalization.CultureInfo.InvariantCulture,
                        out double value)
