@@ -33,9 +33,10 @@ public sealed class GstTaxCategoryEnsure : BLLBase
 
         List<TaxCategoryInfo> categories = LoadAllCategories();
         System.Collections.Generic.IReadOnlyList<TaxCategoryInfo> gstCategories = GstTaxCategoryHelper.ResolveGstSlots(categories, null);
-        // Three resolved slots are treated as complete, even when the fallback in ResolveGstSlots
-        // picked them by TaxType or table order rather than by name.
-        if (gstCategories.Count >= 3)
+        // Three resolved slots count as complete only when each GST category is also found by name,
+        // since the fallback in ResolveGstSlots may pick them by TaxType or table order.
+        if (gstCategories.Count >= 3
+            && RequiredGstCategories.All(required => FindByToken(categories, required.Token) != null))
             return;
 
         foreach ((string token, string description) in RequiredGstCategories)
