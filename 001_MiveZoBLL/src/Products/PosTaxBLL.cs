@@ -5,6 +5,7 @@ using MiveZo.DS.Entities;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace MiveZo.BLL.Products
@@ -733,10 +734,10 @@ LIMIT 1");
                     continue;
                 }
 
-                // Doubles are put straight into the SQL text, so their formatting follows the
-                // current culture.
+                // Doubles are put straight into the SQL text, formatted with the invariant
+                // culture.
                 string sql = $@"INSERT INTO SM_POS_TAX_TB (ItemId, TaxCategoryId, TaxRate, TaxAmount)
-VALUES ({SqlQuote(itemId)}, {SqlQuote(categoryId)}, {rate}, {taxAmount})";
+VALUES ({SqlQuote(itemId)}, {SqlQuote(categoryId)}, {rate.ToString(CultureInfo.InvariantCulture)}, {taxAmount.ToString(CultureInfo.InvariantCulture)})";
                 if (!m_objDatabaseUtils.ExceuteQuery(sql))
                 {
                     errorMessage = m_objDatabaseUtils.GetErrorMessage();
@@ -842,14 +843,20 @@ VALUES (
             string? count = ReadSingleString("SELECT COUNT(*) FROM SM_POS_DEFAULT_SETTINGS_TB");
             if (count == "0")
             {
-                m_objDatabaseUtils.ExceuteQuery(
-                    $"INSERT INTO SM_POS_DEFAULT_SETTINGS_TB (Reserved3) VALUES ({SqlQuote(xml)})");
+                if (!m_objDatabaseUtils.ExceuteQuery(
+                    $"INSERT INTO SM_POS_DEFAULT_SETTINGS_TB (Reserved3) VALUES ({SqlQuote(xml)})"))
+                {
+                    throw new InvalidOperationException(m_objDatabaseUtils.GetErrorMessage());
+                }
             }
             else
             {
                 // The update has no WHERE clause, so it sets Reserved3 on every settings row.
-                m_objDatabaseUtils.ExceuteQuery(
-                    $"UPDATE SM_POS_DEFAULT_SETTINGS_TB SET Reserved3 = {SqlQuote(xml)}");
+                if (!m_objDatabaseUtils.ExceuteQuery(
+                    $"UPDATE SM_POS_DEFAULT_SETTINGS_TB SET Reserved3 = {SqlQuote(xml)}"))
+                {
+                    throw new InvalidOperationException(m_objDatabaseUtils.GetErrorMessage());
+                }
             }
         }
 
