@@ -226,7 +226,7 @@ ORDER BY Company COLLATE NOCASE";
             string sql;
             if (isNew)
             {
-                sql = $@"INSERT INTO SM_STOCK_TB
+                sql = FormattableString.Invariant($@"INSERT INTO SM_STOCK_TB
   (ItemId, ItemName, StockTypeId, Company, PurchasePrice, ProfitPercentage,
    SellingPrice, SetQuantity, Quantity, ReorderLevel, Unit, Tax, TaxPercentage,
    TaxType, StockDate, Description, ImagePath, Location, MRP)
@@ -237,11 +237,11 @@ VALUES (
   {SqlQuote(unit)}, {item.Tax}, {item.TaxPercentage}, {item.TaxType},
   {SqlQuote(stockDate)}, {SqlQuote(item.Description)}, {SqlQuote(item.ImageData)}, {SqlQuote(item.Location)},
   {item.Mrp}
-)";
+)");
             }
             else
             {
-                sql = $@"UPDATE SM_STOCK_TB SET
+                sql = FormattableString.Invariant($@"UPDATE SM_STOCK_TB SET
   ItemName = {SqlQuote(item.ItemName)},
   StockTypeId = {SqlQuote(item.StockTypeId)},
   Company = {SqlQuote(item.Company)},
@@ -260,7 +260,7 @@ VALUES (
   ImagePath = {SqlQuote(item.ImageData)},
   Location = {SqlQuote(item.Location)},
   MRP = {item.Mrp}
-WHERE ItemId = {SqlQuote(item.ItemId)}";
+WHERE ItemId = {SqlQuote(item.ItemId)}");
             }
 
             // An empty error text from the database layer is replaced with a generic message, so a
