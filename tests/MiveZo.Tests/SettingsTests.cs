@@ -492,11 +492,11 @@ public class GstrAndUploadTests
         string[] b2bRows = File.ReadAllLines(Path.Combine(folder, "b2b.csv"));
         Assert.Equal(2, b2bRows.Length);
         string[] row = b2bRows[1].Split(',');
-        Assert.Equal((BuyerGstin, b2b, "32-Kerala", ShopGstin, "18.00"), (row[0], row[1], row[4], row[7], row[8]));
+        Assert.Equal((BuyerGstin, b2b, "32-Kerala", "", "18.00"), (row[0], row[1], row[4], row[7], row[8]));
         Assert.Single(File.ReadAllLines(Path.Combine(folder, "b2cl.csv")));
         string[] b2csRows = File.ReadAllLines(Path.Combine(folder, "b2cs.csv"));
         Assert.Equal(2, b2csRows.Length);
-        Assert.StartsWith("E,32-Kerala,18.00,", b2csRows[1]);
+        Assert.StartsWith("OE,32-Kerala,18.00,", b2csRows[1]);
 
         await Ui(s, () => Run(wizard.ShareWhatsAppCommand));
         SettingsTests.WaitFor(() => !wizard.IsBusy && HeadlessHost.SharedItems.Count == 4);

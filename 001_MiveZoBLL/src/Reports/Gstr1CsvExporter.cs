@@ -108,7 +108,7 @@ namespace MiveZo.BLL.Reports
                     line.PlaceOfSupply,
                     line.ReverseCharge,
                     line.InvoiceType,
-                    shopGstin,
+                    "",
                     FormatWindowsAmount(line.TaxRate),
                     FormatWindowsAmount(line.TaxableValue),
                     FormatWindowsAmount(line.CessAmount)),
@@ -120,14 +120,14 @@ namespace MiveZo.BLL.Reports
                     FormatWindowsAmount(line.TaxRate),
                     FormatWindowsAmount(line.TaxableValue),
                     FormatWindowsAmount(line.CessAmount),
-                    shopGstin),
+                    ""),
                 "B2CS" => JoinWindowsRaw(
-                    string.IsNullOrWhiteSpace(shopGstin) ? "OE" : "E",
+                    "OE",
                     line.PlaceOfSupply,
                     FormatWindowsAmount(line.TaxRate),
                     FormatWindowsAmount(line.TaxableValue),
                     FormatWindowsAmount(line.CessAmount),
-                    shopGstin),
+                    ""),
                 _ => throw new ArgumentOutOfRangeException(nameof(section), section,
                     "Unsupported GSTR-1 section.")
             };
