@@ -102,14 +102,13 @@ namespace MiveZo.BLL.Reports
             Dictionary<string, (string Gstin, string State, string Name)> buyerCache)
         {
             // The date filter is applied in code, not SQL, because SalesDate is text in a
-            // configurable format. Only the first 5000 sales by date are read, so later invoices
-            // in a range past that point are never seen.
+            // configurable format. All sales are read and then filtered by date here.
             string sql =
                 "SELECT s.SalesId, s.SalesDate, s.CustomerId, s.GrandTotal, s.Status,\r\n" +
                 "       TRIM(COALESCE(c.FirstName, '') || ' ' || COALESCE(c.LastName, '')) AS CustomerName\r\n" +
                 "FROM SM_SALES_TB s\r\n" +
                 "LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = s.CustomerId\r\n" +
-                "ORDER BY s.SalesDate ASC, s.SalesId ASC\r\nLIMIT 5000";
+                "ORDER BY s.SalesDate ASC, s.SalesId ASC";
             System.Data.DataSet ds = m_objDatabaseUtils.GetRecords("Result", sql);
             if (ds.Tables.Count == 0)
             {
@@ -225,15 +224,15 @@ namespace MiveZo.BLL.Reports
             double b2ClThreshold,
             Dictionary<string, (string Gstin, string State, string Name)> buyerCache)
         {
-            // Status 2 is excluded in SQL; a null Status counts as 0 and is kept. The same
-            // 5000-row cap as sales applies.
+            // Status 2 is excluded in SQL; a null Status counts as 0 and is kept. As with sales,
+            // all remaining rows are read and filtered by date here.
             string sql =
                 "SELECT t.TransactionId, t.TransactionDate, t.CustomerID, t.GrandTotal,\r\n" +
                 "       TRIM(COALESCE(c.FirstName, '') || ' ' || COALESCE(c.LastName, '')) AS CustomerName\r\n" +
                 "FROM SM_TRANSACTION_TB t\r\n" +
                 "LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = t.CustomerID\r\n" +
                 "WHERE COALESCE(t.Status, 0) <> 2\r\n" +
-                "ORDER BY t.TransactionDate ASC, t.TransactionId ASC\r\nLIMIT 5000";
+                "ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
             System.Data.DataSet ds = m_objDatabaseUtils.GetRecords("Result", sql);
             if (ds.Tables.Count == 0)
             {
