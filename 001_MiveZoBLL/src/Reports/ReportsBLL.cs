@@ -1932,7 +1932,7 @@ LIMIT 5000");
                     string salesId = ReadString(row, "SalesId") ?? "";
                     // Sales with status 0 and bills that appear in the rollback table are left
                     // out, the same rule the period summary applies in SQL.
-                    if (ReadInt(row, "Status") == 0 || IsCancelledSale(salesId))
+                    if ((ReadString(row, "Status") != null && ReadInt(row, "Status") == 0) || IsCancelledSale(salesId))
                     {
                         continue;
                     }
