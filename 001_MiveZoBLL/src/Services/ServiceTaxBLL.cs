@@ -378,7 +378,7 @@ namespace MiveZo.BLL.Services
                     "VALUES (" +
                     SqlQuote(serviceTypeId) + ", " +
                     SqlQuote(categoryId) + ", " +
-                    rate + ", " + amount + ", " +
+                    rate.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + amount.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " +
                     SqlQuote(hsnCode) + ")";
 
                 if (!m_objDatabaseUtils.ExceuteQuery(insert))
