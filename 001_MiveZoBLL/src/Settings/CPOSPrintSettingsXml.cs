@@ -169,7 +169,7 @@ public static class CPOSPrintSettingsXml
 
         // A null value empties an element that already exists; the only thing that adds new
         // elements is the branch above.
-        existing.Value = value!;
+        existing.Value = value ?? "";
     }
 
     /// <summary>
