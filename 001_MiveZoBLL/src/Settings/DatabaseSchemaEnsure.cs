@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using System.Security;
 using System.Xml.Linq;
 using MiveZo.BLL.Products;
 using MiveZo.DS;
@@ -278,8 +279,8 @@ namespace MiveZo.BLL.Settings
                 FormatRate(string.IsNullOrWhiteSpace(s.SlabRate) ? "0" : s.SlabRate))) + ",";
 
             return $"<{RootName}>\r\n" +
-                $"<GstSlabName>{names}</GstSlabName>\r\n" +
-                $"<GstSlabRate>{rates}</GstSlabRate>\r\n" +
+                $"<GstSlabName>{SecurityElement.Escape(names)}</GstSlabName>\r\n" +
+                $"<GstSlabRate>{SecurityElement.Escape(rates)}</GstSlabRate>\r\n" +
                 $"</{RootName}>";
         }
 
@@ -401,7 +402,7 @@ namespace MiveZo.BLL.Settings
         {
             // The invariant culture is tried first so stored "12.50" parses the same everywhere.
             // The current culture is only a fallback for values typed with local separators.
-            if (!double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out double value)
+            if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)
                 && !double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
             {
                 return raw.Trim();
