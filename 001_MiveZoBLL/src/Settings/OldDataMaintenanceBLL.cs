@@ -739,9 +739,9 @@ namespace MiveZo.BLL.Settings
         }
 
         /// <summary>
-        /// Picks the first free numeric LogId, starting from the count of existing ids plus one and
-        /// stepping past any taken value. Example: existing ids "1", "2" and "5" give a start of 4,
-        /// which is free, so 4 is used.
+        /// Picks a free numeric LogId above every existing numeric id, starting from the count of
+        /// existing ids plus one and stepping past any taken value. Example: existing ids "1", "2"
+        /// and "5" give a start of 6.
         /// </summary>
         private int ReadLogStartId()
         {
@@ -759,9 +759,16 @@ namespace MiveZo.BLL.Settings
                 }
             }
 
-            // Starting at count + 1 rather than at a maximum means a gap left by missing ids can
-            // be reused; the while loop only guarantees that the starting value itself is unused.
+            // Starting above the highest numeric id keeps the consecutive ids that follow the
+            // start free as well; the while loop steps past any remaining taken value.
             var next = maxExisting.Count + 1;
+            foreach (var existing in maxExisting)
+            {
+                if (int.TryParse(existing, NumberStyles.None, CultureInfo.InvariantCulture, out var n) && n >= next)
+                {
+                    next = n + 1;
+                }
+            }
             while (maxExisting.Contains(next.ToString(CultureInfo.InvariantCulture)))
             {
                 next++;
