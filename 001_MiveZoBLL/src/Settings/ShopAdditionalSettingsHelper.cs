@@ -86,9 +86,10 @@ public static class ShopAdditionalSettingsHelper
         // Whitespace-only input counts as no payload.
         if (string.IsNullOrWhiteSpace(xml)) return null;
         var match = regex.Match(xml);
-        // The group is returned raw: entities written by EscapeXml, such as &amp;, are not turned
-        // back, so each save escapes them again.
-        return match.Success ? match.Groups[1].Value : null;
+        // Entities written by EscapeXml, such as &amp;, are turned back so each save escapes only once.
+        return match.Success
+            ? match.Groups[1].Value.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&")
+            : null;
     }
 
     /// <summary>
@@ -96,5 +97,5 @@ public static class ShopAdditionalSettingsHelper
     /// re-read.
     /// </summary>
     private static string EscapeXml(string value) =>
-        value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+        (value ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 }
