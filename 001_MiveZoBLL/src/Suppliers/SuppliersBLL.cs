@@ -434,7 +434,9 @@ VALUES ({SqlQuote(regNo)}, {SqlQuote(state)})";
                 return 0;
             }
 
-            return double.TryParse(Convert.ToString(row[column]), out double value) ? value : 0;
+            return double.TryParse(Convert.ToString(row[column], System.Globalization.CultureInfo.InvariantCulture),
+                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out double value) ? value : 0;
         }
     }
 }
