@@ -196,6 +196,7 @@ public sealed class TransactionsBLL : BLLBase
                 ReceiptType = ReadString(row, "Reserved1") ?? "Basic Receipt",
                 PaymentType = ReadString(row, "Reserved2") ?? "",
                 PreviousOutstanding = ReadDouble(row, "Balance"),
+                PreviousAdvance = ReadDouble(row, "Advance"),
                 Lines = GetTransactionLines(transactionId).ToList()
             };
         }
