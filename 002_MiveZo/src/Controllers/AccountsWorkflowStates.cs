@@ -460,6 +460,7 @@ public sealed class AccountsSummaryReportState : ReportStateBase
                     HasSummaryData = false;
                     NotifyExportStateChanged();
                     SetStatus(database.LastError ?? "Database not ready.", true);
+                    isLoading = false;
                     return;
                 }
 
