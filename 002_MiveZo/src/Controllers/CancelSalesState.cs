@@ -503,7 +503,13 @@ public sealed class CancelSalesState : NotifyBase
         // Walk-in bills have no customer id, so all balance figures stay zero.
         if (HasCustomer)
         {
-            originalCustomerBalance = customersBll.GetCustomerBalance(summary.CustomerId, out _);
+            originalCustomerBalance = customersBll.GetCustomerBalance(summary.CustomerId, out var balanceError);
+            if (!string.IsNullOrWhiteSpace(balanceError))
+            {
+                ClearLoadedInvoice();
+                SetStatus(balanceError, true);
+                return;
+            }
             customerPreviousBalance = originalCustomerBalance;
             customerNewBalance = originalCustomerBalance;
         }
@@ -970,7 +976,7 @@ public sealed class CancelSalesState : NotifyBase
     {
         // The invariant culture is tried first to match amounts this class formats itself.
         // Unparseable or empty text counts as zero.
-        if (!double.TryParse(text?.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var value))
+        if (!double.TryParse(text?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
         {
             if (!double.TryParse(text?.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out value))
                 return 0;
