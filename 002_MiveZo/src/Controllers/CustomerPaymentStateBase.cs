@@ -121,7 +121,7 @@ public abstract class CustomerPaymentStateBase : NotifyBase
             // Tries the current culture first, then the invariant culture so "12.50" still parses
             // where the comma is the decimal separator; unparseable or empty text yields 0, which
             // keeps CanSave false.
-            if (double.TryParse(amountText, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var v)) return v;
+            if (double.TryParse(amountText, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out var v)) return v;
             if (double.TryParse(amountText, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v2)) return v2;
             return 0;
         }
@@ -287,7 +287,7 @@ public abstract class CustomerPaymentStateBase : NotifyBase
             FirstName = SelectedCustomer?.FirstName ?? "",
             LastName = SelectedCustomer?.LastName ?? "",
             PhoneNo = SelectedCustomer?.PhoneNo ?? "",
-            Balance = (Math.Abs(bal) > 0.0001 || bal == 0) ? bal : fallbackBalance,
+            Balance = string.IsNullOrWhiteSpace(err) ? bal : fallbackBalance,
         };
     }
 
