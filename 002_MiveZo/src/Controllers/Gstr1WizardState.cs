@@ -543,11 +543,25 @@ public sealed class Gstr1WizardState : NotifyBase
             if (IncludeB2CL) sections.Add("B2CL");
             if (IncludeB2CS) sections.Add("B2CS");
 
+            // The files use every line in the period, not only the lines capped for display.
+            var exportLines = gstr1ExportBll.ListGstr1LinesByDateRange(
+                StartDate,
+                EndDate,
+                dateFormat,
+                shopState,
+                shopGstin,
+                IncludeB2B,
+                IncludeB2CL,
+                IncludeB2CS,
+                250000d,
+                int.MaxValue,
+                out _).ToList();
+
             foreach (var section in sections)
             {
                 // Sections follow the include flags. Changing a flag clears the preview, so the
                 // flags always match the sections used to load Lines.
-                var bytes = Gstr1CsvExporter.BuildWindowsSectionCsv(Lines.ToList(), section, shopGstin);
+                var bytes = Gstr1CsvExporter.BuildWindowsSectionCsv(exportLines, section, shopGstin);
                 await File.WriteAllBytesAsync(Path.Combine(exportDirectory, $"{section.ToLowerInvariant()}.csv"), bytes);
             }
 
