@@ -188,9 +188,9 @@ public sealed class HoldBillCheckoutState : BillingCheckoutStateBase
 
     public void LoadHoldBillFromSearch(string holdBillId)
     {
-        // The box shows the trimmed id, while the raw argument is what gets looked up.
+        // The box shows the trimmed id, and the same trimmed id is what gets looked up.
         HoldBillSearchText = holdBillId.Trim();
-        LoadHoldBill(holdBillId);
+        LoadHoldBill(holdBillId.Trim());
     }
 
     private void LoadHoldBill(string? holdBillId = null)
