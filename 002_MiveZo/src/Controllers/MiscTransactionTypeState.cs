@@ -248,8 +248,12 @@ public sealed class MiscTransactionTypeState : NotifyBase
                 return;
             }
 
+            StatusIsError = false;
             ReloadItems();
-            SetStatus($"{Items.Count} misc transaction type(s) loaded.", isError: false);
+            if (!StatusIsError)
+            {
+                SetStatus($"{Items.Count} misc transaction type(s) loaded.", isError: false);
+            }
         });
     }
 
