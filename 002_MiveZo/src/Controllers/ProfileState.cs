@@ -181,7 +181,7 @@ public sealed class ProfileState : NotifyBase
         {
             // The flag resets even if initialization or the lookup throws, so the commands never
             // stay disabled.
-            IsBusy = false;
+            MainThread.BeginInvokeOnMainThread(() => IsBusy = false);
         }
     }
 
@@ -211,7 +211,7 @@ public sealed class ProfileState : NotifyBase
         }
         finally
         {
-            IsBusy = false;
+            MainThread.BeginInvokeOnMainThread(() => IsBusy = false);
         }
     }
 
@@ -257,7 +257,7 @@ public sealed class ProfileState : NotifyBase
         }
         finally
         {
-            IsBusy = false;
+            MainThread.BeginInvokeOnMainThread(() => IsBusy = false);
         }
     }
 
