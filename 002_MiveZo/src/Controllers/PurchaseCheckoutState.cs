@@ -61,6 +61,7 @@ public sealed class PurchaseCheckoutState : NotifyBase
     private string dateFormat = "dd/MM/yyyy";
     private bool includeTax;
     private bool amountPaidManuallyEdited;
+    private string loadedSupplierRegNo = "";
     private BillReceiptDraft? lastSavedReceipt;
 
     public PurchaseCheckoutState(
@@ -195,7 +196,7 @@ public sealed class PurchaseCheckoutState : NotifyBase
     public bool IsInsideStateSupply =>
         !ShowGstBreakdown || GstSupplyTax.IsInsideState(shopState, supplierState);
 
-    public bool HasSupplier => !string.IsNullOrWhiteSpace(supplierRegNo);
+    public bool HasSupplier => !string.IsNullOrWhiteSpace(supplierRegNo) && supplierRegNo == loadedSupplierRegNo;
     public bool ShowAmountPaid => HasSupplier;
 
     public bool ShowProjectedSupplierBalance => HasSupplier;
@@ -207,7 +208,15 @@ public sealed class PurchaseCheckoutState : NotifyBase
     public string SupplierRegNo
     {
         get => supplierRegNo;
-        set => Set(ref supplierRegNo, value);
+        set
+        {
+            if (!Set(ref supplierRegNo, value))
+                return;
+
+            OnPropertyChanged(nameof(HasSupplier));
+            OnPropertyChanged(nameof(SupplierSummary));
+            RefreshCommands();
+        }
     }
 
     public string SupplierName
@@ -632,6 +641,7 @@ public sealed class PurchaseCheckoutState : NotifyBase
         // The fields are reset directly and notified together. Using the setters would raise
         // HasSupplier handling part-way through the reset.
         supplierRegNo = "";
+        loadedSupplierRegNo = "";
         supplierName = "";
         supplierAddress = "";
         supplierGstin = "";
@@ -675,6 +685,7 @@ public sealed class PurchaseCheckoutState : NotifyBase
 
     private void ApplySupplier(SupplierRecord supplier)
     {
+        loadedSupplierRegNo = supplier.RegNo;
         SupplierRegNo = supplier.RegNo;
         SupplierName = supplier.Name;
         SupplierAddress = supplier.Address;
@@ -1309,7 +1320,7 @@ public sealed class PurchaseCheckoutState : NotifyBase
 
         // Invariant culture is tried first so "1234.50" always parses. The current culture is only
         // a fallback, for input like "1234,50" under a comma-decimal locale.
-        if (decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+        if (decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
             || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value))
         {
             // Negative input is clamped to 0, so discount, handling and amount paid can never go
