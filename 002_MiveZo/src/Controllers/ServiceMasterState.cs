@@ -603,6 +603,7 @@ public sealed class ServiceMasterState : NotifyBase
         HsnCode = serviceTaxBll.GetServiceHsnCode(item.ServiceTypeId);
         gstCategories = serviceTaxBll.LoadTaxCategories(BillTaxMode.Gst, out _);
 
+        VatRateText = "";
         double taxableSgst = 0d;
         double taxableCgst = 0d;
         // Cess rows are skipped here and read by the cess loaders. Category names are matched by
@@ -1373,7 +1374,7 @@ public sealed class ServiceMasterState : NotifyBase
 
         return double.TryParse(
                    text.Trim(),
-                   NumberStyles.Any,
+                   NumberStyles.Float,
                    CultureInfo.InvariantCulture,
                    out value)
                || double.TryParse(
