@@ -1177,7 +1177,7 @@ public sealed class SettingsState : NotifyBase
         // The three tax ids are kept in separate backing fields. ShopTaxId only shows the one for
         // the current mode, which ApplyShopTaxIdForCurrentMode picks once all fields are set.
         gstin = settings.Gstin;
-        shopUpiVpa = settings.ShopUpiVpa;
+        ShopUpiVpa = settings.ShopUpiVpa;
         tinNo = settings.TinNo;
         cstNo = settings.CstNo;
         SelectedState = settings.State;
