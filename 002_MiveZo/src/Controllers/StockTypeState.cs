@@ -119,9 +119,11 @@ public sealed class StockTypeState : NotifyBase
                 return;
             }
 
+            SetStatus(string.Empty, false);
             ReloadStockTypes();
-            // This success message overwrites any load error that ReloadStockTypes just reported.
-            SetStatus($"{StockTypes.Count} stock type(s) loaded.", false);
+            // The success message is only shown when ReloadStockTypes reported no load error.
+            if (!StatusIsError)
+                SetStatus($"{StockTypes.Count} stock type(s) loaded.", false);
         });
     }
 
