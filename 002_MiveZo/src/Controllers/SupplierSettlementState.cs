@@ -143,9 +143,10 @@ namespace MiveZo.Controllers
                 // current culture is tried first, so "1,5" in a comma-decimal culture reads as
                 // 1.5. If that parse fails the invariant culture is tried, so "1.5" still parses
                 // there.
-                if (!double.TryParse(amountText, NumberStyles.Number, CultureInfo.CurrentCulture, out var value))
+                if (!double.TryParse(amountText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value)
+                    && !double.TryParse(amountText, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
                 {
-                    double.TryParse(amountText, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+                    double.TryParse(amountText, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
                 }
 
                 return value;
