@@ -473,9 +473,10 @@ public sealed class SuppliersState : NotifyBase
     private static bool TryParseDouble(string text, out double value)
     {
         // Invariant culture is tried first so values written by FormatNumber always parse; current
-        // culture is the fallback for locale input such as a decimal comma. NumberStyles.Any also
-        // accepts thousands separators and currency symbols.
-        if (double.TryParse(text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value))
+        // culture is the fallback for locale input such as a decimal comma. The invariant attempt
+        // rejects thousands separators so a comma reaches the fallback; the fallback uses
+        // NumberStyles.Any, which accepts thousands separators and currency symbols.
+        if (double.TryParse(text.Trim(), System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value))
             return true;
         return double.TryParse(text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out value);
     }
