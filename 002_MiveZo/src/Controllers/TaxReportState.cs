@@ -2290,7 +2290,7 @@ public sealed class TaxReportState : ReportStateBase
             string cachePath =
                 Path.Combine(
                     FileSystem.CacheDirectory,
-                    $"GSTR1_{range}.csv");
+                    $"GSTR1_{string.Join("-", range.Split(Path.GetInvalidFileNameChars()))}.csv");
 
             await File.WriteAllBytesAsync(
                 cachePath,
