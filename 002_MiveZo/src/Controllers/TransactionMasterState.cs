@@ -1561,7 +1561,7 @@ public sealed class TransactionMasterState : NotifyBase
 			posInfo,
 			customerName,
 			customer?.PhoneNo ?? SelectedCustomer?.PhoneNo,
-			FirstNonEmpty(customerState, posInfo?.CustomerState));
+			FirstNonEmpty(posInfo?.CustomerState));
 	}
 
 	/// <summary>
