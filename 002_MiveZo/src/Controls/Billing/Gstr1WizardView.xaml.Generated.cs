@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 
@@ -34,10 +35,24 @@ namespace MiveZo.Controls.Billing
 					frame.SetDynamicResource(VisualElement.BackgroundColorProperty, dark ? "Gray900" : "Gray50");
 				}
 
+				EventHandler<AppThemeChangedEventArgs> onThemeChanged = (sender, e) => ApplyTheme();
+
 				// Set colours now, since the theme event only fires on later changes.
 				ApplyTheme();
-				if (Application.Current != null)
-					Application.Current.RequestedThemeChanged += (sender, e) => ApplyTheme();
+				frame.Loaded += (sender, e) =>
+				{
+					ApplyTheme();
+					if (Application.Current != null)
+					{
+						Application.Current.RequestedThemeChanged -= onThemeChanged;
+						Application.Current.RequestedThemeChanged += onThemeChanged;
+					}
+				};
+				frame.Unloaded += (sender, e) =>
+				{
+					if (Application.Current != null)
+						Application.Current.RequestedThemeChanged -= onThemeChanged;
+				};
 
 				return frame;
 			}
