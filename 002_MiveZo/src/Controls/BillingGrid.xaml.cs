@@ -146,14 +146,19 @@ public partial class BillingGrid : ContentView
         TableHeader.Children.Add(actionSpacer);
         layout.Children.Add(TableHeader);
 
-        if (Application.Current != null)
+        Loaded += (_, _) =>
         {
-            Application.Current.RequestedThemeChanged += (_, _) =>
-            {
-                foreach (var label in TableHeader.Children.OfType<Label>())
-                    ApplySecondaryTextColor(label);
-            };
-        }
+            if (Application.Current == null)
+                return;
+            Application.Current.RequestedThemeChanged -= OnRequestedThemeChanged;
+            Application.Current.RequestedThemeChanged += OnRequestedThemeChanged;
+            ApplyHeaderTextColors();
+        };
+        Unloaded += (_, _) =>
+        {
+            if (Application.Current != null)
+                Application.Current.RequestedThemeChanged -= OnRequestedThemeChanged;
+        };
 
         Grid.SetRow(TableList, 1);
         TableList.SetBinding(ItemsView.ItemsSourceProperty, new Binding("ItemsSource", source: Root));
@@ -169,6 +174,17 @@ public partial class BillingGrid : ContentView
         layout.Children.Add(CardList);
 
         Content = layout;
+    }
+
+    private void OnRequestedThemeChanged(object sender, AppThemeChangedEventArgs e)
+    {
+        ApplyHeaderTextColors();
+    }
+
+    private void ApplyHeaderTextColors()
+    {
+        foreach (var label in TableHeader.Children.OfType<Label>())
+            ApplySecondaryTextColor(label);
     }
 
     private static void RegisterNamedElement(INameScope nameScope, string name, Element element)
