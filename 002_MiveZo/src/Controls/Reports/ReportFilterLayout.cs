@@ -17,27 +17,45 @@ internal static class ReportFilterLayout
         View desktopFilters,
         View mobileFilters)
     {
+        Window? window = null;
+
         void OnSizeChanged(object? sender, EventArgs e) =>
             ApplyNow(host, desktopFilters, mobileFilters);
 
+        void TrackWindow()
+        {
+            // Removing before adding keeps a repeated handler change from subscribing twice to
+            // the same window.
+            if (window is not null)
+            {
+                window.SizeChanged -= OnSizeChanged;
+            }
+
+            window = host.Window;
+            if (window is not null)
+            {
+                window.SizeChanged += OnSizeChanged;
+            }
+        }
+
         // Several events trigger a re-check, because the host may load, resize or gain a window at
         // different times.
+        host.Loaded += (_, _) => TrackWindow();
         host.Loaded += OnSizeChanged;
-        host.SizeChanged += OnSizeChanged;
-        if (host.Window is not null)
+        host.Unloaded += (_, _) =>
         {
-            host.Window.SizeChanged += OnSizeChanged;
-        }
+            if (window is not null)
+            {
+                window.SizeChanged -= OnSizeChanged;
+                window = null;
+            }
+        };
+        host.SizeChanged += OnSizeChanged;
+        TrackWindow();
 
         host.HandlerChanged += (_, _) =>
         {
-            if (host.Window is not null)
-            {
-                // Removing before adding keeps a repeated handler change from subscribing twice to
-                // the same window.
-                host.Window.SizeChanged -= OnSizeChanged;
-                host.Window.SizeChanged += OnSizeChanged;
-            }
+            TrackWindow();
 
             ApplyNow(host, desktopFilters, mobileFilters);
         };
