@@ -49,6 +49,8 @@ public partial class TaxReportView : ContentView, INotifyPropertyChanged
             // dispatcher.
             _ = Task.Run(async () =>
             {
+                try
+                {
                 Application.Current!.Dispatcher.Dispatch(() => CompleteTaxButton.Text = "بدء التحميل");
 
                 // استخدم المفتاح الذي حددناه
@@ -66,6 +68,17 @@ public partial class TaxReportView : ContentView, INotifyPropertyChanged
                     ProcessingIndicator.IsVisible = false;
                     CompleteTaxButton.Text = "تثبيت السجل الضريبي";
                 });
+                }
+                catch (Exception ex)
+                {
+                    Application.Current!.Dispatcher.Dispatch(() =>
+                    {
+                        if (BranchProcessingSpinner != null) BranchProcessingSpinner.IsVisible = false;
+                        ProcessingIndicator.IsVisible = false;
+                        CompleteTaxButton.Text = "تثبيت السجل الضريبي";
+                        AlertStatus(false, ex.Message);
+                    });
+                }
             });
         }
         catch (Exception ex)
