@@ -52,6 +52,7 @@ public sealed class AdaptiveWidthTrigger : StateTriggerBase
     protected override void OnAttached()
     {
         base.OnAttached();
+        Detach(Target);
         Attach(Target);
         Evaluate();
     }
