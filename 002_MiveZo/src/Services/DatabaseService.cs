@@ -65,10 +65,14 @@ namespace MiveZo.Services
             }
 
             await using var input = await FileSystem.OpenAppPackageFileAsync(assetPath).ConfigureAwait(false);
-            // A partial copy left by a failure here would count as existing on the next start and
-            // would not be copied again.
-            await using var output = File.Create(targetPath);
-            await input.CopyToAsync(output).ConfigureAwait(false);
+            // The copy is written to a temporary file and moved into place only once complete, so a
+            // failure here leaves no file at the target path and the copy is retried on the next start.
+            var tempPath = targetPath + ".tmp";
+            await using (var output = File.Create(tempPath))
+            {
+                await input.CopyToAsync(output).ConfigureAwait(false);
+            }
+            File.Move(tempPath, targetPath, true);
         }
         public const string DatabaseFileName = "MiveZo.db";
 
