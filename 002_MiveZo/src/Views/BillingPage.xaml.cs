@@ -34,8 +34,8 @@ public partial class BillingPage : ContentView
     /// </summary>
     private readonly Dictionary<Type, View> viewCache = [];
     /// <summary>
-    /// One initialization task per mode name, kept even after it completes or faults, so a mode is
-    /// prepared at most once per page; a faulted task is returned again on every later switch to
+    /// One initialization task per mode name, kept even after it completes, so a mode is
+    /// prepared at most once per page; a faulted or canceled task is replaced on the next switch to
     /// that mode.
     /// </summary>
     private readonly Dictionary<string, Task> modeInitializationTasks = new(StringComparer.Ordinal);
@@ -250,7 +250,8 @@ public partial class BillingPage : ContentView
 
         // Returns the stored task even if still running, so concurrent callers await the same
         // initialization.
-        if (modeInitializationTasks.TryGetValue(pageState.SelectedMode, out var existingTask))
+        if (modeInitializationTasks.TryGetValue(pageState.SelectedMode, out var existingTask) &&
+            !existingTask.IsFaulted && !existingTask.IsCanceled)
             return existingTask;
 
         var task = InitializeModeAsync(pageState.SelectedMode);
