@@ -155,6 +155,8 @@ public sealed class ServiceTransactionLine : INotifyPropertyChanged
         OnPropertyChanged(nameof(LineTotal));
         OnPropertyChanged(nameof(AmountText));
         OnPropertyChanged(nameof(TotalTaxText));
+        OnPropertyChanged(nameof(RateText));
+        OnPropertyChanged(nameof(TaxRateText));
         OnPropertyChanged(nameof(DisplayLine));
     }
 
