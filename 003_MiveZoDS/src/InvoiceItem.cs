@@ -116,8 +116,8 @@ public sealed class InvoiceItem : INotifyPropertyChanged
         }
     }
 
-    public decimal NetAmount => LineGross - TaxAmount;
-    public decimal Amount => LineGross;
+    public decimal NetAmount => TaxType == ProductTaxTypes.Included ? LineGross - TaxAmount : LineGross;
+    public decimal Amount => TaxType == ProductTaxTypes.Included ? LineGross : LineGross + TaxAmount;
 
     private void NotifyAmountProperties()
     {
