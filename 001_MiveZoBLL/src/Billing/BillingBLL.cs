@@ -484,9 +484,8 @@ namespace MiveZo.BLL.Billing
 
             try
             {
-                // Dates are stored as text, so the range is filtered in code over at least 5000 of
-                // the newest bills. Bills older than that window are never matched.
-                IReadOnlyList<SalesBillSummary> all = ListSalesBillsForBrowseCore("", Math.Max(maxResults, 5000), out errorMessage);
+                // Dates are stored as text, so the range is filtered in code over every bill.
+                IReadOnlyList<SalesBillSummary> all = ListSalesBillsForBrowseCore("", int.MaxValue, out errorMessage);
                 if (!string.IsNullOrWhiteSpace(errorMessage))
                     return Array.Empty<SalesBillSummary>();
 

@@ -313,11 +313,11 @@ WHERE QuotatioId = {SqlQuote(quotationId)}";
 
             try
             {
-                // At least 5000 rows are pulled before the date filter, so a small maxResults
-                // still finds matches. Only the newest 5000 by text-sorted SalesDate are searched.
+                // Every row is pulled before the date filter, so a small maxResults still finds
+                // matches.
                 var broadList = ListQuotationsForBrowseCore(
                     "",
-                    Math.Max(maxResults, 5000),
+                    int.MaxValue,
                     "QUOTATION_TYPE",
                     out errorMessage);
                 // The core method catches its own errors and returns an empty list, so the message

@@ -461,9 +461,9 @@ ORDER BY SlNo";
 
             try
             {
-                // Fetches at least 5000 rows before filtering by date, because dates are stored as
-                // text and are parsed here; purchases beyond that cap are never seen.
-                List<PurchaseBillSummary> all = ListPurchaseBillsForBrowseCore("", Math.Max(maxResults, 5000), out errorMessage);
+                // Fetches every row before filtering by date, because dates are stored as text and
+                // are parsed here.
+                List<PurchaseBillSummary> all = ListPurchaseBillsForBrowseCore("", int.MaxValue, out errorMessage);
                 if (!string.IsNullOrWhiteSpace(errorMessage))
                 {
                     return Array.Empty<PurchaseBillSummary>();

@@ -241,12 +241,8 @@ WHERE TransactionDate = {SqlQuote(transactionDate)}");
             string statusWhere = cancelledOnly
                 ? $"t.Status = {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}"
                 : $"t.Status <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}";
-            // The query cannot filter by date because dates are stored as text, so it fetches a
-            // wider window of recent rows and filters by parsed date in C#. The window is four
-            // times the wanted count, kept between 100 and 2000. Example: maxResults 50 reads 200
-            // rows, and maxResults 0 reads 500. Matching rows older than the window are not
-            // returned.
-            int scanLimit = Math.Clamp(maxResults <= 0 ? 500 : maxResults * 4, 100, 2000);
+            // The query cannot filter by date because dates are stored as text, so it reads every
+            // row and filters by parsed date in C#.
 
             DataSet ds = m_objDatabaseUtils.GetRecords("Result", $@"SELECT t.TransactionId, t.TransactionDate, t.CustomerID, t.Status,
        t.GrossAmount, t.DiscountAmount, t.NetAmount, t.TaxAmount,
@@ -255,8 +251,7 @@ WHERE TransactionDate = {SqlQuote(transactionDate)}");
 FROM SM_TRANSACTION_TB t
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = t.CustomerID
 WHERE {statusWhere}
-ORDER BY t.TransactionDate DESC, t.TransactionId DESC
-LIMIT {scanLimit}");
+ORDER BY t.TransactionDate DESC, t.TransactionId DESC");
 
             if (ds.Tables.Count == 0)
             {
@@ -289,10 +284,7 @@ LIMIT {scanLimit}");
 
         try
         {
-            // Same scan window as the transaction list: four times maxResults, kept between 100
-            // and 2000, or 500 when no limit is given. The rows are ordered oldest first, so a
-            // large history may fill the window before the requested range is reached.
-            int scanLimit = Math.Clamp(maxResults <= 0 ? 500 : maxResults * 4, 100, 2000);
+            // Every row is read and filtered by parsed date, as in the transaction list.
             DataSet ds = m_objDatabaseUtils.GetRecords("Result", $@"SELECT COALESCE(sv.ServiceType, '') AS ServiceName,
        l.TransactionId, l.ServiceTypeID, l.Quantity, l.Amount, l.TaxRate, l.TotalTax,
        l.FunctionDate, l.FunctionTime, l.Venue,
@@ -303,8 +295,7 @@ INNER JOIN SM_TRANSACTION_TB t ON t.TransactionId = l.TransactionId
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = t.CustomerID
 LEFT JOIN SM_SERVICES_TB sv ON sv.ServiceTypeId = l.ServiceTypeID
 WHERE t.Status <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}
-ORDER BY t.TransactionDate ASC, l.TransactionId ASC
-LIMIT {scanLimit}");
+ORDER BY t.TransactionDate ASC, l.TransactionId ASC");
 
             if (ds.Tables.Count == 0)
             {
@@ -406,8 +397,7 @@ LEFT JOIN SM_SERVICES_TB sv ON sv.ServiceTypeId = l.ServiceTypeID
 WHERE t.Status <> {(int)MiveZo.DS.Entities.ServiceTransactionStatus.Cancelled}
   AND l.DateDelivery IS NOT NULL
   AND TRIM(l.DateDelivery) <> ''
-ORDER BY l.DateDelivery ASC, l.TransactionId ASC
-LIMIT 5000");
+ORDER BY l.DateDelivery ASC, l.TransactionId ASC");
 
             if (ds.Tables.Count == 0)
             {
@@ -857,8 +847,7 @@ WHERE SalesId = {SqlQuote(salesId)}");
        COALESCE(s.GrandTotal, r.AmountReturned, 0) AS GrandTotal
 FROM SM_ROLLBACK_TB r
 LEFT JOIN SM_SALES_TB s ON s.SalesId = r.BillNo
-ORDER BY r.RollBackDate DESC, r.BillNo DESC
-LIMIT 5000");
+ORDER BY r.RollBackDate DESC, r.BillNo DESC");
 
             if (ds.Tables.Count == 0)
             {
@@ -919,8 +908,7 @@ LIMIT 5000");
 FROM SM_POS_ROLLBACK_PURCHASE_TB r
 LEFT JOIN SM_POS_PURCHASE_TB p ON p.PurchaseId = r.PurchaseId
 GROUP BY r.PurchaseId, r.PurchaseDate, r.RollBackDate, r.Discription, r.UserName, p.SupplierName
-ORDER BY r.RollBackDate DESC, r.PurchaseId DESC
-LIMIT 5000");
+ORDER BY r.RollBackDate DESC, r.PurchaseId DESC");
 
             if (ds.Tables.Count == 0)
             {
@@ -979,8 +967,7 @@ LIMIT 5000");
        TRIM(COALESCE(c.FirstName, '') || ' ' || COALESCE(c.LastName, '')) AS CustomerName
 FROM SM_SALES_TB s
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = s.CustomerId
-ORDER BY s.SalesDate DESC, s.SalesId DESC
-LIMIT 5000");
+ORDER BY s.SalesDate DESC, s.SalesId DESC");
 
             if (ds.Tables.Count == 0)
             {
@@ -1139,8 +1126,7 @@ WHERE SalesId = {SqlQuote(salesId)}");
     {
         DataSet ds = m_objDatabaseUtils.GetRecords("Result", @"SELECT SalesId, SalesDate, GrandTotal, TaxAmount
 FROM SM_SALES_TB
-ORDER BY SalesDate ASC, SalesId ASC
-LIMIT 5000");
+ORDER BY SalesDate ASC, SalesId ASC");
         if (ds.Tables.Count == 0)
         {
             return new List<MiveZo.DS.Entities.TaxPayableLine>();
@@ -1173,8 +1159,7 @@ LIMIT 5000");
             });
         }
 
-        // The cap is applied after date filtering. The query reads the oldest 5000 sales, so newer
-        // sales may fall outside what is read.
+        // The cap is applied after date filtering.
         return lines.Take(Math.Max(1, maxResults)).ToList();
     }
 
@@ -1194,8 +1179,7 @@ FROM SM_TRANSACTION_SERVICE_TB l
 INNER JOIN SM_TRANSACTION_TB t ON t.TransactionId = l.TransactionId
 LEFT JOIN SM_SERVICES_TB sv ON sv.ServiceTypeId = l.ServiceTypeID
 WHERE COALESCE(t.Status, 0) <> 2
-ORDER BY t.TransactionDate ASC, l.TransactionId ASC
-LIMIT 5000");
+ORDER BY t.TransactionDate ASC, l.TransactionId ASC");
         if (ds.Tables.Count == 0)
         {
             return new List<MiveZo.DS.Entities.TaxPayableLine>();
@@ -1442,8 +1426,7 @@ WHERE TRIM(s.SalesDate) IN ({datesIn})
         DataSet ds = m_objDatabaseUtils.GetRecords("Result", @"SELECT s.SalesId, s.SalesDate, s.GrossAmount, s.DiscountAmount, s.NetAmount,
        s.TaxAmount, s.GrandTotal, s.HandlingCharges, s.Status
 FROM SM_SALES_TB s
-ORDER BY s.SalesDate DESC, s.SalesId DESC
-LIMIT 5000");
+ORDER BY s.SalesDate DESC, s.SalesId DESC");
 
         if (ds.Tables.Count == 0)
         {
@@ -1541,8 +1524,7 @@ LIMIT 5000");
     private MiveZo.DS.Entities.ServicePeriodTotals AggregateServicePeriodTotals(DateTime startDate, DateTime endDate, string dateFormat)
     {
         DataSet ds = m_objDatabaseUtils.GetRecords("Result", @"SELECT TransactionDate, Status, GrossAmount, TaxAmount, GrandTotal
-FROM SM_TRANSACTION_TB
-LIMIT 5000");
+FROM SM_TRANSACTION_TB");
         int count = 0;
         double gross = 0, tax = 0, grand = 0;
         if (ds.Tables.Count > 0)
@@ -1583,8 +1565,7 @@ LIMIT 5000");
     private MiveZo.DS.Entities.PurchasePeriodTotals AggregatePurchasePeriodTotals(DateTime startDate, DateTime endDate, string dateFormat)
     {
         DataSet ds = m_objDatabaseUtils.GetRecords("Result", @"SELECT PurchaseDate, PurchaseAmount, PurchaseTaxAmount, TotalPrice
-FROM SM_POS_PURCHASE_TB
-LIMIT 5000");
+FROM SM_POS_PURCHASE_TB");
         int count = 0;
         double amount = 0, tax = 0, total = 0;
         if (ds.Tables.Count > 0)
@@ -1620,8 +1601,7 @@ LIMIT 5000");
         DataSet ds = m_objDatabaseUtils.GetRecords("Result", $@"SELECT t.TransactionDate, t.Amount, COALESCE(m.Type, '') AS MiscItemType
 FROM SM_MISC_TRANSACTION_TB t
 LEFT JOIN SM_MISC_ITEM_TB m ON m.MiscItemId = t.MiscItemId
-WHERE m.Type = {SqlQuote(miscType)}
-LIMIT 5000");
+WHERE m.Type = {SqlQuote(miscType)}");
         int count = 0;
         double total = 0;
         if (ds.Tables.Count > 0)
@@ -1701,8 +1681,7 @@ LIMIT 5000");
         {
             int purchaseCount = 0, discountPurchaseCount = 0;
             DataSet purchases = m_objDatabaseUtils.GetRecords("Result", @"SELECT PurchaseId, PurchaseDate, DiscountAmount
-FROM SM_POS_PURCHASE_TB
-LIMIT 5000");
+FROM SM_POS_PURCHASE_TB");
             if (purchases.Tables.Count > 0)
             {
                 foreach (DataRow row in purchases.Tables[0].Rows)
@@ -1725,8 +1704,7 @@ LIMIT 5000");
 
             int rolledBackPurchases = 0;
             DataSet rollback = m_objDatabaseUtils.GetRecords("Result", @"SELECT PurchaseId, PurchaseDate
-FROM SM_POS_ROLLBACK_PURCHASE_TB
-LIMIT 5000");
+FROM SM_POS_ROLLBACK_PURCHASE_TB");
             if (rollback.Tables.Count > 0)
             {
                 foreach (DataRow row in rollback.Tables[0].Rows)
@@ -1746,8 +1724,7 @@ LIMIT 5000");
 
             int serviceCount = 0, cancelledServiceCount = 0;
             DataSet services = m_objDatabaseUtils.GetRecords("Result", @"SELECT TransactionDate, Status
-FROM SM_TRANSACTION_TB
-LIMIT 5000");
+FROM SM_TRANSACTION_TB");
             if (services.Tables.Count > 0)
             {
                 foreach (DataRow row in services.Tables[0].Rows)
@@ -1774,8 +1751,7 @@ LIMIT 5000");
             int miscIncomeCount = 0, miscExpenseCount = 0;
             DataSet misc = m_objDatabaseUtils.GetRecords("Result", @"SELECT t.TransactionDate, COALESCE(m.Type, '') AS MiscItemType
 FROM SM_MISC_TRANSACTION_TB t
-LEFT JOIN SM_MISC_ITEM_TB m ON m.MiscItemId = t.MiscItemId
-LIMIT 5000");
+LEFT JOIN SM_MISC_ITEM_TB m ON m.MiscItemId = t.MiscItemId");
             if (misc.Tables.Count > 0)
             {
                 foreach (DataRow row in misc.Tables[0].Rows)
@@ -1845,8 +1821,7 @@ LIMIT 5000");
 FROM SM_CUSTOMER_ACCOUNT_TB a
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = a.CustomerId
 WHERE a.EventType = 3
-ORDER BY a.EventDate DESC, a.AccountId DESC
-LIMIT 5000");
+ORDER BY a.EventDate DESC, a.AccountId DESC");
             if (ds.Tables.Count == 0)
             {
                 return Array.Empty<MiveZo.DS.Entities.CustomerRefundRow>();
@@ -1915,8 +1890,7 @@ LIMIT 5000");
        TRIM(COALESCE(c.FirstName, '') || ' ' || COALESCE(c.LastName, '')) AS CustomerName
 FROM SM_SALES_TB s
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = s.CustomerId
-ORDER BY s.SalesDate ASC, s.SalesId ASC
-LIMIT 5000");
+ORDER BY s.SalesDate ASC, s.SalesId ASC");
             if (salesDs.Tables.Count > 0)
             {
                 foreach (DataRow row in salesDs.Tables[0].Rows)
@@ -1961,8 +1935,7 @@ LIMIT 5000");
 FROM SM_TRANSACTION_TB t
 LEFT JOIN SM_CUSTOMER_TB c ON c.CustomerId = t.CustomerID
 WHERE COALESCE(t.Status, 0) <> 2
-ORDER BY t.TransactionDate ASC, t.TransactionId ASC
-LIMIT 5000");
+ORDER BY t.TransactionDate ASC, t.TransactionId ASC");
             if (serviceDs.Tables.Count > 0)
             {
                 foreach (DataRow row in serviceDs.Tables[0].Rows)
@@ -2021,8 +1994,7 @@ LIMIT 5000");
 
         try
         {
-            // int.MaxValue disables the cap so the summary totals cover every line in range. The
-            // underlying query still reads at most 5000 rows per table.
+            // int.MaxValue disables the cap so the summary totals cover every line in range.
             IReadOnlyList<MiveZo.DS.Entities.EFilingSalesLine> allSales = ListEFilingSalesByDateRange(
                 startDate,
                 endDate,
@@ -2047,8 +2019,7 @@ LIMIT 5000");
             double purchaseTax = 0;
             double purchaseGrand = 0;
             DataSet purchases = m_objDatabaseUtils.GetRecords("Result", @"SELECT PurchaseId, PurchaseDate, PurchaseAmount, PurchaseTaxAmount, TotalPrice
-FROM SM_POS_PURCHASE_TB
-LIMIT 5000");
+FROM SM_POS_PURCHASE_TB");
             if (purchases.Tables.Count > 0)
             {
                 foreach (DataRow row in purchases.Tables[0].Rows)

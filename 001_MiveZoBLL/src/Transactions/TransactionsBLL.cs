@@ -107,9 +107,8 @@ public sealed class TransactionsBLL : BLLBase
         try
         {
             EnsureTables();
-            // Dates are stored as text in a configurable format, so SQL cannot filter them. The
-            // newest 5000 rows are read and then filtered in memory. Older rows outside that
-            // window are never considered.
+            // Dates are stored as text in a configurable format, so SQL cannot filter them. Every
+            // row is read and then filtered in memory.
             string queryString =
                 $"SELECT t.TransactionId, t.TransactionDate, t.CustomerID, t.Status,\r\n" +
                 $"       t.GrandTotal, t.Advance, t.Balance,\r\n" +
@@ -120,8 +119,7 @@ public sealed class TransactionsBLL : BLLBase
                 $"LEFT JOIN SM_TRANSACTION_SERVICE_TB s ON s.TransactionID = t.TransactionId\r\n" +
                 $"GROUP BY t.TransactionId, t.TransactionDate, t.CustomerID, t.Status,\r\n" +
                 $"         t.GrandTotal, t.Advance, t.Balance, c.FirstName, c.LastName\r\n" +
-                $"ORDER BY t.TransactionDate DESC, t.TransactionId DESC\r\n" +
-                $"LIMIT 5000";
+                $"ORDER BY t.TransactionDate DESC, t.TransactionId DESC";
 
             List<ServiceTransactionSummary> all = ReadSummaryList(queryString);
             List<ServiceTransactionSummary> filtered = new();
