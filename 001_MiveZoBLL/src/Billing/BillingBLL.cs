@@ -136,10 +136,10 @@ namespace MiveZo.BLL.Billing
                 "   NetAmount, TaxAmount, GrandTotal, PayType, Status, UserName, HandlingCharges, Reserved1, Reserved2, Reserved3)\r\n" +
                 "VALUES (\r\n" +
                 $"  {SqlQuote(header.SalesId)}, {SqlQuote(header.SalesDate)}, {SqlQuote(header.CustomerId)},\r\n" +
-                $"  {header.GrossAmount}, {header.DiscountAmount}, {header.DiscountPercent},\r\n" +
-                $"  {header.NetAmount}, {header.TaxAmount}, {header.GrandTotal},\r\n" +
-                $"  {SqlQuote(header.PayType)}, 1, {SqlQuote(header.UserName)}, {header.HandlingCharges},\r\n" +
-                $"  {SqlQuote(header.CustomerState)}, {header.CessAmount},\r\n" +
+                FormattableString.Invariant($"  {header.GrossAmount}, {header.DiscountAmount}, {header.DiscountPercent},\r\n") +
+                FormattableString.Invariant($"  {header.NetAmount}, {header.TaxAmount}, {header.GrandTotal},\r\n") +
+                FormattableString.Invariant($"  {SqlQuote(header.PayType)}, 1, {SqlQuote(header.UserName)}, {header.HandlingCharges},\r\n") +
+                FormattableString.Invariant($"  {SqlQuote(header.CustomerState)}, {header.CessAmount},\r\n") +
                 $"  {SqlQuote(string.IsNullOrWhiteSpace(header.ReceiptType) ? "Basic Receipt" : header.ReceiptType)}\r\n" +
                 ")";
             queries.Add(headerSql);
@@ -151,8 +151,8 @@ namespace MiveZo.BLL.Billing
                     "   CategoryName, Unit, Discount, Reserved1)\r\n" +
                     "VALUES (\r\n" +
                     $"  {SqlQuote(header.SalesId)}, {SqlQuote(line.ItemId)}, {SqlQuote(line.ItemName)},\r\n" +
-                    $"  {line.Price}, {line.Quantity}, {line.TotalPrice}, {line.TaxRate}, {line.TotalTax},\r\n" +
-                    $"  {SqlQuote(line.CategoryName)}, {SqlQuote(line.Unit)}, {line.Discount},\r\n" +
+                    FormattableString.Invariant($"  {line.Price}, {line.Quantity}, {line.TotalPrice}, {line.TaxRate}, {line.TotalTax},\r\n") +
+                    FormattableString.Invariant($"  {SqlQuote(line.CategoryName)}, {SqlQuote(line.Unit)}, {line.Discount},\r\n") +
                     $"  {line.CessAmount.ToString(CultureInfo.InvariantCulture)}\r\n" +
                     ")";
                 queries.Add(lineSql);
@@ -164,7 +164,7 @@ namespace MiveZo.BLL.Billing
                     // decremented in SQL. For items whose SetQuantity is not 1 it becomes
                     // double.MaxValue minus the quantity.
                     double remaining = ReadStockQuantity(line.ItemId) - line.Quantity;
-                    queries.Add($"UPDATE SM_STOCK_TB SET Quantity = {remaining} WHERE ItemId = {SqlQuote(line.ItemId)}");
+                    queries.Add(FormattableString.Invariant($"UPDATE SM_STOCK_TB SET Quantity = {remaining} WHERE ItemId = {SqlQuote(line.ItemId)}"));
                 }
             }
 
@@ -393,10 +393,10 @@ namespace MiveZo.BLL.Billing
                         "   NetAmount, TaxAmount, GrandTotal, PayType, Status, UserName, HandlingCharges, Reserved1, Reserved2, Reserved3)\r\n" +
                         "VALUES (\r\n" +
                         $"  {SqlQuote(header.SalesId)}, {SqlQuote(header.SalesDate)}, {SqlQuote(header.CustomerId)},\r\n" +
-                        $"  {header.GrossAmount}, {header.DiscountAmount}, {header.DiscountPercent},\r\n" +
-                        $"  {header.NetAmount}, {header.TaxAmount}, {header.GrandTotal},\r\n" +
-                        $"  {SqlQuote(header.PayType)}, 1, {SqlQuote(header.UserName)}, {header.HandlingCharges},\r\n" +
-                        $"  {SqlQuote(header.CustomerState)}, {header.CessAmount},\r\n" +
+                        FormattableString.Invariant($"  {header.GrossAmount}, {header.DiscountAmount}, {header.DiscountPercent},\r\n") +
+                        FormattableString.Invariant($"  {header.NetAmount}, {header.TaxAmount}, {header.GrandTotal},\r\n") +
+                        FormattableString.Invariant($"  {SqlQuote(header.PayType)}, 1, {SqlQuote(header.UserName)}, {header.HandlingCharges},\r\n") +
+                        FormattableString.Invariant($"  {SqlQuote(header.CustomerState)}, {header.CessAmount},\r\n") +
                         $"  {SqlQuote(string.IsNullOrWhiteSpace(header.ReceiptType) ? "Basic Receipt" : header.ReceiptType)}\r\n" +
                         ")");
 
@@ -407,8 +407,8 @@ namespace MiveZo.BLL.Billing
                             "   CategoryName, Unit, Discount, Reserved1)\r\n" +
                             "VALUES (\r\n" +
                             $"  {SqlQuote(header.SalesId)}, {SqlQuote(line.ItemId)}, {SqlQuote(line.ItemName)},\r\n" +
-                            $"  {line.Price}, {line.Quantity}, {line.TotalPrice}, {line.TaxRate}, {line.TotalTax},\r\n" +
-                            $"  {SqlQuote(line.CategoryName)}, {SqlQuote(line.Unit)}, {line.Discount},\r\n" +
+                            FormattableString.Invariant($"  {line.Price}, {line.Quantity}, {line.TotalPrice}, {line.TaxRate}, {line.TotalTax},\r\n") +
+                            FormattableString.Invariant($"  {SqlQuote(line.CategoryName)}, {SqlQuote(line.Unit)}, {line.Discount},\r\n") +
                             $"  {line.CessAmount.ToString(CultureInfo.InvariantCulture)}\r\n" +
                             ")");
                 queries.AddRange(BuildTaxDescriptionQueries(header.SalesId, line, billTaxMode));
@@ -1170,7 +1170,7 @@ namespace MiveZo.BLL.Billing
                         "INSERT INTO SM_POS_TAX_DESCRIPTION_TB\r\n" +
                         "  (SalesId, ItemId, TaxCategoryId, TaxRate, TotalTaxAmount)\r\n" +
                         $"VALUES ({SqlQuote(salesId)}, {SqlQuote(line.ItemId)}, " +
-                        $"{SqlQuote(rate.TaxCategoryId)}, {rate.TaxRate}, {taxAmount})";
+                        FormattableString.Invariant($"{SqlQuote(rate.TaxCategoryId)}, {rate.TaxRate}, {taxAmount})");
                 }
                 yield break;
             }
@@ -1183,7 +1183,7 @@ namespace MiveZo.BLL.Billing
             yield return
                 "INSERT INTO SM_POS_TAX_DESCRIPTION_TB\r\n" +
                 "  (SalesId, ItemId, TaxCategoryId, TaxRate, TotalTaxAmount)\r\n" +
-                $"VALUES ({SqlQuote(salesId)}, {SqlQuote(line.ItemId)}, '0', {line.TaxRate}, {line.TotalTax})";
+                FormattableString.Invariant($"VALUES ({SqlQuote(salesId)}, {SqlQuote(line.ItemId)}, '0', {line.TaxRate}, {line.TotalTax})");
         }
 
         private int? ReadSalesCategoryId(string salesId)

@@ -239,7 +239,7 @@ namespace MiveZo.BLL.Purchases
             string cessAmountText = request.CessAmount.ToString(CultureInfo.InvariantCulture);
             var queries = new List<string>
             {
-                $@"INSERT INTO SM_POS_PURCHASE_TB
+                FormattableString.Invariant($@"INSERT INTO SM_POS_PURCHASE_TB
   (PurchaseId, PurchaseDate, SupplierId, SupplierName, SupplierAddress,
    PurchaseAmount, PurchaseTaxAmount, DiscountAmount, HandlingCharge, TotalPrice, UserName, Reserved1)
 VALUES (
@@ -247,18 +247,18 @@ VALUES (
   {SqlQuote(request.SupplierName)}, {SqlQuote(request.SupplierAddress)},
   {request.PurchaseAmount}, {request.PurchaseTaxAmount}, {request.DiscountAmount},
   {request.HandlingCharge}, {request.TotalPrice}, {SqlQuote(request.UserName)}, {SqlQuote(cessAmountText)}
-)"
+)")
             };
 
             foreach (PurchaseLineDraft line in request.Lines)
             {
-                queries.Add($@"INSERT INTO SM_POS_PURCHASE_TRANSACTION_TB
+                queries.Add(FormattableString.Invariant($@"INSERT INTO SM_POS_PURCHASE_TRANSACTION_TB
   (SlNo, PurchaseId, ItemId, ItemName, Qty, UnitPrice, TaxRate, TaxAmount, TotalPrice, BatchNo, ItemPrice, Status)
 VALUES (
   {line.SlNo}, {SqlQuote(request.PurchaseId)}, {SqlQuote(line.ItemId)}, {SqlQuote(line.ItemName)},
   {line.Qty}, {line.UnitPrice}, {line.TaxRate}, {line.TaxAmount}, {line.TotalPrice},
   {SqlQuote(line.BatchNo)}, {line.ItemPrice}, 'Open'
-)");
+)"));
 
                 // Update stock quantity
                 if (line.TrackQuantity)
