@@ -51,14 +51,26 @@ public sealed class ContactsTests
         Assert.Contains("Kerala", (string)app.Scalar("SELECT Reserved2 FROM SM_POS_CUSTOMER_TB WHERE CustomerId = $id", ("$id", id))!);
         Assert.Equal(balanceBefore + 150, Convert.ToDouble(app.Scalar("SELECT CurrentBalance FROM SM_SETTINGS_TB")), 3);
 
+        // Edited in a comma-decimal culture, where the deposit is typed with a decimal comma.
         HeadlessHost.RunOnUi(() =>
         {
-            customers.SelectCustomerCommand.Execute(customers.Customers.Single());
-            customers.EditCommand.Execute(null);
-            customers.PhoneNo = "9800099999";
-            customers.SaveCommand.Execute(null);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                customers.SelectCustomerCommand.Execute(customers.Customers.Single());
+                customers.EditCommand.Execute(null);
+                customers.PhoneNo = "9800099999";
+                customers.DepositText = "50,5";
+                customers.SaveCommand.Execute(null);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         });
         Assert.Equal("9800099999", app.Scalar("SELECT PhoneNo FROM SM_CUSTOMER_TB WHERE CustomerId = $id", ("$id", id)));
+        Assert.Equal(50.5d, Convert.ToDouble(app.Scalar("SELECT Deposit FROM SM_CUSTOMER_TB WHERE CustomerId = $id", ("$id", id))));
 
         HeadlessHost.AnswerAlert(true);
         HeadlessHost.RunOnUi(() => customers.DeleteCommand.Execute(null));

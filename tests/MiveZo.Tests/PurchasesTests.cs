@@ -272,7 +272,7 @@ public class PurchasesTests
     // ----- rules and error paths the jobs rest on -----
 
     [Fact]
-    public async Task PurchaseSave_RefusedWithoutSupplierOrItemsOrWhenPaidExceedsTotal()
+    public async Task PurchaseSave_RefusedWithoutSupplierOrItemsOrWhenPaidExceedsTotalOrTheSupplierIsNotLookedUp()
     {
         using var s = await AppSession.StartAsync();
         AddProduct(s, "P1", "Rice Bag", 120, 10, purchasePrice: 80);
@@ -298,6 +298,9 @@ public class PurchasesTests
         });
 
         Assert.Equal("Amount paid cannot exceed grand total.", purchase.StatusMessage);
+        // A registration number typed over the looked-up supplier needs its own lookup first.
+        await Ui(s, () => purchase.SupplierRegNo = "S2");
+        Assert.False(purchase.SaveCommand.CanExecute(null));
         Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_POS_PURCHASE_TB"));
         Assert.Equal(10d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
     }

@@ -188,6 +188,7 @@ public class ReportsTests
     {
         using var s = await AppSession.StartAsync();
         var shop = await SeedShopAsync(s);
+        AddOldSales(s);
         var tax = await ShowReportAsync<TaxReportState>(s, "Tax");
 
         // Bill tax 36 (sale) + 90 (service), less the purchase tax paid on the 2 Tea Packs sold

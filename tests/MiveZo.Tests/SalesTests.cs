@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.Text;
 using MiveZo.BLL.Products;
 using MiveZo.BLL.Settings;
@@ -65,6 +66,44 @@ public class SalesTests
         Assert.Equal(new[] { "3" }, TaxCategories(s, second));
         Assert.Equal(18d, Number(s, "SELECT TotalTaxAmount FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id", second));
         Assert.Equal(7d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "G1"));
+
+        // An item kept with SGST + CGST and their cess, but no IGST row: other state, one IGST row of
+        // 12% under the CGST category.
+        AddProduct(s, "G2", "Soda", 112, 10);
+        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("G2", "Soda", 112, "2202", 6, 6, 0, 0, 0,
+            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out taxError, new GstCessSaveOptions(1, 1, 0)), taxError);
+        await SelectCustomerAsync(s, pos, "Ravi", "C2");
+        string third = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "G2";
+            Run(pos.AddItemCommand);
+            var id = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return id;
+        });
+        Assert.Equal(new[] { "2" }, TaxCategories(s, third));
+        Assert.Equal(12d, Number(s, "SELECT TaxRate FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id", third));
+
+        // The till runs in a comma-decimal culture: the fractional amounts are still saved.
+        string fourth = await Ui(s, () =>
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                pos.BarcodeOrSearchText = "G1";
+                Run(pos.AddItemCommand);
+                pos.InvoiceItems[0].Qty = 0.25m;
+                var id = pos.InvoiceNo;
+                Run(pos.SaveCommand);
+                return id;
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        });
+        Assert.Equal(29.5d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", fourth));
     }
 
     [Fact]

@@ -464,6 +464,7 @@ public class GstrAndUploadTests
     {
         using var s = await AppSession.StartAsync();
         await UseGstShopAsync(s);
+        AddOldSales(s);
         AddGstProduct(s, "G1", "Table Fan", 118);
         await AddCustomerAsync(s, "B1", "Biz Traders", "Kerala", gstin: BuyerGstin);
         var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
@@ -504,6 +505,16 @@ public class GstrAndUploadTests
             HeadlessHost.SharedItems.Select(i => Path.GetFileName(i.SharedPath)));
         Assert.Equal(File.ReadAllLines(Path.Combine(folder, "b2b.csv")),
             File.ReadAllLines(HeadlessHost.SharedItems[1].SharedPath!));
+
+        // Lists show one record; the files still hold every line of the month.
+        await UseShopSettingsAsync(s, settings => settings with { TopListingNumber = 1 });
+        Directory.Delete(folder, true);
+        await Ui(s, () => Run(wizard.ShowCommand));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.Lines.Count == 1);
+        await Ui(s, () => Run(wizard.ExportCommand));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.StatusMessage == $"3 CSV file(s) exported to {folder}.");
+        Assert.Equal(2, File.ReadAllLines(Path.Combine(folder, "b2b.csv")).Length);
+        Assert.Equal(2, File.ReadAllLines(Path.Combine(folder, "b2cs.csv")).Length);
     }
 
     [Fact]

@@ -98,7 +98,7 @@ internal static class TestSteps
         UseShopSettingsAsync(s, settings => settings with { ShopName = "Corner Store", BillTaxMode = mode });
 
     /// <summary>Saves the changed settings to the ini and applies them app-wide, as saving the Settings page does.</summary>
-    private static async Task UseShopSettingsAsync(AppSession s, Func<AppSettings, AppSettings> change)
+    internal static async Task UseShopSettingsAsync(AppSession s, Func<AppSettings, AppSettings> change)
     {
         var settingsBll = s.Get<SettingsBLL>();
         string ini = s.Get<IDatabaseService>().PosIniPath;
@@ -154,6 +154,11 @@ internal static class TestSteps
         Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_POS_PURCHASE_TB WHERE PurchaseId = $id", id));
         return id;
     }
+
+    /// <summary>A long history: 5000 older bills, of 1 January 2020, that no report range here takes in.</summary>
+    internal static void AddOldSales(AppSession s) =>
+        s.Query("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 5000) " +
+            "INSERT INTO SM_SALES_TB (SalesId, SalesDate, NetAmount, TaxAmount, GrandTotal, Status) SELECT 'OLD' || i, '01/01/2020', 100, 0, 100, 1 FROM n");
 
     internal static double ShopBalance(AppSession s) => Convert.ToDouble(s.Scalar("SELECT COALESCE(CurrentBalance, 0) FROM SM_SETTINGS_TB"));
 
