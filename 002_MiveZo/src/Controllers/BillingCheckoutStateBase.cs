@@ -1692,7 +1692,7 @@ public abstract class BillingCheckoutStateBase : NotifyBase
         if (string.IsNullOrWhiteSpace(text))
             return 0m;
 
-        if (decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+        if (decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
             || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value))
         {
             return Math.Max(0m, value);
@@ -1706,7 +1706,7 @@ public abstract class BillingCheckoutStateBase : NotifyBase
         if (string.IsNullOrWhiteSpace(text))
             return 0m;
 
-        if (decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+        if (decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
             || decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value))
         {
             return Math.Max(0m, value);

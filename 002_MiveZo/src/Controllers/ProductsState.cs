@@ -1743,7 +1743,7 @@ public sealed class ProductsState : NotifyBase
             return true;
         }
 
-        return double.TryParse(text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out value)
+        return double.TryParse(text.Trim(), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
             || double.TryParse(text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out value);
     }
 

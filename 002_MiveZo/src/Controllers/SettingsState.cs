@@ -1386,9 +1386,9 @@ public sealed class SettingsState : NotifyBase
             return 0;
         }
 
-        // Invariant culture is tried before the device culture, so "1,5" parses as invariant
-        // first.
-        if (double.TryParse(text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var value)
+        // Invariant culture is tried before the device culture; it takes no thousands separator,
+        // so "1,5" reaches the device culture.
+        if (double.TryParse(text.Trim(), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
             || double.TryParse(text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out value))
         {
             return value;
@@ -1955,7 +1955,7 @@ public sealed class SettingsState : NotifyBase
 
         // Invariant culture is tried first so "12.5" works everywhere. Current culture then allows
         // forms like "12,5".
-        if (!double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var rate)
+        if (!double.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var rate)
             && !double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out rate))
         {
             SetStatus("Please enter a valid GST tax percentage.", true);
@@ -2043,7 +2043,7 @@ public sealed class SettingsState : NotifyBase
     /// </summary>
     private static string FormatGstTaxPercent(string? raw)
     {
-        if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var rate)
+        if (double.TryParse(raw, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var rate)
             || double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out rate))
         {
             return rate.ToString("0.00", CultureInfo.InvariantCulture);

@@ -1932,7 +1932,7 @@ public sealed class TransactionMasterState : NotifyBase
 	private static double ParseDouble(string text)
 	{
 		if (string.IsNullOrWhiteSpace(text)) return 0;
-		return double.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var v)
+		return double.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var v)
 			|| double.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out v)
 				? v
 				: 0;
