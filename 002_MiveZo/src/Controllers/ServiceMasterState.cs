@@ -485,8 +485,10 @@ public sealed class ServiceMasterState : NotifyBase
             vatCategories = serviceTaxBll.LoadTaxCategories(BillTaxMode.Vat, out _);
             NotifyTaxModeProperties();
             ReloadGstRateOptions();
+            SetStatus(string.Empty, false);
             ReloadServices();
-            SetStatus($"{Services.Count} service(s) loaded.", false);
+            if (!StatusIsError)
+                SetStatus($"{Services.Count} service(s) loaded.", false);
         });
     }
 
