@@ -194,16 +194,26 @@ public partial class InventoryReportView : ContentView
 
     /// <summary>
     /// Points the property at the light or dark resource key and re-points it whenever the app
-    /// theme changes; with no current application it stays on the light key.
+    /// theme changes while the element is loaded; with no current application it stays on the
+    /// light key.
     /// </summary>
-    private static void SetThemeResource(Element element, BindableProperty property, string lightKey, string darkKey)
+    private static void SetThemeResource(VisualElement element, BindableProperty property, string lightKey, string darkKey)
     {
         void Apply(AppTheme theme) =>
             element.SetDynamicResource(property, theme == AppTheme.Dark ? darkKey : lightKey);
+        void OnThemeChanged(object? sender, AppThemeChangedEventArgs e) => Apply(e.RequestedTheme);
 
         var app = Application.Current;
         Apply(app?.RequestedTheme ?? AppTheme.Light);
-        if (app != null)
-            app.RequestedThemeChanged += (_, e) => Apply(e.RequestedTheme);
+        if (app == null)
+            return;
+
+        element.Loaded += (_, _) =>
+        {
+            Apply(app.RequestedTheme);
+            app.RequestedThemeChanged -= OnThemeChanged;
+            app.RequestedThemeChanged += OnThemeChanged;
+        };
+        element.Unloaded += (_, _) => app.RequestedThemeChanged -= OnThemeChanged;
     }
 }
