@@ -782,7 +782,13 @@ public sealed class CancelSalesState : NotifyBase
 
         if (HasCustomer)
         {
-            originalCustomerBalance = customersBll.GetCustomerBalance(BillSummary.CustomerId, out _);
+            originalCustomerBalance = customersBll.GetCustomerBalance(BillSummary.CustomerId, out var balanceError);
+            if (!string.IsNullOrWhiteSpace(balanceError))
+            {
+                ClearLoadedInvoice();
+                SetStatus(balanceError, true);
+                return;
+            }
             customerPreviousBalance = originalCustomerBalance;
             customerNewBalance = originalCustomerBalance;
             OnPropertyChanged(nameof(CustomerPreviousBalanceText));

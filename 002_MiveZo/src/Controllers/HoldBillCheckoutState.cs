@@ -321,9 +321,15 @@ public sealed class HoldBillCheckoutState : BillingCheckoutStateBase
             return;
         }
 
+        string? balanceError = null;
         double customerBalanceValue = HasSelectedCustomer
-            ? customersBll.GetCustomerBalance(customerId, out _)
+            ? customersBll.GetCustomerBalance(customerId, out balanceError)
             : 0.0;
+        if (!string.IsNullOrWhiteSpace(balanceError))
+        {
+            SetStatus(balanceError, true);
+            return;
+        }
 
         SalesHeaderDraft header = new()
         {

@@ -324,9 +324,15 @@ public sealed class PosSalesCheckoutState : BillingCheckoutStateBase
 
         // The balance is read fresh from the store at save time rather than taken from the cached
         // field shown on screen.
+        string? balanceError = null;
         var customerBalance = HasSelectedCustomer
-            ? customersBll.GetCustomerBalance(customerId, out _)
+            ? customersBll.GetCustomerBalance(customerId, out balanceError)
             : 0d;
+        if (!string.IsNullOrWhiteSpace(balanceError))
+        {
+            SetStatus(balanceError, true);
+            return;
+        }
 
         var salesHeader = new SalesHeaderDraft
         {

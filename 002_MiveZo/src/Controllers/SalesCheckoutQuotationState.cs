@@ -305,6 +305,13 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
       var grandTotal = (double)GrandTotal;
       // Guards the division when there are no priced items or all prices are zero.
       var discountPct = grossTotal > 0 ? discountTotal / grossTotal * 100.0 : 0;
+      string? balanceError = null;
+      var customerBalance = string.IsNullOrWhiteSpace(customerId) ? 0 : customersBll.GetCustomerBalance(customerId, out balanceError);
+      if (!string.IsNullOrWhiteSpace(balanceError))
+      {
+         SetStatus(balanceError, true);
+         return;
+      }
 
       var header = new SalesHeaderDraft
       {
@@ -322,7 +329,7 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
          CustomerState = customerPos?.CustomerState ?? string.Empty,
          CessAmount = (double)CessTotal,
          HandlingCharges = (double)HandlingChargesTotal,
-         CustomerCurrentBalance = string.IsNullOrWhiteSpace(customerId) ? 0 : customersBll.GetCustomerBalance(customerId, out _),
+         CustomerCurrentBalance = customerBalance,
          ReceiptType = SelectedReceiptType.ToLabel()
       };
 
