@@ -187,9 +187,8 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
    public void LoadQuotationFromSearch(string quotationId)
    {
       QuotationSearchText = quotationId.Trim();
-      // The untrimmed id is passed on, so LoadQuotation receives the raw text while the search box
-      // shows the trimmed value.
-      LoadQuotation(quotationId);
+      // The search box shows the trimmed value, and the same trimmed id is what gets looked up.
+      LoadQuotation(quotationId.Trim());
    }
 
    private void LoadQuotation(string? quotationId = null)
