@@ -6,7 +6,7 @@ namespace MiveZo.Controls.Billing
 {
 	public partial class Gstr1WizardView : ContentView
 	{
-		private sealed partial class fo
+		private sealed partial class LineCardTemplate
 		{
 			/// <summary>
 			/// Builds one bordered card per item.

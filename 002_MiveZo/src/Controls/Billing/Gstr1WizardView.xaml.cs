@@ -9,7 +9,7 @@ namespace MiveZo.Controls.Billing
         {
             // Must run before any named child element is used.
             InitializeComponent();
-            LinesView.ItemTemplate = new DataTemplate(() => new fo().LoadDataTemplate());
+            LinesView.ItemTemplate = new DataTemplate(() => new LineCardTemplate().LoadDataTemplate());
         }
     }
 }
