@@ -15,7 +15,7 @@ using static MiveZo.Tests.TestSteps;
 namespace MiveZo.Tests;
 
 /// <summary>
-/// Contacts and inventory (issue 8): customers, suppliers, products, stock, stock types and the
+/// Contacts and inventory: customers, suppliers, products, stock, stock types and the
 /// global search landing in their pages. The app starts behind the licence gate, so the states are
 /// driven as their views bind them; where a page must be showing, it is resolved from the app's
 /// services and gets Loaded as the platform raises it when the page is shown.

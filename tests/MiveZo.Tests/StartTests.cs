@@ -13,7 +13,7 @@ using Xunit;
 namespace MiveZo.Tests;
 
 /// <summary>
-/// Issue 3: the start, the licence gate, the setup wizard, login, profile, navigation and the top
+/// The start, the licence gate, the setup wizard, login, profile, navigation and the top
 /// bar, from the program's start (no licence is registered, so every test begins at the gate).
 /// </summary>
 public sealed class StartTests
