@@ -475,7 +475,7 @@ public sealed class Gstr1WizardState : NotifyBase
             IncludeB2B,
             IncludeB2CL,
             IncludeB2CS,
-            250000d,
+            Gstr1ExportBLL.DefaultB2ClThreshold,
             appState.ListDisplayLimit,
             out var warning);
 
@@ -553,9 +553,9 @@ public sealed class Gstr1WizardState : NotifyBase
                 IncludeB2B,
                 IncludeB2CL,
                 IncludeB2CS,
-                250000d,
+                Gstr1ExportBLL.DefaultB2ClThreshold,
                 int.MaxValue,
-                out _).ToList();
+                out _);
 
             foreach (var section in sections)
             {

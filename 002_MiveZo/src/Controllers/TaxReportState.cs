@@ -2131,7 +2131,7 @@ public sealed class TaxReportState : ReportStateBase
                 IncludeGstr1B2B,
                 IncludeGstr1B2CL,
                 IncludeGstr1B2CS,
-                250000d,
+                Gstr1ExportBLL.DefaultB2ClThreshold,
                 appState.ListDisplayLimit,
                 out string errorMessage);
 
