@@ -73,14 +73,7 @@ public class SalesTests
         Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("G2", "Soda", 112, "2202", 6, 6, 0, 0, 0,
             s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out taxError, new GstCessSaveOptions(1, 1, 0)), taxError);
         await SelectCustomerAsync(s, pos, "Ravi", "C2");
-        string third = await Ui(s, () =>
-        {
-            pos.BarcodeOrSearchText = "G2";
-            Run(pos.AddItemCommand);
-            var id = pos.InvoiceNo;
-            Run(pos.SaveCommand);
-            return id;
-        });
+        string third = await SaveBillAsync(s, pos, "G2");
         Assert.Equal(new[] { "2" }, TaxCategories(s, third));
         Assert.Equal(12d, Number(s, "SELECT TaxRate FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id", third));
 
@@ -398,21 +391,6 @@ public class SalesTests
     }
 
     // ----- helpers -----
-
-    private static async Task<string> SaveBillAsync(AppSession s, PosSalesCheckoutState pos, string itemId, decimal qty)
-    {
-        string id = await Ui(s, () =>
-        {
-            pos.BarcodeOrSearchText = itemId;
-            Run(pos.AddItemCommand);
-            pos.InvoiceItems[0].Qty = qty;
-            var salesId = pos.InvoiceNo;
-            Run(pos.SaveCommand);
-            return salesId;
-        });
-        Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", id));
-        return id;
-    }
 
     private static string[] TaxCategories(AppSession s, string salesId) =>
         s.Query("SELECT TaxCategoryId FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id ORDER BY TaxCategoryId", ("$id", salesId))

@@ -419,22 +419,7 @@ public class SettingsTests
 
     /// <summary>A sale of one unit of the product, made at the Billing page's POS checkout.</summary>
     internal static async Task<string> SaveSaleAsync(AppSession s, string itemId) =>
-        await SaveSaleAsync(s, await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout"), itemId);
-
-    /// <summary>A sale of one unit of the product at the POS checkout already shown.</summary>
-    internal static async Task<string> SaveSaleAsync(AppSession s, PosSalesCheckoutState pos, string itemId)
-    {
-        string id = await s.RunOnUiAsync(() =>
-        {
-            pos.BarcodeOrSearchText = itemId;
-            Run(pos.AddItemCommand);
-            var salesId = pos.InvoiceNo;
-            Run(pos.SaveCommand);
-            return Task.FromResult(salesId);
-        });
-        Assert.Equal(1L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", ("$id", id)));
-        return id;
-    }
+        await SaveBillAsync(s, await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout"), itemId);
 
     internal static object? ScalarIn(string databaseFile, string sql)
     {
@@ -471,9 +456,9 @@ public class GstrAndUploadTests
         await Ui(s, () => pos.CustomerSearchText = "Biz");
         SettingsTests.WaitFor(() => pos.Customers.Any(c => c.Id == "B1"));
         await Ui(s, () => Run(pos.SelectCustomerCommand, pos.Customers.First(c => c.Id == "B1")));
-        string b2b = await SettingsTests.SaveSaleAsync(s, pos, "G1");
+        string b2b = await SaveBillAsync(s, pos, "G1");
         await Ui(s, () => Run(pos.ClearCustomerCommand));
-        await SettingsTests.SaveSaleAsync(s, pos, "G1");
+        await SaveBillAsync(s, pos, "G1");
 
         var wizard = await OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
         string output = Path.Combine(s.DataDirectory, "gstr-out");

@@ -60,6 +60,22 @@ internal static class TestSteps
         await Ui(s, () => Run(state.SelectCustomerCommand, state.Customers.First(c => c.Id == customerId)));
     }
 
+    /// <summary>A bill of the product at the POS checkout already shown, saved as it stands.</summary>
+    internal static async Task<string> SaveBillAsync(AppSession s, PosSalesCheckoutState pos, string itemId, decimal qty = 1)
+    {
+        string id = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = itemId;
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Qty = qty;
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return salesId;
+        });
+        Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB WHERE SalesId = $id", id));
+        return id;
+    }
+
     /// <summary>The page shown at a route gets Loaded as the platform raises it.</summary>
     internal static T ShowLoaded<T>(AppSession s) where T : VisualElement
     {
