@@ -273,7 +273,8 @@ public class SettingsTests
             settings.AdvancedReceiptType = "Sales";
             settings.AdvancedScope = "Specified Period";
         });
-        Assert.True(HeadlessHost.WaitForIdle());
+        // The list is read off the UI thread.
+        WaitFor(() => settings.AdvancedInvoiceList.Count == 2);
         Assert.Equal(new[] { first, second }, settings.AdvancedInvoiceList.Select(i => i.InvoiceNo));
 
         // The user taps the second invoice's row in the list.
@@ -286,7 +287,7 @@ public class SettingsTests
         Assert.Equal(first, s.Scalar("SELECT SalesId FROM SM_SALES_TB"));
         Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TRANSACTION_TB WHERE SalesId = $id", ("$id", second)));
         Assert.Contains(second, Convert.ToString(s.Scalar("SELECT Message FROM SM_POS_LOG_TB")));
-        Assert.True(HeadlessHost.WaitForIdle());
+        WaitFor(() => settings.AdvancedInvoiceList.Count == 1);
         Assert.Equal(new[] { first }, settings.AdvancedInvoiceList.Select(i => i.InvoiceNo));
     }
 
