@@ -3,6 +3,7 @@ using MiveZo.BLL.Customers;
 using MiveZo.BLL.Products;
 using MiveZo.BLL.Services;
 using MiveZo.Controllers;
+using MiveZo.Controls.Billing;
 using MiveZo.DS;
 using MiveZo.DS.Entities;
 using MiveZo.Host;
@@ -209,11 +210,24 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task DeleteOldData_AfterASafetyBackup_RemovesSalesUpToTheDate()
+    public async Task DeleteOldData_AfterASafetyBackup_RemovesSalesUpToTheDate_LaterBillsKeepTheirReturns()
     {
         using var s = await AppSession.StartAsync();
         AddProduct(s, "P1", "Soap", 100, 50);
         string sale = await SaveSaleAsync(s, "P1");
+        s.Query("UPDATE SM_SALES_TB SET SalesDate = '01/01/2020' WHERE SalesId = $id", ("$id", sale));
+        string later = await SaveSaleAsync(s, "P1");
+        var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+        var view = ModeView<CancelSalesView>(s);
+        await Ui(s, () =>
+        {
+            Run(cancel.OpenFindInvoiceCommand);
+            Tap(view, cancel.FindInvoiceResults, cancel.FindInvoiceResults.Single(r => r.SalesId == later));
+            cancel.QtyReturnedText = "1";
+            cancel.QtyUpdatedText = "1";
+            Run(cancel.RollBackCommand);
+            Run(cancel.SaveCancelCommand);
+        });
         var settings = await OpenSettingsAsync(s);
 
         HeadlessHost.AnswerActionSheet("Yes");
@@ -221,25 +235,33 @@ public class SettingsTests
         {
             settings.DeleteOldDataExpanded = true;
             settings.SelectedDeleteOldDataMode = "Old Data";
-            settings.DeleteOldDataCutoffDate = DateTime.Today;
+            settings.DeleteOldDataCutoffDate = DateTime.Today.AddDays(-1);
             settings.OldDataDeleteSales = true;
             Run(settings.ExecuteDeleteOldDataCommand);
         });
         WaitFor(() => !settings.IsBusy && settings.StatusMessage == "Old data deleted successfully. Database compacted.");
 
-        Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TB"));
-        Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TRANSACTION_TB"));
+        Assert.Equal(later, s.Scalar("SELECT SalesId FROM SM_SALES_TB"));
+        Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_SALES_TRANSACTION_TB WHERE SalesId = $id", ("$id", sale)));
+        Assert.Equal(later, s.Scalar("SELECT BillNo FROM SM_ROLLBACK_TB"));
         string safety = Assert.Single(Directory.GetFiles(settings.BackupLocation, "MiveZo_*.db"));
         Assert.Equal(sale, ScalarIn(safety, "SELECT SalesId FROM SM_SALES_TB"));
     }
 
     [Fact]
-    public async Task DeletePurchaseData_RemovesPurchasesUpToTheDate()
+    public async Task DeletePurchaseData_PurchasesAloneKeepCancelledRows_SelectAllDeletesBoth()
     {
         using var s = await AppSession.StartAsync();
         AddProduct(s, "P1", "Rice Bag", 100, 50);
         AddSupplier(s, "S1", "Agro Traders", 0);
-        await SavePurchaseAsync(s, "S1", ("P1", 2, 60));
+        string cancelled = await SavePurchaseAsync(s, "S1", ("P1", 2, 60));
+        await SavePurchaseAsync(s, "S1", ("P1", 1, 60));
+        var cancel = await OpenModeAsync<CancelPurchaseState>(s, "Cancel Purchase");
+        await Ui(s, () =>
+        {
+            cancel.LoadPurchaseFromSearch(cancelled);
+            Run(cancel.CancelPurchaseCommand);
+        });
         var settings = await OpenSettingsAsync(s);
 
         await Ui(s, () =>
@@ -254,6 +276,15 @@ public class SettingsTests
 
         Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_POS_PURCHASE_TB"));
         Assert.Equal(0L, s.Scalar("SELECT COUNT(*) FROM SM_POS_PURCHASE_TRANSACTION_TB"));
+        Assert.Equal(1L, s.Scalar("SELECT COUNT(*) FROM SM_POS_ROLLBACK_PURCHASE_TB"));
+
+        await Ui(s, () =>
+        {
+            settings.PurchaseSelectAll = true;
+            Run(settings.ExecuteDeleteOldDataCommand);
+        });
+        WaitFor(() => !settings.IsBusy && settings.StatusMessage == "Purchase data deleted successfully. Database compacted."
+            && (long)s.Scalar("SELECT COUNT(*) FROM SM_POS_ROLLBACK_PURCHASE_TB")! == 0L);
     }
 
     [Fact]
@@ -358,7 +389,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task TaxMode_EachModeKeepsItsOwnTaxId_AndABadListingNumberIsNotSaved()
+    public async Task TaxMode_EachModeKeepsItsOwnTaxIdAndTheChosenState_AndABadListingNumberIsNotSaved()
     {
         using var s = await AppSession.StartAsync();
         var settings = await OpenSettingsAsync(s);
@@ -372,11 +403,13 @@ public class SettingsTests
         await Ui(s, () =>
         {
             settings.ShopTaxId = "TIN-1";
+            settings.SelectedState = "Tamil Nadu";
             settings.SelectedBillTaxMode = "GST";
         });
-        Assert.Equal(("GSTIN", "32AAAAA0000A1Z5"), (settings.ShopTaxIdLabel, settings.ShopTaxId));
+        Assert.Equal(("GSTIN", "32AAAAA0000A1Z5", "Tamil Nadu"), (settings.ShopTaxIdLabel, settings.ShopTaxId, settings.SelectedState));
         await SaveAsync(s, settings);
         Assert.Equal("TIN-1", s.Scalar("SELECT TinNo FROM SM_POS_GENERAL_SETTINGS_TB"));
+        Assert.Equal("Tamil Nadu", s.Scalar("SELECT State FROM SM_POS_GENERAL_SETTINGS_TB"));
         Assert.Contains("32AAAAA0000A1Z5", Convert.ToString(s.Scalar("SELECT Reserved1 FROM SM_POS_GENERAL_SETTINGS_TB")));
 
         await Ui(s, () =>

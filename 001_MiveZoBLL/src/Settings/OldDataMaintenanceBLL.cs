@@ -49,13 +49,12 @@ namespace MiveZo.BLL.Settings
                     {
                         AddDeleteInChunks(queries, "SM_SALES_TRANSACTION_TB", "SalesId", salesIds);
                         AddDeleteInChunks(queries, "SM_SALES_TB", "SalesId", salesIds);
-                    }
 
-                    // The whole rollback table is cleared, not just rows before the cutoff, and
-                    // this happens even when no sales matched the cutoff.
-                    if (TableExists("SM_ROLLBACK_TB"))
-                    {
-                        queries.Add("DELETE FROM SM_ROLLBACK_TB");
+                        // Only the return rows of the deleted sales go with them.
+                        if (TableExists("SM_ROLLBACK_TB"))
+                        {
+                            AddDeleteInChunks(queries, "SM_ROLLBACK_TB", "BillNo", salesIds);
+                        }
                     }
                 }
 
@@ -74,13 +73,12 @@ namespace MiveZo.BLL.Settings
                         }
 
                         AddDeleteInChunks(queries, "SM_TRANSACTION_TB", "TransactionId", transactionIds);
-                    }
 
-                    // Like the rollback table, all cancelled transactions are cleared regardless
-                    // of date.
-                    if (TableExists("SM_CANCELED_TRANSACTION_TB"))
-                    {
-                        queries.Add("DELETE FROM SM_CANCELED_TRANSACTION_TB");
+                        // Like the rollback rows, only the deleted transactions' cancelled rows go.
+                        if (TableExists("SM_CANCELED_TRANSACTION_TB"))
+                        {
+                            AddDeleteInChunks(queries, "SM_CANCELED_TRANSACTION_TB", "TransactionId", transactionIds);
+                        }
                     }
                 }
 
@@ -113,8 +111,8 @@ namespace MiveZo.BLL.Settings
 
         /// <summary>
         /// selectAll takes precedence over the other flags, and deleteCancelledPurchases takes
-        /// precedence over deletePurchases. Despite its name, the selectAll path deletes only
-        /// purchase data and leaves the rollback rows in place.
+        /// precedence over deletePurchases. The selectAll path deletes the cancelled-purchase
+        /// rollback rows and then the purchase data; deletePurchases deletes purchase data only.
         /// </summary>
         public bool DeletePurchaseDataTab(DateTime cutoffDate, string dateFormat, bool deletePurchases, bool deleteCancelledPurchases, bool selectAll, out string errorMessage)
         {
@@ -132,7 +130,9 @@ namespace MiveZo.BLL.Settings
 
                 if (selectAll)
                 {
-                    ok = DeletePurchaseDataOnly(cutoffDate, dateFormat, out errorMessage);
+                    // Runs as two separate batches, so if the purchase delete fails the cancelled
+                    // rows removed by the first batch stay deleted.
+                    ok = DeleteCancelledPurchasesThenPurchaseData(cutoffDate, dateFormat, out errorMessage);
                 }
                 else if (deleteCancelledPurchases)
                 {
@@ -140,9 +140,7 @@ namespace MiveZo.BLL.Settings
                 }
                 else if (deletePurchases)
                 {
-                    // Runs as two separate batches, so if the purchase delete fails the cancelled
-                    // rows removed by the first batch stay deleted.
-                    ok = DeleteCancelledPurchasesThenPurchaseData(cutoffDate, dateFormat, out errorMessage);
+                    ok = DeletePurchaseDataOnly(cutoffDate, dateFormat, out errorMessage);
                 }
                 else
                 {

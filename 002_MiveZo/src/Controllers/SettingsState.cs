@@ -434,9 +434,9 @@ public sealed class SettingsState : NotifyBase
             CommitShopTaxIdForMode(oldMode, ShopTaxId);
             NotifyBillModeUiChanged();
             ApplyShopTaxIdForCurrentMode();
-            // The state list depends on the tax mode, so it is rebuilt. The previous selection is
-            // dropped because it may not exist in the new list.
-            ReloadStateOptions(preserveSelection: false);
+            // The state list depends on the tax mode, so it is rebuilt. The chosen state is kept
+            // when the new list holds it.
+            ReloadStateOptions(preserveSelection: true);
         }
     }
 
