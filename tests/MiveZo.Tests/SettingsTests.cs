@@ -299,10 +299,11 @@ public class SettingsTests
 
         await Ui(s, () =>
         {
-            settings.DeleteOldDataExpanded = true;
-            settings.SelectedDeleteOldDataMode = "Advanced";
+            // The filters are set before the mode, so that only one list load runs.
             settings.AdvancedReceiptType = "Sales";
             settings.AdvancedScope = "Specified Period";
+            settings.DeleteOldDataExpanded = true;
+            settings.SelectedDeleteOldDataMode = "Advanced";
         });
         // The list is read off the UI thread.
         WaitFor(() => settings.AdvancedInvoiceList.Count == 2);
