@@ -509,6 +509,46 @@ public class ReportsTests
         Assert.DoesNotContain("Current Shop Balance", text);
     }
 
+    [Fact]
+    public async Task CancelledBillsAndOtherMonthsSales_AreLeftOutOfProfitStatisticsAndMonthlySummaries()
+    {
+        using var s = await AppSession.StartAsync();
+        var shop = await SeedShopAsync(s);
+
+        // A second sale of 1 Tea Pack, cancelled: the day's profit is the kept sale's, 200 less 2 x 80.
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string cancelledSale = await SaveBillAsync(s, pos, "P1");
+        Assert.True(s.Get<BLL.Billing.BillingBLL>().CancelSales(cancelledSale, "Damaged", Today, "Admin").Success);
+        var daily = await ShowReportAsync<DailySummaryReportState>(s, "Daily Summary");
+        Assert.Equal(Money(40), daily.TotalSalesProfit);
+
+        // A purchase of two lines, cancelled: one cancelled purchase.
+        string cancelledPurchase = await SavePurchaseAsync(s, "S1", ("P1", 1, 80), ("P2", 2, 40));
+        Assert.True(s.Get<PurchaseBLL>().CancelPurchase(cancelledPurchase, "Damaged", Today, "Admin").Success);
+        var stats = await ShowReportAsync<StatisticsReportState>(s, "Statistics");
+        Assert.Equal("2", stats.PurchaseCount);
+        Assert.Equal("1", stats.CancelledPurchaseCount);
+
+        // The kept sale dated 3 January of last year, "03/01/yyyy", which is also 1 March's MM/dd
+        // text: January's summary takes it in, March's does not.
+        int year = DateTime.Today.Year - 1;
+        s.Query("UPDATE SM_SALES_TB SET SalesDate = $date WHERE SalesId = $id", ("$date", $"03/01/{year}"), ("$id", shop.SalesId));
+        var accounts = await ShowReportAsync<AccountsSummaryReportState>(s, "Accounts Summary");
+        await Ui(s, () => accounts.SelectedSubType = "Monthly");
+        Assert.True(HeadlessHost.WaitUntil(() => !accounts.IsBusy));
+        foreach (var (month, bills) in new[] { (1, "1"), (3, "0") })
+        {
+            await Ui(s, () =>
+            {
+                accounts.PeriodDate = new DateTime(year, month, 1);
+                Run(accounts.RefreshCommand);
+            });
+            string label = new DateTime(year, month, 1).ToString("MMMM yyyy", CultureInfo.InvariantCulture);
+            Assert.True(HeadlessHost.WaitUntil(() => !accounts.IsBusy && accounts.ReportDate.Contains(label)), accounts.ReportDate);
+            Assert.True(bills == accounts.BillCount, label);
+        }
+    }
+
     // ----- the shop -----
 
     private sealed record Shop(string SalesId, string QuotationId, string PurchaseId, string ServiceId, double ShopBalance);

@@ -1631,8 +1631,10 @@ WHERE m.Type = {SqlQuote(miscType)}");
     /// <summary>
     /// Returns every textual form each day in the range might be stored in, across the configured
     /// format and common fixed layouts. Comparison is case-insensitive so month abbreviations match
-    /// in any case. A HashSet drops forms that coincide, such as dd/MM and MM/dd on the 5th of May
-    /// (05/05). The set grows by up to nine strings per day, so a long range makes a long IN list.
+    /// in any case. A form is kept only where it reads back, under the configured format, as the
+    /// day it was made for, so MM/dd text that is another day's dd/MM text is left out. A HashSet
+    /// drops forms that coincide. The set grows by up to nine strings per day, so a long range
+    /// makes a long IN list.
     /// </summary>
     private static HashSet<string> BuildSalesDateCandidates(DateTime startDate, DateTime endDate, string dateFormat)
     {
@@ -1661,7 +1663,11 @@ WHERE m.Type = {SqlQuote(miscType)}");
                     continue;
                 }
 
-                candidates.Add(date.ToString(format, CultureInfo.InvariantCulture));
+                string text = date.ToString(format, CultureInfo.InvariantCulture);
+                if (MiveZo.BLL.Billing.BillingBLL.TryParseSalesDate(text, dateFormat, out DateTime readBack) && readBack.Date == date)
+                {
+                    candidates.Add(text);
+                }
             }
         }
 
@@ -1703,7 +1709,7 @@ FROM SM_POS_PURCHASE_TB");
             }
 
             int rolledBackPurchases = 0;
-            DataSet rollback = m_objDatabaseUtils.GetRecords("Result", @"SELECT PurchaseId, PurchaseDate
+            DataSet rollback = m_objDatabaseUtils.GetRecords("Result", @"SELECT DISTINCT PurchaseId, PurchaseDate
 FROM SM_POS_ROLLBACK_PURCHASE_TB");
             if (rollback.Tables.Count > 0)
             {
@@ -1711,8 +1717,7 @@ FROM SM_POS_ROLLBACK_PURCHASE_TB");
                 {
                     string date = ReadString(row, "PurchaseDate") ?? "";
                     // Rolled-back purchases are counted by the original purchase date, not the
-                    // rollback date. Each rollback row counts, so a purchase with several rollback
-                    // rows counts more than once.
+                    // rollback date, each purchase once however many rollback rows it has.
                     if (MiveZo.BLL.Billing.BillingBLL.TryParseSalesDate(date, dateFormat, out DateTime parsed)
                         && parsed.Date >= startDate.Date
                         && parsed.Date <= endDate.Date)
@@ -2233,9 +2238,13 @@ WHERE SetQuantity = 1
         try
         {
             string quoted = SqlQuote(salesDate);
-            double netTotal = TryReadDouble($@"SELECT COALESCE(SUM(NetAmount), 0)
-FROM SM_SALES_TB
-WHERE SalesDate = {quoted}");
+            // Only kept bills count, as in the summary's totals: not cancelled, not rolled back.
+            string keptBills = @"
+  AND COALESCE(s.Status, 1) <> 0
+  AND NOT EXISTS (SELECT 1 FROM SM_ROLLBACK_TB r WHERE r.BillNo = s.SalesId)";
+            double netTotal = TryReadDouble($@"SELECT COALESCE(SUM(s.NetAmount), 0)
+FROM SM_SALES_TB s
+WHERE s.SalesDate = {quoted}{keptBills}");
 
             // Cost of goods comes from the stock details table in GST mode and from the
             // stock table otherwise. Each item's quantity sold is multiplied by every purchase
@@ -2245,13 +2254,13 @@ WHERE SalesDate = {quoted}");
 FROM SM_SALES_TRANSACTION_TB t
 INNER JOIN SM_SALES_TB s ON s.SalesId = t.SalesId
 INNER JOIN SM_POS_STOCK_DETAILS_TB d ON d.ItemId = t.ItemId
-WHERE s.SalesDate = {quoted}
+WHERE s.SalesDate = {quoted}{keptBills}
 GROUP BY t.ItemId, d.PurchasePrice"
                 : $@"SELECT SUM(t.Quantity) AS Quantity, st.PurchasePrice AS PurchasePrice
 FROM SM_SALES_TRANSACTION_TB t
 INNER JOIN SM_SALES_TB s ON s.SalesId = t.SalesId
 INNER JOIN SM_STOCK_TB st ON st.ItemId = t.ItemId
-WHERE s.SalesDate = {quoted}
+WHERE s.SalesDate = {quoted}{keptBills}
 GROUP BY t.ItemId, st.PurchasePrice";
 
             DataSet ds = m_objDatabaseUtils.GetRecords("Result", purchaseQuery);
@@ -2264,8 +2273,7 @@ GROUP BY t.ItemId, st.PurchasePrice";
                 }
             }
 
-            // Profit is net sales minus purchase cost. It counts every sale on the date, including
-            // cancelled or rolled-back bills.
+            // Profit is net sales minus purchase cost of the kept bills on the date.
             return netTotal - totalPurchase;
         }
         catch
