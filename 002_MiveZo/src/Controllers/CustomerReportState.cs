@@ -198,9 +198,10 @@ public sealed class CustomerReportState : ReportStateBase
                 return;
 
             (RefreshCommand as Command)?.ChangeCanExecute();
-            // These empty-state flags depend on IsBusy, so they must be re-raised whenever it
+            // All three empty-state flags depend on IsBusy, so they are re-raised whenever it
             // changes; the refresh command is also re-evaluated so it disables during a load.
             OnPropertyChanged(nameof(ShowEmptyState));
+            OnPropertyChanged(nameof(ShowSupplierEmptyState));
             OnPropertyChanged(nameof(ShowRefundEmptyState));
         }
     }

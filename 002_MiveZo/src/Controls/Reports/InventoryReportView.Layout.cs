@@ -150,7 +150,7 @@ public partial class InventoryReportView : ContentView
             ItemTemplate = CreateReorderItemTemplate()
         };
         reorderList.SetBinding(ItemsView.ItemsSourceProperty, "ReorderItems");
-        reorderList.SetBinding(VisualElement.IsVisibleProperty, "HasReorderItems");
+        reorderList.SetBinding(VisualElement.IsVisibleProperty, "ShowReorderList");
 
         var stockEmptyLabel = new Label
         {
@@ -166,7 +166,7 @@ public partial class InventoryReportView : ContentView
             ItemTemplate = CreateInventoryItemTemplate()
         };
         stockList.SetBinding(ItemsView.ItemsSourceProperty, "StockItems");
-        stockList.SetBinding(VisualElement.IsVisibleProperty, "HasStockItems");
+        stockList.SetBinding(VisualElement.IsVisibleProperty, "ShowStockList");
 
         var reportContent = new VerticalStackLayout { Spacing = 12 };
         reportContent.Add(reorderEmptyLabel);
