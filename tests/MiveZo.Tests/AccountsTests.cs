@@ -165,6 +165,7 @@ public class AccountsTests
         await UseGstShopAsync(s, "Kerala");
         AddGstService(s, "S1", "Catering", 1000, 18);
         await AddCustomerAsync(s, "C2", "Ravi", "Tamil Nadu");
+        double shopBefore = ShopBalance(s);
         var (state, view) = await OpenModeAsync<TransactionMasterState, TransactionMasterView>(s, "POS Service Transaction | Checkout");
 
         await PickTransactionCustomerAsync(s, state, view, "Ravi", "C2");
@@ -191,7 +192,8 @@ public class AccountsTests
         Assert.Equal("The Status of the Transaction is Open.\nYou cannot delete the Transaction.", refused);
         Assert.Equal(1d, Number(s, "SELECT COUNT(*) FROM SM_TRANSACTION_TB WHERE TransactionId = $id", id));
 
-        // Cancel, returning the advance: status 2, a type-3 ledger row, the balance cleared and refunded.
+        // Cancel, returning the advance: status 2, a type-3 ledger row, the outstanding and the
+        // advance off the customer, the refund back on it and out of the shop cash.
         await LoadTransactionAsync(s, state, view, "Cancel", id);
         await Ui(s, () =>
         {
@@ -201,9 +203,10 @@ public class AccountsTests
         Assert.True(HeadlessHost.WaitUntil(() => !state.IsBusy));
         Assert.Equal(2d, Number(s, "SELECT Status FROM SM_TRANSACTION_TB WHERE TransactionId = $id", id));
         Assert.Equal(300d, Number(s, "SELECT AmountPaid FROM SM_CUSTOMER_ACCOUNT_TB WHERE EventId = $id AND EventType = 3", id));
-        Assert.Equal(300d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C2"));
+        Assert.Equal(0d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C2"));
+        Assert.Equal(shopBefore, ShopBalance(s));
 
-        // A cancelled transaction is deleted once the user confirms.
+        // A cancelled transaction is deleted once the user confirms; the cancel settled its balances.
         await LoadTransactionAsync(s, state, view, "Delete", id);
         HeadlessHost.AnswerAlert(true);
         await Ui(s, () => Run(state.SaveCommand));
@@ -211,6 +214,50 @@ public class AccountsTests
         Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_TRANSACTION_TB WHERE TransactionId = $id", id));
         Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_TRANSACTION_SERVICE_TB WHERE TransactionID = $id", id));
         Assert.Equal(0d, Number(s, "SELECT COUNT(*) FROM SM_POS_SERVICE_TAX_DESCRIPTION_TB WHERE TransactionId = $id", id));
+        Assert.Equal(0d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "C2"));
+        Assert.Equal(shopBefore, ShopBalance(s));
+    }
+
+    [Fact]
+    public async Task ServiceTransaction_EditedToAnotherCustomer_ThenAdvanceLowered_BalancesMove()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s, "Kerala");
+        AddGstService(s, "S1", "Catering", 1000, 18);
+        await AddCustomerAsync(s, "K10", "Meera", "Kerala", openingBalance: 100);
+        await AddCustomerAsync(s, "T20", "Ravi", "Kerala", openingBalance: 120);
+        double shopBefore = ShopBalance(s);
+        var (state, view) = await OpenModeAsync<TransactionMasterState, TransactionMasterView>(s, "POS Service Transaction | Checkout");
+
+        await PickTransactionCustomerAsync(s, state, view, "Meera", "K10");
+        string id = await Ui(s, () =>
+        {
+            state.ServiceSearchText = "S1";
+            Run(state.AddLineCommand);
+            state.AdvanceText = "500";
+            return state.TransactionId;
+        });
+        await SaveTransactionAsync(s, state, "saved");
+        Assert.Equal(780d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "K10"));
+
+        // Moved to another customer: the outstanding 680 leaves K10 and goes on T20.
+        await LoadTransactionAsync(s, state, view, "Edit", id);
+        await Ui(s, () => Run(state.ToggleCustomerDetailsCommand));
+        await PickTransactionCustomerAsync(s, state, view, "Ravi", "T20");
+        await SaveTransactionAsync(s, state, "updated");
+        Assert.Equal("T20", s.Scalar("SELECT CustomerID FROM SM_TRANSACTION_TB WHERE TransactionId = $id", ("$id", id)));
+        Assert.Equal(100d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "K10"));
+        Assert.Equal(800d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "T20"));
+        Assert.Equal(shopBefore + 500, ShopBalance(s));
+
+        // Advance lowered from 500 to 200: 300 handed back, so T20 owes 300 more and the shop
+        // cash is 300 down, with a money-returned ledger row.
+        await LoadTransactionAsync(s, state, view, "Edit", id);
+        await Ui(s, () => state.AdvanceText = "200");
+        await SaveTransactionAsync(s, state, "updated");
+        Assert.Equal(1100d, Number(s, "SELECT Balance FROM SM_CUSTOMER_TB WHERE CustomerId = $id", "T20"));
+        Assert.Equal(shopBefore + 200, ShopBalance(s));
+        Assert.Equal(300d, Number(s, "SELECT AmountPaid FROM SM_CUSTOMER_ACCOUNT_TB WHERE EventId = $id AND EventType = 3", id));
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public sealed class TransactionsBLL : BLLBase
 {
     /// <summary>
     /// Ledger event type written with an advance received against an invoice. Cancellation refunds
-    /// are written as type 3 instead.
+    /// and a lowered advance are written as type 3 instead.
     /// </summary>
     public const int EventTypeTransactionAdvance = 1;
 
@@ -345,14 +345,14 @@ public sealed class TransactionsBLL : BLLBase
             // below.
             RecalculateTotals(draft);
 
-            // New customer balance = current - previous outstanding + new outstanding.
-            double customerBalance = ReadCustomerBalance(draft.CustomerId);
-            // For example, current 1000, previous outstanding 300 and new outstanding 250 give
-            // 950. The result is only right if PreviousOutstanding still matches what this invoice
-            // last added to the customer.
-            double newCustomerBalance = customerBalance
-                - draft.PreviousOutstanding
-                + draft.Balance;
+            // The previous outstanding comes off the customer the transaction was saved for and
+            // the new outstanding goes on the customer it is saved for now. For example, the same
+            // customer at 1000, previous outstanding 300 and new outstanding 250 give 950.
+            string savedCustomerId = ReadScalar("SELECT CustomerID FROM SM_TRANSACTION_TB " +
+                "WHERE TransactionId = " + SqlQuote(draft.TransactionId)) ?? draft.CustomerId;
+            double savedCustomerBalance = ReadCustomerBalance(savedCustomerId) - draft.PreviousOutstanding;
+            double newCustomerBalance = (savedCustomerId == draft.CustomerId
+                ? savedCustomerBalance : ReadCustomerBalance(draft.CustomerId)) + draft.Balance;
 
             // Lines and tax rows are replaced wholesale rather than matched one by one. The header
             // update comes first in the same batch.
@@ -367,21 +367,24 @@ public sealed class TransactionsBLL : BLLBase
             queries.AddRange(BuildInsertLineQueries(draft));
             queries.AddRange(BuildTaxDescriptionQueries(draft));
 
+            queries.Add("UPDATE SM_CUSTOMER_TB SET Balance = " + Num(savedCustomerBalance) +
+                " WHERE CustomerId = " + SqlQuote(savedCustomerId));
             queries.Add("UPDATE SM_CUSTOMER_TB SET Balance = " +
                 Num(newCustomerBalance) +
                 " WHERE CustomerId = " + SqlQuote(draft.CustomerId));
 
-            // The 0.0001 margin ignores floating-point noise. Only an increase in the advance
-            // writes a ledger row and adds cash; a lower advance changes neither.
+            // The 0.0001 margin ignores floating-point noise. A higher advance writes an advance
+            // ledger row and adds the difference to the shop cash; a lower advance writes a
+            // money-returned row and takes the difference off it.
             double advanceDelta = draft.Advance - draft.PreviousAdvance;
-            if (advanceDelta > 0.0001)
+            if (Math.Abs(advanceDelta) > 0.0001)
             {
                 queries.Add(BuildCustomerAccountInsert(
                     draft.CustomerId,
                     draft.TransactionDate,
                     draft.TransactionId,
-                    advanceDelta,
-                    EventTypeTransactionAdvance,
+                    Math.Abs(advanceDelta),
+                    advanceDelta > 0 ? EventTypeTransactionAdvance : 3 /*TransactionAdvanceReturned*/,
                     draft.UserName));
                 queries.Add(BuildAdjustShopBalanceQuery(advanceDelta));
             }
@@ -434,9 +437,10 @@ public sealed class TransactionsBLL : BLLBase
             EnsureTables();
             // Remove this transaction's outstanding balance from the customer.
             double customerBalance = ReadCustomerBalance(draft.CustomerId);
-            // Only the outstanding balance is reversed. Ledger rows and shop cash from the advance
-            // are left as they were.
-            double newCustomerBalance = customerBalance - draft.Balance;
+            // Only a closed transaction's outstanding balance is reversed; a cancelled one was
+            // settled by the cancel. Ledger rows and shop cash from the advance are left as they were.
+            double newCustomerBalance = customerBalance
+                - (draft.Status == 1 /*TransactionStatusClosed*/ ? draft.Balance : 0);
 
             // Child rows are removed before the header, all inside one transaction.
             List<string> queries = new()
@@ -497,9 +501,10 @@ public sealed class TransactionsBLL : BLLBase
         try
         {
             double customerBalance = ReadCustomerBalance(draft.CustomerId);
-            // The outstanding amount is cleared and any refund is added back. For example, current
-            // 500, outstanding 200 and 50 returned give 350.
-            double newCustomerBalance = customerBalance - draft.Balance + amountReturned;
+            // The outstanding amount and the advance are taken off and any refund is added back, as
+            // Refund to Customer does. For example, current 500, outstanding 200, advance 100 and
+            // 100 returned give 300.
+            double newCustomerBalance = customerBalance - draft.Balance - draft.Advance + amountReturned;
 
             List<string> queries = new()
             {
@@ -509,8 +514,8 @@ public sealed class TransactionsBLL : BLLBase
                     " WHERE CustomerId = " + SqlQuote(draft.CustomerId)
             };
 
-            // A refund ledger row is written only for a positive amount. The shop cash balance is
-            // not changed here.
+            // A refund ledger row is written only for a positive amount, and the shop cash goes
+            // down by it.
             if (amountReturned > 0)
             {
                 // The account id is chosen before the batch runs, so it must still be free when
@@ -522,6 +527,7 @@ public sealed class TransactionsBLL : BLLBase
                     $"VALUES\r\n" +
                     $"  ({SqlQuote(accountId)}, {SqlQuote(draft.CustomerId)}, {SqlQuote(cancelDate)},\r\n" +
                     $"   {SqlQuote(transactionId)}, {Num(amountReturned)}, {3 /*TransactionAdvanceReturned*/}, {SqlQuote(draft.UserName)})");
+                queries.Add(BuildAdjustShopBalanceQuery(-amountReturned));
             }
 
             if (!m_objDatabaseUtils.ExecuteInTransaction(queries))
