@@ -348,8 +348,7 @@ public sealed class TransactionsBLL : BLLBase
             // The previous outstanding comes off the customer the transaction was saved for and
             // the new outstanding goes on the customer it is saved for now. For example, the same
             // customer at 1000, previous outstanding 300 and new outstanding 250 give 950.
-            string savedCustomerId = ReadScalar("SELECT CustomerID FROM SM_TRANSACTION_TB " +
-                "WHERE TransactionId = " + SqlQuote(draft.TransactionId)) ?? draft.CustomerId;
+            string savedCustomerId = GetTransaction(draft.TransactionId, out _)?.CustomerId ?? draft.CustomerId;
             double savedCustomerBalance = ReadCustomerBalance(savedCustomerId) - draft.PreviousOutstanding;
             double newCustomerBalance = (savedCustomerId == draft.CustomerId
                 ? savedCustomerBalance : ReadCustomerBalance(draft.CustomerId)) + draft.Balance;
