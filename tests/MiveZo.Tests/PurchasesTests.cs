@@ -1,10 +1,14 @@
 using System.Text;
 using Microsoft.Maui.Controls;
 using MiveZo.BLL.Misc;
+using MiveZo.BLL.Products;
+using MiveZo.BLL.Purchases;
+using MiveZo.BLL.Reports;
 using MiveZo.BLL.Settings;
 using MiveZo.Controllers;
 using MiveZo.Controls.Billing;
 using MiveZo.Controls.Inventory;
+using MiveZo.DS;
 using MiveZo.DS.Entities;
 using MiveZo.Host;
 using MiveZo.Services;
@@ -109,9 +113,11 @@ public class PurchasesTests
         AddProduct(s, "P1", "Rice Bag", 120, 10, purchasePrice: 80);
         AddProduct(s, "P2", "Oil Tin", 120, 10, purchasePrice: 80);
         AddSupplier(s, "S1", "Agro Traders", 0);
+        double shopBefore = ShopBalance(s);
+        // Bought on credit (nothing paid): it goes on the supplier and no cash leaves the shop.
         string id = await SavePurchaseAsync(s, "S1", ("P1", 2, 100), ("P2", 4, 50));
-        double shopAfterPurchase = ShopBalance(s);
         Assert.Equal(400d, SupplierBalance(s, "S1"));
+        Assert.Equal(shopBefore, ShopBalance(s));
 
         var cancel = await OpenModeAsync<CancelPurchaseState>(s, "Cancel Purchase");
         var view = ModeView<CancelPurchaseView>(s);
@@ -130,16 +136,56 @@ public class PurchasesTests
         Assert.Equal("Open", s.Scalar("SELECT Status FROM SM_POS_PURCHASE_TRANSACTION_TB WHERE PurchaseId = $id AND ItemId = 'P1'", ("$id", id)));
         Assert.Equal(10d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P2"));
         Assert.Equal(12d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
+        // A cancelled line comes off what is owed to the supplier; shop cash stays as it was.
         Assert.Equal(200d, SupplierBalance(s, "S1"));
-        Assert.Equal(shopAfterPurchase + 200, ShopBalance(s));
+        Assert.Equal(shopBefore, ShopBalance(s));
 
         // Then the remaining items.
         await Ui(s, () => Run(cancel.CancelPurchaseCommand));
         Assert.Equal(10d, Number(s, "SELECT Quantity FROM SM_STOCK_TB WHERE ItemId = $id", "P1"));
         Assert.Equal(0d, SupplierBalance(s, "S1"));
-        Assert.Equal(shopAfterPurchase + 400, ShopBalance(s));
+        Assert.Equal(shopBefore, ShopBalance(s));
         Assert.Equal(2d, Number(s, "SELECT COUNT(*) FROM SM_POS_ROLLBACK_PURCHASE_TB WHERE PurchaseId = $id", id));
         Assert.False(cancel.CanCancelRemaining);
+    }
+
+    [Fact]
+    public async Task PurchaseReceipt_OfADiscountedPurchase_PrintsItsStoredTaxAndTheSupplierPhone()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s, "Tamil Nadu");
+        AddProduct(s, "G1", "Table Fan", 118, 10, purchasePrice: 100);
+        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("G1", "Table Fan", 118, "8414", 9, 9, 18, 0, 0,
+            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out var taxError), taxError);
+        AddSupplier(s, "S1", "Agro Traders", 0);
+        var purchase = await OpenModeAsync<PurchaseCheckoutState>(s, "POS Purchase Checkout");
+
+        // 100 + IGST 18, less a discount of 10, is 108.
+        string id = await Ui(s, () =>
+        {
+            purchase.SupplierRegNo = "S1";
+            Run(purchase.LookupSupplierCommand);
+            purchase.IncludeTax = false;
+            purchase.ProductSearchText = "G1";
+            Run(purchase.AddItemCommand);
+            purchase.LineItems[0].UnitPrice = 100;
+            purchase.DiscountText = "10";
+            var purchaseId = purchase.PurchaseId;
+            Run(purchase.SaveCommand);
+            return purchaseId;
+        });
+        Assert.Equal(108d, Number(s, "SELECT TotalPrice FROM SM_POS_PURCHASE_TB WHERE PurchaseId = $id", id));
+        Assert.Equal(18d, Number(s, "SELECT PurchaseTaxAmount FROM SM_POS_PURCHASE_TB WHERE PurchaseId = $id", id));
+
+        // The receipt Print and PDF build from the stored purchase.
+        var receipt = s.Get<PurchaseBLL>().GetPurchaseReceipt(id, out _);
+        Assert.NotNull(receipt);
+        Assert.Equal("0484222333", receipt.CustomerPhone);
+        var settings = s.Get<SettingsBLL>().Load(s.Get<IDatabaseService>().PosIniPath);
+        var totals = PosReceiptReportBuilder.Build(receipt, settings, BillTaxMode.Gst, null, "Purchase No", PosReceiptType.Basic)
+            .Tables.Single(t => t.Title == "Totals").Rows;
+        Assert.Equal(PdfText.FormatMoney(18d), totals.Single(r => r[0] == "IGST")[1]);
+        Assert.Equal(PdfText.FormatMoney(90d), totals.Single(r => r[0] == "Taxable amount")[1]);
     }
 
     [Fact]

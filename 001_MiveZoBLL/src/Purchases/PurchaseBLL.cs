@@ -290,12 +290,11 @@ WHERE RegNo = {SqlQuote(request.SupplierId.Trim())}");
 VALUES ({SqlQuote(request.PurchaseId)}, 'Yes')");
             }
 
-            // When nothing paid is recorded, the full total is treated as paid, so the shop
-            // balance drops by the total; a recorded 40 on a total of 100 drops it by 40 only.
-            double amountPaidEffective = request.AmountPaid > 0.0001 ? request.AmountPaid : request.TotalPrice;
-            if (Math.Abs(amountPaidEffective) > 0.0001)
+            // Only the amount paid leaves shop cash: 40 paid on a total of 100 drops it by 40, and a
+            // credit purchase (0 paid) leaves it unchanged.
+            if (Math.Abs(request.AmountPaid) > 0.0001)
             {
-                queries.Add(BuildAdjustShopBalanceQuery(-amountPaidEffective));
+                queries.Add(BuildAdjustShopBalanceQuery(-request.AmountPaid));
             }
 
             // All inserts and balance updates run in one transaction, so stock, supplier balance
@@ -341,7 +340,7 @@ LIMIT 1";
                 string supplierPhone = "";
                 if (!string.IsNullOrWhiteSpace(supplierId))
                 {
-                    string supplierSql = $@"SELECT COALESCE(s.Reserved2, '') AS Gstin,
+                    string supplierSql = $@"SELECT COALESCE(s.Phone, '') AS Phone,
        COALESCE(a.State, '') AS SupplierState
 FROM SM_POS_SUPPLIER_INFO_TB s
 LEFT JOIN SM_POS_SUPPLIER_ADDITIONAL_INFO_TB a ON a.SupplierId = s.RegNo
@@ -352,8 +351,7 @@ LIMIT 1";
                     if (supplierSet.Tables.Count > 0 && supplierSet.Tables[0].Rows.Count > 0)
                     {
                         DataRow supplierRow = supplierSet.Tables[0].Rows[0];
-                        // The Gstin column is what fills the phone field on the receipt.
-                        supplierPhone = ReadString(supplierRow, "Gstin") ?? "";
+                        supplierPhone = ReadString(supplierRow, "Phone") ?? "";
                         supplierState = ReadString(supplierRow, "SupplierState") ?? "";
                     }
                 }
@@ -413,9 +411,9 @@ ORDER BY SlNo";
                     PaymentType = "",
                     SalesPerson = ReadString(row, "UserName") ?? "",
                     ReceiptType = "Basic Receipt",
-                    GrossAmount = purchaseAmount + discountAmount,
+                    GrossAmount = purchaseAmount,
                     DiscountAmount = discountAmount,
-                    NetAmount = purchaseAmount,
+                    NetAmount = purchaseAmount - discountAmount,
                     TaxAmount = purchaseTax,
                     HandlingCharges = handlingCharge,
                     GrandTotal = totalPrice,
@@ -692,10 +690,10 @@ SET Reserved1 = {SqlQuote(newBalance.ToString(CultureInfo.InvariantCulture))}
 WHERE RegNo = {SqlQuote(supplierId)}");
             }
 
-            if (Math.Abs(totalAmount) > 0.0001)
+            if (string.IsNullOrWhiteSpace(supplierId) && Math.Abs(totalAmount) > 0.0001)
             {
-                // The cancelled total goes back into shop cash in full, whatever amount was paid
-                // when the purchase was saved.
+                // With a supplier the cancelled total is credited to the supplier above; with none
+                // the purchase was paid from cash, so the total goes back into shop cash.
                 queries.Add(BuildAdjustShopBalanceQuery(totalAmount));
             }
 
