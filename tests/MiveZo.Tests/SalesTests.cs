@@ -390,6 +390,46 @@ public class SalesTests
         Assert.Equal("This invoice is cancelled and cannot be edited.", editStatus);
     }
 
+    [Fact]
+    public async Task CancelSale_AFullyDiscountedLineRefundsNothing()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        AddProduct(s, "P2", "Comb", 50, 10);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            pos.BarcodeOrSearchText = "P2";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems.Single(i => i.ItemId == "P2").Discount = 50;
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return salesId;
+        });
+        Assert.Equal(100d, Number(s, "SELECT GrandTotal FROM SM_SALES_TB WHERE SalesId = $id", id));
+        double shopBefore = ShopBalance(s);
+
+        // Both lines returned: the bill's 100 comes back, the free line adds nothing.
+        var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+        var view = ModeView<CancelSalesView>(s);
+        await Ui(s, () => view.FindByName<Entry>("EntInvoiceNo").Text = id);
+        Assert.True(HeadlessHost.WaitUntil(() => cancel.BillLines.Count == 2), cancel.StatusMessage);
+        await Ui(s, () =>
+        {
+            foreach (var line in cancel.BillLines.ToList())
+            {
+                Tap(view, cancel.BillLines, line);
+                Run(cancel.RollBackCommand);
+            }
+            Run(cancel.SaveCancelCommand);
+        });
+
+        Assert.Equal(0d, Number(s, "SELECT AmountReturned FROM SM_ROLLBACK_TB WHERE BillNo = $id AND ItemId = 'P2'", id));
+        Assert.Equal(shopBefore - 100, ShopBalance(s));
+    }
+
     // ----- helpers -----
 
     private static string[] TaxCategories(AppSession s, string salesId) =>

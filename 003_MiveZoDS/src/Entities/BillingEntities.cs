@@ -164,20 +164,14 @@ namespace MiveZo.DS.Entities
 
         /// <summary>
         /// Average paid per unit including tax, e.g. TotalPrice 90 + TotalTax 10 over Quantity 4
-        /// gives 25. Falls back to UnitPrice when Quantity or the taxed line total is at or below
-        /// 0.0001, which also avoids dividing by zero.
+        /// gives 25; a fully discounted line gives 0. Falls back to UnitPrice only when Quantity is
+        /// at or below 0.0001, which also avoids dividing by zero.
         /// </summary>
         public double GetUnitAmountPaid()
         {
             if (Quantity > 0.0001)
             {
-                var lineWithTax = TotalPrice + TotalTax;
-                // A zero or negative taxed total is treated as unusable, so a fully discounted
-                // line reports its list price rather than 0.
-                if (lineWithTax > 0.0001)
-                {
-                    return lineWithTax / Quantity;
-                }
+                return (TotalPrice + TotalTax) / Quantity;
             }
 
             return UnitPrice;
