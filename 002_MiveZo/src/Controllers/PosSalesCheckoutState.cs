@@ -407,13 +407,15 @@ public sealed class PosSalesCheckoutState : BillingCheckoutStateBase
     }
 
     /// <summary>
-    /// Reset does not recompute the balance; it zeroes it and leaves the visibility flags to be
-    /// re-read.
+    /// Reset keeps the selected customer's stored balance, or 0 with none, and leaves the
+    /// visibility flags to be re-read.
     /// </summary>
     protected override void OnAmountPaidReset()
     {
         amountPaidManuallyEdited = false;
-        customerBalance = 0;
+        customerBalance = HasSelectedCustomer
+            ? (decimal)customersBll.GetCustomerBalance(SelectedCustomer.Id, out _)
+            : 0m;
         OnPropertyChanged(nameof(ShowAmountPaid));
         OnPropertyChanged(nameof(ShowProjectedCustomerBalance));
     }
