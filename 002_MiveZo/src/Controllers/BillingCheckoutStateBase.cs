@@ -834,12 +834,14 @@ public abstract class BillingCheckoutStateBase : NotifyBase
     }
 
     /// <summary>
-    /// A blank entry is always placed first so the user can select no customer. A selection that is
-    /// not in the filtered list falls back to blank.
+    /// A blank entry is always placed first so the user can select no customer. The selected
+    /// customer, when not in the filtered list (for example one picked through search), is added so
+    /// it stays selected.
     /// </summary>
     private void ApplyCustomerFilter(string? preserveCustomerId = null)
     {
         var selectedId = preserveCustomerId ?? SelectedCustomer?.Id;
+        var selected = SelectedCustomer;
         var term = customerSearchText.Trim();
         Customers.Clear();
         Customers.Add(Customer.Blank);
@@ -849,6 +851,8 @@ public abstract class BillingCheckoutStateBase : NotifyBase
             : allCustomers;
         foreach (var customer in source)
             Customers.Add(customer);
+        if (selected != null && !selected.IsBlank && selected.Id == selectedId && Customers.All(c => c.Id != selectedId))
+            Customers.Add(selected);
 
         SelectedCustomer = !string.IsNullOrWhiteSpace(selectedId)
             ? Customers.FirstOrDefault(c => c.Id == selectedId) ?? Customer.Blank
