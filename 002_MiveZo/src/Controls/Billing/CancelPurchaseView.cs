@@ -20,13 +20,13 @@ public partial class CancelPurchaseView : ContentView
     private void EntPurchaseNo_TextChanged(object? sender, TextChangedEventArgs e)
     {
         var text = e.NewTextValue ?? "";
-        // Empty or whitespace text starts no lookup and leaves any pending one running.
+        loadDebounceCts?.Cancel();
+        // Empty or whitespace text starts no lookup once any pending one is cancelled.
         if (string.IsNullOrWhiteSpace(text))
         {
             return;
         }
 
-        loadDebounceCts?.Cancel();
         loadDebounceCts?.Dispose();
         loadDebounceCts = new CancellationTokenSource();
         // Captured so a later keystroke replacing the field cannot redirect this lookup's token.

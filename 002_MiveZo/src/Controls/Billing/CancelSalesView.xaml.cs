@@ -21,12 +21,12 @@ namespace MiveZo.Controls.Billing
         private void EntInvoiceNo_TextChanged(object sender, TextChangedEventArgs e)
         {
             var text = e.NewTextValue ?? "";
-            // Blank or whitespace-only text returns before any cancel, starting no lookup.
+            // cancel previous debounce
+            loadDebounceCts?.Cancel();
+            // Blank or whitespace-only text returns after the cancel, starting no lookup.
             if (string.IsNullOrWhiteSpace(text))
                 return;
 
-            // cancel previous debounce
-            loadDebounceCts?.Cancel();
             // The old source is disposed only after Cancel, so a waiting lookup still gets its
             // cancellation.
             loadDebounceCts?.Dispose();
