@@ -189,6 +189,31 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task GstBill_DiscountedLine_TaxRowsAddUpToTheLinesTax()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s, "Kerala");
+        AddProduct(s, "K1", "Kettle", 1180, 10);
+        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("K1", "Kettle", 1180, "8516", 9, 9, 18, 0, 0,
+            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out var taxError), taxError);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "K1";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Discount = 59;
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return salesId;
+        });
+
+        // 1121 after the discount holds 171 of tax, not the 180 stored for the full price.
+        Assert.Equal(171d, Number(s, "SELECT TaxAmount FROM SM_SALES_TB WHERE SalesId = $id", id), 6);
+        Assert.Equal(new[] { "1", "2" }, TaxCategories(s, id));
+        Assert.Equal(171d, Number(s, "SELECT SUM(TotalTaxAmount) FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id", id), 6);
+    }
+
+    [Fact]
     public async Task Quotation_IssuedThenTurnedIntoASale()
     {
         using var s = await AppSession.StartAsync();

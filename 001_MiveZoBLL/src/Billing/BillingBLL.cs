@@ -1152,15 +1152,15 @@ namespace MiveZo.BLL.Billing
         {
             if (line.TaxRates.Count > 0)
             {
-                // Per-rate amounts are used when present, times the quantity. Otherwise the line's
-                // total tax is split by each rate's share. Example: rates 9 and 9 on 36 tax give
-                // 18 each.
+                // The line's total tax (after discount) is split by each rate's share, so the rows
+                // add up to it. Example: rates 9 and 9 on 36 tax give 18 each. Only a rate with no
+                // percent to share by takes its stored per-unit amount times the quantity.
                 double totalRate = line.TaxRates.Sum(r => r.TaxRate);
                 foreach (ItemTaxRate rate in line.TaxRates)
                 {
-                    double taxAmount = rate.TaxAmount > 0
-                        ? rate.TaxAmount * line.Quantity
-                        : (totalRate > 0 ? line.TotalTax * (rate.TaxRate / totalRate) : 0);
+                    double taxAmount = rate.TaxRate > 0 && totalRate > 0
+                        ? line.TotalTax * (rate.TaxRate / totalRate)
+                        : rate.TaxAmount * line.Quantity;
 
                     // Rates with no positive amount write no row.
                     if (taxAmount <= 0)
