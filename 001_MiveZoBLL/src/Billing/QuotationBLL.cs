@@ -207,9 +207,9 @@ VALUES ({SqlQuote(header.QuotationId)}, {categoryId}, {SqlQuote(counterName)})")
 
         /// <summary>
         /// Missing text columns fall back to defaults ("Cash", "QUOTATION", "Pcs"). Missing or
-        /// unparseable numbers become 0.
+        /// unparseable numbers become 0. Only a document of the given kind (Reserved3) is found.
         /// </summary>
-        public LoadQuotationResult LoadQuotation(string quotationId)
+        public LoadQuotationResult LoadQuotation(string quotationId, string documentType = "QUOTATION_TYPE")
         {
             quotationId = quotationId.Trim();
             if (string.IsNullOrWhiteSpace(quotationId))
@@ -222,6 +222,7 @@ VALUES ({SqlQuote(header.QuotationId)}, {categoryId}, {SqlQuote(counterName)})")
        COALESCE(Description, '') AS ReceiptType, Reserved1, Reserved2, HandlingCharges
 FROM SM_POS_QUOTATION_TB
 WHERE QuotatioId = {SqlQuote(quotationId)}
+  AND COALESCE(Reserved3, '') = {SqlQuote(documentType)}
 LIMIT 1";
 
             var headerDs = m_objDatabaseUtils.GetRecords("Result", headerSql);

@@ -204,7 +204,7 @@ public sealed class HoldBillCheckoutState : BillingCheckoutStateBase
         // A blank argument falls back to whatever is typed in the search box, which is how the
         // load command calls this.
         string id = string.IsNullOrWhiteSpace(holdBillId) ? HoldBillSearchText : holdBillId;
-        LoadQuotationResult result = quotationBll.LoadQuotation(id);
+        LoadQuotationResult result = quotationBll.LoadQuotation(id, "HOLD_BILL");
         if (!result.Success || result.Header == null)
         {
             SetStatus(result.ErrorMessage ?? "Hold bill not found.", true);
