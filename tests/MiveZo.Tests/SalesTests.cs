@@ -214,6 +214,62 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task HoldBillAndQuotation_EachModeLoadsOnlyItsOwnKind_ThenAPosBillTakesAFreshNumber()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        await AddCustomerAsync(s, "C1", "Meera", null);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            Run(pos.HoldBillCommand);
+        });
+        string holdId = Convert.ToString(s.Scalar("SELECT QuotatioId FROM SM_POS_QUOTATION_TB"))!;
+        var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
+        await SelectCustomerAsync(s, issue, "Meera", "C1");
+        string quotationId = await Ui(s, () =>
+        {
+            issue.BarcodeOrSearchText = "P1";
+            Run(issue.AddItemCommand);
+            var id = issue.InvoiceNo;
+            Run(issue.SaveCommand);
+            return id;
+        });
+
+        // The quotation's number typed at Retrieve Hold Bill, and the hold bill's at Sales Checkout
+        // (Quotation), are not found.
+        var hold = await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        var (holdStatus, holdLoaded) = await Ui(s, () =>
+        {
+            hold.HoldBillSearchText = quotationId;
+            Run(hold.LoadHoldBillCommand);
+            return (hold.StatusMessage, hold.HasLoadedHoldBill);
+        });
+        Assert.Equal(("Quotation not found.", false), (holdStatus, holdLoaded));
+        var checkout = await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        var (quotationStatus, quotationLoaded) = await Ui(s, () =>
+        {
+            checkout.QuotationSearchText = holdId;
+            Run(checkout.LoadQuotationCommand);
+            return (checkout.StatusMessage, checkout.HasLoadedQuotation);
+        });
+        Assert.Equal(("Quotation not found.", false), (quotationStatus, quotationLoaded));
+
+        // Each sold in its own mode; back at the POS the empty bill saves under a number not taken.
+        await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        await Ui(s, () => { hold.HoldBillSearchText = holdId; Run(hold.LoadHoldBillCommand); Run(hold.SaveCommand); });
+        await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        await Ui(s, () => { checkout.QuotationSearchText = quotationId; Run(checkout.LoadQuotationCommand); Run(checkout.SaveCommand); });
+        Assert.Equal(2d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB"));
+        Assert.Equal(quotationId, s.Scalar("SELECT QuotatioId FROM SM_POS_QUOTATION_TB"));
+        await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await SaveBillAsync(s, pos, "P1");
+        Assert.Equal(3d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB"));
+    }
+
+    [Fact]
     public async Task Quotation_IssuedThenTurnedIntoASale()
     {
         using var s = await AppSession.StartAsync();

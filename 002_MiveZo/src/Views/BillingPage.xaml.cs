@@ -263,8 +263,9 @@ public partial class BillingPage : ContentView
     {
         var mode = pageState.SelectedMode;
         // Captured before awaiting, since InitializeSelectedModeAsync adds the mode to the cache;
-        // a first-time initialization already loads the catalog, so only a revisit needs the
-        // explicit refresh.
+        // a first-time initialization already loads the catalog and a number, so only a revisit
+        // needs the explicit refresh, which also gives an empty bill a fresh number in case
+        // another mode has taken the one shown.
         bool alreadyInitialized = mode != "GSTR | E-Filing Wizard" &&
             mode != "Upload Summary Reports to Server" &&
             modeInitializationTasks.ContainsKey(mode);
@@ -272,7 +273,10 @@ public partial class BillingPage : ContentView
         await InitializeSelectedModeAsync();
 
         if (alreadyInitialized)
+        {
+            (ModeHost.Content?.BindingContext as BillingCheckoutStateBase)?.RefreshFromSettings();
             RefreshInventoryForSelectedMode();
+        }
     }
 
     private void RefreshInventoryForSelectedMode()
