@@ -270,6 +270,51 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task HoldBillAndQuotation_LoadedUnderMonthFirstDates_KeepTheirDate()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseShopSettingsAsync(s, settings => settings with { DateFormat = "MM/dd/yyyy" });
+        AddProduct(s, "P1", "Soap", 100, 10);
+        await AddCustomerAsync(s, "C1", "Meera", null);
+        var march4 = new DateTime(2024, 3, 4);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await Ui(s, () =>
+        {
+            pos.InvoiceDate = march4;
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            Run(pos.HoldBillCommand);
+        });
+        var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
+        await SelectCustomerAsync(s, issue, "Meera", "C1");
+        string quotationId = await Ui(s, () =>
+        {
+            issue.InvoiceDate = march4;
+            issue.BarcodeOrSearchText = "P1";
+            Run(issue.AddItemCommand);
+            var id = issue.InvoiceNo;
+            Run(issue.SaveCommand);
+            return id;
+        });
+        Assert.Equal(2d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TB WHERE SalesDate = '03/04/2024'"));
+
+        var hold = await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        Assert.Equal(march4, await Ui(s, () =>
+        {
+            Run(hold.OpenFindHoldBillCommand);
+            Run(hold.SelectFindHoldBillCommand, hold.FindHoldBillResults.Single());
+            return hold.InvoiceDate;
+        }));
+        var checkout = await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        Assert.Equal(march4, await Ui(s, () =>
+        {
+            checkout.QuotationSearchText = quotationId;
+            Run(checkout.LoadQuotationCommand);
+            return checkout.InvoiceDate;
+        }));
+    }
+
+    [Fact]
     public async Task Quotation_IssuedThenTurnedIntoASale()
     {
         using var s = await AppSession.StartAsync();

@@ -242,7 +242,7 @@ public sealed class HoldBillCheckoutState : BillingCheckoutStateBase
         loadedHoldBillId = result.Header.QuotationId;
         HoldBillSearchText = result.Header.QuotationId;
 
-        DateTime? saleDate = TryParseDate(result.Header.SalesDate);
+        DateTime? saleDate = TryParseInvoiceDate(result.Header.SalesDate);
         // An unparseable or missing date falls back to today.
         InvoiceDate = saleDate ?? DateTime.Today;
         // Blank stored payment type and user name keep the current screen values instead of
@@ -387,29 +387,5 @@ public sealed class HoldBillCheckoutState : BillingCheckoutStateBase
         {
             IsBusy = false;
         }
-    }
-
-    private static DateTime? TryParseDate(string? text)
-    {
-        if (string.IsNullOrWhiteSpace(text)) return null;
-        // Exact formats are tried in order, so an ambiguous 03/04/2024 is read day-first; the
-        // loose parse below is the last resort.
-        string[] formats = { "dd/MM/yyyy", "dd-MM-yyyy", "yyyy-MM-dd", "MM/dd/yyyy" };
-        foreach (string format in formats)
-        {
-            if (DateTime.TryParseExact(
-                    text.Trim(),
-                    format,
-                    CultureInfo.InvariantCulture,
-                    DateTimeStyles.None,
-                    out DateTime parsed))
-            {
-                return parsed;
-            }
-        }
-
-        return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime fallback)
-            ? fallback
-            : null;
     }
 }

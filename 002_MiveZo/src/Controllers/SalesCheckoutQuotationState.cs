@@ -238,7 +238,7 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
       loadedQuotationId = result.Header.QuotationId;
       QuotationSearchText = result.Header.QuotationId;
 
-      var loadedDate = TryParseDate(result.Header.SalesDate);
+      var loadedDate = TryParseInvoiceDate(result.Header.SalesDate);
 
       InvoiceDate = loadedDate ?? DateTime.Today;
       PaymentType = string.IsNullOrWhiteSpace(result.Header.PayType) ? PaymentType : result.Header.PayType;
@@ -362,30 +362,6 @@ public sealed class SalesCheckoutQuotationState : BillingCheckoutStateBase
       {
          IsBusy = false;
       }
-   }
-
-   private static DateTime? TryParseDate(string? text)
-   {
-      if (string.IsNullOrWhiteSpace(text))
-      {
-         return null;
-      }
-
-      // Formats are tried in this order, so an ambiguous date like 03/04/2024 is always read
-      // day-first as 3 April and the MM/dd/yyyy entry never matches it; month-first only applies
-      // when the first field exceeds 12.
-      var formats = new[] { "dd/MM/yyyy", "dd-MM-yyyy", "yyyy-MM-dd", "MM/dd/yyyy" };
-      foreach (var format in formats)
-      {
-         if (DateTime.TryParseExact(text.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var exact))
-         {
-            return exact;
-         }
-      }
-
-      // Fallback for text none of the exact formats match; null here makes the caller use today's
-      // date.
-      return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : null;
    }
 
    /// <summary>
