@@ -189,6 +189,132 @@ public class SalesTests
     }
 
     [Fact]
+    public async Task GstBill_DiscountedLine_TaxRowsAddUpToTheLinesTax()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s, "Kerala");
+        AddProduct(s, "K1", "Kettle", 1180, 10);
+        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("K1", "Kettle", 1180, "8516", 9, 9, 18, 0, 0,
+            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out var taxError), taxError);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string id = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "K1";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Discount = 59;
+            var salesId = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return salesId;
+        });
+
+        // 1121 after the discount holds 171 of tax, not the 180 stored for the full price.
+        Assert.Equal(171d, Number(s, "SELECT TaxAmount FROM SM_SALES_TB WHERE SalesId = $id", id), 6);
+        Assert.Equal(new[] { "1", "2" }, TaxCategories(s, id));
+        Assert.Equal(171d, Number(s, "SELECT SUM(TotalTaxAmount) FROM SM_POS_TAX_DESCRIPTION_TB WHERE SalesId = $id", id), 6);
+    }
+
+    [Fact]
+    public async Task HoldBillAndQuotation_EachModeLoadsOnlyItsOwnKind_ThenAPosBillTakesAFreshNumber()
+    {
+        using var s = await AppSession.StartAsync();
+        AddProduct(s, "P1", "Soap", 100, 10);
+        await AddCustomerAsync(s, "C1", "Meera", null);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            Run(pos.HoldBillCommand);
+        });
+        string holdId = Convert.ToString(s.Scalar("SELECT QuotatioId FROM SM_POS_QUOTATION_TB"))!;
+        var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
+        await SelectCustomerAsync(s, issue, "Meera", "C1");
+        string quotationId = await Ui(s, () =>
+        {
+            issue.BarcodeOrSearchText = "P1";
+            Run(issue.AddItemCommand);
+            var id = issue.InvoiceNo;
+            Run(issue.SaveCommand);
+            return id;
+        });
+
+        // The quotation's number typed at Retrieve Hold Bill, and the hold bill's at Sales Checkout
+        // (Quotation), are not found.
+        var hold = await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        var (holdStatus, holdLoaded) = await Ui(s, () =>
+        {
+            hold.HoldBillSearchText = quotationId;
+            Run(hold.LoadHoldBillCommand);
+            return (hold.StatusMessage, hold.HasLoadedHoldBill);
+        });
+        Assert.Equal(("Quotation not found.", false), (holdStatus, holdLoaded));
+        var checkout = await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        var (quotationStatus, quotationLoaded) = await Ui(s, () =>
+        {
+            checkout.QuotationSearchText = holdId;
+            Run(checkout.LoadQuotationCommand);
+            return (checkout.StatusMessage, checkout.HasLoadedQuotation);
+        });
+        Assert.Equal(("Quotation not found.", false), (quotationStatus, quotationLoaded));
+
+        // Each sold in its own mode; back at the POS the empty bill saves under a number not taken.
+        await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        await Ui(s, () => { hold.HoldBillSearchText = holdId; Run(hold.LoadHoldBillCommand); Run(hold.SaveCommand); });
+        await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        await Ui(s, () => { checkout.QuotationSearchText = quotationId; Run(checkout.LoadQuotationCommand); Run(checkout.SaveCommand); });
+        Assert.Equal(2d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB"));
+        Assert.Equal(quotationId, s.Scalar("SELECT QuotatioId FROM SM_POS_QUOTATION_TB"));
+        await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await SaveBillAsync(s, pos, "P1");
+        Assert.Equal(3d, Number(s, "SELECT COUNT(*) FROM SM_SALES_TB"));
+    }
+
+    [Fact]
+    public async Task HoldBillAndQuotation_LoadedUnderMonthFirstDates_KeepTheirDate()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseShopSettingsAsync(s, settings => settings with { DateFormat = "MM/dd/yyyy" });
+        AddProduct(s, "P1", "Soap", 100, 10);
+        await AddCustomerAsync(s, "C1", "Meera", null);
+        var march4 = new DateTime(2024, 3, 4);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await Ui(s, () =>
+        {
+            pos.InvoiceDate = march4;
+            pos.BarcodeOrSearchText = "P1";
+            Run(pos.AddItemCommand);
+            Run(pos.HoldBillCommand);
+        });
+        var issue = await OpenModeAsync<IssueQuotationState>(s, "Issue Quotation");
+        await SelectCustomerAsync(s, issue, "Meera", "C1");
+        string quotationId = await Ui(s, () =>
+        {
+            issue.InvoiceDate = march4;
+            issue.BarcodeOrSearchText = "P1";
+            Run(issue.AddItemCommand);
+            var id = issue.InvoiceNo;
+            Run(issue.SaveCommand);
+            return id;
+        });
+        Assert.Equal(2d, Number(s, "SELECT COUNT(*) FROM SM_POS_QUOTATION_TB WHERE SalesDate = '03/04/2024'"));
+
+        var hold = await OpenModeAsync<HoldBillCheckoutState>(s, "Retrieve Hold Bill");
+        Assert.Equal(march4, await Ui(s, () =>
+        {
+            Run(hold.OpenFindHoldBillCommand);
+            Run(hold.SelectFindHoldBillCommand, hold.FindHoldBillResults.Single());
+            return hold.InvoiceDate;
+        }));
+        var checkout = await OpenModeAsync<SalesCheckoutQuotationState>(s, "Sales Checkout (Quotation)");
+        Assert.Equal(march4, await Ui(s, () =>
+        {
+            checkout.QuotationSearchText = quotationId;
+            Run(checkout.LoadQuotationCommand);
+            return checkout.InvoiceDate;
+        }));
+    }
+
+    [Fact]
     public async Task Quotation_IssuedThenTurnedIntoASale()
     {
         using var s = await AppSession.StartAsync();
