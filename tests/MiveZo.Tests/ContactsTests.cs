@@ -477,6 +477,133 @@ public sealed class ContactsTests
         Assert.Equal(0L, app.Scalar("SELECT COUNT(*) FROM SM_STOCK_TB WHERE ItemId = $id", ("$id", id)));
     }
 
+    [Fact]
+    public async Task Customers_EditOfACustomerOfAnotherCategoryWithoutATaxRow_KeepsTheCategoryAndTakesTheShopState()
+    {
+        using var app = await AppSession.StartAsync();
+        await UseGstShopAsync(app, "Kerala");
+        var customers = app.Get<CustomersState>();
+        await app.RunOnUiAsync(() => customers.LoadFromDatabaseAsync());
+        // Made in General mode (no tax row) and put in another category by data from elsewhere.
+        await AddCustomerAsync(app, "C900", "Anil", state: null);
+        app.Query("INSERT INTO SM_CATEGORY_TB (CategoryId, CategoryName, IsDefault) VALUES ('2', 'Wholesale', 0)");
+        app.Query("UPDATE SM_CUSTOMER_TB SET CategoryId = '2' WHERE CustomerId = 'C900'");
+        await app.RunOnUiAsync(() => customers.LoadFromDatabaseAsync());
+
+        string state = HeadlessHost.RunOnUi(() =>
+        {
+            customers.SelectCustomerCommand.Execute(customers.Customers.Single(c => c.CustomerId == "C900"));
+            customers.EditCommand.Execute(null);
+            customers.PhoneNo = "9800011111";
+            var shown = customers.SelectedState;
+            customers.SaveCommand.Execute(null);
+            return shown;
+        });
+
+        Assert.False(customers.IsEditing, customers.StatusMessage);
+        Assert.Equal("Kerala", state);
+        Assert.Contains("Kerala", (string)app.Scalar("SELECT Reserved2 FROM SM_POS_CUSTOMER_TB WHERE CustomerId = 'C900'")!);
+        Assert.Equal("2", app.Scalar("SELECT CategoryId FROM SM_CUSTOMER_TB WHERE CustomerId = 'C900'"));
+    }
+
+    [Fact]
+    public async Task Products_EditOfAVatProductWithoutAVatRowAfterAnother_StartsWithAnEmptyVatField()
+    {
+        using var app = await AppSession.StartAsync();
+        await UseTaxModeAsync(app, BillTaxMode.Vat);
+        var products = app.Get<ProductsState>();
+        await app.RunOnUiAsync(() => products.LoadFromDatabaseAsync());
+        string a = HeadlessHost.RunOnUi(() =>
+        {
+            products.NewCommand.Execute(null);
+            products.ItemName = "Olive Oil";
+            products.SellingPriceText = "105";
+            products.SelectedTaxType = "Tax Separate";
+            products.VatRateText = "5";
+            products.SaveCommand.Execute(null);
+            return products.ItemId;
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
+        // A tax-separate product with no VAT row, as one made in General mode.
+        var bll = app.Get<ProductsBLL>();
+        var b = new StockItem { ItemId = bll.GenerateNextItemId(), ItemName = "Plain Flour", StockTypeId = "2", SellingPrice = 40, TaxType = 1 };
+        Assert.True(bll.SaveProduct(b, true, out var error), error);
+        await app.RunOnUiAsync(() => products.LoadFromDatabaseAsync());
+
+        string vat = HeadlessHost.RunOnUi(() =>
+        {
+            products.SelectProductCommand.Execute(products.Products.Single(p => p.ItemId == a));
+            products.EditCommand.Execute(null);
+            products.CancelCommand.Execute(null);
+            products.SelectProductCommand.Execute(products.Products.Single(p => p.ItemId == b.ItemId));
+            products.EditCommand.Execute(null);
+            var shown = products.VatRateText;
+            products.SaveCommand.Execute(null);
+            return shown;
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
+
+        Assert.Equal("", vat);
+        Assert.Equal(0d, Convert.ToDouble(app.Scalar("SELECT TaxPercentage FROM SM_STOCK_TB WHERE ItemId = $id", ("$id", b.ItemId))));
+    }
+
+    [Fact]
+    public async Task Products_NewGstProductTakesPurchaseGstFromItsRate_AndItsStockTypeDeleteLeavesNoRowsForTheNextProduct()
+    {
+        using var app = await AppSession.StartAsync();
+        await UseGstShopAsync(app, "Kerala");
+        var types = app.Get<StockTypeState>();
+        await app.RunOnUiAsync(() => types.LoadFromDatabaseAsync());
+        HeadlessHost.RunOnUi(() =>
+        {
+            types.NewStockTypeName = "Cables";
+            types.AddStockTypeCommand.Execute(null);
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => types.StockTypes.Any(t => t.Name == "Cables")), types.StatusMessage);
+        var products = app.Get<ProductsState>();
+        await app.RunOnUiAsync(() => products.LoadFromDatabaseAsync());
+
+        var (id, purchase) = HeadlessHost.RunOnUi(() =>
+        {
+            products.NewCommand.Execute(null);
+            products.ItemName = "Copper Wire";
+            products.SelectedStockType = "Cables";
+            products.PurchasePriceText = "118";
+            products.SellingPriceText = "150";
+            products.SelectedTaxType = "Tax Separate";
+            products.HsnCode = "8544";
+            products.GstRateText = products.GstRateOptions.Single(o => o == "18.00");
+            var typed = (products.PurchaseTaxRateText, products.PurchaseTaxAmountText);
+            products.SaveCommand.Execute(null);
+            return (products.ItemId, typed);
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
+        Assert.Equal(("18.00", "18"), purchase);
+        Assert.Equal(18d, Number(app, "SELECT PurchaseTaxRate FROM SM_POS_STOCK_DETAILS_TB WHERE ItemId = $id", id));
+
+        HeadlessHost.RunOnUi(() => types.SelectedStockType = types.StockTypes.Single(t => t.Name == "Cables"));
+        HeadlessHost.AnswerAlert(true);
+        HeadlessHost.RunOnUi(() => types.DeleteStockTypeCommand.Execute(null));
+        Assert.True(HeadlessHost.WaitUntil(() => types.StockTypes.All(t => t.Name != "Cables")), types.StatusMessage);
+
+        // The next new product, made in General mode (no tax rows written), takes the freed id and
+        // none of the old item's rows.
+        await UseTaxModeAsync(app, BillTaxMode.General);
+        await app.RunOnUiAsync(() => products.LoadFromDatabaseAsync());
+        string next = HeadlessHost.RunOnUi(() =>
+        {
+            products.NewCommand.Execute(null);
+            products.ItemName = "Matchbox";
+            products.SellingPriceText = "2";
+            products.SaveCommand.Execute(null);
+            return products.ItemId;
+        });
+        Assert.True(HeadlessHost.WaitUntil(() => !products.IsEditing), products.StatusMessage);
+        Assert.Equal(id, next);
+        Assert.Equal(0d, Number(app, "SELECT COUNT(*) FROM SM_POS_STOCK_DETAILS_TB WHERE ItemId = $id", next));
+        Assert.Equal(0d, Number(app, "SELECT COUNT(*) FROM SM_POS_TAX_TB WHERE ItemId = $id", next));
+    }
+
     // ----- helpers -----
 
     /// <summary>The user goes to the route; the page shown there gets Loaded as the platform raises it.</summary>

@@ -325,9 +325,9 @@ LIMIT {Math.Max(1, maxResults)}";
                 return false;
             }
 
-            // On every save, new or edited, the customer's category is overwritten with the
-            // default category, whatever CategoryId the record carried.
-            var categoryId = GetDefaultCategoryId();
+            // The record's own category is kept; the default category is used only when the
+            // record carries none.
+            var categoryId = string.IsNullOrWhiteSpace(customer.CategoryId) ? GetDefaultCategoryId() : customer.CategoryId;
             if (string.IsNullOrWhiteSpace(categoryId))
             {
                 errorMessage = "No default customer category found in the database.";

@@ -279,12 +279,16 @@ public sealed class SettingsBLL : BLLBase
                 return false;
             }
 
-            // Items go before the type; if the type delete then fails, the items are already gone,
-            // since the two statements do not share a transaction.
+            // Items go before the type, each with its tax and detail rows (as a product delete
+            // does); if the type delete then fails, the items are already gone, since the
+            // statements do not share a transaction.
             if (itemCount > 0)
             {
-                string deleteItemsSql =
-                    "DELETE FROM SM_STOCK_TB WHERE StockTypeId = " + SqlQuote(stockTypeId);
+                string itemsOfType = "(SELECT ItemId FROM SM_STOCK_TB WHERE StockTypeId = " + SqlQuote(stockTypeId) + ")";
+                foreach (string deleteItemsSql in new[] {
+                    "DELETE FROM SM_POS_TAX_TB WHERE ItemId IN " + itemsOfType,
+                    "DELETE FROM SM_POS_STOCK_DETAILS_TB WHERE ItemId IN " + itemsOfType,
+                    "DELETE FROM SM_STOCK_TB WHERE StockTypeId = " + SqlQuote(stockTypeId) })
                 if (!m_objDatabaseUtils.ExceuteQuery(deleteItemsSql))
                 {
                     errorMessage = m_objDatabaseUtils.GetErrorMessage();

@@ -44,6 +44,7 @@ public sealed class CustomersState : NotifyBase
     private string balanceText = "";
     private string comments = "";
     private string customerImageData = "";
+    private string customerCategoryId = "";
     private ImageSource? customerImage;
     private string tinNo = "";
     private string cstNo = "";
@@ -550,6 +551,7 @@ public sealed class CustomersState : NotifyBase
         BalanceText = "";
         Comments = "";
         SetCustomerImage("");
+        customerCategoryId = "";
         TinNo = "";
         CstNo = "";
         Gstin = "";
@@ -588,11 +590,13 @@ public sealed class CustomersState : NotifyBase
         BalanceText = FormatNumber(customer.Balance);
         Comments = customer.Comments;
         SetCustomerImage(customer.Picture);
+        customerCategoryId = customer.CategoryId;
         TinNo = posInfo?.TinNo ?? "";
         CstNo = posInfo?.CstNo ?? "";
         Gstin = posInfo?.Gstin ?? "";
-        // A missing tax record, or a null stored state, falls back to the first listed state.
-        SelectedState = posInfo?.CustomerState ?? (StateOptions.FirstOrDefault() ?? "");
+        // A missing tax record, or a null stored state, falls back to the default state, as a new
+        // customer gets.
+        SelectedState = posInfo?.CustomerState ?? ResolveDefaultState();
         MembershipExpanded = false;
         IsEditing = true;
     }
@@ -647,6 +651,7 @@ public sealed class CustomersState : NotifyBase
             Address = Address.Trim(),
             PhoneNo = PhoneNo.Trim(),
             Email = Email.Trim(),
+            CategoryId = customerCategoryId,
             MembershipDate = MembershipDate.Trim(),
             ExpiryDate = ExpiryDate.Trim(),
             MembershipFee = membershipFee,

@@ -934,10 +934,12 @@ public sealed class ProductsState : NotifyBase
         {
             double sgst = 0d;
             double cgst = 0d;
+            VatRateText = string.Empty;
             foreach (var rate in taxRates)
             {
                 // Cess rows are skipped. Rows named SGST or CGST fill the split. In VAT mode, any
-                // other row is taken as the VAT rate, and the last one wins.
+                // other row of this product is taken as the VAT rate, and the last one wins; with
+                // none, the VAT field stays empty.
                 if (GstCessCalculator.IsCessRate(rate))
                     continue;
 
@@ -1511,8 +1513,8 @@ public sealed class ProductsState : NotifyBase
     }
 
     /// <summary>
-    /// Both fields read blank after a clear, because MatchGstRateOption and FormatPurchaseTaxValue
-    /// turn 0 into "" and "0".
+    /// Both fields read blank after a clear (a rate or amount of 0 is written as ""), so the
+    /// purchase GST default fires again.
     /// </summary>
     private void ClearPurchaseTaxFields() => SetPurchaseTaxFields(0d, 0d);
 
@@ -1521,9 +1523,9 @@ public sealed class ProductsState : NotifyBase
         _updatingPurchaseTaxFields = true;
         try
         {
-            _purchaseTaxRateText = MatchGstRateOption(rate);
+            _purchaseTaxRateText = rate == 0 ? string.Empty : MatchGstRateOption(rate);
             EnsureOption(GstRateOptions, _purchaseTaxRateText);
-            _purchaseTaxAmountText = FormatPurchaseTaxValue(amount);
+            _purchaseTaxAmountText = amount == 0 ? string.Empty : FormatPurchaseTaxValue(amount);
             OnPropertyChanged(nameof(PurchaseTaxRateText));
             OnPropertyChanged(nameof(PurchaseTaxAmountText));
         }

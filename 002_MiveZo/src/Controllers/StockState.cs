@@ -245,13 +245,13 @@ public sealed class StockState : NotifyBase
             return;
 
         appState.SetPendingProductsSearch(item.ItemId);
-        appState.SetPendingInventoryType("Products");
 
-        // Away from Inventory, that page is expected to pick up the pending search and type on
-        // arrival; already on it, nothing navigates, so the type is set and products reloaded
-        // directly.
+        // Away from Inventory, the type is left pending only then, for that page to pick up with
+        // the search on arrival; already on it, nothing navigates, so the type is set directly and
+        // the products reload takes the search.
         if (!string.Equals(navigation.CurrentRoute, "Inventory", StringComparison.OrdinalIgnoreCase))
         {
+            appState.SetPendingInventoryType("Products");
             navigation.NavigateTo("Inventory", false);
             return;
         }
