@@ -724,11 +724,64 @@ public class GstrAndUploadTests
         await SettingsTests.SaveAsync(s, settings);
     }
 
-    private static void AddGstProduct(AppSession s, string id, string name, double price)
+    private static void AddGstProduct(AppSession s, string id, string name, double price, double rate = 18)
     {
         AddProduct(s, id, name, price, 50);
         var tax = s.Get<PosTaxBLL>();
-        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", 9, 9, 18, 0, 0,
+        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", rate / 2, rate / 2, rate, 0, 0,
             tax.LoadTaxCategories(BillTaxMode.Gst, out _), false, out var error), error);
+    }
+
+    [Fact]
+    public async Task Gstr1_TaxInclusiveB2bInvoiceOfTwoRates_AndANullStatusSale_InTheExportedAndSharedFiles()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s);
+        AddGstProduct(s, "G1", "Table Fan", 1180);
+        AddGstProduct(s, "G2", "Iron Box", 1680, 12);
+        await AddCustomerAsync(s, "B1", "Biz Traders", "Kerala", gstin: BuyerGstin);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await SelectCustomerAsync(s, pos, "Biz", "B1");
+        // One invoice of 4040: 2 x 1180 at 18 % (taxable 2000) and 1680 at 12 % (taxable 1500).
+        string b2b = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "G1";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Qty = 2;
+            pos.BarcodeOrSearchText = "G2";
+            Run(pos.AddItemCommand);
+            var id = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return id;
+        });
+        await Ui(s, () => Run(pos.ClearCustomerCommand));
+        // A walk-in sale whose Status is NULL, as a row written by an older version looks.
+        string walkIn = await SaveBillAsync(s, pos, "G1");
+        s.Query("UPDATE SM_SALES_TB SET Status = NULL WHERE SalesId = $id", ("$id", walkIn));
+        await UseShopSettingsAsync(s, settings => settings with { TopListingNumber = 1 });
+
+        var wizard = await OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
+        string output = Path.Combine(s.DataDirectory, "gstr-out");
+        await Ui(s, () =>
+        {
+            wizard.SelectedPeriod = "E-Filing month";
+            wizard.OutputPath = output;
+            Run(wizard.ShowCommand);
+        });
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.Lines.Count == 1);
+        await Ui(s, () => Run(wizard.ExportCommand));
+        string folder = Path.Combine(output, "GSTR1_CSV_Files_" + DateTime.Today.ToString("yyyy-MM"));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.StatusMessage == $"3 CSV file(s) exported to {folder}.");
+        string[] b2bRows = File.ReadAllLines(Path.Combine(folder, "b2b.csv"));
+        Assert.Equal(new[] { (b2b, "4040.00", "18.00", "2000.00"), (b2b, "4040.00", "12.00", "1500.00") },
+            b2bRows.Skip(1).Select(r => r.Split(',')).Select(r => (r[1], r[3], r[8], r[9])).ToArray());
+        string[] b2csRows = File.ReadAllLines(Path.Combine(folder, "b2cs.csv"));
+        Assert.Equal("OE,32-Kerala,18.00,1000.00,0.00,,", Assert.Single(b2csRows.Skip(1)));
+
+        // The shared files hold every line of the month too, not only the one listed.
+        await Ui(s, () => Run(wizard.ShareWhatsAppCommand));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && HeadlessHost.SharedItems.Count == 4);
+        Assert.Equal(b2bRows, File.ReadAllLines(HeadlessHost.SharedItems[1].SharedPath!));
+        Assert.Equal(b2csRows, File.ReadAllLines(HeadlessHost.SharedItems[3].SharedPath!));
     }
 }

@@ -130,9 +130,8 @@ namespace MiveZo.BLL.Reports
                 }
 
                 string salesId = ReadString(row, "SalesId") ?? "";
-                // Status 0 excludes the sale, as does a missing or non-numeric Status, since
-                // ReadInt returns 0 for both.
-                if (ReadInt(row, "Status") == 0)
+                // Status 0 excludes the sale; a NULL Status counts as active, as in the SQL paths.
+                if (ReadString(row, "Status") != null && ReadInt(row, "Status") == 0)
                 {
                     continue;
                 }
@@ -176,18 +175,13 @@ namespace MiveZo.BLL.Reports
 
                 foreach (System.Data.DataRow detail in detailDs.Tables[0].Rows)
                 {
-                    double qty = ReadDouble(detail, "Quantity");
-                    double price = ReadDouble(detail, "Price");
-                    double discount = ReadDouble(detail, "Discount");
-                    // Taxable is quantity times price less discount, floored at zero; e.g. 3 x 100
-                    // - 20 = 280. TotalPrice is not used.
-                    double taxable = Math.Max(0d, (qty * price) - discount);
+                    // The line's stored TotalPrice is its taxable value in both tax modes.
+                    double taxable = ReadDouble(detail, "TotalPrice");
                     double taxRate = ReadDouble(detail, "TaxRate");
                     double taxAmount = ReadDouble(detail, "TotalTax");
                     string itemId = ReadString(detail, "ItemId") ?? "";
-                    // Per-line value, not the invoice grand total, so InvoiceValue differs between
-                    // lines of one invoice.
-                    double invoiceValue = taxable + taxAmount;
+                    // Every line of an invoice carries the invoice's grand total.
+                    double invoiceValue = invoiceTotal;
 
                     lines.Add(new Gstr1Line
                     {
@@ -293,7 +287,7 @@ namespace MiveZo.BLL.Reports
                     double taxRate = ReadDouble(detail, "TaxRate");
                     double taxAmount = ReadDouble(detail, "TotalTax");
                     string serviceId = ReadString(detail, "ServiceTypeID") ?? "";
-                    double invoiceValue = taxable + taxAmount;
+                    double invoiceValue = invoiceTotal;
 
                     lines.Add(new Gstr1Line
                     {

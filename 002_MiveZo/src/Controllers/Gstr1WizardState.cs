@@ -598,17 +598,31 @@ public sealed class Gstr1WizardState : NotifyBase
             {
                 ("GSTR1_Summary.txt", System.Text.Encoding.UTF8.GetBytes(summary))
             };
+            // The files hold every line in the period, as Export writes them, not only the lines
+            // capped for display.
+            var shareLines = gstr1ExportBll.ListGstr1LinesByDateRange(
+                StartDate,
+                EndDate,
+                dateFormat,
+                shopState,
+                shopGstin,
+                IncludeB2B,
+                IncludeB2CL,
+                IncludeB2CS,
+                Gstr1ExportBLL.DefaultB2ClThreshold,
+                int.MaxValue,
+                out _);
             if (IncludeB2B)
             {
-                files.Add(("b2b.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(Lines.ToList(), "B2B", shopGstin)));
+                files.Add(("b2b.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(shareLines, "B2B", shopGstin)));
             }
             if (IncludeB2CL)
             {
-                files.Add(("b2cl.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(Lines.ToList(), "B2CL", shopGstin)));
+                files.Add(("b2cl.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(shareLines, "B2CL", shopGstin)));
             }
             if (IncludeB2CS)
             {
-                files.Add(("b2cs.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(Lines.ToList(), "B2CS", shopGstin)));
+                files.Add(("b2cs.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(shareLines, "B2CS", shopGstin)));
             }
 
             // Hands the files to the platform share sheet. Picking WhatsApp is left to the user,
