@@ -784,4 +784,68 @@ public class GstrAndUploadTests
         Assert.Equal(b2bRows, File.ReadAllLines(HeadlessHost.SharedItems[1].SharedPath!));
         Assert.Equal(b2csRows, File.ReadAllLines(HeadlessHost.SharedItems[3].SharedPath!));
     }
+
+    [Fact]
+    public async Task TaxReport_TotalsCoverEveryActiveBillPastTheListLimit_AndAFailedLoadResetsThem()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s);
+        AddGstProduct(s, "G1", "Table Fan", 118);
+        await UseShopSettingsAsync(s, settings => settings with { TopListingNumber = 2 });
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string cancelled = await SaveBillAsync(s, pos, "G1");
+        for (int i = 0; i < 3; i++)
+            await SaveBillAsync(s, pos, "G1");
+        var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+        var cancelView = ModeView<MiveZo.Controls.Billing.CancelSalesView>(s);
+        await Ui(s, () =>
+        {
+            Run(cancel.OpenFindInvoiceCommand);
+            Tap(cancelView, cancel.FindInvoiceResults, cancel.FindInvoiceResults.Single(r => r.SalesId == cancelled));
+            cancel.QtyReturnedText = "1";
+            cancel.QtyUpdatedText = "1";
+            cancel.CancelReason = "Damaged";
+            Run(cancel.RollBackCommand);
+            Run(cancel.SaveCancelCommand);
+        });
+        Assert.Equal(0d, Number(s, "SELECT Status FROM SM_SALES_TB WHERE SalesId = $id", cancelled));
+
+        // Three active bills of 118 with tax 18 each; the cancelled one adds nothing, and two are listed.
+        var tax = await ShowTaxReportAsync(s);
+        Assert.Equal(2, tax.ItemSalesLines.Count);
+        Assert.DoesNotContain(tax.ItemSalesLines, l => l.BillNo == cancelled);
+        Assert.Equal((Money(354), Money(54), Money(54)), (tax.TotalBillText, tax.TotalTaxText, tax.TotalTaxPayableText));
+
+        await Ui(s, () => tax.SelectedSubType = MiveZo.Constants.TaxSubTypes.EFilingSales);
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy && tax.HasEFilingLines), tax.StatusMessage);
+        Assert.Equal(2, tax.EFilingSalesLines.Count);
+        Assert.Equal(("3", Money(54), Money(354)), (tax.EFilingSalesBillCount, tax.EFilingSalesTaxText, tax.EFilingSalesGrandText));
+
+        // An end date before the start date fails to load: the lists and the totals are cleared.
+        await Ui(s, () => tax.SelectedSubType = MiveZo.Constants.TaxSubTypes.TaxPayable);
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy && tax.ItemSalesLines.Count == 2), tax.StatusMessage);
+        await Ui(s, () => tax.EndDate = tax.StartDate.AddDays(-1));
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy && tax.StatusIsError), tax.StatusMessage);
+        Assert.Empty(tax.ItemSalesLines);
+        Assert.Equal((Money(0), Money(0), Money(0)), (tax.TotalBillText, tax.TotalTaxText, tax.TotalTaxPayableText));
+    }
+
+    /// <summary>The Reports page with Tax picked in its Type drop-down, as ReportsTests shows a report.</summary>
+    private static async Task<TaxReportState> ShowTaxReportAsync(AppSession s)
+    {
+        var page = await Ui(s, () => s.Get<ReportsPage>());
+        var pageState = s.Get<ReportsPageState>();
+        await Ui(s, () =>
+        {
+            if (pageState.SelectedType == "Tax")
+                pageState.SelectedType = pageState.Types.First(t => t != "Tax");
+            pageState.SelectedType = "Tax";
+        });
+        var tax = Assert.IsType<TaxReportState>(await Ui(s, () => page.FindByName<ContentView>("TypeHost").Content.BindingContext));
+        Assert.True(HeadlessHost.WaitForIdle());
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy));
+        return tax;
+    }
+
+    private static string Money(double amount) => "Rs. " + amount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -1037,13 +1037,15 @@ WHERE SalesId = {SqlQuote(salesId)}");
         {
             var itemTaxCache = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             var serviceTaxCache = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+            // int.MaxValue disables the cap so the totals cover every bill in range; only the
+            // returned lists are cut to maxResults.
             List<MiveZo.DS.Entities.TaxPayableLine> itemLines = LoadItemSalesTaxPayableLines(
                 startDate,
                 endDate,
                 dateFormat,
                 enablePurchaseTax,
                 itemTaxCache,
-                maxResults);
+                int.MaxValue);
             List<MiveZo.DS.Entities.TaxPayableLine> serviceLines = LoadServiceTaxPayableLines(
                 startDate,
                 endDate,
@@ -1051,7 +1053,7 @@ WHERE SalesId = {SqlQuote(salesId)}");
                 enablePurchaseTax,
                 isGstMode,
                 serviceTaxCache,
-                maxResults);
+                int.MaxValue);
 
             // With no lines at all, an empty report is returned instead of totals of zero.
             if (itemLines.Count == 0 && serviceLines.Count == 0)
@@ -1100,8 +1102,8 @@ WHERE SalesId = {SqlQuote(salesId)}");
 
             return new MiveZo.DS.Entities.TaxPayableReport
             {
-                ItemSalesLines = itemLines,
-                ServiceLines = serviceLines,
+                ItemSalesLines = itemLines.Take(Math.Max(1, maxResults)).ToList(),
+                ServiceLines = serviceLines.Take(Math.Max(1, maxResults)).ToList(),
                 ShowSectionTotals = showSectionTotals,
                 ItemSalesTotals = itemTotals,
                 ServiceTotals = serviceTotals,
@@ -1124,9 +1126,16 @@ WHERE SalesId = {SqlQuote(salesId)}");
         Dictionary<string, double> purchaseTaxCache,
         int maxResults)
     {
-        DataSet ds = m_objDatabaseUtils.GetRecords("Result", @"SELECT SalesId, SalesDate, GrandTotal, TaxAmount
-FROM SM_SALES_TB
-ORDER BY SalesDate ASC, SalesId ASC");
+        // Cancelled (status 0) and rolled-back bills are left out, as in the e-filing and summary
+        // paths; a NULL status counts as active.
+        DataSet ds = m_objDatabaseUtils.GetRecords("Result", @"SELECT s.SalesId, s.SalesDate, s.GrandTotal, s.TaxAmount
+FROM SM_SALES_TB s
+WHERE COALESCE(s.Status, 1) <> 0
+  AND NOT EXISTS (
+    SELECT 1 FROM SM_ROLLBACK_TB r
+    WHERE r.BillNo = s.SalesId
+  )
+ORDER BY s.SalesDate ASC, s.SalesId ASC");
         if (ds.Tables.Count == 0)
         {
             return new List<MiveZo.DS.Entities.TaxPayableLine>();
@@ -1451,9 +1460,9 @@ ORDER BY s.SalesDate DESC, s.SalesId DESC");
                 continue;
             }
 
-            // These checks match the SQL path: status 0 or any rollback row excludes the bill. The
-            // rollback check runs one query per row.
-            if (ReadInt(row, "Status") == 0 || IsCancelledSale(salesId))
+            // These checks match the SQL path: status 0 or any rollback row excludes the bill, and
+            // a NULL status counts as active. The rollback check runs one query per row.
+            if ((ReadString(row, "Status") != null && ReadInt(row, "Status") == 0) || IsCancelledSale(salesId))
             {
                 continue;
             }

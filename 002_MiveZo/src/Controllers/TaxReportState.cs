@@ -1830,9 +1830,11 @@ public sealed class TaxReportState : ReportStateBase
                 appState.ListDisplayLimit,
                 out string errorMessage);
 
-        // On failure the totals keep their earlier text; only the lists and the status change.
+        // On failure the totals are reset with the lists.
         if (result == null)
         {
+            ApplyTotals(new TaxPayableReport());
+
             SetStatus(
                 errorMessage
                 ?? "Failed to load tax payable report.",
@@ -1905,20 +1907,18 @@ public sealed class TaxReportState : ReportStateBase
                 EndDate,
                 dateFormat,
                 shopState,
-                appState.ListDisplayLimit,
+                int.MaxValue,
                 out string errorMessage);
 
         foreach (
             EFilingSalesLine line
-            in lines)
+            in lines.Take(Math.Max(1, appState.ListDisplayLimit)))
         {
             EFilingSalesLines.Add(
                 line);
         }
 
-        // Totals are taken from the returned lines only. With a display limit they cover the
-        // listed bills, not every bill in the range. For example, three lines of 100, 250 and 50
-        // give a taxable total of 400.
+        // Totals cover every bill in the range; only the list shown is cut to the display limit.
         double taxableTotal =
             lines.Sum(
                 line =>
