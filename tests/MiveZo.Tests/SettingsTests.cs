@@ -758,11 +758,128 @@ public class GstrAndUploadTests
         await SettingsTests.SaveAsync(s, settings);
     }
 
-    private static void AddGstProduct(AppSession s, string id, string name, double price)
+    private static void AddGstProduct(AppSession s, string id, string name, double price, double rate = 18)
     {
         AddProduct(s, id, name, price, 50);
         var tax = s.Get<PosTaxBLL>();
-        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", 9, 9, 18, 0, 0,
+        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", rate / 2, rate / 2, rate, 0, 0,
             tax.LoadTaxCategories(BillTaxMode.Gst, out _), false, out var error), error);
     }
+
+    [Fact]
+    public async Task Gstr1_TaxInclusiveB2bInvoiceOfTwoRates_AndANullStatusSale_InTheExportedAndSharedFiles()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s);
+        AddGstProduct(s, "G1", "Table Fan", 1180);
+        AddGstProduct(s, "G2", "Iron Box", 1680, 12);
+        await AddCustomerAsync(s, "B1", "Biz Traders", "Kerala", gstin: BuyerGstin);
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        await SelectCustomerAsync(s, pos, "Biz", "B1");
+        // One invoice of 4040: 2 x 1180 at 18 % (taxable 2000) and 1680 at 12 % (taxable 1500).
+        string b2b = await Ui(s, () =>
+        {
+            pos.BarcodeOrSearchText = "G1";
+            Run(pos.AddItemCommand);
+            pos.InvoiceItems[0].Qty = 2;
+            pos.BarcodeOrSearchText = "G2";
+            Run(pos.AddItemCommand);
+            var id = pos.InvoiceNo;
+            Run(pos.SaveCommand);
+            return id;
+        });
+        await Ui(s, () => Run(pos.ClearCustomerCommand));
+        // A walk-in sale whose Status is NULL, as a row written by an older version looks.
+        string walkIn = await SaveBillAsync(s, pos, "G1");
+        s.Query("UPDATE SM_SALES_TB SET Status = NULL WHERE SalesId = $id", ("$id", walkIn));
+        await UseShopSettingsAsync(s, settings => settings with { TopListingNumber = 1 });
+
+        var wizard = await OpenModeAsync<Gstr1WizardState>(s, "GSTR | E-Filing Wizard");
+        string output = Path.Combine(s.DataDirectory, "gstr-out");
+        await Ui(s, () =>
+        {
+            wizard.SelectedPeriod = "E-Filing month";
+            wizard.OutputPath = output;
+            Run(wizard.ShowCommand);
+        });
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.Lines.Count == 1);
+        await Ui(s, () => Run(wizard.ExportCommand));
+        string folder = Path.Combine(output, "GSTR1_CSV_Files_" + DateTime.Today.ToString("yyyy-MM"));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && wizard.StatusMessage == $"3 CSV file(s) exported to {folder}.");
+        string[] b2bRows = File.ReadAllLines(Path.Combine(folder, "b2b.csv"));
+        Assert.Equal(new[] { (b2b, "4040.00", "18.00", "2000.00"), (b2b, "4040.00", "12.00", "1500.00") },
+            b2bRows.Skip(1).Select(r => r.Split(',')).Select(r => (r[1], r[3], r[8], r[9])).ToArray());
+        string[] b2csRows = File.ReadAllLines(Path.Combine(folder, "b2cs.csv"));
+        Assert.Equal("OE,32-Kerala,18.00,1000.00,0.00,,", Assert.Single(b2csRows.Skip(1)));
+
+        // The shared files hold every line of the month too, not only the one listed.
+        await Ui(s, () => Run(wizard.ShareWhatsAppCommand));
+        SettingsTests.WaitFor(() => !wizard.IsBusy && HeadlessHost.SharedItems.Count == 4);
+        Assert.Equal(b2bRows, File.ReadAllLines(HeadlessHost.SharedItems[1].SharedPath!));
+        Assert.Equal(b2csRows, File.ReadAllLines(HeadlessHost.SharedItems[3].SharedPath!));
+    }
+
+    [Fact]
+    public async Task TaxReport_TotalsCoverEveryActiveBillPastTheListLimit_AndAFailedLoadResetsThem()
+    {
+        using var s = await AppSession.StartAsync();
+        await UseGstShopAsync(s);
+        AddGstProduct(s, "G1", "Table Fan", 118);
+        await UseShopSettingsAsync(s, settings => settings with { TopListingNumber = 2 });
+        var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
+        string cancelled = await SaveBillAsync(s, pos, "G1");
+        for (int i = 0; i < 3; i++)
+            await SaveBillAsync(s, pos, "G1");
+        var cancel = await OpenModeAsync<CancelSalesState>(s, "Cancel Sales");
+        var cancelView = ModeView<MiveZo.Controls.Billing.CancelSalesView>(s);
+        await Ui(s, () =>
+        {
+            Run(cancel.OpenFindInvoiceCommand);
+            Tap(cancelView, cancel.FindInvoiceResults, cancel.FindInvoiceResults.Single(r => r.SalesId == cancelled));
+            cancel.QtyReturnedText = "1";
+            cancel.QtyUpdatedText = "1";
+            cancel.CancelReason = "Damaged";
+            Run(cancel.RollBackCommand);
+            Run(cancel.SaveCancelCommand);
+        });
+        Assert.Equal(0d, Number(s, "SELECT Status FROM SM_SALES_TB WHERE SalesId = $id", cancelled));
+
+        // Three active bills of 118 with tax 18 each; the cancelled one adds nothing, and two are listed.
+        var tax = await ShowTaxReportAsync(s);
+        Assert.Equal(2, tax.ItemSalesLines.Count);
+        Assert.DoesNotContain(tax.ItemSalesLines, l => l.BillNo == cancelled);
+        Assert.Equal((Money(354), Money(54), Money(54)), (tax.TotalBillText, tax.TotalTaxText, tax.TotalTaxPayableText));
+
+        await Ui(s, () => tax.SelectedSubType = MiveZo.Constants.TaxSubTypes.EFilingSales);
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy && tax.HasEFilingLines), tax.StatusMessage);
+        Assert.Equal(2, tax.EFilingSalesLines.Count);
+        Assert.Equal(("3", Money(54), Money(354)), (tax.EFilingSalesBillCount, tax.EFilingSalesTaxText, tax.EFilingSalesGrandText));
+
+        // An end date before the start date fails to load: the lists and the totals are cleared.
+        await Ui(s, () => tax.SelectedSubType = MiveZo.Constants.TaxSubTypes.TaxPayable);
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy && tax.ItemSalesLines.Count == 2), tax.StatusMessage);
+        await Ui(s, () => tax.EndDate = tax.StartDate.AddDays(-1));
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy && tax.StatusIsError), tax.StatusMessage);
+        Assert.Empty(tax.ItemSalesLines);
+        Assert.Equal((Money(0), Money(0), Money(0)), (tax.TotalBillText, tax.TotalTaxText, tax.TotalTaxPayableText));
+    }
+
+    /// <summary>The Reports page with Tax picked in its Type drop-down, as ReportsTests shows a report.</summary>
+    private static async Task<TaxReportState> ShowTaxReportAsync(AppSession s)
+    {
+        var page = await Ui(s, () => s.Get<ReportsPage>());
+        var pageState = s.Get<ReportsPageState>();
+        await Ui(s, () =>
+        {
+            if (pageState.SelectedType == "Tax")
+                pageState.SelectedType = pageState.Types.First(t => t != "Tax");
+            pageState.SelectedType = "Tax";
+        });
+        var tax = Assert.IsType<TaxReportState>(await Ui(s, () => page.FindByName<ContentView>("TypeHost").Content.BindingContext));
+        Assert.True(HeadlessHost.WaitForIdle());
+        Assert.True(HeadlessHost.WaitUntil(() => !tax.IsBusy));
+        return tax;
+    }
+
+    private static string Money(double amount) => "Rs. " + amount.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
 }
