@@ -544,18 +544,7 @@ public sealed class Gstr1WizardState : NotifyBase
             if (IncludeB2CS) sections.Add("B2CS");
 
             // The files use every line in the period, not only the lines capped for display.
-            var exportLines = gstr1ExportBll.ListGstr1LinesByDateRange(
-                StartDate,
-                EndDate,
-                dateFormat,
-                shopState,
-                shopGstin,
-                IncludeB2B,
-                IncludeB2CL,
-                IncludeB2CS,
-                Gstr1ExportBLL.DefaultB2ClThreshold,
-                int.MaxValue,
-                out _);
+            var exportLines = ListAllLines();
 
             foreach (var section in sections)
             {
@@ -576,6 +565,21 @@ public sealed class Gstr1WizardState : NotifyBase
             IsBusy = false;
         }
     }
+
+    /// <summary>Every line of the period, for the files; the preview Lines are capped for display.</summary>
+    private IReadOnlyList<Gstr1Line> ListAllLines() =>
+        gstr1ExportBll.ListGstr1LinesByDateRange(
+            StartDate,
+            EndDate,
+            dateFormat,
+            shopState,
+            shopGstin,
+            IncludeB2B,
+            IncludeB2CL,
+            IncludeB2CS,
+            Gstr1ExportBLL.DefaultB2ClThreshold,
+            int.MaxValue,
+            out _);
 
     private async Task ShareWhatsAppAsync()
     {
@@ -600,18 +604,7 @@ public sealed class Gstr1WizardState : NotifyBase
             };
             // The files hold every line in the period, as Export writes them, not only the lines
             // capped for display.
-            var shareLines = gstr1ExportBll.ListGstr1LinesByDateRange(
-                StartDate,
-                EndDate,
-                dateFormat,
-                shopState,
-                shopGstin,
-                IncludeB2B,
-                IncludeB2CL,
-                IncludeB2CS,
-                Gstr1ExportBLL.DefaultB2ClThreshold,
-                int.MaxValue,
-                out _);
+            var shareLines = ListAllLines();
             if (IncludeB2B)
             {
                 files.Add(("b2b.csv", Gstr1CsvExporter.BuildWindowsSectionCsv(shareLines, "B2B", shopGstin)));
