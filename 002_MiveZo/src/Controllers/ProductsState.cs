@@ -1513,19 +1513,18 @@ public sealed class ProductsState : NotifyBase
     }
 
     /// <summary>
-    /// Both fields read blank after a clear (a rate or amount of 0 is written as ""), so the
-    /// purchase GST default fires again.
+    /// Both fields read blank after a clear, so the purchase GST default fires again.
     /// </summary>
-    private void ClearPurchaseTaxFields() => SetPurchaseTaxFields(0d, 0d);
+    private void ClearPurchaseTaxFields() => SetPurchaseTaxFields(0d, 0d, blank: true);
 
-    private void SetPurchaseTaxFields(double rate, double amount)
+    private void SetPurchaseTaxFields(double rate, double amount, bool blank = false)
     {
         _updatingPurchaseTaxFields = true;
         try
         {
-            _purchaseTaxRateText = rate == 0 ? string.Empty : MatchGstRateOption(rate);
+            _purchaseTaxRateText = blank ? string.Empty : MatchGstRateOption(rate);
             EnsureOption(GstRateOptions, _purchaseTaxRateText);
-            _purchaseTaxAmountText = amount == 0 ? string.Empty : FormatPurchaseTaxValue(amount);
+            _purchaseTaxAmountText = blank ? string.Empty : FormatPurchaseTaxValue(amount);
             OnPropertyChanged(nameof(PurchaseTaxRateText));
             OnPropertyChanged(nameof(PurchaseTaxAmountText));
         }
