@@ -1,7 +1,6 @@
 using System.Text;
 using Microsoft.Maui.Controls;
 using MiveZo.BLL.Misc;
-using MiveZo.BLL.Products;
 using MiveZo.BLL.Purchases;
 using MiveZo.BLL.Reports;
 using MiveZo.BLL.Settings;
@@ -154,9 +153,7 @@ public class PurchasesTests
     {
         using var s = await AppSession.StartAsync();
         await UseGstShopAsync(s, "Tamil Nadu");
-        AddProduct(s, "G1", "Table Fan", 118, 10, purchasePrice: 100);
-        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("G1", "Table Fan", 118, "8414", 9, 9, 18, 0, 0,
-            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out var taxError), taxError);
+        AddGstProduct(s, "G1", "Table Fan", 118);
         AddSupplier(s, "S1", "Agro Traders", 0);
         var purchase = await OpenModeAsync<PurchaseCheckoutState>(s, "POS Purchase Checkout");
 

@@ -193,9 +193,7 @@ public class SalesTests
     {
         using var s = await AppSession.StartAsync();
         await UseGstShopAsync(s, "Kerala");
-        AddProduct(s, "K1", "Kettle", 1180, 10);
-        Assert.True(s.Get<PosTaxBLL>().SaveGstTaxSettings("K1", "Kettle", 1180, "8516", 9, 9, 18, 0, 0,
-            s.Get<PosTaxBLL>().LoadTaxCategories(BillTaxMode.Gst, out _), false, out var taxError), taxError);
+        AddGstProduct(s, "K1", "Kettle", 1180);
         var pos = await OpenModeAsync<PosSalesCheckoutState>(s, "POS Sales Checkout");
         string id = await Ui(s, () =>
         {

@@ -758,14 +758,6 @@ public class GstrAndUploadTests
         await SettingsTests.SaveAsync(s, settings);
     }
 
-    private static void AddGstProduct(AppSession s, string id, string name, double price, double rate = 18)
-    {
-        AddProduct(s, id, name, price, 50);
-        var tax = s.Get<PosTaxBLL>();
-        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", rate / 2, rate / 2, rate, 0, 0,
-            tax.LoadTaxCategories(BillTaxMode.Gst, out _), false, out var error), error);
-    }
-
     [Fact]
     public async Task Gstr1_TaxInclusiveB2bInvoiceOfTwoRates_AndANullStatusSale_InTheExportedAndSharedFiles()
     {

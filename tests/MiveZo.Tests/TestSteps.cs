@@ -139,6 +139,15 @@ internal static class TestSteps
         Assert.True(s.Get<ProductsBLL>().SaveProduct(item, true, out var error), error);
     }
 
+    /// <summary>A product of 50 in stock with a GST rate split evenly into CGST and SGST.</summary>
+    internal static void AddGstProduct(AppSession s, string id, string name, double price, double rate = 18)
+    {
+        AddProduct(s, id, name, price, 50);
+        var tax = s.Get<PosTaxBLL>();
+        Assert.True(tax.SaveGstTaxSettings(id, name, price, "8414", rate / 2, rate / 2, rate, 0, 0,
+            tax.LoadTaxCategories(BillTaxMode.Gst, out _), false, out var error), error);
+    }
+
     internal static void AddSupplier(AppSession s, string regNo, string name, double balance)
     {
         var supplier = new SupplierRecord(regNo, name, "Market Road", "0484222333", "", balance, "", "Kerala");
